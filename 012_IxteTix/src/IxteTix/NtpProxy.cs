@@ -1,0 +1,102 @@
+using System;
+using System.Threading;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using Microsoft.Win32;
+
+namespace IxteTix {
+	public class NtpProxy {
+		Thread ntpThread;
+		bool stoppedService;
+		string ntpip;
+		string wirnsip;
+		ServiceController timeService;
+		
+		public void t_StartServer() {
+			try {
+				// Throws if the key is missing, and then the thread ends silently. An empty ntpip
+				// also fails before binding.
+				RegistryKey r = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
+				ntpip = (string)r.GetValue("ntpip", "");
+				
+				Socket uptime = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				UdpClient ntpserver = new UdpClient(ntpip, 123);
+				IPEndPoint ePnt = new IPEndPoint(Dns.Resolve(ntpip).AddressList[0], 123);
+				IPEndPoint ePnt2 = new IPEndPoint(IPAddress.Parse(wirnsip), 123);			
+				uptime.Bind(ePnt2);
+			
+				while (true) {
+					// Datagrams above 1024 bytes are cut by ReceiveFrom.
+					Byte[] dgram = new Byte[0x400];
+					IPEndPoint epnt2 = new IPEndPoint(IPAddress.Parse(wirnsip), 123);
+					EndPoint epnt = (EndPoint)epnt2;
+				
+					// ReceiveFrom replaces epnt with the client's address, so the reply goes back
+					// to whoever asked.
+					int rec = uptime.ReceiveFrom(dgram, ref epnt);
+				
+					IxteTixService.IxteTixLogger.Log("[NTP] Proxying request to " + ntpip);
+
+					// Could use send/write here, autoresolved by AddressFamily of the socket
+					// However, use this for clarity, to make it easier to see.
+					ntpserver.Send(dgram, rec);
+				
+					// Blocks until the upstream server answers. One lost reply stalls every later
+					// request.
+					Byte[] dgram2 = ntpserver.Receive(ref ePnt);
+
+					// After receiving, use SendTo, since we've already established the EndPoint from the first socket.
+					uptime.SendTo(dgram2, epnt);
+				}
+			}
+			catch (SocketException) {
+				// We're probably shutting down
+			}
+		}
+		
+		public void StartServer() {
+			ntpThread = new Thread(new ThreadStart(t_StartServer));
+			ntpThread.Start();			
+		}
+		
+		public void StopServer() {
+		}
+		
+		/// <summary>
+		/// Stops a running Windows Time service so this proxy can bind UDP 123 without conflict.
+		/// The finalizer restarts it, but only if it was stopped here.
+		/// </summary>
+		public NtpProxy(string l_wirnsip) {
+			stoppedService = false;
+			ntpip="";
+			
+			wirnsip = l_wirnsip;
+
+			try {
+				ServiceController[] services = ServiceController.GetServices();
+				foreach (ServiceController service in services) {
+					if (service.DisplayName.Equals("Windows Time") && (service.Status).ToString().Equals("Running")) {
+						timeService = service;
+						IxteTixService.IxteTixLogger.Log("[NTP] Detected Windows Time Service.  Temporarily stopping it to run proxy.");
+						service.Stop();
+						service.WaitForStatus(ServiceControllerStatus.Stopped);
+						stoppedService = true;
+					}
+				}
+			} catch (Exception) {
+			}
+			
+		}
+		
+		~NtpProxy() {
+			try {
+				if (stoppedService) {
+					timeService.Start();
+					timeService.WaitForStatus(ServiceControllerStatus.Running);
+				}
+			} catch (Exception) {
+			}
+		}
+	}
+}
