@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.ComponentModel.Design;
 using System.Web;
 using Finisar.SQLite;
-using IxteTix.CSAuth;
 using Microsoft.Win32;
 
 namespace IxteTix {

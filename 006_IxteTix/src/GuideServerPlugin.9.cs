@@ -5,7 +5,6 @@ using System.Collections;
 using IxteTix;
 using IxteTix.Replay;
 using System.Web.UI.WebControls;
-using IxteTix.Manage.Webparts;
 using System.Data;
 using System.Data.SqlClient;
 using Microsoft.Win32;

@@ -8,7 +8,6 @@ using System.Web.Services;
 using Finisar.SQLite;
 using System.Configuration.Install;
 using System.Windows.Forms;
-using Poopli.Replays;
 using System.Xml.Serialization;
 using System.Web.UI;
 using System.Web.SessionState;

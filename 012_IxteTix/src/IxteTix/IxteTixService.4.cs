@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
 using Microsoft.Win32;
-using IxteTix.VChip;
 using System.Data;
 using Finisar.SQLite;
 using System.Threading;
@@ -18,7 +17,7 @@ using System.Timers;
 
 namespace IxteTix
 {
-	public class IxteTixService : System.ServiceProcess.ServiceBase
+	public partial class IxteTixService : System.ServiceProcess.ServiceBase
 	{
 		#region Public Static Methods
 

@@ -1,12 +1,10 @@
 using System;
 using System.ServiceProcess;
-using Poopli;
 using System.Web;
 using System.Windows.Forms;
 using System.Collections;
 using System.Management;
 using IxteTix;
-using IxteTix.Delegates;
 using IxteTix.Logger;
 using IxteTix.Replay;
 
