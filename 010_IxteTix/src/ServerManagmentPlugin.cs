@@ -267,10 +267,10 @@ namespace IxteTix
                                                                 switch(val[0])
                                                                         {
                                                                                 case "datadirectlogin":
-                                                                                        IxteTixService.config.datadirectlogin = val[1];
+                                                                                        IxteTixService.config.datadirectlogin[0] = val[1];
                                                                                         break;
                                                                                 case "datadirectpassword":
-                                                                                        IxteTixService.config.datadirectpassword = val[1];
+                                                                                        IxteTixService.config.datadirectpassword[0] = val[1];
                                                                                         break;
                                                                         }                        
                                                         }
@@ -279,7 +279,7 @@ namespace IxteTix
                                         }
                                 else
                                         {
-                                                return "<FORM METHOD=\"GET\"><TABLE><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DataDirect Login:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectlogin\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.datadirectlogin) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DataDirect Password:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.datadirectpassword) + "\"></TD></TR><TR><TD COLSPAN=\"2\" ALIGN=\"RIGHT\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
+                                                return "<FORM METHOD=\"GET\"><TABLE><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DataDirect Login:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectlogin\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.datadirectlogin[0]) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DataDirect Password:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"datadirectpassword\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.datadirectpassword[0]) + "\"></TD></TR><TR><TD COLSPAN=\"2\" ALIGN=\"RIGHT\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
                                         }
                         }
 

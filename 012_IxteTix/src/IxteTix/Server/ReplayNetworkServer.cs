@@ -612,7 +612,10 @@ namespace IxteTix.Server
 
 			DirectoryInfo pluginDirectory = new DirectoryInfo(a.Location.Substring(0,a.Location.LastIndexOf(delimeter)) + delimeter + "Plugins");
 			
-			foreach (FileSystemInfo fsi in pluginDirectory.GetFileSystemInfos()) 
+			// In name order, as Windows lists them: the first plugin to claim a URL answers it.
+			FileSystemInfo[] pluginFiles = pluginDirectory.GetFileSystemInfos();
+			Array.Sort(pluginFiles, delegate(FileSystemInfo x, FileSystemInfo y) { return StringComparer.OrdinalIgnoreCase.Compare(x.Name, y.Name); });
+			foreach (FileSystemInfo fsi in pluginFiles) 
 			{
 				if( fsi.Name.EndsWith(".dll")) 
 				{

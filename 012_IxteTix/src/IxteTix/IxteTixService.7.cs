@@ -1,0 +1,411 @@
+using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using Finisar.SQLite;
+using IxteTix.Logger;
+using IxteTix.Server;
+
+namespace IxteTix
+{
+	public partial class IxteTixService : System.ServiceProcess.ServiceBase
+	{
+		public static FileLogger IxteTixLogger;
+		public static FileLogger DebugLogger;
+		public static FileLogger SQLLogger;
+		public static string aPath;
+		public static string delimeter = Path.DirectorySeparatorChar.ToString();
+		public static Configuration config;
+		public static SortedList replays = new SortedList();
+		public static ArrayList realTodo = new ArrayList();
+		public static bool isWin32NT = Environment.OSVersion.Platform == PlatformID.Win32NT;
+		public static bool doIVS;
+		public static bool doNetConnect;
+		public static bool doSecurity;
+		public static bool ixtetixBusy;
+		public static bool ixtetixDBbusy;
+		public static bool isDownloading;
+		public static bool guideUpdate;
+		public static bool PoopliSender;
+		public static string ixtetixStatus = "IDLE";
+		public static string ixtetixVersion = typeof(IxteTixService).Assembly.GetName().Version.ToString();
+		public static string poopliVersion = typeof(Poopli_DLL.PoopliHelper).Assembly.GetName().Version.ToString();
+		public static string ixtetixHeader = "<html><head><title>IxteTix</title></head><body>\r\n<div id=\"status\">IxteTix " + ixtetixVersion + ": <!--STATUS--></div>\r\n";
+		public static string remoteHtml = "";
+		public static long lastRDDNSstatus;
+		public static string currentRDDNSStatus = "";
+		public static int DDAttempt;
+		public static System.Timers.Timer GuideRecoveryTimer;
+		public static System.Timers.Timer restartTimer;
+		public static ReplayNetworkServer ixtetixServer;
+		public static ReplayNetworkServer configurationServer;
+		public static ReplayNetworkServer ISPbypassServer;
+		public static NtpProxy myNtpProxy;
+		public static DNSProxy myDNSProxy;
+		public static DLTimer myDownloadTimer;
+		public static NetConnectTimer myNetConnectTimer;
+		public static UDPMulticastListener myUDPMulticastListener;
+		public static GuideTimer myGuideTimer;
+		public static Xmltv.xmlTV myxmlTV;
+		public static Thread autoAddthread;
+		public static readonly object connectionLock = new object();
+		// The guide snapshot of the IxteTix pseudo-recorder when it has none of its own: an empty guide.
+		public static string ReplayGuide = Replay.CreateReplayGuide.GetHeaders(0, 0);
+		private static Thread replayThread;
+		private static Thread guideThread;
+		private static int queueCount;
+
+		public IxteTixService()
+		{
+			ServiceName = "IxteTix";
+			CanStop = true;
+			CanShutdown = true;
+		}
+
+		public static void Main()
+		{
+			ServiceBase.Run(new IxteTixService());
+		}
+
+		protected override void OnStart(string[] args)
+		{
+			StartIxteTix();
+		}
+
+		protected override void OnStop()
+		{
+			if (configurationServer != null)
+			{
+				configurationServer.Stop();
+			}
+			if (ISPbypassServer != null)
+			{
+				ISPbypassServer.Stop();
+			}
+			StopIxteTix();
+		}
+
+		protected override void OnShutdown()
+		{
+			OnStop();
+		}
+
+		// Starts the servers and timers in the order the restart handlers use, then loads the recorders.
+		public static void StartIxteTix()
+		{
+			aPath = Path.GetDirectoryName(typeof(IxteTixService).Assembly.Location);
+			IxteTixLogger = new FileLogger(aPath + "\\ixtetix.log", true, true);
+			DebugLogger = new FileLogger(aPath + "\\debug.log", false, true);
+			SQLLogger = new FileLogger(aPath + "\\sql.log", false, false);
+			IxteTixLogger.Log("Starting IxteTix " + ixtetixVersion);
+			ixtetixStatus = "Starting";
+			PoopliSender = true;
+			config = new Configuration();
+			RegistryKey configKey = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\configuration");
+			doNetConnect = Convert.ToBoolean((string)configKey.GetValue("NetConnect", "false"));
+			doSecurity = Convert.ToBoolean((string)configKey.GetValue("DoLogin", "false"));
+
+			IxteTixLogger.Log("Starting configuration server.");
+			configurationServer = new ReplayNetworkServer("127.0.0.1", 8923, false, delimeter);
+			configurationServer.Start();
+			IxteTixLogger.Log("Starting IxteTix Server on " + config.wirnsip);
+			ixtetixServer = new ReplayNetworkServer(config.wirnsip, delimeter);
+			ixtetixServer.Start();
+			doIVS = ReplayNetworkServer.PluginsLoaded.Contains("IVSProvider");
+			if (config.ispport != "0")
+			{
+				IxteTixLogger.Log("Starting Secondary Web Server on " + config.wirnsip + ":" + config.ispport);
+				ISPbypassServer = new ReplayNetworkServer(config.wirnsip, Convert.ToInt32(config.ispport), true, delimeter);
+				ISPbypassServer.Start();
+			}
+			if (File.Exists(aPath + "\\download.tmp"))
+			{
+				myDownloadTimer = new DLTimer();
+				myDownloadTimer.Start();
+			}
+			if (doNetConnect)
+			{
+				myNetConnectTimer = new NetConnectTimer();
+				myNetConnectTimer.Start();
+			}
+			TriggerRestartServers(null, null);
+			if (config.upnpServer)
+			{
+				IxteTixLogger.Log("Starting UPNP");
+				myUDPMulticastListener = new UDPMulticastListener();
+				myUDPMulticastListener.StartServer();
+				myUDPMulticastListener.SendUPNPTimer();
+			}
+			myGuideTimer = new GuideTimer();
+			myGuideTimer.Start();
+			if (Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\updates") != null)
+			{
+				new UpdateTimer().Start();
+			}
+
+			ForceReplayUpdate();
+			GetGuideInfo(false, 3);
+			configKey.SetValue("running", "1");
+			ixtetixStatus = "IDLE";
+			IxteTixLogger.Log("Ready to intercept/proxy ReplayTV requests");
+		}
+
+		// An opened connection to aPath\ixtetix.db, created from ixtetix.sql when it is missing.
+		public static SQLiteConnection OpenDatabase()
+		{
+			string file = Path.Combine(aPath, "ixtetix.db");
+			bool create = !File.Exists(file);
+			SQLiteConnection connection = new SQLiteConnection("Data Source=" + file + ";Version=3;New=" + create + ";Compress=True");
+			connection.Open();
+			if (create)
+			{
+				SQLiteCommand command = connection.CreateCommand();
+				command.CommandText = File.ReadAllText(Path.Combine(aPath, "ixtetix.sql"));
+				command.ExecuteNonQuery();
+			}
+			return connection;
+		}
+
+		// A one-slot gate for long database work. It has no owner: any thread may release it, and a
+		// release of a free gate does nothing.
+		public static void waitForQueue()
+		{
+			lock (connectionLock)
+			{
+				while (queueCount > 0)
+				{
+					Monitor.Wait(connectionLock);
+				}
+				queueCount = 1;
+				ixtetixDBbusy = true;
+			}
+		}
+
+		public static void deQueue()
+		{
+			lock (connectionLock)
+			{
+				queueCount = 0;
+				ixtetixDBbusy = false;
+				Monitor.PulseAll(connectionLock);
+			}
+		}
+
+		// Moves ixtetix.log to ixtetix.log.old and starts a new one.
+		public static void RotateLog()
+		{
+			IxteTixLogger.Close();
+			File.Copy(aPath + "\\ixtetix.log", aPath + "\\ixtetix.log.old", true);
+			File.Delete(aPath + "\\ixtetix.log");
+			IxteTixLogger = new FileLogger(aPath + "\\ixtetix.log", true, true);
+		}
+
+		// Seconds since 1970 to a DateTime, and back; no time zone is applied either way.
+		public static DateTime MakeTime(long unixSeconds)
+		{
+			return new DateTime(1970, 1, 1).AddSeconds(unixSeconds);
+		}
+
+		public static long MakeTime(DateTime time)
+		{
+			return UnixTime(time);
+		}
+
+		public static long UnixTime(DateTime time)
+		{
+			return (long)(time - new DateTime(1970, 1, 1)).TotalSeconds;
+		}
+
+		// DataDirect times are UTC, "yyyy-MM-ddTHH:mm:ssZ".
+		public static long UnixTimeFromDataDirect(string time)
+		{
+			return UnixTime(DateTime.ParseExact(time, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture));
+		}
+
+		// DataDirect durations are "PThhHmmM".
+		public static long UnixTimeFromDataDirectDuration(string duration)
+		{
+			return (long)System.Xml.XmlConvert.ToTimeSpan(duration).TotalSeconds;
+		}
+
+		// XMLTV times are "yyyyMMddHHmmss +zzzz"; the offset is honoured.
+		public static long UnixTimeFromXmlTv(string time)
+		{
+			string[] parts = time.Trim().Split(' ');
+			long result = UnixTime(DateTime.ParseExact(parts[0].Substring(0, 14), "yyyyMMddHHmmss", CultureInfo.InvariantCulture));
+			if (parts.Length > 1)
+			{
+				int offset = int.Parse(parts[1], CultureInfo.InvariantCulture);
+				result -= (offset / 100 * 60 + offset % 100) * 60;
+			}
+			return result;
+		}
+
+		public static long UnixTimeFromXmlTvDuration(string start, string stop)
+		{
+			return UnixTimeFromXmlTv(stop) - UnixTimeFromXmlTv(start);
+		}
+
+		public static double getMyTimeZoneOffset()
+		{
+			return TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours;
+		}
+
+		// The database keeps ' as ~.
+		public static string sqlEscape(string text)
+		{
+			return text == null ? null : text.Replace("'", "~");
+		}
+
+		public static string sqlUnEscape(string text)
+		{
+			return text == null ? null : text.Replace("~", "'");
+		}
+
+		public static string sqlEscapeToDo(string text)
+		{
+			return sqlEscape(text);
+		}
+
+		public static string replaceXMLSpecialChar(string text)
+		{
+			StringBuilder result = new StringBuilder();
+			foreach (char c in System.Security.SecurityElement.Escape(text))
+			{
+				result.Append(c < 128 ? c.ToString() : "&#" + (int)c + ";");
+			}
+			return result.ToString();
+		}
+
+		// Refills replays from the replays table; each ReplayType fetches its recorder's guide.
+		public static void ForceReplayUpdate()
+		{
+			string[] colors = { "blue", "green", "red", "yellow", "purple", "orange" };
+			ArrayList found = new ArrayList();
+			SQLiteConnection conn = OpenDatabase();
+			try
+			{
+				SQLiteCommand command = conn.CreateCommand();
+				command.CommandText = "SELECT name,serialnumber,lineup1,lineup2,lineup3,ipaddress,type,isn,port,ivsNickname FROM replays ORDER BY name";
+				SQLiteDataReader rdr = command.ExecuteReader();
+				while (rdr.Read())
+				{
+					found.Add(new Replay.ReplayType(rdr.GetString(0), rdr.GetString(5), rdr.GetInt32(6), colors[found.Count % colors.Length],
+						rdr.GetString(2), rdr.GetString(3), rdr.GetString(4), rdr.GetString(1), rdr.GetString(7), rdr.GetString(8), rdr.GetString(9)));
+				}
+				rdr.Close();
+			}
+			finally
+			{
+				conn.Close();
+			}
+			lock (replays.SyncRoot)
+			{
+				replays.Clear();
+				foreach (Replay.ReplayType replay in found)
+				{
+					replays[replay.name] = replay;
+				}
+			}
+		}
+
+		public static void RefreshReplays()
+		{
+			replayThread = new Thread(new ThreadStart(ForceReplayUpdate));
+			replayThread.Start();
+		}
+
+		public static bool IsReplayUpdating()
+		{
+			return (replayThread != null && replayThread.IsAlive) || (autoAddthread != null && autoAddthread.IsAlive);
+		}
+
+		// A recorder is alive when its port 80 takes a connection within two seconds.
+		public static bool IsReplayAlive(string ip)
+		{
+			try
+			{
+				using (TcpClient client = new TcpClient())
+				{
+					return client.ConnectAsync(ip, 80).Wait(2000) && client.Connected;
+				}
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
+		// Parses each recorder's guide into the replayguide table and <serial>.xml; with refresh, the
+		// guide is fetched again first. Each recorder is tried up to tries times.
+		public static void GetGuideInfo(bool refresh, int tries)
+		{
+			foreach (Replay.ReplayType replay in new ArrayList(replays.Values))
+			{
+				for (int attempt = 0; attempt < tries; attempt++)
+				{
+					try
+					{
+						if (refresh)
+						{
+							replay.LoadGuide();
+						}
+						new Replay.ReplayGuide(replay.name, replay.serial).SaveGuideAsXML();
+						break;
+					}
+					catch (Exception e)
+					{
+						DebugLogger.Log("GetGuideInfo(" + replay.name + "): " + e);
+					}
+				}
+			}
+		}
+
+		public static void UpdateGuide()
+		{
+			if (IsGuideUpdating())
+			{
+				return;
+			}
+			guideUpdate = true;
+			guideThread = new Thread(new ThreadStart(DoGuideUpdate));
+			guideThread.Start();
+		}
+
+		public static bool IsGuideUpdating()
+		{
+			return guideThread != null && guideThread.IsAlive;
+		}
+
+		// Same scheme as RestartConfigServer.
+		public static void RestartIxtetixServer()
+		{
+			if (IxteTixLogger.fileLogger == false)
+			{
+				IxteTixLogger = new FileLogger();
+			}
+			if (restartTimer != null)
+			{
+				restartTimer.Stop();
+			}
+			ixtetixBusy = true;
+			ixtetixStatus = "Restarting";
+			restartTimer = new System.Timers.Timer();
+			restartTimer.Elapsed += new System.Timers.ElapsedEventHandler(TriggerIxtetixRestart);
+			restartTimer.Interval = 5000;
+			restartTimer.AutoReset = false;
+			restartTimer.Start();
+		}
+
+		// The update check belongs to the tray program: it is started with "updatequiet" (or "update").
+		public static void CheckForUpdates(bool quiet)
+		{
+			System.Diagnostics.Process.Start(Path.Combine(aPath, "IxteTixMon.exe"), quiet ? "updatequiet" : "update");
+		}
+	}
+}

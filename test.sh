@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds everything into out/ and runs every test, in the environment the service runs in (README).
+set -eu
+cd "$(dirname "$0")"
+export LANG=en_US.ISO-8859-1 MONO_IOMAP=all MONO_REGISTRY_PATH="$(mktemp -d)"
+dotnet build IxteTix.sln
+dotnet test tests/IxteTix.Tests.csproj --no-build
