@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace IxteTix.Tests
+{
+	// Tests that bind the service's fixed ports run one at a time.
+	[CollectionDefinition("service", DisableParallelization = true)]
+	public class ServiceCollection
+	{
+	}
+
+	/// <summary>
+	/// Runs out/IxteTix.exe under mono-service as the README starts it, with its own registry folder
+	/// seeded with the given configuration values, and an empty database.
+	/// </summary>
+	public class ServiceHost : IDisposable
+	{
+		public static readonly string Out = Path.GetDirectoryName(typeof(IxteTixService).Assembly.Location);
+		public readonly string Registry = Path.Combine(Path.GetTempPath(), "ixtetix-reg-" + Guid.NewGuid().ToString("N"));
+		private Process process;
+
+		public ServiceHost(params string[] settings)
+		{
+			Dictionary<string, string> values = new Dictionary<string, string>();
+			values["wirnsip"] = "127.0.0.1";
+			values["ntpip"] = "127.0.0.61";
+			values["dnsserver"] = "127.0.0.62";
+			for (int i = 0; i + 1 < settings.Length; i += 2)
+			{
+				values[settings[i]] = settings[i + 1];
+			}
+			string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration");
+			Directory.CreateDirectory(key);
+			using (StreamWriter w = new StreamWriter(Path.Combine(key, "values.xml")))
+			{
+				w.WriteLine("<values>");
+				foreach (KeyValuePair<string, string> v in values)
+				{
+					w.WriteLine("<value name=\"" + v.Key + "\" type=\"string\">" + System.Security.SecurityElement.Escape(v.Value) + "</value>");
+				}
+				w.WriteLine("</values>");
+			}
+			File.Delete(Path.Combine(Out, "ixtetix.db"));
+			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Registry, "lock") + " IxteTix.exe");
+			start.WorkingDirectory = Out;
+			start.UseShellExecute = false;
+			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			process = Process.Start(start);
+			WaitForPort(8923);
+		}
+
+		public string Setting(string name)
+		{
+			string xml = File.ReadAllText(Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration/values.xml"));
+			int at = xml.IndexOf("name=\"" + name + "\"");
+			if (at < 0) return null;
+			int start = xml.IndexOf('>', at) + 1;
+			return xml.Substring(start, xml.IndexOf('<', start) - start);
+		}
+
+		public static string Get(string url)
+		{
+			using (WebClient client = new WebClient())
+			{
+				client.Proxy = null;
+				return client.DownloadString(url);
+			}
+		}
+
+		public static void WaitForPort(int port)
+		{
+			for (int i = 0; i < 300; i++)
+			{
+				try
+				{
+					using (TcpClient c = new TcpClient("127.0.0.1", port)) return;
+				}
+				catch (SocketException)
+				{
+					Thread.Sleep(100);
+				}
+			}
+			throw new TimeoutException("nothing listens on port " + port);
+		}
+
+		// SIGTERM, as the README stops the service; mono-service then runs OnStop.
+		public void Stop()
+		{
+			if (process.HasExited) return;
+			Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+			if (!process.WaitForExit(15000)) process.Kill();
+		}
+
+		public void Dispose()
+		{
+			Stop();
+			process.WaitForExit(5000);
+		}
+	}
+}
