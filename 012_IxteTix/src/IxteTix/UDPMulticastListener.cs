@@ -4,13 +4,16 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Timers;
+using Microsoft.Win32;
 
 namespace IxteTix
 {
     public class UDPMulticastListener
     {
-        private static readonly IPAddress ip = IPAddress.Parse("239.255.255.250");
-        private const int GroupPort = 1900;
+        // The SSDP group, "address:port" from the ssdpAddress setting; ReplayUPnP searches there too.
+        private static readonly string[] ssdpAddress = ((string) Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration").GetValue("ssdpAddress", "239.255.255.250:1900")).Split(':');
+        internal static readonly IPAddress ip = IPAddress.Parse(ssdpAddress[0]);
+        internal static readonly int GroupPort = Convert.ToInt32(ssdpAddress[1]);
         public Thread upnpThread;
         private static System.Timers.Timer upnpTimer = null;
 

@@ -6,6 +6,7 @@ using System.Text;
 using System.Security.AccessControl;
 using Poopli_DLL;
 using IxteTix;
+using IxteTix.Replay;
 using IxteTix.Server;
 
 namespace Poopli_CLI
