@@ -8,4 +8,5 @@ if [ ! -f "$conf/values.xml" ]; then
 	mkdir -p "$conf"
 	echo '<values><value name="wirnsip" type="string">127.0.0.1</value></values>' > "$conf/values.xml"
 fi
+rm -f ixtetix.lock   # left behind when the service ends its own process on stop
 exec mono-service --no-daemon -l:ixtetix.lock IxteTix.exe

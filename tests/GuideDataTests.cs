@@ -15,6 +15,7 @@ namespace IxteTix.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "guidedata" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixtetix.sql"), Path.Combine(dir, "ixtetix.sql"));
             return dir;
         }
 

@@ -21,7 +21,7 @@ namespace IxteTix.Tests
 	/// </summary>
 	public class ServiceHost : IDisposable
 	{
-		public static readonly string Out = Path.GetDirectoryName(typeof(IxteTixService).Assembly.Location);
+		public static readonly string Out = AppDomain.CurrentDomain.BaseDirectory;
 		public readonly string Registry = Path.Combine(Path.GetTempPath(), "ixtetix-reg-" + Guid.NewGuid().ToString("N"));
 		private Process process;
 
@@ -54,6 +54,13 @@ namespace IxteTix.Tests
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
 			process = Process.Start(start);
 			WaitForPort(8923);
+		}
+
+		// Waits up to ten seconds for a registry value to be written.
+		public string Setting(string name, string expected)
+		{
+			for (int i = 0; i < 100 && Setting(name) != expected; i++) Thread.Sleep(100);
+			return Setting(name);
 		}
 
 		public string Setting(string name)

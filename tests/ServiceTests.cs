@@ -14,7 +14,7 @@ namespace IxteTix.Tests
 			using (ServiceHost host = new ServiceHost())
 			{
 				Assert.NotEmpty(ServiceHost.Get("http://127.0.0.1:8923/manage/index"));
-				Assert.Equal("1", host.Setting("running"));
+				Assert.Equal("1", host.Setting("running", "1"));
 				host.Stop();
 				Assert.Equal("0", host.Setting("running"));
 			}

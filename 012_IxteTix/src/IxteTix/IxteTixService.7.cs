@@ -88,6 +88,8 @@ namespace IxteTix
 				ISPbypassServer.Stop();
 			}
 			StopIxteTix();
+			// The proxies' and timers' threads are foreground threads with no stop of their own.
+			Environment.Exit(0);
 		}
 
 		protected override void OnShutdown()
@@ -151,6 +153,7 @@ namespace IxteTix
 			ForceReplayUpdate();
 			GetGuideInfo(false, 3);
 			configKey.SetValue("running", "1");
+			configKey.Close();
 			ixtetixStatus = "IDLE";
 			IxteTixLogger.Log("Ready to intercept/proxy ReplayTV requests");
 		}

@@ -179,6 +179,7 @@ namespace IxteTix
                 // missing, and the error that follows is logged and rethrown.
                 RegistryKey configKey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
                 configKey.SetValue("running", "0");
+                configKey.Close();
                 IxteTixLogger.Log("Done.");
                 IxteTixLogger.Close();
             }

@@ -104,7 +104,7 @@ namespace IxteTix.Server
 			{
 				byte[] dat = Encoding.Default.GetBytes(xmlData);
 				if(dat.Length>0)	
-					handler.BeginSend(dat, 0, dat.Length, 0, new AsyncCallback(SendData),handler);
+					handler.Send(dat, 0, dat.Length, 0);
 			}
 			catch(SocketException)
 			{
@@ -125,7 +125,7 @@ namespace IxteTix.Server
 			try
 			{
 				if(messageData.Length>0)	
-					handler.BeginSend(messageData, 0, messageData.Length, 0, new AsyncCallback(SendData),handler);
+					handler.Send(messageData, 0, messageData.Length, 0);
 			}
 			catch(SocketException)
 			{
