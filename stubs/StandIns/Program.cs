@@ -27,6 +27,8 @@ namespace StandIns
 
 		static void Register()
 		{
+			Recorder.Register();
+			Poopli.Register();
 		}
 	}
 }

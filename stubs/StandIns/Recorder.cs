@@ -1,0 +1,260 @@
+// Stand-in for a ReplayTV recorder (a 4.3, 4.5 or 5.x unit) on port 80 of ADDRESS, with its SSDP answers.
+// Usage: StandIns.exe recorder ADDRESS UNITFILE [SHOWDIR]
+// UNITFILE lines: key=value for friendlyName, modelNumber, serialNumber, isn, ivsPort, ivsNickname, guide (4.3, 4.5
+// or 5; by default 5 for models from 5000 on, else 4.3), cap (disk bytes) and ssdpAddress (group:port, as the
+// service's setting); and one line a show:
+// show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName
+// SHOWDIR holds the show files <showID>.mpg, .evt and .ndx served by httpfs-*. The guide snapshot is built on each
+// request with the project's own generators (Create4_3ReplayGuide, Create4_5ReplayGuide, CreateReplayGuide).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using IxteTix.Replay;
+
+namespace StandIns
+{
+	public static class Recorder
+	{
+		static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+		static Dictionary<string, string> unit = new Dictionary<string, string>();
+		static List<string[]> shows = new List<string[]>();
+		static string showDir = ".";
+		static string address;
+
+		public static void Register()
+		{
+			Program.Roles["recorder"] = Run;
+		}
+
+		static void Run(string ip, string[] files)
+		{
+			address = ip;
+			foreach (string line in File.ReadAllLines(files[0]))
+			{
+				int eq = line.IndexOf('=');
+				if (eq < 0)
+					continue;
+				if (line.StartsWith("show="))
+					shows.Add(line.Substring(5).Split('|'));
+				else
+					unit[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+			}
+			if (files.Length > 1)
+				showDir = files[1];
+			new Thread(Ssdp) { IsBackground = true }.Start();
+			Http.Serve(ip, 80, Answer);
+		}
+
+		static string Get(string key, string fallback)
+		{
+			string value;
+			return unit.TryGetValue(key, out value) ? value : fallback;
+		}
+
+		static byte[] Answer(HttpListenerContext context)
+		{
+			HttpListenerRequest request = context.Request;
+			string path = request.Url.AbsolutePath;
+			var query = System.Web.HttpUtility.ParseQueryString(request.Url.Query);
+			switch (path)
+			{
+				case "/http_replay_guide-get_snapshot":
+					context.Response.KeepAlive = false;
+					return Snapshot();
+				case "/Device_Descr.xml":
+					context.Response.ContentType = "text/xml";
+					return Bytes.GetBytes(Description());
+				case "/httputils-sendciomessage":
+					Console.WriteLine("cioc=" + query["cioc"]);
+					return Bytes.GetBytes("0");
+				case "/httpfs-ls":
+					string dir = Path.Combine(showDir, query["name"].Trim('"', '/'));
+					return Bytes.GetBytes(Directory.Exists(dir) ? string.Join("\n", Directory.GetFiles(dir)) : "80820005");
+				case "/httpfs-fstat":
+					FileInfo info = ShowFile(query["__Q_"]);
+					return Bytes.GetBytes(info.Exists ? "type=file\nsize=" + info.Length + "\nmtime=" + ((DateTimeOffset)info.LastWriteTimeUtc).ToUnixTimeSeconds() + "\n" : "80820005");
+				case "/httpfs-volinfo":
+					long inuse = 0;
+					foreach (string file in Directory.GetFiles(showDir))
+						inuse += new FileInfo(file).Length;
+					return Bytes.GetBytes("cap=" + Get("cap", "40000000000") + "\ninuse=" + inuse + "\n");
+				case "/httpfs-readfile":
+					FileInfo show = ShowFile(query["__Q_"]);
+					if (!show.Exists)
+						return Bytes.GetBytes("80820005\n");
+					MemoryStream body = new MemoryStream();
+					body.Write(Bytes.GetBytes("00000000\n"), 0, 9);
+					byte[] data = File.ReadAllBytes(show.FullName);
+					body.Write(data, 0, data.Length);
+					return body.ToArray();
+				case "/http_replay_guide-delete_show":
+					return Bytes.GetBytes(Delete(query["show_id"], query["channel_id"]));
+				case "/http_replay_guide-ivs_send":
+					bool accepted = Find(query["show_id"]) != null && !string.IsNullOrEmpty(query["isn"]);
+					Console.WriteLine("ivs_send isn=" + query["isn"] + " show_id=" + query["show_id"] + " rddns=" + query["rddns"] + (accepted ? " accepted" : " refused"));
+					return Bytes.GetBytes(accepted ? "00000000" : "80820005");
+			}
+			context.Response.StatusCode = 404;
+			return new byte[0];
+		}
+
+		// The __Q_ query: 4 key bytes, then "name=<path>" through ReplayCryptBlock with that key.
+		static FileInfo ShowFile(string q)
+		{
+			byte[] data = new byte[q.Length / 2];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = Convert.ToByte(q.Substring(i * 2, 2), 16);
+			ReplayCrypt.ReplayCryptBlock(ref data, BitConverter.ToUInt32(data, 0), data.Length - 4, 4);
+			string name = Bytes.GetString(data, 4, data.Length - 4);
+			Console.WriteLine("httpfs " + name);
+			return new FileInfo(Path.Combine(showDir, Path.GetFileName(name.Substring(name.IndexOf('=') + 1))));
+		}
+
+		static string[] Find(string showID)
+		{
+			lock (shows)
+				foreach (string[] show in shows)
+					if (show[2] == showID || "0x" + Convert.ToInt32(show[2]).ToString("x") == showID)
+						return show;
+			return null;
+		}
+
+		static string Delete(string showID, string channelID)
+		{
+			string[] show = Find(showID);
+			if (show == null || "0x" + Convert.ToInt32(show[0]).ToString("x") != channelID)
+				return "80820005";
+			lock (shows)
+				shows.Remove(show);
+			foreach (string ext in new string[] { ".mpg", ".evt", ".ndx" })
+				File.Delete(Path.Combine(showDir, show[2] + ext));
+			Console.WriteLine("deleted show " + show[2] + " (" + show[5] + ")");
+			return "00000000";
+		}
+
+		static long Size(string showID, string ext)
+		{
+			FileInfo info = new FileInfo(Path.Combine(showDir, showID + ext));
+			return info.Exists ? info.Length : 0;
+		}
+
+		// The guide bytes: headers, one ReplayChannel a channel ID, then the shows, by the unit's generator.
+		public static byte[] Guide()
+		{
+			string version = Get("guide", Convert.ToInt32(Get("modelNumber", "5000")) >= 5000 ? "5" : "4.3");
+			Type generator = version == "4.3" ? typeof(Create4_3ReplayGuide) : version == "4.5" ? typeof(Create4_5ReplayGuide) : typeof(CreateReplayGuide);
+			List<string[]> list;
+			lock (shows)
+				list = new List<string[]>(shows);
+			SortedDictionary<int, List<string[]>> channels = new SortedDictionary<int, List<string[]>>();
+			foreach (string[] show in list)
+			{
+				int id = Convert.ToInt32(show[0]);
+				if (!channels.ContainsKey(id))
+					channels[id] = new List<string[]>();
+				channels[id].Add(show);
+			}
+			StringBuilder guide = new StringBuilder();
+			guide.Append(Call(generator, "GetHeaders", channels.Count, list.Count));
+			foreach (KeyValuePair<int, List<string[]>> channel in channels)
+			{
+				string[] s = channel.Value[0];
+				guide.Append(Call(generator, "GetReplayChannel", 0, 0, channel.Key, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
+					new string[] { s[1], channel.Value.Count.ToString(), s[3], s[9], s[10], s[11], (Convert.ToInt32(s[4]) * 60).ToString(), "0" }));
+			}
+			foreach (string[] s in list)
+			{
+				int seconds = Convert.ToInt32(s[4]) * 60;
+				guide.Append(Call(generator, "GetReplayShows", Convert.ToInt32(s[3]), Convert.ToInt32(s[4]), Convert.ToInt32(s[0]), Convert.ToInt32(s[2]),
+					s[5], s[6], s[7], "", "", "", "", "", s[8], seconds, (int)(Size(s[2], ".ndx") / 32), (int)Size(s[2], ".ndx"), Size(s[2], ".mpg"), 0, s[1],
+					Convert.ToInt32(s[9]), 0, s[11], s[10], 0));
+			}
+			return Encoding.Default.GetBytes(guide.ToString());
+		}
+
+		static string Call(Type generator, string method, params object[] args)
+		{
+			return (string)generator.GetMethod(method).Invoke(null, args);
+		}
+
+		// The reply the units send: chunks with 8-digit lowercase hex sizes around the attached guide file.
+		static byte[] Snapshot()
+		{
+			MemoryStream body = new MemoryStream();
+			byte[] start = Bytes.GetBytes("guide_file_name=" + DateTime.UtcNow.Ticks + "\n#####ATTACHED_FILE_START#####");
+			body.Write(start, 0, start.Length);
+			byte[] guide = Guide();
+			body.Write(guide, 0, guide.Length);
+			byte[] end = Bytes.GetBytes("#####ATTACHED_FILE_END#####\n");
+			body.Write(end, 0, end.Length);
+			byte[] all = body.ToArray();
+			MemoryStream reply = new MemoryStream();
+			for (int at = 0; at < all.Length; at += 4096)
+			{
+				int n = Math.Min(4096, all.Length - at);
+				byte[] size = Bytes.GetBytes(n.ToString("x8") + "\r\n");
+				reply.Write(size, 0, size.Length);
+				reply.Write(all, at, n);
+				reply.Write(Bytes.GetBytes("\r\n"), 0, 2);
+			}
+			reply.Write(Bytes.GetBytes("00000000\r\n\r\n"), 0, 12);
+			Console.WriteLine("snapshot: " + guide.Length + " guide bytes, " + shows.Count + " shows");
+			return reply.ToArray();
+		}
+
+		static string Description()
+		{
+			StringWriter text = new StringWriter();
+			XmlWriter xml = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true });
+			xml.WriteStartElement("root", "urn:schemas-upnp-org:device-1-0");
+			xml.WriteStartElement("device");
+			xml.WriteElementString("deviceType", "urn:replaytv-com:device:ReplayDevice:1");
+			foreach (string name in new string[] { "friendlyName", "modelNumber", "serialNumber", "isn", "ivsPort", "ivsNickname" })
+				xml.WriteElementString(name, Get(name, ""));
+			xml.WriteEndElement();
+			xml.WriteEndElement();
+			xml.Close();
+			return "<?xml version=\"1.0\"?>" + text;
+		}
+
+		// Answers an M-SEARCH for ReplayDevices (or all devices) with a unicast 200 carrying this unit's LOCATION.
+		static void Ssdp()
+		{
+			string[] group = Get("ssdpAddress", "239.255.255.250:1900").Split(':');
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+			socket.Bind(new IPEndPoint(IPAddress.Any, Convert.ToInt32(group[1])));
+			try
+			{
+				socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(group[0]), IPAddress.Any));
+			}
+			catch (SocketException e)
+			{
+				Console.WriteLine("no SSDP (no multicast route?): " + e.Message);
+				return;
+			}
+			byte[] message = new byte[2048];
+			while (true)
+			{
+				EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+				string text = Encoding.ASCII.GetString(message, 0, socket.ReceiveFrom(message, ref from));
+				if (!text.StartsWith("M-SEARCH") || (text.IndexOf("urn:replaytv-com:device:ReplayDevice:1") < 0 && text.IndexOf("ssdp:all") < 0))
+					continue;
+				Console.WriteLine("M-SEARCH from " + from);
+				string answer = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age = 1830\r\nEXT:\r\nLOCATION: http://" + address + "/Device_Descr.xml\r\n"
+					+ "SERVER: StandIns UPnP/1.0\r\nST: urn:replaytv-com:device:ReplayDevice:1\r\n"
+					+ "USN: uuid:" + Get("serialNumber", address) + "::urn:replaytv-com:device:ReplayDevice:1\r\n\r\n";
+				using (UdpClient reply = new UdpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
+				{
+					byte[] bytes = Encoding.ASCII.GetBytes(answer);
+					reply.Send(bytes, bytes.Length, (IPEndPoint)from);
+				}
+			}
+		}
+	}
+}
