@@ -3,7 +3,7 @@
 // UNITFILE lines: key=value for friendlyName, modelNumber, serialNumber, isn, ivsPort, ivsNickname, guide (4.3, 4.5
 // or 5; by default 5 for models from 5000 on, else 4.3), cap (disk bytes) and ssdpAddress (group:port, as the
 // service's setting); and one line a show:
-// show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName
+// show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName|tmsID
 // SHOWDIR holds the show files <showID>.mpg, .evt and .ndx served by httpfs-*. The guide snapshot is built on each
 // request with the project's own generators (Create4_3ReplayGuide, Create4_5ReplayGuide, CreateReplayGuide).
 using System;
@@ -165,14 +165,14 @@ namespace StandIns
 			{
 				string[] s = channel.Value[0];
 				guide.Append(Call(generator, "GetReplayChannel", 0, 0, channel.Key, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
-					new string[] { s[1], channel.Value.Count.ToString(), s[3], s[9], s[10], s[11], (Convert.ToInt32(s[4]) * 60).ToString(), "0" }));
+					new string[] { s[1], channel.Value.Count.ToString(), s[3], s[9], s[10], s[11], (Convert.ToInt32(s[4]) * 60).ToString(), s[12] }));
 			}
 			foreach (string[] s in list)
 			{
 				int seconds = Convert.ToInt32(s[4]) * 60;
 				guide.Append(Call(generator, "GetReplayShows", Convert.ToInt32(s[3]), Convert.ToInt32(s[4]), Convert.ToInt32(s[0]), Convert.ToInt32(s[2]),
 					s[5], s[6], s[7], "", "", "", "", "", s[8], seconds, (int)(Size(s[2], ".ndx") / 32), (int)Size(s[2], ".ndx"), Size(s[2], ".mpg"), 0, s[1],
-					Convert.ToInt32(s[9]), 0, s[11], s[10], 0));
+					Convert.ToInt32(s[9]), Convert.ToInt32(s[12]), s[11], s[10], 0));
 			}
 			return Encoding.Default.GetBytes(guide.ToString());
 		}

@@ -664,7 +664,7 @@ namespace IxteTix.Replay
                _unknown3 = ReplayIntToByte(0, 1);
                // IndexSize is written at 428 and MpegSize at 436, each 8 bytes, most significant
                // byte first.
-               _offset = ReplayIntToByte(IndexSize, 8);
+               _offset = ReplayLongToByte(IndexSize, 8);
                _mpeglength = ReplayLongToByte(MpegSize, 8);
 
 

@@ -665,9 +665,8 @@ namespace IxteTix.Replay
                 // stay zero.
                 dtrans_IndexListResvField2              = ReplayIntToByte(0, 2);
 
-                // Eight-byte fields from these helpers repeat the low 32 bits, because the shift
-                // wraps every four bytes.
-                dtrans_IndexListIndexFileSizeLow        = ReplayIntToByte(IndexSize, 8);
+                // Eight-byte fields, most significant byte first.
+                dtrans_IndexListIndexFileSizeLow        = ReplayLongToByte(IndexSize, 8);
                 dtrans_IndexListIndexFileSizeHigh       = ReplayLongToByte(MpegSize, 8);
                 dtrans_IndexListResvField3              = ReplayIntToByte(0, 68);
 
@@ -829,13 +828,13 @@ namespace IxteTix.Replay
         }
 
         /// <summary>
-        /// The shift wraps at 32 bits, so bits above 31 of the long are never written.
+        /// The long version, exact up to 8 bytes.
         /// </summary>
         private static byte[] ReplayLongToByte(long val, int size)
         {
             byte[] bytes = new byte[size];
             for (int i = size-1, j = 0; i >= 0; i--, j++)
-                bytes[i] = (byte)((val >> ((j * 8) % 32)) & 0xff);
+                bytes[i] = (byte)((val >> ((j * 8) % 64)) & 0xff);
 
             return bytes;
         }

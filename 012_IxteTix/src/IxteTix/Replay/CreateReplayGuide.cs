@@ -323,7 +323,7 @@ namespace IxteTix.Replay
 				// emptied. The same rule applies to each list below.
 				if ((iStringDataSize + Actors.Length) > iMaxStringSize)
 				{
-					if ((iMaxStringSize - iStringDataSize - Actors.Length) >= 1)
+					if ((iMaxStringSize - iStringDataSize) >= 1)
 					{
 						Actors = Actors.Substring(0,(iMaxStringSize - iStringDataSize));
 					}
@@ -342,7 +342,7 @@ namespace IxteTix.Replay
 				iStringDataSize += 1;
 				if ((iStringDataSize + Guests.Length) > iMaxStringSize)
 				{
-					if ((iMaxStringSize - iStringDataSize - Guests.Length) >= 1)
+					if ((iMaxStringSize - iStringDataSize) >= 1)
 					{
 						Guests = Guests.Substring(0,(iMaxStringSize - iStringDataSize));
 					}
@@ -361,7 +361,7 @@ namespace IxteTix.Replay
 				iStringDataSize += 1;
 				if ((iStringDataSize + Suzuki.Length) > iMaxStringSize)
 				{
-					if ((iMaxStringSize - iStringDataSize - Suzuki.Length) >= 1)
+					if ((iMaxStringSize - iStringDataSize) >= 1)
 					{
 						Suzuki = Suzuki.Substring(0,(iMaxStringSize - iStringDataSize));
 					}
@@ -380,7 +380,7 @@ namespace IxteTix.Replay
 				iStringDataSize += 1;
 				if ((iStringDataSize + Producer.Length) > iMaxStringSize)
 				{
-					if ((iMaxStringSize - iStringDataSize - Producer.Length) >= 1)
+					if ((iMaxStringSize - iStringDataSize) >= 1)
 					{
 						Producer = Producer.Substring(0,(iMaxStringSize - iStringDataSize));
 					}
@@ -399,7 +399,7 @@ namespace IxteTix.Replay
 				iStringDataSize += 1;
 				if ((iStringDataSize + Director.Length) > iMaxStringSize)
 				{
-					if ((iMaxStringSize - iStringDataSize - Director.Length) >= 1)
+					if ((iMaxStringSize - iStringDataSize) >= 1)
 					{
 						Director = Director.Substring(0,(iMaxStringSize - iStringDataSize));
 					}

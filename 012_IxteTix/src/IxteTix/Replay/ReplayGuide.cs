@@ -76,9 +76,9 @@ namespace IxteTix.Replay
 				switch (CheckVersion())
 				{
 					case 1:
-					case 2:
 						returnValue = Save4000GuideAsXML();
 						break;
+					case 2:
 					case 3:
 						returnValue = Save5000GuideAsXML();
 						break;
@@ -125,9 +125,10 @@ namespace IxteTix.Replay
 				ReplayByteToInt(replayGuideBytes, 16, 4);
 				ReplayByteToInt(replayGuideBytes, 32, 4);
 				// Header offsets for this format: the channel count sits at 16, the channel table
-				// offset at 32, and the start of the show records at 36. A start past the end of
-				// the file leaves validGuideLen at zero, so no shows are read.
-				int startOfGuide = ReplayByteToInt(replayGuideBytes, 36, 4);
+				// offset at 32, and the start of the show records at 36 (4.5 guides keep the 4000
+				// header: 8, 20 and 24). A start past the end of the file leaves validGuideLen at
+				// zero, so no shows are read.
+				int startOfGuide = ReplayByteToInt(replayGuideBytes, CheckVersion() == 2 ? 24 : 36, 4);
 				int validGuideLen = 0;
 				if ((replayGuideBytes.Length - startOfGuide) >= 0)
 				{
@@ -172,6 +173,8 @@ namespace IxteTix.Replay
 
 						int tuning = ReplayByteToInt(currShow, 108, 4);
 
+						// The program record (at 104) holds the tuning at 116 and the TMS id at 128, which the
+						// inserts store in the tuning and tmsID columns.
 						int tmsid = ReplayByteToInt(currShow, 116, 4);
 						int genre = ReplayByteToInt(currShow, 120, 4);
 
@@ -282,8 +285,8 @@ namespace IxteTix.Replay
 						//       remove it from the episode title
 						if (strProgEpisodeTitle.StartsWith("(HDTV)"))
 						{
-							// This removes "(HDTV)" and the one character that follows it.
-							strProgEpisodeTitle = strProgEpisodeTitle.Remove(0, 7);
+							// This removes "(HDTV)" and the one character that follows it, if any.
+							strProgEpisodeTitle = strProgEpisodeTitle.Remove(0, Math.Min(7, strProgEpisodeTitle.Length));
 						}
 						// if episodetitle = null 
 						//      episodetitle = the show's title
@@ -344,12 +347,12 @@ namespace IxteTix.Replay
 
 						IxteTixService.SQLLogger.Log("INSERT INTO replayguide (serialnumber, program, episode, description, recordtime, duration, quality, showid, channel, channelID, actors, gueststars, producers, director, GOPcount, tuning, tmsID, callSign, stationName, tvRating) " + 
 							"VALUES ('" + serial + "','" + strAppearanceTitle + "','" + strProgEpisodeTitle + "','" + description + "','" + showStartTimeLocalSQL + "','" + showduration + "','" + quality + "','" + showid.ToString() + "','" + channelName + "','" + channel.ToString() + "','" + strProgActors + "','" + strProgGuestStars + "','" +
-							strProgProducers + "','" + strProgDirectors + "','" + goppass + "','" + tmsid + "','" + orgAirDate + "','" + callSign + "'.'" + statName + "','" + tvRating + "')"); 
+							strProgProducers + "','" + strProgDirectors + "','" + goppass + "','" + tmsid + "','" + orgAirDate + "','" + callSign + "','" + statName + "','" + tvRating + "')"); 
  
 
 						dbcmd.CommandText = "INSERT INTO replayguide (serialnumber, program, episode, description, recordtime, duration, quality, showid, channel, channelID, actors, gueststars, producers, director, GOPcount, tuning, tmsID, callSign, stationName, tvRating) " + 
 							"VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13, @p14, @p15, @p16, @p17, @p18, @p19)"; 
-						BindShowValues(dbcmd, serial, strAppearanceTitle, progEpisodeTitle, description, showStartTimeLocalSQL, showduration, quality, showid.ToString(), channelName, channel.ToString(), strProgActors, strProgGuestStars,
+						BindShowValues(dbcmd, serial, strAppearanceTitle, strProgEpisodeTitle, description, showStartTimeLocalSQL, showduration, quality, showid.ToString(), channelName, channel.ToString(), strProgActors, strProgGuestStars,
 							strProgProducers, strProgDirectors, goppass.ToString(), tmsid.ToString(), orgAirDate.ToString(), callSign, statName, tvRating);
 						dbcmd.ExecuteNonQuery(); 
 
@@ -482,6 +485,8 @@ namespace IxteTix.Replay
 
 						int tuning = ReplayByteToInt(currShow, 108, 4);
 
+						// The program record (at 104) holds the tuning at 116 and the TMS id at 128, which the
+						// inserts store in the tuning and tmsID columns.
 						int tmsid = ReplayByteToInt(currShow, 116, 4);
 						int genre = ReplayByteToInt(currShow, 120, 4);
 
@@ -577,7 +582,7 @@ namespace IxteTix.Replay
 						//       remove it from the episode title
 						if (strProgEpisodeTitle.StartsWith("(HDTV)"))
 						{
-							strProgEpisodeTitle = strProgEpisodeTitle.Remove(0, 7);
+							strProgEpisodeTitle = strProgEpisodeTitle.Remove(0, Math.Min(7, strProgEpisodeTitle.Length));
 						}
 
 						// if episodetitle = null 
@@ -630,7 +635,7 @@ namespace IxteTix.Replay
  
 						dbcmd.CommandText = "INSERT INTO replayguide (serialnumber, program, episode, description, recordtime, duration, quality, showid, channel, channelID, actors, gueststars, producers, director, GOPcount, tuning, tmsID, callSign, stationName, tvRating) " + 
 							"VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13, @p14, @p15, @p16, @p17, @p18, @p19)"; 
-						BindShowValues(dbcmd, serial, strAppearanceTitle, progEpisodeTitle, description, showStartTimeLocalSQL, showduration, quality, showid.ToString(), channelName, channel.ToString(), strProgActors, strProgGuestStars,
+						BindShowValues(dbcmd, serial, strAppearanceTitle, strProgEpisodeTitle, description, showStartTimeLocalSQL, showduration, quality, showid.ToString(), channelName, channel.ToString(), strProgActors, strProgGuestStars,
 							strProgProducers, strProgDirectors, goppass.ToString(), tmsid.ToString(), orgAirDate.ToString(), callSign, statName, tvRating);
 
 						dbcmd.ExecuteNonQuery(); 
@@ -716,9 +721,9 @@ namespace IxteTix.Replay
 				switch (CheckVersion())
 				{
 					case 1:
-					case 2:
 						results = Build4000Channels(replayGuideBytes);
 						break;
+					case 2:
 					case 3:
 						results = Build5000Channels(replayGuideBytes);
 						break;
@@ -769,7 +774,7 @@ namespace IxteTix.Replay
 		private SortedList Build5000Channels(byte[] guideData)
 		{
 			SortedList channels = new SortedList();
-			int channelCount = ReplayByteToInt(guideData, 16, 4);
+			int channelCount = ReplayByteToInt(guideData, CheckVersion() == 2 ? 8 : 16, 4);
 
 			for (int forCounter = 0; forCounter < channelCount; forCounter++)
 			{
@@ -778,7 +783,7 @@ namespace IxteTix.Replay
 
 				// Channel records here are 712 bytes each. The number is at offset 572 and the
 				// 48-byte name is at 608.
-				Array.Copy(guideData, ReplayByteToInt(guideData, 32, 4) + (forCounter * 712), currChannel, 0, 712);
+				Array.Copy(guideData, ReplayByteToInt(guideData, CheckVersion() == 2 ? 20 : 32, 4) + (forCounter * 712), currChannel, 0, 712);
 
 				int channelNumber = ReplayByteToInt(currChannel, 572, 4);
 
@@ -819,10 +824,10 @@ namespace IxteTix.Replay
 				switch (CheckVersion())
 				{
 					case 1:
-					case 2:
 						toReturn = new byte[444];
 						Array.Copy(replayGuideBytes, posOfShow, toReturn, 0, toReturn.Length);
 						break;
+					case 2:
 					case 3:
 						toReturn = new byte[512];
 						Array.Copy(replayGuideBytes, posOfShow, toReturn, 0, toReturn.Length);

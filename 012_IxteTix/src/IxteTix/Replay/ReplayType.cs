@@ -92,11 +92,11 @@ namespace IxteTix.Replay {
                 int[] bleh;
                 switch (success) {
                     case 1:             // h.264
-                    case 2:             // ???
                         bleh = Load4000FileGuide(guideFile);
                         IxteTixService.IxteTixLogger.Log("Parsed " + bleh[1] + "/" + bleh[0]
                             + " entries.");
                         break;
+                    case 2:             // 4.5: the 4000 header with 5000 records
                     case 3:             // 5000 series
                         bleh = Load5000FileGuide(guideFile);
                         IxteTixService.IxteTixLogger.Log("Parsed " + bleh[1] + "/" + bleh[0]
@@ -366,10 +366,11 @@ namespace IxteTix.Replay {
             f.Read(Data, 0, (int)f.Length);
             f.Close();
 
-            int EventCount = ReplayByteToInt(Data, 0x10, 4);
+            bool v45 = CheckVersion(guideFile) == 2;
+            int EventCount = ReplayByteToInt(Data, v45 ? 0x8 : 0x10, 4);
             for (int i = 0; i < EventCount; i++) {
                 Byte[] entry = new Byte[712];
-                int Offset = ReplayByteToInt(Data, 0x20, 4);
+                int Offset = ReplayByteToInt(Data, v45 ? 0x14 : 0x20, 4);
                 if (Offset < 0 || (long)Offset + (long)(i + 1) * 712 > Data.Length)
                     break;
                 Array.Copy(Data, Offset + i * 712, entry, 0, 712);
