@@ -29,9 +29,6 @@ namespace IxteTix
             string TimeFormatted = string.Format("{0:t}", tt);
             IxteTixService.IxteTixLogger.Log("Configured to download shows at: " + TimeFormatted);
 
-            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-            t.Interval = 10000;
-            t.Start();
             IxteTixService.UnixTime(tt);
             // Polling every 5 seconds ensures the configured minute is seen.
             while (tt1 != string.Format("{0:HH:mm}", DateTime.Now))
@@ -50,7 +47,7 @@ namespace IxteTix
                 ScheduleDownloads();
             }
             TriggerDownload();
-            if (!DLThread.IsAlive)
+            if (!IxteTixService.isDownloading)
             {
                 if (DownloadAll)
                 {
@@ -204,9 +201,9 @@ namespace IxteTix
             IDataReader dr = createSQ3Cmd.ExecuteReader();
             while (dr.Read())
             {
-                // Only the program name is hex-encoded, so spaces or "&" in a title cannot break
-                // the query; the other fields are inserted as they are.
-                string hexmess = "http://" + IxteTixService.config.wirnsip + "/manage/ManageReplayShow?program=" + EncodeHex(dr.GetString(0)) + "&showID=" + dr.GetString(1) + "&replayIP=" + dr.GetString(2) + "&replay=" + dr.GetString(3) + "&action=1&submit=Submit";
+                // The program name is hex-encoded and the replay name URL-encoded, so spaces or "&"
+                // cannot break the query.
+                string hexmess = "http://" + IxteTixService.config.wirnsip + "/manage/ManageReplayShow?program=" + EncodeHex(dr.GetString(0)) + "&showID=" + dr.GetString(1) + "&replayIP=" + dr.GetString(2) + "&replay=" + Uri.EscapeDataString(dr.GetString(3)) + "&action=1&submit=Submit";
                 
                 
                 

@@ -325,7 +325,15 @@ namespace IxteTix
                 Thread.Sleep(100);
                 isUIRunning = (string)wirnskey.GetValue("running", "0");
             }
-            Process.Start("http://" + config.wirnsip + "/manage/ConfigureReplays");
+            try
+            {
+                Process.Start("http://" + config.wirnsip + "/manage/ConfigureReplays");
+            }
+            catch (Exception e)
+            {
+                // No browser on this machine: the page is only named.
+                IxteTixLogger.Log("Configure the ReplayTVs at http://" + config.wirnsip + "/manage/ConfigureReplays (" + e.Message + ")");
+            }
         }
         public static void AutoAddThread()
         {

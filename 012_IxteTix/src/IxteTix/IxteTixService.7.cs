@@ -152,6 +152,12 @@ namespace IxteTix
 
 			ForceReplayUpdate();
 			GetGuideInfo(false, 3);
+			// With no recorders yet, look for them and open the page that configures them.
+			if (replays.Count == 0 || !config.configured)
+			{
+				AutoAddThread();
+				StartReplayPageThread();
+			}
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			ixtetixStatus = "IDLE";

@@ -35,19 +35,11 @@ namespace IxteTix
                 {
                     IxteTixService.IxteTixLogger.Log("Configured to force net connects at: " + TimeFormatted + " on " + GetDayz(NetConnectDayz));
 
-                    System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-                    t.Interval = 10000;
-                    t.Start();
                     IxteTixService.UnixTime(tt);
                     // Bit n matches DayOfWeek n with Sunday as 0. A mask of 34 allows Monday (bit
-                    // 1) and Friday (bit 5).
-                    while ((NetConnectDayz >> (int)DateTime.Now.DayOfWeek & 0x1) != 1)
-                    {
-                        Thread.Sleep(60000);
-                    }
-                    // Compared to the minute; polling every 30 seconds means the minute cannot be
-                    // skipped.
-                    while (tt1 != string.Format("{0:HH:mm}",DateTime.Now))
+                    // 1) and Friday (bit 5). The day is checked together with the minute;
+                    // polling every 30 seconds means the minute cannot be skipped.
+                    while ((NetConnectDayz >> (int)DateTime.Now.DayOfWeek & 0x1) != 1 || tt1 != string.Format("{0:HH:mm}",DateTime.Now))
                     {
                         Thread.Sleep(30000);
                     }

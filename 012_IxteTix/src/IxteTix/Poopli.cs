@@ -55,6 +55,7 @@ namespace IxteTix
 				//queue up closing boundary lines
 				postStream.WriteByte(13);
 				postStream.WriteByte(10);
+				bytesToWrite = Encoding.ASCII.GetBytes("--" + crlf + "--\r\n");
 				postStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 				postStream.Close();
 				postStream = null;

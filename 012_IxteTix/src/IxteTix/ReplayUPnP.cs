@@ -59,7 +59,14 @@ namespace IxteTix
                         string ip = new Uri(location).Host;
                         if (!rtvs.ContainsKey(ip))
                         {
-                            rtvs.Add(ip, ReadDevice(location, ip));
+                            // A unit whose description cannot be read is left out, not the search.
+                            try
+                            {
+                                rtvs.Add(ip, ReadDevice(location, ip));
+                            }
+                            catch (Exception)
+                            {
+                            }
                         }
                     }
                 }

@@ -72,7 +72,8 @@ namespace IxteTix
         {
             Socket listeningScoket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-            IPEndPoint local = new IPEndPoint(IPAddress.Parse(IxteTixService.config.wirnsip), GroupPort);
+            // Outside Windows a socket bound to one address gets no datagrams sent to the group.
+            IPEndPoint local = new IPEndPoint(IxteTixService.isWin32NT ? IPAddress.Parse(IxteTixService.config.wirnsip) : IPAddress.Any, GroupPort);
 
             try
             {
