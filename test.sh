@@ -5,4 +5,4 @@ set -eu
 cd "$(dirname "$0")"
 export LANG=en_US.ISO-8859-1 MONO_IOMAP=all MONO_REGISTRY_PATH="$(mktemp -d)"
 dotnet build IxteTix.sln
-unshare -n bash -c 'ip link set lo up && dotnet test tests/IxteTix.Tests.csproj --no-build'
+unshare -n bash -c 'ip link set lo up && ip link set lo multicast on && ip route add 239.0.0.0/8 dev lo && dotnet test tests/IxteTix.Tests.csproj --no-build'

@@ -82,6 +82,9 @@ namespace IxteTix.Replay
 
 			if(IxteTixService.doNetConnect)
 			{
+				// A pass with no reachable unit ends within the minute; the new timer must not
+				// match that same minute again.
+				System.Threading.Thread.Sleep(60*1000);
 				IxteTixService.myNetConnectTimer = new NetConnectTimer();
 				IxteTixService.myNetConnectTimer.Start();
 			}

@@ -1,0 +1,219 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Finisar.SQLite;
+using IxteTix.Logger;
+using IxteTix.Replay;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IxteTix.Tests
+{
+	/// <summary>
+	/// A stand-in of out/StandIns.exe with a role, its address and arguments; its output is kept.
+	/// </summary>
+	public class StandIn : IDisposable
+	{
+		private Process process;
+		private StringBuilder output = new StringBuilder();
+
+		public StandIn(params string[] args)
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "StandIns.exe \"" + string.Join("\" \"", args) + "\"");
+			start.WorkingDirectory = ServiceHost.Out;
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			process = Process.Start(start);
+			process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+			process.BeginOutputReadLine();
+			Wait("listening");
+		}
+
+		public string Output { get { lock (output) return output.ToString(); } }
+
+		public bool Wait(string text)
+		{
+			for (int i = 0; i < 200 && !Output.Contains(text); i++) Thread.Sleep(100);
+			return Output.Contains(text);
+		}
+
+		public void Dispose()
+		{
+			process.Kill();
+			process.WaitForExit();
+		}
+	}
+
+	[Collection("service")]
+	public class RecorderTests : IDisposable
+	{
+		private static readonly string Data = Path.Combine(ServiceHost.Out, "..", "tests", "data");
+		private string dir = Path.Combine(Path.GetTempPath(), "ixtetix-rec-" + Guid.NewGuid().ToString("N"));
+		private StandIn rtv5, rtv43, rtv45;
+
+		public RecorderTests()
+		{
+			Directory.CreateDirectory(Path.Combine(dir, "rtv5"));
+			foreach (string file in Directory.GetFiles(Path.Combine(Data, "rtv5")))
+				File.Copy(file, Path.Combine(dir, "rtv5", Path.GetFileName(file)));
+			File.Copy(Path.Combine(ServiceHost.Out, "ixtetix.sql"), Path.Combine(dir, "ixtetix.sql"));
+			IxteTixService.aPath = dir;
+			IxteTixService.IxteTixLogger = new FileLogger(Path.Combine(dir, "ixtetix.log"), false, true);
+			IxteTixService.DebugLogger = new FileLogger(Path.Combine(dir, "debug.log"), false, true);
+			IxteTixService.SQLLogger = new FileLogger(null, false, false);
+			RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\configuration");
+			key.SetValue("wirnsip", "127.0.0.1");
+			key.SetValue("ntpip", "127.0.0.61");
+			key.SetValue("ShowPath", dir);
+			key.SetValue("DownloadTimer", DateTime.Now.ToString("HH:mm"));
+			IxteTixService.config = new Configuration();
+			rtv5 = new StandIn("recorder", "127.0.0.2", Path.Combine(Data, "rtv5.txt"), Path.Combine(dir, "rtv5"));
+			rtv43 = new StandIn("recorder", "127.0.0.3", Path.Combine(Data, "rtv43.txt"));
+			rtv45 = new StandIn("recorder", "127.0.0.4", Path.Combine(Data, "rtv45.txt"));
+		}
+
+		public void Dispose()
+		{
+			rtv5.Dispose();
+			rtv43.Dispose();
+			rtv45.Dispose();
+		}
+
+		private void AddRecorders()
+		{
+			SQLiteConnection conn = IxteTixService.OpenDatabase();
+			SQLiteCommand command = conn.CreateCommand();
+			command.CommandText = "INSERT INTO replays VALUES ('Den','RTV5504AB12345678',null,null,null,'127.0.0.2',5504,'1111','80','Den');"
+				+ "INSERT INTO replays VALUES ('Living','RTV4504CD98765432',null,null,null,'127.0.0.3',4504,'4444','80','Living');"
+				+ "INSERT INTO replays VALUES ('Bedroom','RTV4080EF11223344',null,null,null,'127.0.0.4',4080,'7777','80','Bed');"
+				+ "INSERT INTO replays VALUES ('Off','RTV5000OFF',null,null,null,'127.0.0.9',5000,'9999','80','Off')";
+			command.ExecuteNonQuery();
+			conn.Close();
+			IxteTixService.ForceReplayUpdate();
+		}
+
+		private static string Query(string sql)
+		{
+			SQLiteConnection conn = IxteTixService.OpenDatabase();
+			SQLiteCommand command = conn.CreateCommand();
+			command.CommandText = sql;
+			SQLiteDataReader rdr = command.ExecuteReader();
+			StringBuilder rows = new StringBuilder();
+			while (rdr.Read())
+			{
+				for (int i = 0; i < rdr.FieldCount; i++) rows.Append(rdr.GetString(i) + (i + 1 < rdr.FieldCount ? "|" : "\n"));
+			}
+			rdr.Close();
+			conn.Close();
+			return rows.ToString();
+		}
+
+		[Fact]
+		public void RecordersLoadAndTheirGuidesParseForEveryVersion()
+		{
+			AddRecorders();
+			IxteTixService.GetGuideInfo(false);
+			IxteTixService.GetGuideInfo(false);
+
+			Assert.Equal(4, IxteTixService.replays.Count);
+			Assert.Equal(2, ((ReplayType)IxteTixService.replays["Den"]).guideEntries.Count);
+			Assert.Contains("There was an error refreshing the recording guide.", File.ReadAllText(Path.Combine(dir, "ixtetix.log")));
+			string rows = Query("SELECT serialnumber,program,episode,duration,quality,showid,channelID,tuning,tmsID,callSign FROM replayguide ORDER BY showid");
+			Assert.Equal("RTV5504AB12345678|Nature Hour|Wolves of Yellowstone|60|HIGH|1183000000|10|7|55501|KQED\n"
+				+ "RTV5504AB12345678|Late News|Late News|30|MEDIUM|1183100000|12|4|55502|KRON\n"
+				+ "RTV4504CD98765432|Cooking Show|Bread|30|STANDARD|1183200000|3|9|55501|KQED\n"
+				+ "RTV4080EF11223344|Movie Night|Movie Night|120|HIGH|1183300000|5|11|55503|KGO\n"
+				+ "RTV5504AB12345678|Nature Hour|Deep Sea|30|STANDARD|1183600000|10|7|55501|KQED\n", rows);
+			Assert.Contains("<channel title=\"Cooking Show\" channelID=\"3\">", File.ReadAllText(Path.Combine(dir, "RTV4504CD98765432.xml")));
+			Assert.Contains("startTimeGMT=\"2007-06-28 03:06:40.000\"", File.ReadAllText(Path.Combine(dir, "RTV5504AB12345678.xml")));
+		}
+
+		[Fact]
+		public void ShowListIsPostedToPoopli()
+		{
+			AddRecorders();
+			IxteTixService.GetGuideInfo(false);
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.50:80/");
+			try
+			{
+				using (StandIn poopli = new StandIn("poopli", "127.0.0.50", dir + "/poopli"))
+				{
+					Directory.CreateDirectory(dir + "/poopli");
+					Assert.Equal(1, Poopli.UploadToPoopli("RTV5504AB12345678", "Den"));
+					Assert.Contains("upload sn=RTV5504AB12345678: 2 channels, 3 shows\n", poopli.Output);
+				}
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = proxy;
+			}
+			Assert.Equal(File.ReadAllText(Path.Combine(dir, "RTV5504AB12345678.xml")), File.ReadAllText(Path.Combine(dir, "poopli", "RTV5504AB12345678.xml")));
+		}
+
+		[Fact]
+		public void QueuedShowDownloadsAtTheSetTimeThenSizesAndDelete()
+		{
+			File.WriteAllText(Path.Combine(dir, "download.tmp"), "127.0.0.2,1183000000,Wolves & Den\n");
+			new DLTimer().Start();
+			for (int i = 0; i < 300 && !File.Exists(Path.Combine(dir, "download.tmp.old")); i++) Thread.Sleep(100);
+
+			foreach (string ext in new string[] { ".mpg", ".evt", ".ndx" })
+				Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "rtv5", "1183000000" + ext)), File.ReadAllBytes(Path.Combine(dir, "Wolves & Den" + ext)));
+			Assert.Contains("cioc=201", rtv5.Output);
+			Assert.Equal(20000, FileStuff.GetFileSize("/Video/1183000000.mpg", "127.0.0.2"));
+			Assert.Equal("80000000000,23740", new FileStuff("127.0.0.2").GetVolInfo());
+			FileStuff delete = new FileStuff("1183000000", "127.0.0.2", "10");
+			Assert.StartsWith("0000", delete.DeleteShow());
+			Assert.False(File.Exists(Path.Combine(dir, "rtv5", "1183000000.mpg")));
+		}
+
+		// The service finds the recorders at start, announces itself, and nets up the first at the set minute.
+		[Fact]
+		public void ServiceDiscoversAnnouncesAndNetConnects()
+		{
+			DateTime at = DateTime.Now.AddMinutes(DateTime.Now.Second < 45 ? 1 : 2);
+			using (Socket group = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+			{
+				group.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+				group.Bind(new IPEndPoint(IPAddress.Any, 1900));
+				group.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.255.255.250"), IPAddress.Any));
+				group.ReceiveTimeout = 10000;
+				using (ServiceHost host = new ServiceHost("upnpServer", "true", "NetConnect", "true", "NetConnectTime", "127|" + at.ToString("HH:mm"), "netPowerDown", "false"))
+				{
+					byte[] message = new byte[2048];
+					string text;
+					do text = Encoding.ASCII.GetString(message, 0, group.Receive(message));
+					while (!text.StartsWith("NOTIFY"));
+					Assert.Contains("LOCATION: http://127.0.0.1/Device_Descr.xml", text);
+					Assert.True(rtv45.Wait("cioc=181"));
+				}
+			}
+			IxteTixService.aPath = ServiceHost.Out;
+			Assert.Equal("Bedroom 4.5|127.0.0.4|4080|7777-8888-9999|80|Bedroom\nDen 5504|127.0.0.2|5504|1111-2222-3333|80|Den\nLiving Room|127.0.0.3|4504|4444-5555-6666|80|Living\n",
+				Query("SELECT name,ipaddress,type,isn,port,ivsNickname FROM replays ORDER BY name"));
+			Assert.Matches("cioc=200\\s+.*cioc=164\\s+.*cioc=164\\s+.*cioc=182\\s+.*cioc=184\\s+.*cioc=183\\s+.*cioc=197\\s+.*cioc=187\\s+.*cioc=181\\s+.*cioc=164", rtv45.Output.Replace("\n", " "));
+		}
+
+		[Fact]
+		public void PseudoRecorderGuideKeepsSizesAndCutsCastLists()
+		{
+			string actors = string.Join(", ", new string[40]).Replace(",", "Ann Actor,");
+			string guide = CreateReplayGuide.GetHeaders(1, 1)
+				+ CreateReplayGuide.GetReplayChannel(0, 0, 1, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0, new string[] { "Chan", "1", "1183000000", "7", "KQED", "KQED TV", "1800", "0" })
+				+ CreateReplayGuide.GetReplayShows(1183000000, 30, 1, 1183000000, "Title", "Ep", "Desc", actors, "", "", "", "", "High", 1800, 10, 1234, 5000000000L, 0, "Chan", 7, 0, "KQED TV", "KQED", 0);
+			File.WriteAllBytes(Path.Combine(dir, "PSEUDO.guide"), Encoding.Default.GetBytes(guide));
+			new ReplayGuide("IxteTix", "PSEUDO").SaveGuideAsXML();
+
+			string cast = Query("SELECT actors FROM replayguide");
+			Assert.StartsWith("Ann Actor, Ann Actor", cast);
+			Assert.EndsWith("Ann Actor\n", cast);
+			string show43 = Create4_3ReplayGuide.GetReplayShows(0, 30, 1, 1, "T", "", "", "", "", "", "", "", "High", 1800, 0, 1234, 5000000000L, 0, "C", 7, 0, "S", "S", 0);
+			Assert.Equal("00000000000004D2000000012A05F200", BitConverter.ToString(Encoding.Default.GetBytes(show43), 428, 16).Replace("-", ""));
+		}
+	}
+}
