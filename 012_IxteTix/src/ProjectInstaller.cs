@@ -17,7 +17,7 @@ public class ProjectInstaller : System.Configuration.Install.Installer
         si.StartType = ServiceStartMode.Automatic;
         // The service control manager starts these services before this one and stops this one if
         // they stop.
-        si.ServicesDependedOn = new String[] { "Remote Procedure Call (RPC)", "Network Connections" };
+        si.ServicesDependedOn = new String[] { "RpcSs", "Netman" };
         this.Installers.AddRange(new System.Configuration.Install.Installer[]{spi,si});
     }
 }

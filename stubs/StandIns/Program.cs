@@ -27,6 +27,8 @@ namespace StandIns
 
 		static void Register()
 		{
+			NtpServer.Register();
+			DnsServer.Register();
 		}
 	}
 }

@@ -184,9 +184,9 @@ namespace IxteTix
                     while ((line = file.ReadLine()) != null)
                     {
                         string[] fields = line.Split(',');
-                        // A line with fewer than nine fields is taken as the seven-column layout,
+                        // A line with fewer than ten fields is taken as the seven-column layout,
                         // and only the first seven columns are set.
-                        if (fields.Length < 9)
+                        if (fields.Length < 10)
                         {
                             sqlQuery = "INSERT INTO replays (name, serialnumber, lineup1, lineup2, lineup3, ipaddress, type) VALUES ('" + Quote(fields[0]) + "','" + Quote(fields[1]) + "','" + Quote(fields[2]) + "','" + Quote(fields[3]) + "','" + Quote(fields[4]) + "','" + Quote(fields[5]) + "','" + Quote(fields[6]) + "')";
                             sqlCommand.CommandText = sqlQuery;

@@ -149,6 +149,10 @@ namespace IxteTix
 			{
 				new UpdateTimer().Start();
 			}
+			if (config.StreamPort != "")
+			{
+				new SocketServer().StartServer();
+			}
 
 			ForceReplayUpdate();
 			GetGuideInfo(false, 3);

@@ -114,6 +114,10 @@ namespace IxteTix
                 myNtpProxy.StartServer();
 
                 IxteTixLogger.Log("Starting new DNS Proxy");
+                if (myDNSProxy != null)
+                {
+                    myDNSProxy.StopServer();
+                }
                 myDNSProxy = new DNSProxy();
                 myDNSProxy.StartServer();
 

@@ -12,16 +12,17 @@ namespace IxteTix {
 		string ntpip;
 		string wirnsip;
 		ServiceController timeService;
+		Socket uptime;
+		UdpClient ntpserver;
 		
 		public void t_StartServer() {
 			try {
-				// Throws if the key is missing, and then the thread ends silently. An empty ntpip
-				// also fails before binding.
+				// A missing key or an empty ntpip ends the thread silently before binding.
 				RegistryKey r = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
 				ntpip = (string)r.GetValue("ntpip", "");
 				
-				Socket uptime = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-				UdpClient ntpserver = new UdpClient(ntpip, 123);
+				uptime = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+				ntpserver = new UdpClient(ntpip, 123);
 				IPEndPoint ePnt = new IPEndPoint(Dns.Resolve(ntpip).AddressList[0], 123);
 				IPEndPoint ePnt2 = new IPEndPoint(IPAddress.Parse(wirnsip), 123);			
 				uptime.Bind(ePnt2);
@@ -50,7 +51,7 @@ namespace IxteTix {
 					uptime.SendTo(dgram2, epnt);
 				}
 			}
-			catch (SocketException) {
+			catch (Exception) {
 				// We're probably shutting down
 			}
 		}
@@ -60,7 +61,14 @@ namespace IxteTix {
 			ntpThread.Start();			
 		}
 		
+		// Closing the sockets ends the thread's blocking receive, so a new proxy can bind port 123.
 		public void StopServer() {
+			if (uptime != null) {
+				uptime.Close();
+			}
+			if (ntpserver != null) {
+				ntpserver.Close();
+			}
 		}
 		
 		/// <summary>

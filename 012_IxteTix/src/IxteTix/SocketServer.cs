@@ -19,7 +19,7 @@ namespace IxteTix
 		private Socket m_mainSocket;
 		
 		/// <summary>
-		/// Fixed slots, filled in accept order and indexed by m_clientCount.
+		/// Fixed slots, filled in accept order and indexed by m_clientCount. Clients past MAX_CLIENTS are closed.
 		/// </summary>
 		private Socket[] m_workerSocket = new Socket[MAX_CLIENTS];
 		
@@ -79,7 +79,15 @@ namespace IxteTix
 				// Here we complete/end the BeginAccept() asynchronous call
 				// by calling EndAccept() - which returns the reference to
 				// a new Socket object
-				m_workerSocket[m_clientCount] = m_mainSocket.EndAccept (asyn);
+				Socket client = m_mainSocket.EndAccept (asyn);
+				// Wait for the next client.
+				m_mainSocket.BeginAccept(new AsyncCallback ( OnClientConnect), null );
+				if (m_clientCount == MAX_CLIENTS)
+				{
+					client.Close();
+					return;
+				}
+				m_workerSocket[m_clientCount] = client;
 				
 				ClientSocket = m_workerSocket[m_clientCount];
 
@@ -141,8 +149,12 @@ namespace IxteTix
 				System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
 				int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
 				System.String szData = new System.String(chars);
-				// Re-arms the receive. Without it each client would be read only once.
-				WaitForData(theSockId.m_currentSocket);
+				// Re-arms the receive. Without it each client would be read only once. A client that
+				// has closed (0 bytes) is not read again.
+				if (iRx > 0)
+				{
+					WaitForData(theSockId.m_currentSocket);
+				}
 			}
 			catch (ObjectDisposedException )
 			{
