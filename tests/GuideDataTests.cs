@@ -5,6 +5,7 @@ using Finisar.SQLite;
 using Microsoft.Win32;
 using Xunit;
 using IxteTix.DataDirect;
+using IxteTix.Logger;
 using IxteTix.PPV.DirecTVSports;
 
 namespace IxteTix.Tests
@@ -51,6 +52,8 @@ namespace IxteTix.Tests
         {
             string dir = NewFolder();
             IxteTixService.aPath = dir;
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixtetix.sql"), Path.Combine(dir, "ixtetix.sql"));
+            IxteTixService.IxteTixLogger = new FileLogger(dir + "\\ixtetix.log", false, true);
             File.WriteAllText(Path.Combine(dir, "st.txt"), "701|PV701\n");
             File.WriteAllText(Path.Combine(dir, "pr.txt"), "P1|SH1|NBA League Pass|Basketball|2005|A B|Games|3\r\n\r\n");
             File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV701|12800|3600|7200|P1\nDTV999|12800|3600|7200|P1\n");
