@@ -53,7 +53,6 @@ namespace IxteTix.Tests
         {
             string dir = NewFolder();
             IxteTixService.aPath = dir;
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ixtetix.sql"), Path.Combine(dir, "ixtetix.sql"));
             IxteTixService.IxteTixLogger = new FileLogger(dir + "\\ixtetix.log", false, true);
             File.WriteAllText(Path.Combine(dir, "st.txt"), "701|PV701\n");
             File.WriteAllText(Path.Combine(dir, "pr.txt"), "P1|SH1|NBA League Pass|Basketball|2005|A B|Games|3\r\n\r\n");
