@@ -151,7 +151,9 @@ namespace IxteTix
 			}
 
 			ForceReplayUpdate();
-			GetGuideInfo(false, 3);
+			GetGuideInfo(false);
+			WriteConfigXMLFile();
+			LoadTodoData();
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			ixtetixStatus = "IDLE";
