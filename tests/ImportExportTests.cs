@@ -50,8 +50,7 @@ namespace IxteTix.Tests
 			return rows;
 		}
 
-		// Both clients are taken off the listen queue: /proc/net/tcp shows the accept queue of a listening
-		// socket (state 0A) as its rx_queue.
+		// The port check is the first client; the second must be accepted as well.
 		[Fact]
 		public void StreamPortAcceptsClientsInTurn()
 		{
@@ -60,9 +59,7 @@ namespace IxteTix.Tests
 				ServiceHost.WaitForPort(8930);
 				using (TcpClient second = new TcpClient("127.0.0.1", 8930))
 				{
-					Thread.Sleep(500);
-					string listener = Array.Find(File.ReadAllLines("/proc/net/tcp"), l => l.Contains(":22E2 00000000:0000 0A "));
-					Assert.Equal("00000000:00000000", listener.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[4]);
+					Assert.Contains("Client # 2 connected", host.Output("Client # 2 connected"));
 				}
 			}
 		}

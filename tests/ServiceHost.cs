@@ -24,6 +24,19 @@ namespace IxteTix.Tests
 		public static readonly string Out = AppDomain.CurrentDomain.BaseDirectory;
 		public readonly string Registry = Path.Combine(Path.GetTempPath(), "ixtetix-reg-" + Guid.NewGuid().ToString("N"));
 		private Process process;
+		private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+		// What the service wrote to its console; waits up to ten seconds for the expected text.
+		public string Output(string expected)
+		{
+			for (int i = 0; i < 100 && !Output().Contains(expected); i++) Thread.Sleep(100);
+			return Output();
+		}
+
+		public string Output()
+		{
+			lock (output) return output.ToString();
+		}
 
 		public ServiceHost(params string[] settings)
 		{
@@ -52,7 +65,10 @@ namespace IxteTix.Tests
 			start.UseShellExecute = false;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			start.RedirectStandardOutput = true;
 			process = Process.Start(start);
+			process.OutputDataReceived += delegate (object sender, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
+			process.BeginOutputReadLine();
 			WaitForPort(8923);
 		}
 
