@@ -126,16 +126,16 @@ namespace IxteTix
 					switch(values[0])
 					{
 						case "oldchan":
-							oldchan = values[1];
+							oldchan = System.Web.HttpUtility.UrlDecode(values[1]);
 							break;
 						case "newchan":
-							newchan = values[1];
+							newchan = System.Web.HttpUtility.UrlDecode(values[1]);
 							break;
 						case "oldcs":
-							oldcs = values[1];
+							oldcs = System.Web.HttpUtility.UrlDecode(values[1]);
 							break;
 						case "newcs":
-							newcs = values[1];
+							newcs = System.Web.HttpUtility.UrlDecode(values[1]);
 							outputline = oldchan + "," + oldcs + "," + newchan + "," + newcs;
 							if (newchan.Length > 0)
 							{

@@ -147,7 +147,7 @@ namespace IxteTix
                                                         {
                                                                 SQLiteConnection dbcon = IxteTixService.OpenDatabase();
                                                                 SQLiteCommand dbcmd = dbcon.CreateCommand();
-                                                                dbcmd.CommandText = "INSERT INTO replays VALUES('" + SqlText(name) + "', '" + SqlText(serial) + "', '" + SqlText(lineup1) + "', '" + SqlText(lineup2) + "', '" + SqlText(lineup3) + "', '" + SqlText(address) + "', " + type + ")";
+                                                                dbcmd.CommandText = "INSERT INTO replays (name, serialnumber, lineup1, lineup2, lineup3, ipaddress, type) VALUES('" + SqlText(name) + "', '" + SqlText(serial) + "', '" + SqlText(lineup1) + "', '" + SqlText(lineup2) + "', '" + SqlText(lineup3) + "', '" + SqlText(address) + "', " + type + ")";
                                                                 dbcmd.ExecuteNonQuery();
                                                                 dbcon.Close();
                                                         }
@@ -267,10 +267,10 @@ namespace IxteTix
                                                                 switch(val[0])
                                                                         {
                                                                                 case "datadirectlogin":
-                                                                                        IxteTixService.config.datadirectlogin[0] = val[1];
+                                                                                        IxteTixService.config.datadirectlogin[0] = HttpUtility.UrlDecode(val[1]);
                                                                                         break;
                                                                                 case "datadirectpassword":
-                                                                                        IxteTixService.config.datadirectpassword[0] = val[1];
+                                                                                        IxteTixService.config.datadirectpassword[0] = HttpUtility.UrlDecode(val[1]);
                                                                                         break;
                                                                         }                        
                                                         }
@@ -288,16 +288,17 @@ namespace IxteTix
                                 if(requestValues != null)
                                         {
                                                 string[] vars = requestValues.Split('&');
+                                                IxteTixService.config.dopoopli = false;
                                                 foreach(string var in vars)
                                                         {
                                                                 string[] val = var.Split('=');
                                                                 switch(val[0])
                                                                         {
                                                                                 case "wirnsip":
-                                                                                        IxteTixService.config.wirnsip = val[1];
+                                                                                        IxteTixService.config.wirnsip = HttpUtility.UrlDecode(val[1]);
                                                                                         break;
                                                                                 case "dnsserver":
-                                                                                        IxteTixService.config.dnsserver = val[1];
+                                                                                        IxteTixService.config.dnsserver = HttpUtility.UrlDecode(val[1]);
                                                                                         break;
                                                                                 case "dopoopli":
                                                                                         IxteTixService.config.dopoopli = true;
@@ -309,7 +310,7 @@ namespace IxteTix
                                         }
                                 else
                                         {
-                                                return "<FORM METHOD=\"GET\"><TABLE><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">IxteTix IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsip\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.wirnsip) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DNS Server IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"dnsserver\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.dnsserver) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Send Guide Data To Poopli:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"dopoopli\" CHECKED VALUE=\"TRUE\"></TD></TR><TR><TD COLSPAN=\"2\" ALIGN=\"RIGHT\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
+                                                return "<FORM METHOD=\"GET\"><TABLE><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">IxteTix IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"wirnsip\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.wirnsip) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">DNS Server IP:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"dnsserver\" VALUE=\"" + HttpUtility.HtmlEncode(IxteTixService.config.dnsserver) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Send Guide Data To Poopli:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"dopoopli\" " + (IxteTixService.config.dopoopli ? "CHECKED " : "") + "VALUE=\"TRUE\"></TD></TR><TR><TD COLSPAN=\"2\" ALIGN=\"RIGHT\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
                                         }
                         }
 

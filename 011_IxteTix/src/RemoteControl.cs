@@ -15,7 +15,6 @@ namespace IxteTix
 		static string remotefile = IxteTixService.aPath + "\\IxtetixRemote.csv";
 		static string remoteHtml = IxteTixService.remoteHtml;
 		private string[ , , ] remoteConfig = new string[26,11,11];
-		static System.Collections.SortedList replays = IxteTixService.replays;
 
 		public int GetHTTPCapabilities()
 		{
@@ -96,7 +95,7 @@ namespace IxteTix
 			string[] messageSplit  = message.Split(new Char [] {'\n'});
 			string[] msplit  = messageSplit[0].Split(new Char [] {' '});
 			string[] reqsplit  = msplit[1].Split(new Char [] {'?'});
-			string mreply = "HTTP/1.1 204 OK\r\n";
+			string mreply = "HTTP/1.1 204 OK\r\n\r\n";
 			
 			try
 			{
@@ -104,7 +103,7 @@ namespace IxteTix
 				switch (reqsplit[0])
 				{
 					case "/remote/ShowRemote":
-						mreply ="<HTML>\n";
+						mreply ="HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n<HTML>\n";
 						mreply+="<title>IxteTix - Remote Control</title>";
 						mreply+="<SCRIPT LANGUAGE=\"JavaScript\">function popUp(URL) {\nday = new Date();\nid = day.getTime();\neval(\"page\" + id + \" = window.open(URL, '\" + id + \"', 'toolbar=1,scrollbars=1,location=0,statusbar=0,menubar=0,resizable=0,width=760,height=535');\");}\n</script>\n";
 						mreply+="<SCRIPT LANGUAGE=\"JavaScript\">\n ";
@@ -116,7 +115,7 @@ namespace IxteTix
 						mreply+="<form NAME=\"sender\" METHOD=\"GET\" ACTION=\"/remote/SendCode\">\r\n";
 						mreply+="<TABLE BORDER=2 CELLPADDING=1 CELLSPACING=1 FRAME=\"BORDER\" RULES=\"NONE\" ALIGN=\"LEFT\"><TR ALIGN=\"LEFT\"><TD><FONT FACE=\"Verdana\" COLOR=\"red\" SIZE=\"1\">Replays</FONT></TD></TR>\n";
 						int itemcount = 0;
-						for(int i=0;i<replays.Count;i++)
+						for(int i=0;i<IxteTixService.replays.Count;i++)
 						{
 							ReplayType rt = (ReplayType)IxteTixService.replays.GetByIndex(i);
 							if (rt.rtvtype != 4999 && rt.rtvtype != 4998)

@@ -36,7 +36,12 @@ namespace IxteTix
 		public static string ixtetixVersion = typeof(IxteTixService).Assembly.GetName().Version.ToString();
 		public static string poopliVersion = typeof(Poopli_DLL.PoopliHelper).Assembly.GetName().Version.ToString();
 		public static string ixtetixHeader = "<html><head><title>IxteTix</title></head><body>\r\n<div id=\"status\">IxteTix " + ixtetixVersion + ": <!--STATUS--></div>\r\n";
-		public static string remoteHtml = "";
+		// The remote's buttons when aPath\IxtetixRemote.csv is missing: the keys its keyboard mapper sends
+		// (digits 180-189, Backspace/Delete 134, Space 932, sent as 32).
+		public static string remoteHtml = "<TR ALIGN=\"CENTER\"><TD><input type=\"submit\" name=\"K181\" value=\"1\"></TD><TD><input type=\"submit\" name=\"K182\" value=\"2\"></TD><TD><input type=\"submit\" name=\"K183\" value=\"3\"></TD></TR>\r\n"
+			+ "<TR ALIGN=\"CENTER\"><TD><input type=\"submit\" name=\"K184\" value=\"4\"></TD><TD><input type=\"submit\" name=\"K185\" value=\"5\"></TD><TD><input type=\"submit\" name=\"K186\" value=\"6\"></TD></TR>\r\n"
+			+ "<TR ALIGN=\"CENTER\"><TD><input type=\"submit\" name=\"K187\" value=\"7\"></TD><TD><input type=\"submit\" name=\"K188\" value=\"8\"></TD><TD><input type=\"submit\" name=\"K189\" value=\"9\"></TD></TR>\r\n"
+			+ "<TR ALIGN=\"CENTER\"><TD><input type=\"submit\" name=\"K134\" value=\"Del\"></TD><TD><input type=\"submit\" name=\"K180\" value=\"0\"></TD><TD><input type=\"submit\" name=\"K932\" value=\"Space\"></TD></TR>\r\n";
 		public static long lastRDDNSstatus;
 		public static string currentRDDNSStatus = "";
 		public static int DDAttempt;
