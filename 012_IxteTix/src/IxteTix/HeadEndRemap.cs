@@ -31,14 +31,13 @@ namespace IxteTix {
 		
 		/// <summary>
 		/// Returns "newchannel,newcallsign" from the first row whose first two fields exactly match
-		/// the inputs, otherwise the inputs. Any error while reading also returns the inputs. A
-		/// file with only comments or blank lines yields null.
+		/// the inputs, otherwise the inputs. Any error while reading also returns the inputs.
 		/// </summary>
 		private static string RemapChannels(string oldchan, string oldCS) {
 			string exception = null;
 			string remap = IxteTixService.aPath + @"\remapchan.csv";
 			string fileRead = null;
-			string retval = null;
+			string retval = oldchan + "," + oldCS;
 
 			try {
 				string[] tmp;

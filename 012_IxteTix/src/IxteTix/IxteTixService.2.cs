@@ -21,6 +21,7 @@ namespace IxteTix
         {
             if (GuideRecoveryTimer != null)
             {
+                GuideRecoveryTimer.Stop();
                 GuideRecoveryTimer = null;
             }
             waitForQueue();
@@ -140,6 +141,7 @@ namespace IxteTix
                                     rdr = null;
                                 }
                                 myTrans.Commit();
+                                ArrayList newLineups = new ArrayList();
                                 for (int i = 0; i < xtvdListings.xtvdDocument.xtvd.lineups.lineup.Length; i++)
                                 {
                                     SQLLogger.Log("SELECT name FROM lineups WHERE name='" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "'");
@@ -149,6 +151,7 @@ namespace IxteTix
                                     {
                                         IxteTixLogger.Log("Found a new lineup to add: " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null));
                                         rdr.Close();
+                                        newLineups.Add(i);
                                         SQLLogger.Log("BEGIN");
                                         System.Data.IDbTransaction myTrans2 = myConnection2.BeginTransaction();
                                         SQLLogger.Log("INSERT INTO lineups (name, device, type, postalcode) VALUES ('" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].type) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].postalCode) + "')");
@@ -187,10 +190,13 @@ namespace IxteTix
                                                 rdr.GetString(4);
                                             }
                                             rdr.Close();
+                                            if (myid != null)
+                                            {
                                             command.CommandText = "DELETE FROM stations WHERE id = '" + mystation + "' AND callSign = '" + sqlEscape(mycallsign) + "'";
                                             command.ExecuteNonQuery();
                                             command.CommandText = "INSERT INTO stations (id, callSign, name, affiliate, fccChannelNumber) VALUES ('" + sqlEscape(myid) + "','" + sqlEscape(mycallmap) + "','" + sqlEscape(myname) + "','" + sqlEscape(myaffiliate) + "',NULL)";
                                             command.ExecuteNonQuery();
+                                            }
                                             SQLLogger.Log("INSERT INTO lineupmaps (name, station, channel, channelMinor, datefrom, dateto, onAirFrom, onAirTo) VALUES ('" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].station) + "','" + mychannelminor + "',NULL,'" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].from) + "',NULL,NULL,NULL)");
                                             command.CommandText = "INSERT INTO lineupmaps (name, station, channel, channelMinor, datefrom, dateto, onAirFrom, onAirTo) VALUES ('" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].station) + "','" + mychannelminor + "',NULL,'" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].from) + "',NULL,NULL,NULL)";
                                             command.ExecuteNonQuery();
@@ -211,7 +217,7 @@ namespace IxteTix
                                     SQLLogger.Log("SELECT name FROM lineups WHERE name='" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "'");
                                     command.CommandText = "SELECT name FROM lineups WHERE name='" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "'";
                                     System.Data.IDataReader rdr = command.ExecuteReader();
-                                    if (rdr.Read())
+                                    if (rdr.Read() && !newLineups.Contains(i))
                                     {
                                         IxteTixLogger.Log("Updating lineupmap for: " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null));
                                         rdr.Close();
@@ -249,10 +255,13 @@ namespace IxteTix
                                                 rdr.GetString(4);
                                             }
                                             rdr.Close();
+                                            if (myid != null)
+                                            {
                                             command.CommandText = "DELETE FROM stations WHERE id = '" + mystation + "' AND callSign = '" + sqlEscape(mycallsign) + "'";
                                             command.ExecuteNonQuery();
                                             command.CommandText = "INSERT INTO stations (id, callSign, name, affiliate, fccChannelNumber) VALUES ('" + sqlEscape(myid) + "','" + sqlEscape(mycallmap) + "','" + sqlEscape(myname) + "','" + sqlEscape(myaffiliate) + "',NULL)";
                                             command.ExecuteNonQuery();
+                                            }
                                             SQLLogger.Log("INSERT INTO lineupmaps (name, station, channel, channelMinor, datefrom, dateto, onAirFrom, onAirTo) VALUES ('" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].station) + "','" + mychannelminor + "',NULL,'" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].from) + "',NULL,NULL,NULL)");
                                             command.CommandText = "INSERT INTO lineupmaps (name, station, channel, channelMinor, datefrom, dateto, onAirFrom, onAirTo) VALUES ('" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].name + (xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device != null ? " - " + xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].device : null)) + "','" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].station) + "','" + mychannelminor + "',NULL,'" + sqlEscape(xtvdListings.xtvdDocument.xtvd.lineups.lineup[i].map[j].from) + "',NULL,NULL,NULL)";
                                             command.ExecuteNonQuery();
@@ -262,7 +271,7 @@ namespace IxteTix
                                     }
                                     else
                                     {
-                                        while (!rdr.Read()) { };
+                                        while (rdr.Read()) { };
                                         rdr.Close();
                                     }
                                     rdr = null;
@@ -379,7 +388,10 @@ namespace IxteTix
             }
             catch (System.Exception e4)
             {
-                myConnection2.Close();
+                if (myConnection2 != null)
+                {
+                    myConnection2.Close();
+                }
                 myKey.SetValue("cgUpdateTime", "Failed");
                 if (config.backupDB)
                 {

@@ -49,14 +49,13 @@ namespace IxteTix
             {
                 if (GuideRecoveryTimer != null)
                 {
-                    // Only the field is cleared here. The earlier timer is neither stopped nor
-                    // disposed.
+                    GuideRecoveryTimer.Stop();
                     GuideRecoveryTimer = null;
                 }
                 IxteTixLogger.Log("IxteTix will attempt another guide update in 2 hours.");
-                // The timer stays at the default AutoReset of true, so it keeps firing every two
-                // hours and calls GuideRecoveryUpdate each time.
+                // The timer fires once and calls GuideRecoveryUpdate.
                 GuideRecoveryTimer = new System.Timers.Timer();
+                GuideRecoveryTimer.AutoReset = false;
                 // 2 hours is 2 × 60 × 60 × 1000 = 7,200,000 ms.
                 GuideRecoveryTimer.Interval = 7200000; //2 hours.
                 GuideRecoveryTimer.Enabled = true;

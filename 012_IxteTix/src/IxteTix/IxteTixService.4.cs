@@ -48,9 +48,9 @@ namespace IxteTix
 			{
 				sqlite_cmd.CommandText = "DELETE FROM todo";
 				sqlite_cmd.ExecuteNonQuery();
-				sqlite_cmd.CommandText = "DELETE FROM programs WHERE substr(id,0,2) = 'MR'";
+				sqlite_cmd.CommandText = "DELETE FROM programs WHERE substr(id,1,2) = 'MR'";
 				sqlite_cmd.ExecuteNonQuery();
-				sqlite_cmd.CommandText = "DELETE FROM schedules WHERE substr(program,0,2) = 'MR'";
+				sqlite_cmd.CommandText = "DELETE FROM schedules WHERE substr(program,1,2) = 'MR'";
 				sqlite_cmd.ExecuteNonQuery();
 			}
 			catch (Exception e)
@@ -132,13 +132,13 @@ namespace IxteTix
 									case 3:
 										#region (single shows-every day/different channels)
 										// set up single show list
-										if (MakeTime(guideentry.showTime + guideentry.showDuration + guideentry.afterPadding).ToLocalTime() > DateTime.Now)
+										if (MakeTime(guideentry.showTime + (guideentry.showDuration + guideentry.afterPadding) * 60).ToLocalTime() > DateTime.Now)
 										{
 											DateTime d1 = DateTime.Today;
 											d1 = d1.AddDays(1 * tmp);
 											showstart = d1.ToUniversalTime();
 
-											if (((MakeTime(guideentry.showTime + guideentry.showDuration + guideentry.afterPadding) >= showstart) && MakeTime(guideentry.showTime) < showstart.AddDays(1)))
+											if (((MakeTime(guideentry.showTime + (guideentry.showDuration + guideentry.afterPadding) * 60) >= showstart) && MakeTime(guideentry.showTime) < showstart.AddDays(1)))
 											{
 												DateTime stime = new DateTime(currenttime.Year, currenttime.Month, currenttime.Day, currenttime.Hour, currenttime.Minute, 0, 0);
 												showenddaily = stime.ToUniversalTime();
@@ -357,7 +357,7 @@ namespace IxteTix
 											{
 												themetitle2 = guideentry.showTitle.Split(' ')[0];
 											}
-											subqueryadd = ", productionCrew as e WHERE a.program=b.id AND d.id=b.id AND a.station=c.station AND e.givenname LIKE '" + sqlEscape(themetitle) + "' AND e.surname LIKE '" + sqlEscape(themetitle2) + "' AND e.role='Director'" + " AND c.station=d.id AND unixtime >= " + UnixTime(showstart2) + " AND a.unixtime < " + UnixTime(showend2);
+											subqueryadd = ", productionCrew as e WHERE a.program=b.id AND e.id=b.id AND a.station=c.station AND e.givenname LIKE '" + sqlEscape(themetitle) + "' AND e.surname LIKE '" + sqlEscape(themetitle2) + "' AND e.role='Director'" + " AND c.station=d.id AND unixtime >= " + UnixTime(showstart2) + " AND a.unixtime < " + UnixTime(showend2);
 											SQLLogger.Log("Theme Director: " + querystart + subqueryadd);
 											sqlite_cmd.CommandText = querystart + subqueryadd;
 
@@ -398,6 +398,7 @@ namespace IxteTix
 										}
 										if ((guideentry.channelTuning & 1) == 1) // Theme Actor Match
 										{
+											themetitle2 = "";
 											themetitle = guideentry.showTitle.Split(' ')[0];
 
 											if (guideentry.showTitle.Split(' ').Length > 2)
@@ -416,7 +417,7 @@ namespace IxteTix
 											{
 												themetitle2 = guideentry.showTitle.Split(' ')[0];
 											}
-											subqueryadd = ", productionCrew as e WHERE a.program=b.id AND d.id=b.id AND a.station=c.station AND e.givenname LIKE '" + sqlEscape(themetitle) + "' AND e.surname LIKE '" + sqlEscape(themetitle2) + "' AND e.role='Actor'" + " AND c.station=d.id AND unixtime >= " + UnixTime(showstart2) + " AND a.unixtime < " + UnixTime(showend2);
+											subqueryadd = ", productionCrew as e WHERE a.program=b.id AND e.id=b.id AND a.station=c.station AND e.givenname LIKE '" + sqlEscape(themetitle) + "' AND e.surname LIKE '" + sqlEscape(themetitle2) + "' AND e.role='Actor'" + " AND c.station=d.id AND unixtime >= " + UnixTime(showstart2) + " AND a.unixtime < " + UnixTime(showend2);
 											SQLLogger.Log("Theme Actor: " + querystart + subqueryadd);
 											sqlite_cmd.CommandText = querystart + subqueryadd;
 
@@ -592,7 +593,7 @@ namespace IxteTix
 				SQLLogger.Log(sqlite_cmd.CommandText);
 				sqlite_cmd.ExecuteNonQuery();
 				//Update same program as conflict = -1
-                sqlite_cmd.CommandText = "update todo set conflict = -1 where conflict = 1 and priority = (select max(b.priority) from todo as b where (todo.serialnumber = b.serialnumber) and (((todo.showstart <= b.showstart) AND (todo.showend > b.showstart)) or ((todo.showstart  < b.showend) AND (todo.showend >= b.showend)) or ((b.showstart  <= todo.showstart) AND (b.showend > todo.showend)) or ((b.showstart  < todo.showend) AND (b.showend >= todo.showend))))";
+                sqlite_cmd.CommandText = "update todo set conflict = -1 where conflict = 1 and priority = (select max(b.priority) from todo as b where (todo.serialnumber = b.serialnumber) and (((todo.showstart <= b.showstart) AND (todo.showend > b.showstart)) or ((todo.showstart  < b.showend) AND (todo.showend >= b.showend)) or ((b.showstart  <= todo.showstart) AND (b.showend > todo.showstart)) or ((b.showstart  < todo.showend) AND (b.showend >= todo.showend))))";
 				SQLLogger.Log(sqlite_cmd.CommandText);
 				sqlite_cmd.ExecuteNonQuery();
 

@@ -108,7 +108,7 @@ namespace IxteTix
                                             {
                                                 reader.Close();
                                                 SQLLogger.Log("AddManualShows programs: INSERT INTO programs (id, title, description) VALUES ('" + pid + "','" + loopEntry.showTitle + "','" + loopEntry.showTitle + "')");
-                                                my_command.CommandText = "INSERT INTO programs (id, title, description) VALUES ('" + pid + "','" + EscapeSqlLiteral(loopEntry.showTitle) + "','" + EscapeSqlLiteral(loopEntry.showTitle) + "')";
+                                                my_command.CommandText = "INSERT INTO programs (id, title, description) VALUES ('" + pid + "','" + sqlEscape(loopEntry.showTitle) + "','" + sqlEscape(loopEntry.showTitle) + "')";
                                                 my_command.ExecuteNonQuery();
                                             }
                                             else
@@ -138,7 +138,7 @@ namespace IxteTix
                                         {
                                             reader.Close();
                                             SQLLogger.Log("INSERT INTO programs (id, title, description) VALUES ('" + pid1 + "','" + loopEntry.showTitle + "','" + loopEntry.showTitle + "')");
-                                            my_command.CommandText = "INSERT INTO programs (id, title, description) VALUES ('" + pid1 + "','" + EscapeSqlLiteral(loopEntry.showTitle) + "','" + EscapeSqlLiteral(loopEntry.showTitle) + "')";
+                                            my_command.CommandText = "INSERT INTO programs (id, title, description) VALUES ('" + pid1 + "','" + sqlEscape(loopEntry.showTitle) + "','" + sqlEscape(loopEntry.showTitle) + "')";
                                             my_command.ExecuteNonQuery();
                                         }
                                         else
@@ -173,7 +173,7 @@ namespace IxteTix
         }
         private static void DoDishPPV(string providerName, string timezone)
         {
-            deQueue();
+            // Runs inside DoPPV, which holds the database queue until it is done.
             ixtetixStatus = "Processing Dish PPV";
             SQLiteConnection my_connection = OpenDatabase();
             SQLiteCommand my_command = my_connection.CreateCommand();
@@ -217,7 +217,7 @@ namespace IxteTix
                         for (int j = 0; j < l.Programs.Length; j++)
                         {
                             Xmltv.Programme p1 = l.Programs[j];
-                            if (p1.channelId.StartsWith("C" + channel))
+                            if (p1.channelId.StartsWith("C" + channel + "PPV"))
                             {
                                 SQLLogger.Log("DISHPPV - SELECT id FROM programs WHERE id='" + sqlEscape(String.Format("PV{0:0000000}000", p1.programId)) + "'");
                                 my_command.CommandText = "SELECT id FROM programs WHERE id='" + sqlEscape(String.Format("PV{0:0000000}000", p1.programId)) + "'";
@@ -259,7 +259,6 @@ namespace IxteTix
                 my_connection.Close();
                 IxteTixLogger.Log("IxteTixService.DoDishPPV(): " + err);
             }
-            deQueue();
         }
 
         /// <summary>
@@ -378,7 +377,7 @@ namespace IxteTix
                         IDataReader linereader = my_command.ExecuteReader();
                         while (linereader.Read())
                         {
-                            haslineup[x] = "'" + EscapeSqlLiteral(sqlUnEscape(linereader.GetString(0))) + "'";
+                            haslineup[x] = "'" + EscapeSqlLiteral(linereader.GetString(0)) + "'";
                             x++;
                         }
                         linereader.Close();

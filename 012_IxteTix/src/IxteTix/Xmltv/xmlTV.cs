@@ -8,8 +8,8 @@ namespace IxteTix.Xmltv
         {
             string path = xmlTVpath + "\\.xmltv\\";
             System.IO.DirectoryInfo root = new System.IO.DirectoryInfo(path);
-            // process conf files with xmltv
-            foreach (System.IO.FileInfo fi in root.GetFiles("*.conf"))
+            // process conf files with xmltv; without the .xmltv folder no grabber runs
+            foreach (System.IO.FileInfo fi in root.Exists ? root.GetFiles("*.conf") : new System.IO.FileInfo[0])
             {
                 // Only names that contain "_na" after the first character are skipped; a name
                 // starting with "_na" gives index 0 and is still run, and a name without it gives

@@ -195,8 +195,8 @@ namespace IxteTix.PPV.DishNetwork
 				tmsid = match1.Groups["tmsid"].Value;
 				string channelRegex	= (string)PPVConfigKey.GetValue("channelRegex", "station_num="+tmsid+"\"><font face=\"arial,helvetica\" size=\"-1\" color=\"#ffffff\"><b>(?<tuning>\\d+)<br><nobr>PPV");
 				Regex apple = new Regex(channelRegex);
-				// The last match wins; if nothing matches, channel keeps its value from the
-				// previous station, or "-1" for the first.
+				// The last match wins; if nothing matches, channel is "-1".
+				channel = "-1";
 				foreach(Match banana in apple.Matches(GridAll)) channel = banana.Groups["tuning"].Value.ToString();
 				try
 				{
@@ -266,6 +266,7 @@ namespace IxteTix.PPV.DishNetwork
 
 					string channelRegex		= "station_num="+temptmsID+"\"><font face=\"arial,helvetica\" size=\"-1\" color=\"#ffffff\"><b>(?<tuning>\\d+)<br><nobr>PPV";
 					Regex cherry = new Regex(channelRegex);
+					tempTuning = "-1";
 					foreach(Match W in cherry.Matches(GridAll)) tempTuning = W.Groups["tuning"].Value.ToString();
 					networkModified			= "PPV"+tempTuning;
 		
@@ -427,8 +428,9 @@ namespace IxteTix.PPV.DishNetwork
 		private int getDuration(string response)
 		{
 			string [] lines = response.Split('\n');
-			// 300 minutes is the default when a page has fewer than two times on one date.
-			// Otherwise the smallest gap between listed showings is used.
+			// Used only when the page gives no "NNN minutes" length. 300 minutes is the default
+			// when a page has fewer than two times on one date; otherwise the smallest gap
+			// between listed showings is used.
 			int duration=300;
 
 			Regex dateRegex=new Regex(dateRegexStr);
@@ -606,7 +608,7 @@ namespace IxteTix.PPV.DishNetwork
 											int[] hourMinute	= getHourMinute(timeDateValueString[j]);
 							
 											DateTime date1		= timeDateDate.AddHours(hourMinute[0]).AddMinutes(hourMinute[1]);
-											DateTime date2		= date1.AddMinutes(iDuration);
+											DateTime date2		= date1.AddMinutes(lengthTemp > 0 ? lengthTemp : iDuration);
 											
 											// Showings that have already ended are dropped.
 											if(date2 >= DateTime.Now)
