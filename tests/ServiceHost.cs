@@ -31,9 +31,11 @@ namespace IxteTix.Tests
 			values["wirnsip"] = "127.0.0.1";
 			values["ntpip"] = "127.0.0.61";
 			values["dnsserver"] = "127.0.0.62";
+			Dictionary<string, string> environment = new Dictionary<string, string>();
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 			{
-				values[settings[i]] = settings[i + 1];
+				// "env:NAME" settings go to the service's environment (http_proxy, no_proxy).
+				(settings[i].StartsWith("env:") ? environment : values)[settings[i].Replace("env:", "")] = settings[i + 1];
 			}
 			string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration");
 			Directory.CreateDirectory(key);
@@ -52,6 +54,7 @@ namespace IxteTix.Tests
 			start.UseShellExecute = false;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			foreach (KeyValuePair<string, string> v in environment) start.EnvironmentVariables[v.Key] = v.Value;
 			process = Process.Start(start);
 			WaitForPort(8923);
 		}

@@ -27,6 +27,9 @@ namespace StandIns
 
 		static void Register()
 		{
+			DataDirect.Register();
+			Dish.Register();
+			DirecTVFeeds.Register();
 		}
 	}
 }

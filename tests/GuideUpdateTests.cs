@@ -1,0 +1,149 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Finisar.SQLite;
+using IxteTix.Logger;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IxteTix.Tests
+{
+	// The guide update jobs (DoGuideUpdate, XMLTV, PPV, ToDo) against the stand-ins of stubs/StandIns.
+	[Collection("service")]
+	public class GuideUpdateTests
+	{
+		static readonly string Out = ServiceHost.Out;
+
+		// Starts a stand-in role and waits until its address takes connections.
+		static Process StandIn(string role, string address, string file)
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Out, "StandIns.exe") + " " + role + " " + address + " " + file);
+			string[] at = address.Replace("*", "127.0.0.1").Split(':');
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			Process p = Process.Start(start);
+			for (int i = 0; i < 100; i++)
+			{
+				try { using (new TcpClient(at[0], at.Length > 1 ? int.Parse(at[1]) : 80)) return p; }
+				catch (SocketException) { Thread.Sleep(100); }
+			}
+			return p;
+		}
+
+		static string Query(string sql)
+		{
+			SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(IxteTixService.aPath, "ixtetix.db") + ";Version=3;New=False");
+			c.Open();
+			SQLiteCommand cmd = c.CreateCommand();
+			cmd.CommandText = sql;
+			StringBuilder rows = new StringBuilder();
+			if (sql.StartsWith("SELECT"))
+			{
+				SQLiteDataReader r = cmd.ExecuteReader();
+				while (r.Read()) rows.Append(r.GetString(0) + ";");
+				r.Close();
+			}
+			else cmd.ExecuteNonQuery();
+			c.Close();
+			return rows.ToString();
+		}
+
+		static string Tmp()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "guideupdate" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		// An in-process service: aPath in a temp folder with the schema, loggers there.
+		static void InProcess()
+		{
+			IxteTixService.aPath = Tmp();
+			File.Copy(Path.Combine(Out, "ixtetix.sql"), Path.Combine(IxteTixService.aPath, "ixtetix.sql"));
+			IxteTixService.IxteTixLogger = new FileLogger(Path.Combine(IxteTixService.aPath, "ixtetix.log"), false, true);
+			IxteTixService.SQLLogger = IxteTixService.DebugLogger = IxteTixService.IxteTixLogger;
+			IxteTixService.config = new Configuration();
+			IxteTixService.OpenDatabase().Close();
+		}
+
+		static string Day(int d, int h, int m)
+		{
+			return string.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", DateTime.Today.AddDays(d).AddHours(h).AddMinutes(m));
+		}
+
+		[Fact]
+		public void GuideUpdateStoresDataDirectDaysRemappedWithXmltvAddedChannelsAndSportsPpv()
+		{
+			string dir = Tmp();
+			string xtvd = Path.Combine(dir, "xtvd.xml");
+			File.WriteAllText(xtvd, "<xtvd xmlns='urn:TMSWebServices' schemaVersion='1.3'><stations>"
+				+ "<station id='10001'><callSign>WAAA</callSign><name>A</name><affiliate>ABC</affiliate></station>"
+				+ "<station id='10002'><callSign>WBBB</callSign><name>B</name><affiliate>NBC</affiliate></station>"
+				+ "<station id='10003'><callSign>PV701</callSign><name>PPV</name></station></stations>"
+				+ "<lineups><lineup name='Cable' device='X' type='CableDigital' postalCode='10001'>"
+				+ "<map station='10001' channel='2'/><map station='10002' channel='5'/><map station='10003' channel='701'/><map station='10009' channel='9'/></lineup></lineups><schedules>"
+				+ "<schedule program='EP1' station='10001' time='" + Day(1, 20, 0) + "' duration='PT01H00M' repeat='true'><part number='1' total='2'/></schedule>"
+				+ "<schedule program='EP2' station='10002' time='" + Day(0, 23, 0) + "' duration='PT00H30M' stereo='true'/>"
+				+ "<schedule program='EP3' station='10002' time='" + Day(2, 20, 0) + "' duration='PT00H30M'/></schedules><programs>"
+				+ "<program id='EP1'><title>Show One</title><showType>Series</showType></program><program id='EP2'><title>Show Two</title></program>"
+				+ "<program id='EP3'><title>Out Of Window</title></program></programs>"
+				+ "<productionCrew><crew program='EP1'><member><role>Actor</role><givenname>John</givenname><surname>Smith</surname></member></crew></productionCrew>"
+				+ "<genres><programGenre program='EP1'><genre><class>Drama</class><relevance>0</relevance></genre></programGenre></genres></xtvd>");
+			string xmltv = Path.Combine(dir, "xmltv");
+			Directory.CreateDirectory(xmltv);
+			File.WriteAllText(Path.Combine(xmltv, "air.xml"), "<tv><channel id='7.air'><display-name>7 KAIR</display-name><tmsid>20007</tmsid><channel-number>7</channel-number></channel>"
+				+ "<programme start='" + DateTime.Today.AddDays(1).ToString("yyyyMMdd") + "100000 +0000' stop='" + DateTime.Today.AddDays(1).ToString("yyyyMMdd") + "110000 +0000' channel='7.air'><title>Air Show</title><tivo_prog_id>77</tivo_prog_id></programme></tv>");
+			File.WriteAllText(Path.Combine(dir, "st.txt"), "701|PV701\n");
+			File.WriteAllText(Path.Combine(dir, "pr.txt"), "P1|SH1|NBA League Pass|Basketball|2005|A B|Games|3\n");
+			long day = (long)(DateTime.Today.AddDays(1) - new DateTime(1970, 1, 1)).TotalDays;
+			File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV701|" + day + "|72000|7200|P1\n");
+			File.WriteAllText(Path.Combine(Out, "remapchan.csv"), "# old,call,new,call\n5,WBBB,105,WBBX\n");
+			File.WriteAllText(Path.Combine(Out, "addchannels.csv"), "300,EXTRA,Cable - X\n");
+			Process dd = StandIn("datadirect", "*:3128", xtvd);
+			Process dtv = StandIn("directv", "127.0.0.52", dir);
+			IxteTixService.aPath = Out;
+			try
+			{
+				using (ServiceHost host = new ServiceHost("datadirectlogin", "short|zaplogin", "datadirectpassword", "x|zappass1", "datadirectdays", "2", "xmlTVpath", xmltv,
+					"env:http_proxy", "http://127.0.0.1:3128", "env:no_proxy", "127.0.0.1,127.0.0.52"))
+				{
+					string ppv = Path.Combine(host.Registry, "LocalMachine/software/ixtetix/ppv");
+					Directory.CreateDirectory(ppv);
+					File.WriteAllText(Path.Combine(ppv, "values.xml"), "<values><value name=\"DTVSportsStationsURL\" type=\"string\">http://127.0.0.52/st.txt</value>"
+						+ "<value name=\"DTVSportsProgramsURL\" type=\"string\">http://127.0.0.52/pr.txt</value><value name=\"DTVSportsEpisodesURL\" type=\"string\">http://127.0.0.52/ep.txt</value></values>");
+					Assert.Equal("1", host.Setting("running", "1"));
+					Query("INSERT INTO ppv VALUES ('DTVSPORTS','','')");
+					Query("INSERT INTO schedules (program, station, unixtime) VALUES ('OLD', 10001, " + IxteTixService.UnixTime(DateTime.Today.AddDays(-1)) + ")");
+					Query("INSERT INTO programs (id, title) VALUES ('OLD', 'Yesterday')");
+					ServiceHost.Get("http://127.0.0.1:8923/manage/GuideUpdate");
+					// The update runs on its own thread; it starts a fresh log and ends with the zap2it messages.
+					for (int i = 0; i < 600 && !File.ReadAllText(Path.Combine(Out, "ixtetix.log")).Contains("Zap2It Messages"); i++) Thread.Sleep(100);
+
+					Assert.Equal("Cable - X;", Query("SELECT name FROM lineups WHERE type='CableDigital'"));
+					Assert.Equal("2:10001;105:10002;701:10003;9:10009;", Query("SELECT channel || ':' || station FROM lineupmaps WHERE name='Cable - X' AND channel < 300 OR channel = 701 ORDER BY station"));
+					Assert.Equal("10001WAAA;10002WBBX;10003PV701;", Query("SELECT id || callSign FROM stations WHERE id < 20000 ORDER BY id"));
+					Assert.Equal("EP1,10001,true,1;EP2,10002,,;P1,10003,,;", Query("SELECT program || ',' || station || ',' || ifnull(repeat,'') || ',' || ifnull(partNumber,'') FROM schedules WHERE station < 20000 ORDER BY program"));
+					Assert.Equal("EP1Show One;EP2Show Two;P1NBA League Pass;", Query("SELECT id || title FROM programs WHERE id NOT LIKE 'INFO%' AND advisories IS NULL ORDER BY id"));
+					Assert.Equal("EP1DramaActorSmith;", Query("SELECT g.id || g.class || c.role || c.surname FROM programGenre g, productionCrew c WHERE g.id = c.id"));
+					Assert.Equal("", Query("SELECT id FROM programs WHERE id = 'OLD'"));
+					Assert.Equal("Air Show;", Query("SELECT title FROM programs WHERE advisories = 'air'"));
+					Assert.Equal("13;", Query("SELECT count(*) FROM schedules s, lineupmaps m WHERE s.station = m.station AND m.channel = 300 AND s.program = 'INFO20050118'"));
+					Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), host.Setting("cgUpdateTime").Substring(0, 10));
+				}
+				Assert.Contains("Zap2It Messages: 1 programs from " + Day(1, 0, 0), File.ReadAllText(Path.Combine(Out, "ixtetix.log")));
+			}
+			finally
+			{
+				dd.Kill();
+				dtv.Kill();
+				File.Delete(Path.Combine(Out, "remapchan.csv"));
+				File.Delete(Path.Combine(Out, "addchannels.csv"));
+			}
+		}
+	}
+}
