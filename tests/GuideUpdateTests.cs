@@ -145,5 +145,45 @@ namespace IxteTix.Tests
 				File.Delete(Path.Combine(Out, "addchannels.csv"));
 			}
 		}
+
+		[Fact]
+		public void DishPpvStoresProgramsOnTheirOwnChannelWithTheListedLength()
+		{
+			InProcess();
+			Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\ppv");
+			Query("INSERT INTO ppv VALUES ('DISH','Dish - D','EST')");
+			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('Dish - D', 5, 101)");
+			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('Dish - D', 7, 10)");
+			Query("INSERT INTO stations (id, callSign) VALUES (7, 'PPV10')");
+			DateTime day = DateTime.Today.AddDays(1);
+			string file = Path.Combine(IxteTixService.aPath, "dish.txt");
+			File.WriteAllText(file, "55501|101|123|Big Fight|Sports|PG-13|***|2004|120|The fight.|" + day.Month + "/" + day.Day + "/" + day.Year + "|8:00PM, 11:00PM\n");
+			Process dish = StandIn("dish", "*:3129", file);
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3129");
+			try
+			{
+				typeof(IxteTixService).GetMethod("DoDishPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "Dish - D", "EST" });
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = proxy;
+				dish.Kill();
+			}
+			Assert.Equal("PPV101:101;", Query("SELECT s.callSign || ':' || m.channel FROM stations s, lineupmaps m WHERE s.id = m.station AND s.id = 55501"));
+			Assert.Equal("Big Fight;", Query("SELECT title FROM programs WHERE id = 'PV0000123000'"));
+			Assert.Equal("55501:7200;55501:7200;", Query("SELECT station || ':' || unixduration FROM schedules ORDER BY station"));
+		}
+
+		[Fact]
+		public void RemapUsesTheMatchingRowAndKeepsOtherChannels()
+		{
+			IxteTixService.aPath = Tmp();
+			File.WriteAllText(Path.Combine(IxteTixService.aPath, "remapchan.csv"), "# only a comment\n\n");
+			Assert.Equal("5,WBBB", HeadEndRemap.ReMapChan("5", "WBBB"));
+			File.WriteAllText(Path.Combine(IxteTixService.aPath, "remapchan.csv"), "5,WBBB,105,WBBX\n");
+			Assert.Equal("105,WBBX", HeadEndRemap.ReMapChan("5", "WBBB"));
+			Assert.Equal("6,WCCC", HeadEndRemap.ReMapChan("6", "WCCC"));
+		}
 	}
 }

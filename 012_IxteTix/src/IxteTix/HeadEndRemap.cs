@@ -54,6 +54,7 @@ namespace IxteTix {
 						retval = oldchan + "," + oldCS;
 						}
 					}
+				sr.Close();
 				}
 			catch(Exception ex) {
 				exception = oldchan + "," + oldCS;
