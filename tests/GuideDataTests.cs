@@ -10,6 +10,7 @@ using IxteTix.PPV.DirecTVSports;
 
 namespace IxteTix.Tests
 {
+    [Collection("service")] // in-process tests move IxteTixService.aPath
     public class GuideDataTests
     {
         private static string NewFolder()

@@ -35,9 +35,12 @@ namespace IxteTix.Tests
 			return p;
 		}
 
+		// The folder of the database the test reads (in-process tests in other classes move aPath).
+		static string folder;
+
 		static string Query(string sql)
 		{
-			SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(IxteTixService.aPath, "ixtetix.db") + ";Version=3;New=False");
+			SQLiteConnection c = new SQLiteConnection("Data Source=" + Path.Combine(folder, "ixtetix.db") + ";Version=3;New=False");
 			c.Open();
 			SQLiteCommand cmd = c.CreateCommand();
 			cmd.CommandText = sql;
@@ -63,7 +66,7 @@ namespace IxteTix.Tests
 		// An in-process service: aPath in a temp folder with the schema, loggers there.
 		static void InProcess()
 		{
-			IxteTixService.aPath = Tmp();
+			IxteTixService.aPath = folder = Tmp();
 			File.Copy(Path.Combine(Out, "ixtetix.sql"), Path.Combine(IxteTixService.aPath, "ixtetix.sql"));
 			IxteTixService.IxteTixLogger = new FileLogger(Path.Combine(IxteTixService.aPath, "ixtetix.log"), false, true);
 			IxteTixService.SQLLogger = IxteTixService.DebugLogger = IxteTixService.IxteTixLogger;
@@ -106,7 +109,7 @@ namespace IxteTix.Tests
 			File.WriteAllText(Path.Combine(Out, "addchannels.csv"), "300,EXTRA,Cable - X\n");
 			Process dd = StandIn("datadirect", "*:3128", xtvd);
 			Process dtv = StandIn("directv", "127.0.0.52", dir);
-			IxteTixService.aPath = Out;
+			folder = Out;
 			try
 			{
 				using (ServiceHost host = new ServiceHost("datadirectlogin", "short|zaplogin", "datadirectpassword", "x|zappass1", "datadirectdays", "2", "xmlTVpath", xmltv,
