@@ -123,6 +123,7 @@ namespace IxteTix.Tests
 					Query("INSERT INTO ppv VALUES ('DTVSPORTS','','')");
 					Query("INSERT INTO schedules (program, station, unixtime) VALUES ('OLD', 10001, " + IxteTixService.UnixTime(DateTime.Today.AddDays(-1)) + ")");
 					Query("INSERT INTO programs (id, title) VALUES ('OLD', 'Yesterday')");
+					File.WriteAllText(Path.Combine(Out, "ixtetix.log"), ""); // no messages of earlier runs
 					ServiceHost.Get("http://127.0.0.1:8923/manage/GuideUpdate");
 					// The update runs on its own thread; it starts a fresh log and ends with the zap2it messages.
 					for (int i = 0; i < 600 && !File.ReadAllText(Path.Combine(Out, "ixtetix.log")).Contains("Zap2It Messages"); i++) Thread.Sleep(100);
