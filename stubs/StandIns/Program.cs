@@ -29,6 +29,9 @@ namespace StandIns
 		{
 			NtpServer.Register();
 			DnsServer.Register();
+			DataDirect.Register();
+			Dish.Register();
+			DirecTVFeeds.Register();
 		}
 	}
 }
