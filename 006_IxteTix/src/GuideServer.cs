@@ -23,6 +23,8 @@ namespace IxteTix
 	{
 		private static int CAP_HANDLES_BOTH = 0;
 		private static int VERSION_HANDLES_BOTH = 12;
+		// Served on the ISP port too.
+		private static bool secondaryWeb = true;
 		private static int todoStart = 0;
 		private static int todoDur = 0;
 		private static System.Timers.Timer updateTimer = null;
@@ -214,7 +216,7 @@ namespace IxteTix
 
 		private void TriggerLoadCast()
 		{
-			LoadCast();
+			IxteTixService.LoadCast(out actorsList, out guestsList, out producersList, out directorsList);
 		}
 
 		private static string pupWindow = 

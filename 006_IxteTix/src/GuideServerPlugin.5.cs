@@ -264,8 +264,8 @@ namespace IxteTix {
 				int intDuration = 0;
 
 				string tmpTitle = sqlUnEscape(rst.GetString(0));
-				DateTime utcShowTime = MakeTime(rst.GetInt32(2)).ToLocalTime();
-				DateTime showTime = MakeTime(rst.GetInt32(2));
+				DateTime utcShowTime = IxteTixService.MakeTime(rst.GetInt32(2)).ToLocalTime();
+				DateTime showTime = IxteTixService.MakeTime(rst.GetInt32(2));
 				int lngDuration = rst.GetInt32(1);
 				int intShowDur = lngDuration / 60;
 				if(utcShowTime.AddSeconds(lngDuration) > DateTime.Now) { 
@@ -319,7 +319,7 @@ namespace IxteTix {
 									intDuration = intShowDur;
 								}
 
-								DateTime localShowTime = MakeTime(lngStartTime);
+								DateTime localShowTime = IxteTixService.MakeTime(lngStartTime);
 								localShowTime = localShowTime.ToLocalTime();
 				
 								string tmpAlt;

@@ -291,7 +291,7 @@ HttpUtility.UrlDecode(tmp[1]);
                             GuideEntry progEntry = (GuideEntry)recordChannel.GetByIndex(k);
 
                             DateTime dTime;
-                            dTime = MakeTime(progEntry.Time);
+                            dTime = IxteTixService.MakeTime(progEntry.Time);
 
                             double roughDuration;
                             roughDuration = ((double)progEntry.Duration / 360 / 5);
@@ -407,7 +407,7 @@ HttpUtility.UrlDecode(tmp[1]);
                                             todoDur = progEntry.Duration / 60;
                                         }
 
-                                        DateTime todoTV = MakeTime(todoStart);
+                                        DateTime todoTV = IxteTixService.MakeTime(todoStart);
 
                                         DateTime todoTVLocal = todoTV.ToLocalTime();
 

@@ -5,6 +5,8 @@ using Finisar.SQLite;
 using System.Collections;
 using System.Text;
 using System.Web;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Win32;
 
 namespace IxteTix
@@ -88,6 +90,166 @@ namespace IxteTix
 		public void SetDelimeter(string l_delimeter)
 		{
 			delimeter = l_delimeter;
+		}
+
+		public GuideServerPlugin()
+		{
+			actorsList = new SortedList();
+			guestsList = new SortedList();
+			directorsList = new SortedList();
+			producersList = new SortedList();
+			LoadCastThread();
+		}
+
+		/// <summary>
+		/// Answers the URLs of GetHTTPRequests by prefix, the longer ones before those they begin
+		/// with. Pages of the site come below the site header; popups, search results and images
+		/// come alone. A browser on this machine counts as local (RddnsLookup and Send Show show it
+		/// the remote unit's address).
+		/// </summary>
+		public byte[] HandleMessage(string message, byte[] data, Socket handler)
+		{
+			try
+			{
+				string[] vars = message.Split('\n')[0].Split(' ')[1].Split(new char[] {'?'}, 2);
+				string path = vars[0];
+				string query = vars.Length > 1 ? vars[1] : null;
+				IPAddress remote = ((IPEndPoint)handler.RemoteEndPoint).Address;
+				bool localIP = IPAddress.IsLoopback(remote) || remote.ToString() == rnsip;
+				string header = "HTTP/1.1 200 OK\r\nServer: Apache/1.3.19 (Unix) mod_perl/1.26\r\nCache-control: no-cache\r\nCache-control: no-store\r\nPragma: no-cache\r\nExpires: 0\r\nLast-Modified: " + String.Format("{0:r}", DateTime.Now) + "\r\nConnection: close\r\n";
+				string page = null;
+				string popup = null;
+
+				if(path.StartsWith("/img/guideimage/"))
+					return Encoding.Default.GetBytes(header + "Content-Type: image/gif\r\n\r\n" + DoGuideImage(query));
+				else if(path.StartsWith("/manage/ReplayGuideShow"))
+					return Encoding.Default.GetBytes(ReplayGuideShow(query, localIP));
+				else if(path.StartsWith("/manage/ReplayGuideUpdate"))
+				{
+					new Thread(new ThreadStart(IxteTixService.GetGuideInfo)).Start();
+					page = "<FONT FACE=\"Verdana\" SIZE=\"2\">The Replay Guides are being fetched from the Replays.</FONT>";
+				}
+				else if(path.StartsWith("/manage/ReplayGuide"))
+					page = DoReplayGuide();
+				else if(path.StartsWith("/manage/ToDoList"))
+				{
+					if(path.StartsWith("/manage/ToDoListFull") || path.StartsWith("/manage/ToDoListCompact"))
+						Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration", true).SetValue("CompactToDo", path.StartsWith("/manage/ToDoListCompact") ? "true" : "false");
+					page = DoToDo(0, 0);
+				}
+				else if(path.StartsWith("/manage/RebuildToDo"))
+				{
+					new Thread(new ThreadStart(IxteTixService.BuildToDo)).Start();
+					page = "<FONT FACE=\"Verdana\" SIZE=\"2\">The ToDo List is being rebuilt.</FONT>";
+				}
+				else if(path.StartsWith("/RefreshGuideCast"))
+				{
+					LoadCastThread();
+					page = "<FONT FACE=\"Verdana\" SIZE=\"2\">The cast lists of the Channel Guide are being reloaded.</FONT>";
+				}
+				else if(path.StartsWith("/manage/GuideServer"))
+					page = DoServeGuide(query);
+				else if(path.StartsWith("/manage/DoShowSearch"))
+					page = DoServeShowSearch();
+				else if(path.StartsWith("/manage/ShowSearch"))
+					popup = DoShowSearch(query);
+				else if(path.StartsWith("/manage/SlotRequest"))
+					popup = DoScheduleRecord(query);
+				else if(path.StartsWith("/manage/DoSlotRecord"))
+					popup = DoSlotRecord(query);
+				else if(path.StartsWith("/manage/ManageReplayShow"))
+					popup = ManageReplayShow(query, localIP);
+				else if(path.StartsWith("/manage/RddnsLookup"))
+					page = RDDNSLookup(query, localIP, true);
+				else if(path.StartsWith("/manage/Login"))
+				{
+					string cookie = DoLogin(query, out popup);
+					if(cookie != null)
+						header += "Set-Cookie: IxteTix=" + cookie + "; path=/\r\n";
+				}
+
+				if(page != null)
+					popup = IxteTixService.ixtetixHeader.Replace("<!--STATUS-->", IxteTixService.ixtetixStatus) + page;
+				return Encoding.Default.GetBytes(header + "Content-Type: text/html\r\n\r\n" + popup);
+			}
+			catch(Exception e)
+			{
+				IxteTixService.DebugLogger.Log("GuideServer: " + e);
+			}
+			return Encoding.Default.GetBytes("HTTP/1.1 500 ERROR\r\n\r\n");
+		}
+
+		/// <summary>
+		/// The login page RemoteControl sends a browser without a cookie to (registry DoLogin). The
+		/// user and password of the configuration (LoginUser, LoginPassword) earn the cookie, which
+		/// is returned; otherwise null, and the page asks again.
+		/// </summary>
+		private string DoLogin(string requestValues, out string html)
+		{
+			RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
+			System.Collections.Specialized.NameValueCollection values = HttpUtility.ParseQueryString(requestValues == null ? "" : requestValues);
+			string user = values["user"];
+			string password = values["password"];
+			if(user != null && user == (string)rkApp.GetValue("LoginUser") && password == (string)rkApp.GetValue("LoginPassword"))
+			{
+				html = "<HTML><META HTTP-EQUIV=Refresh CONTENT=\"0; URL=/remote/ShowRemote\"><FONT FACE=\"Verdana\" SIZE=\"2\">Logged in.</FONT></HTML>";
+				return HttpUtility.UrlEncode(user);
+			}
+			html = "<HTML><title>IxteTix - Login</title><BODY><FORM METHOD=\"GET\" ACTION=\"/manage/Login\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + (user == null ? "" : "Login failed.<BR>") +
+				"User: <INPUT TYPE=\"TEXT\" NAME=\"user\"> Password: <INPUT TYPE=\"PASSWORD\" NAME=\"password\"> <INPUT TYPE=\"SUBMIT\" VALUE=\"Login\"></FONT></FORM></BODY></HTML>";
+			return null;
+		}
+
+		/// <summary>
+		/// The ISN lookup: RDDNS gives the unit's address, and a connection to it tells whether the
+		/// unit can be reached. Its IP and port are shown only to a local browser. fullPage adds the
+		/// ISN form (the /manage/RddnsLookup page); without Submit there is only the form.
+		/// </summary>
+		private string RDDNSLookup(string requestValues, bool localIP, bool fullPage)
+		{
+			string isn = "";
+			string submit = "";
+			StringBuilder result = new StringBuilder();
+			if(requestValues != null)
+			{
+				foreach(string pair in requestValues.Split('&'))
+				{
+					string[] pairs = pair.Split('=');
+					if(pairs[0] == "isn")
+						isn = HttpUtility.UrlDecode(pairs[1]);
+					else if(pairs[0] == "Submit")
+						submit = pairs[1];
+				}
+			}
+			if(fullPage)
+			{
+				result.Append("<title>IxteTix - ISN Lookup</title></DIV><SCRIPT language=JavaScript>contentTop();</SCRIPT>");
+				result.Append("<FORM METHOD=\"GET\" ACTION=\"/manage/RddnsLookup\"><FONT FACE=\"Verdana\" SIZE=\"2\"><B>ISN: </B></FONT><INPUT TYPE=\"TEXT\" NAME=\"isn\" VALUE=\"" + HttpUtility.HtmlEncode(isn) + "\"> <INPUT TYPE=\"SUBMIT\" NAME=\"Submit\" VALUE=\"Submit\"></FORM>");
+			}
+			if(submit != "Submit")
+				return result.ToString();
+
+			string lookup = Poopli_CLI.Poopli_CLI.RDDNSLookup2(isn, false, "");
+			int ipAt = lookup == null ? -1 : lookup.IndexOf(" IP: ");
+			if(ipAt < 0)
+			{
+				result.Append("<FONT FACE=\"Verdana\" SIZE=\"2\">" + (lookup == null ? "RDDNS Server down or not answering" : lookup) + "</FONT><BR>");
+				return result.ToString();
+			}
+			int portAt = lookup.IndexOf(" Port: ");
+			bool reachable = false;
+			try
+			{
+				using(TcpClient client = new TcpClient())
+				{
+					reachable = client.ConnectAsync(lookup.Substring(ipAt + 5, portAt - ipAt - 5), int.Parse(lookup.Substring(portAt + 7))).Wait(5000) && client.Connected;
+				}
+			}
+			catch(Exception)
+			{
+			}
+			result.Append("<FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(localIP ? lookup : "ISN: " + isn) + "<BR>" + (reachable ? "Remote Replay Reachable" : "Remote Replay Unreachable") + "</FONT><BR>");
+			return result.ToString();
 		}
 
 		// This is just like ServiceFunctions.IntToByte, but I didn't want to require the fully assembly to run.
@@ -362,8 +524,8 @@ namespace IxteTix
 						int shTime = (irdr.GetInt32(1)) - (irdr.GetInt32(11) * 60);
 
 
-						DateTime shTime2 = MakeTime(shTime);
-						DateTime showTime = MakeTime(shTime).ToLocalTime();
+						DateTime shTime2 = IxteTixService.MakeTime(shTime);
+						DateTime showTime = IxteTixService.MakeTime(shTime).ToLocalTime();
 
 						// A day row is written on the first row overall and whenever the local
 						// day-of-month changes. curday is not reset per recorder, so a new column

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
@@ -35,7 +36,44 @@ namespace IxteTix
 		public static string ixtetixStatus = "IDLE";
 		public static string ixtetixVersion = typeof(IxteTixService).Assembly.GetName().Version.ToString();
 		public static string poopliVersion = typeof(Poopli_DLL.PoopliHelper).Assembly.GetName().Version.ToString();
-		public static string ixtetixHeader = "<html><head><title>IxteTix</title></head><body>\r\n<div id=\"status\">IxteTix " + ixtetixVersion + ": <!--STATUS--></div>\r\n";
+		// The site header: menu and status in a DIV that each page fills further and closes. Pages that
+		// then call contentTop() keep it fixed at the top, above their content. Also the scripts the
+		// guide pages call.
+		public static string ixtetixHeader = @"<html><head><title>IxteTix</title>
+<style type=""text/css"">
+#top {top: 0; left: 0; width: 100%; background-color: #29414A; color: white; font-family: Verdana; font-size: 9pt}
+#top a {color: white}
+.download {background-color: #66FF33}
+</style>
+<script type=""text/javascript"">
+function headerHeight() { var top = document.getElementById('top'); return top.style.position == 'fixed' ? top.offsetHeight : 0; }
+function contentTop() {
+  var top = document.getElementById('top');
+  document.write('<div style=""height: ' + top.offsetHeight + 'px""></div>');
+  top.style.position = 'fixed';
+}
+// The guide names each row by the leading digits of its channel number and by its callsign.
+function mozScroll(channel) {
+  var anchors = document.getElementsByName(String(channel).toLowerCase());
+  if (anchors.length > 0) window.scrollTo(0, anchors[0].getBoundingClientRect().top + window.pageYOffset - headerHeight());
+}
+function setOnMouseOver(title) { window.status = title; }
+// A recorded show's download button: marks the row and turns its label before the form is sent.
+function dlShow(id) {
+  var button = document.getElementById('B' + id);
+  var queue = button.value == 'd/l later';
+  document.getElementById(id).className = queue ? 'download' : '';
+  button.value = queue ? ""don't d/l"" : 'd/l later';
+}
+function delShow(id, name, confirmDelete) {
+  if (confirmDelete == 'true' && !window.confirm('Delete ' + name + '?')) return false;
+  document.getElementById(id).style.textDecoration = 'line-through';
+  return true;
+}
+</script></head><body>
+<div id=""top""><div id=""status"">IxteTix " + ixtetixVersion + @": <!--STATUS--></div>
+<a href=""/manage/index"">Configuration</a> | <a href=""/manage/GuideServer"">Channel Guide</a> | <a href=""/manage/ToDoList"">ToDo List</a> | <a href=""/manage/ReplayGuide"">Replay Guide</a> | <a href=""/manage/DoShowSearch"">Show Search</a> | <a href=""/manage/RddnsLookup"">ISN Lookup</a><br>
+";
 		public static string remoteHtml = "";
 		public static long lastRDDNSstatus;
 		public static string currentRDDNSStatus = "";
@@ -268,6 +306,101 @@ namespace IxteTix
 		public static string sqlUnEscape(string text)
 		{
 			return text == null ? null : text.Replace("~", "'");
+		}
+
+		// The production crew by program id, "Given Surname, Given Surname": actors, guest stars,
+		// executive producers and directors (the guide plugins CGProvider and GuideServer).
+		public static void LoadCast(out SortedList actorsList, out SortedList guestsList, out SortedList producersList, out SortedList directorsList)
+		{
+			IxteTixService.IxteTixLogger.Log("Loading Production Crew data.");
+				
+			SQLiteConnection myCon2 = IxteTixService.OpenDatabase();
+			SQLiteCommand cmd2 = myCon2.CreateCommand();
+			IDbTransaction myTran2 = myCon2.BeginTransaction();
+
+			actorsList = new SortedList();
+			guestsList = new SortedList();
+			directorsList = new SortedList();
+			producersList = new SortedList();
+			try {
+
+
+				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Actor' ORDER BY id");
+				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Actor' ORDER BY id";
+				IDataReader myReader2 = cmd2.ExecuteReader();
+
+				while (myReader2.Read())
+				{
+					if (actorsList.ContainsKey(myReader2.GetString(0)))
+					{
+						actorsList[myReader2.GetString(0)] = actorsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
+					}
+					else
+					{
+						actorsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
+					}
+				}
+				myReader2.Close();
+
+				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Guest Star' ORDER BY id");
+				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Guest Star' ORDER BY id";
+				myReader2 = cmd2.ExecuteReader();
+
+				while (myReader2.Read())
+				{
+					if (guestsList.ContainsKey(myReader2.GetString(0)))
+					{
+						guestsList[myReader2.GetString(0)] = guestsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
+					}
+					else
+					{
+						guestsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
+					}
+				}
+				myReader2.Close();
+
+				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Executive Producer' ORDER BY id");
+				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Executive Producer' ORDER BY id";
+				myReader2 = cmd2.ExecuteReader();
+
+				while (myReader2.Read())
+				{
+					if (producersList.ContainsKey(myReader2.GetString(0)))
+					{
+						producersList[myReader2.GetString(0)] = producersList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
+					}
+					else
+					{
+						producersList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
+					}
+				}
+				myReader2.Close();
+
+				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Director' ORDER BY id");
+				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Director' ORDER BY id";
+				myReader2 = cmd2.ExecuteReader();
+
+				while (myReader2.Read())
+				{
+					if (directorsList.ContainsKey(myReader2.GetString(0)))
+					{
+						directorsList[myReader2.GetString(0)] = directorsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
+					}
+					else
+					{
+						directorsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
+					}
+				}
+				myReader2.Close();
+				myTran2.Commit();
+				myCon2.Close();
+				myCon2 = null;
+			}
+			catch (Exception ex) {
+				myTran2.Commit();
+				myCon2.Close();
+				myCon2 = null;
+			}
 		}
 
 		public static string sqlEscapeToDo(string text)
