@@ -173,8 +173,8 @@ namespace IxteTix
 
 						string filename = "";
 
-						// This filename must match the third field written to download.tmp, or the
-						// show will not be recognised as marked for download.
+						// The third field written to download.tmp is this filename, with a _n suffix
+						// when a file of that name was already there.
 						if(tmpEpisodeName.Length > 0)
 						{
 							filename = FixupFilename(tmpProgram + " - " + tmpEpisodeName);
@@ -199,7 +199,7 @@ namespace IxteTix
 
 						streamingTip =	streamingTip +
 							"<i>" + description + " (" + EncodeHtmlText(reader.GetString(5)) + "m, " +
-							EncodeHtmlText(reader.GetString(6).ToLower()) + " Quality, " + dateString + ")";
+							EncodeHtmlText(reader.GetString(6).ToLower()) + " Quality, " + dateString + ")</i>";
 
 						// The visible link text is the episode name, falling back to the program
 						// name when there is no episode.
@@ -210,11 +210,6 @@ namespace IxteTix
 						else
 						{
 							showNameTip = sqlUnEscape(reader.GetString(1));
-						}
-
-						if(reader.IsDBNull(4))
-						{
-							streamingTip = streamingTip + @"</i>";
 						}
 
 						string dl = "";
@@ -232,7 +227,7 @@ namespace IxteTix
 						else
 						{
 							// A show counts as marked only when recorder IP, show id and filename
-							// all match one download.tmp line; the first match sets the row's
+							// (bar its suffix) match one download.tmp line; the first match sets the row's
 							// download class and the "don't d/l" label.
 							for(int dlShowIndex = 0; dlShowIndex < dlShow.Count; dlShowIndex++)
 							{
@@ -240,7 +235,7 @@ namespace IxteTix
 
 								if (((string)dlShowRow[0] == tmpReplayIP)
 									&& ((string)dlShowRow[1] == reader.GetString(3))
-									&& ((string)dlShowRow[2] == filename))
+									&& ((string)dlShowRow[2]).StartsWith(filename))
 								{
 									dl = " CLASS=\"download\"";
 									dltext = @"don't d/l";
@@ -262,21 +257,22 @@ namespace IxteTix
 						htmlString.AppendFormat("\n<TR>\n<TD BGCOLOR=\"" + rowBGcolour + @"""><DIV ID=""D" + k + @"" + j + @""""
 	+ dl + @"><FONT FACE=""Verdana"" SIZE=""2"" COLOR=""" + fontColour + @""">{0}" +
 	@"</FONT><BR><A " +
-@"onmouseover=""popup('" + EncodeHtmlText(streamingTip.Replace("'", "").Replace("\"", "").Replace("\\", "\\\\")) + @"','lavender')""" +
+@"onmouseover=""popup('{4}','lavender')""" +
 " onmouseout=\"kill()\" " +
 @"HREF=""javascript:popUp('/manage/ManageReplayShow?showID=" + EncodeHtmlText(EncodeJsText(reader.GetString(3))) +
-	@"&replay=" + EncodeHtmlText(EncodeJsText(((ReplayType)IxteTixService.replays.GetByIndex(j)).name)) + @"&replayIP=" +
-	EncodeHtmlText(EncodeJsText(((ReplayType)IxteTixService.replays.GetByIndex(j)).ip)) + @"')""><FONT FACE=""Verdana"" SIZE=""2"" "+
+	@"&replay={5}&replayIP={6}')""><FONT FACE=""Verdana"" SIZE=""2"" "+
 "COLOR=\"" + fontColour + "\">{1}</FONT></A></DIV></TD>\n" +
 "<TD BGCOLOR=\"" + rowBGcolour + "\" " +
 	"ALIGN='LEFT'><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + fontColour + "\">{2}" +
 	@"</FONT><BR><FONT FACE=""Verdana"" SIZE=""2"" COLOR=""" + fontColour +
-	@""">{3}m</FONT></TD>" + formInfo + "1\">\n" +
+	@""">{3}m</FONT></TD>{7}1"">" + "\n" +
 	@"<TD BGCOLOR=""" + rowBGcolour + @""" STYLE=""text-align:center""><FONT FACE=""Verdana"" SIZE=""2"" COLOR=""" + fontColour + @"""><INPUT TYPE=""SUBMIT"" NAME=""Download"" VALUE="""
 	+ dltext + @""""
 	+ dldisabled + @"id=""BD" + k + @"" + j + @""" onFocus=""this.blur()"" onclick=""dlShow('D" + k + @"" + j + @"')"" style=""align: left; width: 48px; background-color: #66FF33;font-size: 7pt;font-family: verdana; "">" +
-	@"<BR></FORM>" + formInfo + @"2""><FONT FACE=""Verdana"" SIZE=""2"" COLOR=""" + fontColour + @"""><INPUT TYPE=""SUBMIT"" NAME=""Delete"" VALUE=""Delete"" onFocus=""this.blur()"" onclick=""return delShow('D" + k + @"" + j + @"','" + EncodeHtmlText(EncodeJsText(reader.GetString(0))) + @"','" + EncodeHtmlText(EncodeJsText(confirmDel)) + @"')"" style=""width: 48px; background-color: #FF0000;font-size: 7pt;font-family: verdana;""></TD></FORM>" + "\n</TR>"
-	, EncodeHtmlText(sqlUnEscape(reader.GetString(0))), EncodeHtmlText(showNameTip), EncodeHtmlText(reader.GetString(4)), EncodeHtmlText(reader.GetString(5)));
+	@"<BR></FORM>{7}2""><FONT FACE=""Verdana"" SIZE=""2"" COLOR=""" + fontColour + @"""><INPUT TYPE=""SUBMIT"" NAME=""Delete"" VALUE=""Delete"" onFocus=""this.blur()"" onclick=""return delShow('D" + k + @"" + j + @"','{8}','{9}')"" style=""width: 48px; background-color: #FF0000;font-size: 7pt;font-family: verdana;""></TD></FORM>" + "\n</TR>"
+	, EncodeHtmlText(sqlUnEscape(reader.GetString(0))), EncodeHtmlText(showNameTip), EncodeHtmlText(reader.GetString(4)), EncodeHtmlText(reader.GetString(5)),
+	EncodeHtmlText(streamingTip.Replace("'", "").Replace("\"", "").Replace("\\", "\\\\")), EncodeHtmlText(EncodeJsText(((ReplayType)IxteTixService.replays.GetByIndex(j)).name)),
+	EncodeHtmlText(EncodeJsText(((ReplayType)IxteTixService.replays.GetByIndex(j)).ip)), formInfo, EncodeHtmlText(EncodeJsText(reader.GetString(0))), EncodeHtmlText(EncodeJsText(confirmDel)));
 
 						//Just to give a different back ground colour to different shows.
 						if(rowBGcolour.Equals("#9999FF"))

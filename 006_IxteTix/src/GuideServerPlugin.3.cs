@@ -124,7 +124,6 @@ namespace IxteTix {
                 " AND a.showid='" + showID.Replace("'", "''") + "'";
                 IxteTixService.SQLLogger.Log(cmd.CommandText);
                 IDataReader reader = cmd.ExecuteReader();
-                reader = cmd.ExecuteReader();
                 while (reader.Read()) {
                     program = sqlUnEscape(reader.GetString(0));
                     subtitle = reader.IsDBNull(1) ? sqlUnEscape(reader.GetString(0)) : sqlUnEscape(reader.GetString(1));
@@ -307,7 +306,7 @@ namespace IxteTix {
                     string xmlPath = downloadPath + replayShowPath + ".xml";
                     durationSeconds = Convert.ToInt32(duration.Remove(duration.Length - 1, 1)) * 60;
                     if (File.Exists(xmlPath)) {
-                        for (int i = 0; ; i++) {
+                        for (int i = 1; ; i++) {
                             if (!File.Exists(xmlPath.Remove(xmlPath.Length - 4, 4) + "_" + i + ".xml")) {
                                 replayShowPath = replayShowPath + "_" + i;
                                 xmlPath = xmlPath.Remove(xmlPath.Length - 4, 4) + "_" + i + ".xml";
@@ -399,7 +398,6 @@ namespace IxteTix {
                 }
                 if (action == "-1") {
                     string tempPath = IxteTixService.aPath + "\\download.tmp";
-                    downloadPath += replayShowPath + ".xml";
                     if (File.Exists(tempPath) == true) {
                         if (File.Exists(tempPath + ".bak") == true) {
                             File.Delete(tempPath + ".bak");
@@ -407,17 +405,22 @@ namespace IxteTix {
                         File.Copy(tempPath, tempPath + ".bak");
                         File.Delete(tempPath);
                         string line = "";
-                        string searchString = replayIP + "," + showID + "," + replayShowPath;
+                        // The queued name may carry the _n suffix that action 1 gave it.
+                        string searchString = replayIP + "," + showID + ",";
                         StreamWriter writeFile = new StreamWriter(File.Create(tempPath), Encoding.Default);
                         StreamReader readFile = new StreamReader(tempPath + ".bak", Encoding.Default);
                         while ((line = readFile.ReadLine()) != null) {
-                            if (line != searchString) {
+                            if (!line.StartsWith(searchString)) {
                                 writeFile.WriteLine(line);
+                            }
+                            else {
+                                replayShowPath = line.Substring(searchString.Length);
                             }
                         }
                         writeFile.Flush();
                         writeFile.Close();
                         readFile.Close();
+                        downloadPath += replayShowPath + ".xml";
                         if (File.Exists(downloadPath) == true) {
                             File.Delete(downloadPath);
                         }

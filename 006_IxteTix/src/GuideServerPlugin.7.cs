@@ -247,7 +247,7 @@ namespace IxteTix
 							submit = sS[1];
 							break;
 						case 23:
-							title = HttpUtility.UrlDecode(DecodeHex(sS[1]));
+							title = DecodeHex(sS[1]);
 							ptitle = title;
 							// Titles longer than 40 characters are cut to 37 plus "..." so the
 							// program request stays at 40 characters or fewer. The full title is
@@ -404,6 +404,10 @@ namespace IxteTix
 							while (current != webResp.ContentLength)
 							{
 								read = receiveStream.Read(tempbytes, 0, (int)webResp.ContentLength);
+								if (read <= 0)
+								{
+									break;
+								}
 								current += read;
 								data = GrowArray(data, read);
 								Array.Copy(tempbytes, 0, data, data.Length-read, read);
@@ -476,7 +480,7 @@ namespace IxteTix
 							// The whole raw 224-character record is the radio value, so
 							// DoSlotRecord gets the slot back unchanged.
 							form += "<input type=\"radio\" value=\"" + temp + "\" name=\"slotdata\">";
-							form += "<FONT FACE=\"Verdana\" SIZE=\"1\">" + string.Format("{0:yyyy-MM-dd HH:mm}", dt) + " (" + dur + "m) " + HttpUtility.HtmlEncode(HttpUtility.UrlDecode(title)) + " " +  HttpUtility.HtmlEncode(modelnum) + "</FONT><BR>";
+							form += "<FONT FACE=\"Verdana\" SIZE=\"1\">" + string.Format("{0:yyyy-MM-dd HH:mm}", dt) + " (" + dur + "m) " + HttpUtility.HtmlEncode(title) + " " +  HttpUtility.HtmlEncode(modelnum) + "</FONT><BR>";
 						}
 					
 						form += "<INPUT TYPE=\"SUBMIT\" VALUE=\"SCHEDULE\" NAME=\"SCHEDULE\"></FORM></HTML>";
@@ -581,6 +585,11 @@ namespace IxteTix
 					// A single-show change is always sent with all seven days set (127).
 					daysofweek = 127;
 				}
+				else
+				{
+					// As for Schedule: the ticked day checkboxes.
+					daysofweek = SUN + MON + TUE + WED + THU + FRI + SAT;
+				}
 	
 				if (((ReplayType)IxteTixService.replays[replayid]).rtvtype >= 5000)
 				{
@@ -608,6 +617,10 @@ namespace IxteTix
 							while (current != webResp.ContentLength)
 							{
 								read = receiveStream.Read(tempbytes, 0, (int)webResp.ContentLength);
+								if (read <= 0)
+								{
+									break;
+								}
 								current += read;
 								data = GrowArray(data, read);
 								Array.Copy(tempbytes, 0, data, data.Length-read, read);
@@ -653,28 +666,28 @@ namespace IxteTix
 				html.Append("\t<B>"+HttpUtility.HtmlEncode(title)+"</B><BR>\n");
 				if (moreInfo.Length < 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(subtitle)) +" "+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(description))+"</FONT>");
+					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(subtitle) +" "+HttpUtility.HtmlEncode(description)+"</FONT>");
 				}
 				else
 				{
-					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(moreInfo))+"</FONT>");
+					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(moreInfo)+"</FONT>");
 				}
 
-				if (HttpUtility.UrlDecode(actors).Length > 1)
+				if (actors.Length > 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\"><B>Actor(s): </B>"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(actors))+"</FONT><BR>\n");
+					html.Append("\t<FONT SIZE=\"2\"><B>Actor(s): </B>"+HttpUtility.HtmlEncode(actors)+"</FONT><BR>\n");
 				}
-				if (HttpUtility.UrlDecode(guests).Length > 1)
+				if (guests.Length > 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\"><B>Guest(s): </B>"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(guests))+"</FONT><BR>\n");
+					html.Append("\t<FONT SIZE=\"2\"><B>Guest(s): </B>"+HttpUtility.HtmlEncode(guests)+"</FONT><BR>\n");
 				}
-				if (HttpUtility.UrlDecode(producers).Length > 1)
+				if (producers.Length > 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\"><B>Producer(s): </B>"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(producers))+"</FONT><BR>\n");
+					html.Append("\t<FONT SIZE=\"2\"><B>Producer(s): </B>"+HttpUtility.HtmlEncode(producers)+"</FONT><BR>\n");
 				}
-				if (HttpUtility.UrlDecode(directors).Length > 1)
+				if (directors.Length > 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\"><B>Director(s): </B>"+HttpUtility.HtmlEncode(HttpUtility.UrlDecode(directors))+"</FONT>");
+					html.Append("\t<FONT SIZE=\"2\"><B>Director(s): </B>"+HttpUtility.HtmlEncode(directors)+"</FONT>");
 				}
 				html.Append("\t<BR>\n<FONT SIZE=\"2\"><B>Start Time: </B>" + IxteTixService.MakeTime(ShowTime).ToLocalTime() + "</FONT><BR>\n");
 				html.Append("\t<FONT SIZE=\"2\"><B>Duration: </B>"+duration+"m</FONT><BR>\n");

@@ -435,7 +435,7 @@ HttpUtility.UrlDecode(tmp[1]);
 
                                             if (recordColor == "yes")
                                             {
-                                                fonts[(currentSlot + offset)] = System.Convert.ToString(currentChannel);
+                                                fonts[(currentSlot + offset)] += currentChannel + ", ";
                                             }
 
                                         }
