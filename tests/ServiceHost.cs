@@ -25,7 +25,12 @@ namespace IxteTix.Tests
 		public readonly string Registry = Path.Combine(Path.GetTempPath(), "ixtetix-reg-" + Guid.NewGuid().ToString("N"));
 		private Process process;
 
-		public ServiceHost(params string[] settings)
+		public ServiceHost(params string[] settings) : this(settings, null)
+		{
+		}
+
+		// With sql: the service starts on a database made from ixtetix.sql and then filled by sql.
+		public ServiceHost(string[] settings, string sql)
 		{
 			Dictionary<string, string> values = new Dictionary<string, string>();
 			values["wirnsip"] = "127.0.0.1";
@@ -47,6 +52,15 @@ namespace IxteTix.Tests
 				w.WriteLine("</values>");
 			}
 			File.Delete(Path.Combine(Out, "ixtetix.db"));
+			if (sql != null)
+			{
+				IxteTixService.aPath = Out;
+				Finisar.SQLite.SQLiteConnection db = IxteTixService.OpenDatabase();
+				Finisar.SQLite.SQLiteCommand command = db.CreateCommand();
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
+				db.Close();
+			}
 			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Registry, "lock") + " IxteTix.exe");
 			start.WorkingDirectory = Out;
 			start.UseShellExecute = false;

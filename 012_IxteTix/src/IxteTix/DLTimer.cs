@@ -29,9 +29,6 @@ namespace IxteTix
             string TimeFormatted = string.Format("{0:t}", tt);
             IxteTixService.IxteTixLogger.Log("Configured to download shows at: " + TimeFormatted);
 
-            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-            t.Interval = 10000;
-            t.Start();
             IxteTixService.UnixTime(tt);
             // Polling every 5 seconds ensures the configured minute is seen.
             while (tt1 != string.Format("{0:HH:mm}", DateTime.Now))
