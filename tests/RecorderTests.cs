@@ -13,41 +13,6 @@ using Xunit;
 
 namespace IxteTix.Tests
 {
-	/// <summary>
-	/// A stand-in of out/StandIns.exe with a role, its address and arguments; its output is kept.
-	/// </summary>
-	public class StandIn : IDisposable
-	{
-		private Process process;
-		private StringBuilder output = new StringBuilder();
-
-		public StandIn(params string[] args)
-		{
-			ProcessStartInfo start = new ProcessStartInfo("mono", "StandIns.exe \"" + string.Join("\" \"", args) + "\"");
-			start.WorkingDirectory = ServiceHost.Out;
-			start.UseShellExecute = false;
-			start.RedirectStandardOutput = true;
-			process = Process.Start(start);
-			process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-			process.BeginOutputReadLine();
-			Wait("listening");
-		}
-
-		public string Output { get { lock (output) return output.ToString(); } }
-
-		public bool Wait(string text)
-		{
-			for (int i = 0; i < 200 && !Output.Contains(text); i++) Thread.Sleep(100);
-			return Output.Contains(text);
-		}
-
-		public void Dispose()
-		{
-			process.Kill();
-			process.WaitForExit();
-		}
-	}
-
 	[Collection("service")]
 	public class RecorderTests : IDisposable
 	{
@@ -121,6 +86,7 @@ namespace IxteTix.Tests
 
 			Assert.Equal(4, IxteTixService.replays.Count);
 			Assert.Equal(2, ((ReplayType)IxteTixService.replays["Den"]).guideEntries.Count);
+			IxteTixService.IxteTixLogger.Close();
 			Assert.Contains("There was an error refreshing the recording guide.", File.ReadAllText(Path.Combine(dir, "ixtetix.log")));
 			string rows = Query("SELECT serialnumber,program,episode,duration,quality,showid,channelID,tuning,tmsID,callSign FROM replayguide ORDER BY showid");
 			Assert.Equal("RTV5504AB12345678|Nature Hour|Wolves of Yellowstone|60|HIGH|1183000000|10|7|55501|KQED\n"
@@ -138,13 +104,14 @@ namespace IxteTix.Tests
 			AddRecorders();
 			IxteTixService.GetGuideInfo(false);
 			IWebProxy proxy = WebRequest.DefaultWebProxy;
-			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.50:80/");
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3130/");
 			try
 			{
-				using (StandIn poopli = new StandIn("poopli", "127.0.0.50", dir + "/poopli"))
+				using (StandIn poopli = new StandIn("poopli", "*:3130", dir + "/poopli"))
 				{
 					Directory.CreateDirectory(dir + "/poopli");
-					Assert.Equal(1, Poopli.UploadToPoopli("RTV5504AB12345678", "Den"));
+					int sent = Poopli.UploadToPoopli("RTV5504AB12345678", "Den");
+					Assert.True(sent == 1, poopli.Output);
 					Assert.Contains("upload sn=RTV5504AB12345678: 2 channels, 3 shows\n", poopli.Output);
 				}
 			}
@@ -159,7 +126,8 @@ namespace IxteTix.Tests
 		public void QueuedShowDownloadsAtTheSetTimeThenSizesAndDelete()
 		{
 			File.WriteAllText(Path.Combine(dir, "download.tmp"), "127.0.0.2,1183000000,Wolves & Den\n");
-			new DLTimer().Start();
+			IxteTixService.myDownloadTimer = new DLTimer();
+			IxteTixService.myDownloadTimer.Start();
 			for (int i = 0; i < 300 && !File.Exists(Path.Combine(dir, "download.tmp.old")); i++) Thread.Sleep(100);
 
 			foreach (string ext in new string[] { ".mpg", ".evt", ".ndx" })
@@ -183,20 +151,22 @@ namespace IxteTix.Tests
 				group.Bind(new IPEndPoint(IPAddress.Any, 1900));
 				group.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.255.255.250"), IPAddress.Any));
 				group.ReceiveTimeout = 10000;
-				using (ServiceHost host = new ServiceHost("upnpServer", "true", "NetConnect", "true", "NetConnectTime", "127|" + at.ToString("HH:mm"), "netPowerDown", "false"))
+				using (ServiceHost host = new ServiceHost("upnpServer", "true", "NetConnect", "true", "NetConnectTime", "127|" + at.ToString("HH:mm")))
 				{
 					byte[] message = new byte[2048];
 					string text;
 					do text = Encoding.ASCII.GetString(message, 0, group.Receive(message));
 					while (!text.StartsWith("NOTIFY"));
 					Assert.Contains("LOCATION: http://127.0.0.1/Device_Descr.xml", text);
-					Assert.True(rtv45.Wait("cioc=181"));
+					for (int i = 0; i < 7 && !rtv45.Wait("cioc=201\n"); i++) ;
 				}
 			}
 			IxteTixService.aPath = ServiceHost.Out;
 			Assert.Equal("Bedroom 4.5|127.0.0.4|4080|7777-8888-9999|80|Bedroom\nDen 5504|127.0.0.2|5504|1111-2222-3333|80|Den\nLiving Room|127.0.0.3|4504|4444-5555-6666|80|Living\n",
 				Query("SELECT name,ipaddress,type,isn,port,ivsNickname FROM replays ORDER BY name"));
-			Assert.Matches("cioc=200\\s+.*cioc=164\\s+.*cioc=164\\s+.*cioc=182\\s+.*cioc=184\\s+.*cioc=183\\s+.*cioc=197\\s+.*cioc=187\\s+.*cioc=181\\s+.*cioc=164", rtv45.Output.Replace("\n", " "));
+			int next = 0;
+			foreach (string code in "200 164 164 182 184 183 197 187 181 164 201".Split(' '))
+				Assert.True((next = rtv45.Output.IndexOf("cioc=" + code + "\n", next) + 1) > 0, code);
 		}
 
 		[Fact]

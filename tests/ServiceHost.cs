@@ -24,16 +24,36 @@ namespace IxteTix.Tests
 		public static readonly string Out = AppDomain.CurrentDomain.BaseDirectory;
 		public readonly string Registry = Path.Combine(Path.GetTempPath(), "ixtetix-reg-" + Guid.NewGuid().ToString("N"));
 		private Process process;
+		private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
 
-		public ServiceHost(params string[] settings)
+		// What the service wrote to its console; waits up to ten seconds for the expected text.
+		public string Output(string expected)
+		{
+			for (int i = 0; i < 100 && !Output().Contains(expected); i++) Thread.Sleep(100);
+			return Output();
+		}
+
+		public string Output()
+		{
+			lock (output) return output.ToString();
+		}
+
+		public ServiceHost(params string[] settings) : this(settings, null)
+		{
+		}
+
+		// With sql: the service starts on a database made from ixtetix.sql and then filled by sql.
+		public ServiceHost(string[] settings, string sql)
 		{
 			Dictionary<string, string> values = new Dictionary<string, string>();
 			values["wirnsip"] = "127.0.0.1";
 			values["ntpip"] = "127.0.0.61";
 			values["dnsserver"] = "127.0.0.62";
+			Dictionary<string, string> environment = new Dictionary<string, string>();
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 			{
-				values[settings[i]] = settings[i + 1];
+				// "env:NAME" settings go to the service's environment (http_proxy, no_proxy).
+				(settings[i].StartsWith("env:") ? environment : values)[settings[i].Replace("env:", "")] = settings[i + 1];
 			}
 			string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration");
 			Directory.CreateDirectory(key);
@@ -47,12 +67,25 @@ namespace IxteTix.Tests
 				w.WriteLine("</values>");
 			}
 			File.Delete(Path.Combine(Out, "ixtetix.db"));
+			if (sql != null)
+			{
+				IxteTixService.aPath = Out;
+				Finisar.SQLite.SQLiteConnection db = IxteTixService.OpenDatabase();
+				Finisar.SQLite.SQLiteCommand command = db.CreateCommand();
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
+				db.Close();
+			}
 			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Registry, "lock") + " IxteTix.exe");
 			start.WorkingDirectory = Out;
 			start.UseShellExecute = false;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			start.RedirectStandardOutput = true;
+			foreach (KeyValuePair<string, string> v in environment) start.EnvironmentVariables[v.Key] = v.Value;
 			process = Process.Start(start);
+			process.OutputDataReceived += delegate (object sender, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
+			process.BeginOutputReadLine();
 			WaitForPort(8923);
 		}
 

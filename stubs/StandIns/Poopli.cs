@@ -1,6 +1,6 @@
 // Stand-in for poopli.com (reached through http_proxy, by Host www.poopli.com): takes the show list a service
 // posts to /e1525/servlet/commServer?sn=<serial> as multipart/form-data and keeps the file part as OUTDIR/<serial>.xml.
-// Usage: StandIns.exe poopli ADDRESS [OUTDIR]
+// Usage: StandIns.exe poopli *:3130 [OUTDIR], with the service's http_proxy=http://127.0.0.1:3130
 using System;
 using System.IO;
 using System.Net;
@@ -19,7 +19,8 @@ namespace StandIns
 		static void Run(string ip, string[] files)
 		{
 			string dir = files.Length > 0 ? files[0] : ".";
-			Http.Serve(ip, 80, context => Upload(context, dir));
+			string[] at = ip.Split(':');
+			Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, context => Upload(context, dir));
 		}
 
 		static byte[] Upload(HttpListenerContext context, string dir)
@@ -39,9 +40,9 @@ namespace StandIns
 			string xml = body.Substring(start, end - start);
 			bool closed = body.Substring(end + 4 + boundary.Length).StartsWith("--");
 			XmlDocument document = new XmlDocument();
-			document.LoadXml(xml);
+			document.Load(new MemoryStream(bytes.GetBytes(xml)));
 			string sn = request.QueryString["sn"];
-			File.WriteAllText(Path.Combine(dir, Path.GetFileName(sn) + ".xml"), xml, bytes);
+			File.WriteAllBytes(Path.Combine(dir, Path.GetFileName(sn) + ".xml"), bytes.GetBytes(xml));
 			Console.WriteLine("upload sn=" + sn + ": " + document.GetElementsByTagName("channel").Count + " channels, "
 				+ document.GetElementsByTagName("show").Count + " shows" + (closed ? "" : ", no closing delimiter"));
 			return bytes.GetBytes("OK");

@@ -27,6 +27,11 @@ namespace StandIns
 
 		static void Register()
 		{
+			NtpServer.Register();
+			DnsServer.Register();
+			DataDirect.Register();
+			Dish.Register();
+			DirecTVFeeds.Register();
 			Recorder.Register();
 			Poopli.Register();
 		}
