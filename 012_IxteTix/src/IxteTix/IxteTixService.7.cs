@@ -494,8 +494,9 @@ function delShow(id, name, confirmDelete) {
 			}
 		}
 
-		// Parses each recorder's guide into the replayguide table (in place of its rows) and <serial>.xml;
-		// with refresh, the guide is fetched again first. Each recorder is tried up to tries times.
+		// Parses each recorder's guide into the replayguide table (in place of its rows, when it has a
+		// guide) and <serial>.xml; with refresh, the guide is fetched again first. Each recorder is
+		// tried up to tries times.
 		public static void GetGuideInfo(bool refresh, int tries)
 		{
 			foreach (Replay.ReplayType replay in new ArrayList(replays.Values))
@@ -508,15 +509,18 @@ function delShow(id, name, confirmDelete) {
 						{
 							replay.LoadGuide();
 						}
-						SQLiteConnection conn = OpenDatabase();
-						SQLiteCommand command = conn.CreateCommand();
-						command.CommandText = "DELETE FROM replayguide WHERE serialnumber=@serial";
-						System.Data.IDbDataParameter serial = command.CreateParameter();
-						serial.ParameterName = "@serial";
-						serial.Value = replay.serial;
-						command.Parameters.Add(serial);
-						command.ExecuteNonQuery();
-						conn.Close();
+						if (File.Exists(replay.guideFile))
+						{
+							SQLiteConnection conn = OpenDatabase();
+							SQLiteCommand command = conn.CreateCommand();
+							command.CommandText = "DELETE FROM replayguide WHERE serialnumber=@serial";
+							System.Data.IDbDataParameter serial = command.CreateParameter();
+							serial.ParameterName = "@serial";
+							serial.Value = replay.serial;
+							command.Parameters.Add(serial);
+							command.ExecuteNonQuery();
+							conn.Close();
+						}
 						new Replay.ReplayGuide(replay.name, replay.serial).SaveGuideAsXML();
 						break;
 					}
