@@ -28,7 +28,7 @@ namespace IxteTix.Replay
 		/// when a window takes under a millisecond.
 		/// </summary>
 		private long byteWindow=0x010000;
-		private long byteWindowTime=0;
+		private long byteWindowTime=DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 		private long byteCount=0;
 		private static string prevStatus=IxteTixService.ixtetixStatus;
 
