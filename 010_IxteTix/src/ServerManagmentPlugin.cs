@@ -4,6 +4,8 @@ using System.Web;
 using Finisar.SQLite;
 using System.Threading;
 using System.Text;
+using System.IO;
+using Microsoft.Win32;
 
 namespace IxteTix
 {
@@ -28,7 +30,7 @@ namespace IxteTix
 
                 public string[] GetHTTPRequests()
                         {
-                           string[] hr = new string[9];
+                           string[] hr = new string[11];
                            hr[0] = "/manage/ConfigureIxtetix";
                            hr[1] = "/manage/ConfigureReplays";
                            hr[2] = "/manage/ConfigureDataDirect";
@@ -38,6 +40,8 @@ namespace IxteTix
                            hr[6] = "/manage/GuideServer";
                            hr[7] = "/manage/RestartIxtetixServer";
                            hr[8] = "/manage/RestartConfigServer";
+                           hr[9] = "/manage/ViewLogFile";
+                           hr[10] = "/manage/ConfigureUpdater";
                            return hr;
                         }
 
@@ -313,6 +317,45 @@ namespace IxteTix
                                         }
                         }
 
+                // The update settings the tray's updater and the service's UpdateTimer read (registry updates).
+                private string UpdateUpdaterConfiguration(string requestValues)
+                        {
+                                RegistryKey rk = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\updates");
+                                if(requestValues != null)
+                                        {
+                                                rk.SetValue("DoBackup", "false");
+                                                string[] vars = requestValues.Split('&');
+                                                foreach(string var in vars)
+                                                        {
+                                                                string[] val = var.Split('=');
+                                                                switch(val[0])
+                                                                        {
+                                                                                case "TimeToCheck":
+                                                                                case "CheckInterval":
+                                                                                        rk.SetValue(val[0], HttpUtility.UrlDecode(val[1]));
+                                                                                        break;
+                                                                                case "DoBackup":
+                                                                                        rk.SetValue("DoBackup", "true");
+                                                                                        break;
+                                                                        }
+                                                        }
+                                                rk.Close();
+                                                return "<FONT FACE=\"Verdana\" SIZE=\"2\">Configuration updated.</FONT><BR><FONT FACE=\"Verdana\" SIZE=\"1\">NOTE: A server restart is required</FONT>";
+                                        }
+                                string resp = "<FORM METHOD=\"GET\"><TABLE><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Check for updates at (HH:mm):</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"TimeToCheck\" VALUE=\"" + HttpUtility.HtmlEncode((string)rk.GetValue("TimeToCheck", "02:00")) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Days between checks:</FONT></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"CheckInterval\" VALUE=\"" + HttpUtility.HtmlEncode((string)rk.GetValue("CheckInterval", "0")) + "\"></TD></TR><TR><TD><FONT FACE=\"Verdana\" SIZE=\"2\">Back up before updating:</FONT></TD><TD><INPUT TYPE=\"CHECKBOX\" NAME=\"DoBackup\"" + ((string)rk.GetValue("DoBackup", "true") == "true" ? " CHECKED" : "") + " VALUE=\"TRUE\"></TD></TR><TR><TD COLSPAN=\"2\" ALIGN=\"RIGHT\"><INPUT TYPE=\"SUBMIT\" NAME=\"UPDATE\" VALUE=\"UPDATE\"></TD></TR></TABLE></FORM>";
+                                rk.Close();
+                                return resp;
+                        }
+
+                // The service's log file, which the logger keeps open for writing.
+                private string ViewLogFile()
+                        {
+                                StreamReader log = new StreamReader(new FileStream(IxteTixService.aPath + "\\ixtetix.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.Default);
+                                string text = log.ReadToEnd();
+                                log.Close();
+                                return "<PRE>" + HttpUtility.HtmlEncode(text) + "</PRE>";
+                        }
+
                 private string DoIndex()
                         {
                                 return "";
@@ -356,6 +399,10 @@ namespace IxteTix
                                                                         resp += UpdateGuide();
                                                                         break;
                                                                 case "/manage/index": resp += DoIndex(); break;
+                                                                case "/manage/ViewLogFile": resp += ViewLogFile(); break;
+                                                                case "/manage/ConfigureUpdater":
+                                                                        resp += UpdateUpdaterConfiguration(vars.Length > 1 ? vars[1] : null);
+                                                                        break;
                                                         }
                                                 string date = string.Format("{0:r}", DateTime.Now);
                                                 return Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nServer: Apache/1.3.19 (Unix) mod_perl/1.26\r\nCache-control: no-cache\r\nCache-control: no-store\r\nPragma: no-cache\r\nExpires: 0\r\nLast-Modified: " + date + "\r\nConnection: close\r\n\r\n" + resp);

@@ -257,6 +257,9 @@ namespace ServiceController
 
 		private static void CheckIsRunning()
 		{
+			// Mono keeps a key as loaded while this process holds it open: reopen it to see the service's writes
+			regKey.Close();
+			regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
 			string running = Conversions.ToString(regKey.GetValue("running", "0"));
 			if (running != LastisRunning) {
 				LastisRunning = running;
@@ -773,14 +776,14 @@ namespace ServiceController
 						//And DO the root folder
 						DirectoryInfo root = new DirectoryInfo(tempPath);
 						FileInfo[] rootfiles = root.GetFiles("*.*");
-						//fixes the IxteTixMon Problem
+						//fixes the IxteTixMon Problem: the running IxteTixMon.exe can be renamed but not replaced, so it steps aside as IxteTixMon.ex~
 						foreach (FileInfo rootfile in rootfiles) {
 							string fullpath;
 							if (string.Compare(rootfile.Name, "IxteTixMon.exe", false) == 0) {
-								fullpath = aPath + "\\IxteTixMon.ex~";
-							} else {
-								fullpath = aPath + "\\" + rootfile.Name;
+								File.Delete(aPath + "\\IxteTixMon.ex~");
+								File.Move(aPath + "\\IxteTixMon.exe", aPath + "\\IxteTixMon.ex~");
 							}
+							fullpath = aPath + "\\" + rootfile.Name;
 
 							try {
 								if (File.Exists(fullpath))

@@ -29,6 +29,8 @@ namespace IxteTix
             cal = cal.AddDays(cInterval);
             cal = cal.AddHours(hString);
             DateTime timerTime = cal.AddMinutes(mString);
+            // A target already past (the time of day has gone by) moves on a day, so the timeout is never negative.
+            if (timerTime < DateTime.Now) timerTime = timerTime.AddDays(1);
 
             string sches = string.Format("{0:HH:mm}", timerTime);
             string schesTime = string.Format("{0:t}", timerTime);
@@ -40,8 +42,6 @@ namespace IxteTix
             {
                 timerStarted = true;
                 IxteTixService.IxteTixLogger.Log("Configured to check for updates at: " + schesTime + " on " + schesDate);
-                // A target already in the past gives a negative timeout, which Thread.Sleep
-                // rejects unless it equals -1.
                 Thread.Sleep(((int)difference.TotalMilliseconds) + 1);
                 TriggerUpdateCheck();
             }

@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts the IxteTix service from this folder under mono-service, in the foreground; SIGTERM stops it.
+# The tray (IxteTixMon.exe) runs this when there is no service manager, and finds and stops IxteTix by
+# process name, which Mono takes from the executable file: so mono runs here as a link named IxteTix.
+# The registry lives in registry/ unless MONO_REGISTRY_PATH is set; the first start seeds wirnsip=127.0.0.1.
+cd "$(dirname "$0")"
+export LANG=en_US.ISO-8859-1 MONO_IOMAP=all MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$PWD/registry}"
+conf="$MONO_REGISTRY_PATH/LocalMachine/software/ixtetix/configuration"
+if [ ! -f "$conf/values.xml" ]; then
+	mkdir -p "$conf"
+	echo '<values><value name="wirnsip" type="string">127.0.0.1</value></values>' > "$conf/values.xml"
+fi
+rm -f ixtetix.lock   # left behind when the service ends its own process on stop
+ln -f "$(readlink -f "$(command -v mono)")" IxteTix
+exec ./IxteTix /usr/lib/mono/4.5/mono-service.exe --no-daemon -l:ixtetix.lock IxteTix.exe
