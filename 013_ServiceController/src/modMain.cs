@@ -961,6 +961,9 @@ namespace ServiceController
 				keyupdates.SetValue("DoBackup", "true");
 			if (Conversions.ToBoolean(Interaction.IIf(keyupdates.GetValue("SuppressStatus") == null, true, false)))
 				keyupdates.SetValue("SuppressStatus", "false");
+			// Mono keeps keys opened by these doubled-backslash names apart from the ones Main opens: close them, saving them first
+			keyupdates.Close();
+			keyconfig.Close();
 		}
 
 		private static string GetIP()

@@ -29,6 +29,7 @@ namespace StandIns
 		{
 			NtpServer.Register();
 			DnsServer.Register();
+			UpdateServer.Register();
 		}
 	}
 }
