@@ -184,6 +184,10 @@ namespace ServiceController
 				var _with1 = mobTimer;
 				_with1.AutoReset = true;
 				_with1.Interval = 1000d;
+				// Mono repaints the tray icon only on the thread that made it: elapse on that thread
+				Control uiThread = new Control();
+				uiThread.CreateControl();
+				_with1.SynchronizingObject = uiThread;
 				_with1.Start();
 
 			} catch (Exception ex) {
