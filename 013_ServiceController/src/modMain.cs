@@ -561,6 +561,7 @@ namespace ServiceController
 
 					if (Operators.ConditionalCompareObjectEqual(regKey.GetValue("running", "0"), 0, false)) {
 						regKey.SetValue("running", "-1");
+						regKey.Flush(); // Mono writes the whole key later, which would undo the "1" the started service writes
                         IxteTixProcess.Refresh();
 						if (IxteTixProcess.Start())
 						{
