@@ -53,7 +53,7 @@ namespace IxteTix
 				byte[] rawheader = new byte[36];
 
 				if(headend_name.ToUpper().StartsWith("IXTETIX")) {
-					int num = Int32.Parse(headend_name.Substring(5));
+					int num = Int32.Parse(headend_name.Substring(7));
 					int count = 0;
 					String lineup_name="";
 					bool cablesystem = false;
@@ -273,6 +273,7 @@ namespace IxteTix
 				result = GrowArray(result,input.Length);
 				Array.Copy(System.Text.Encoding.ASCII.GetBytes(input), 0, result, result.Length - input.Length, input.Length);
 			}
+			response.Close();
 			return result;
 		}
 

@@ -56,6 +56,7 @@ namespace IxteTix
 				int numMatches = 0;
 
 				byte[] zipcodeResponse = ProxyRequest(request, false);
+				byte[] providers = zipcodeResponse;
 
 				using(Finisar.SQLite.SQLiteConnection db = IxteTixService.OpenDatabase())
 				{
@@ -76,7 +77,7 @@ namespace IxteTix
 						string id = String.Format("IXTETIX{0:00}", numMatches);
 						string name = "";
 						string type = "";
-						string device = CopyProviders(zipcodeResponse, dr.GetString(0));
+						string device = CopyProviders(providers, dr.GetString(0));
 
 						if (!dr.IsDBNull(0))
 						{
@@ -111,7 +112,7 @@ namespace IxteTix
 						System.Array.Copy(System.Text.Encoding.Default.GetBytes(id),
 							0, zipcodeResponse, zipcodeResponse.Length - 124, id.Length);
 						System.Array.Copy(System.Text.Encoding.Default.GetBytes(name),
-							0, zipcodeResponse, zipcodeResponse.Length - 124 + 8, name.Length);
+							0, zipcodeResponse, zipcodeResponse.Length - 124 + 8, Math.Min(name.Length, 56));
 						System.Array.Copy(System.Text.Encoding.Default.GetBytes(type),
 							0, zipcodeResponse, zipcodeResponse.Length - 124 + 64, type.Length);
 						System.Array.Copy(System.Text.Encoding.Default.GetBytes(device),
@@ -332,6 +333,7 @@ namespace IxteTix
 				result = GrowArray(result, body.Length);
 				Array.Copy(Encoding.ASCII.GetBytes(body), 0, result, result.Length - body.Length, body.Length);
 			}
+			webResponse.Close();
 
 			return result;
 		}

@@ -163,6 +163,7 @@ namespace IxteTix
 					IxteTix.Replay.ChannelGuideEntry entry = new IxteTix.Replay.ChannelGuideEntry();
 					entry.Modified = currentDate;
 					entry.UID = System.Int32.Parse((string)localRequests[idx]);
+					lastEnd = requestedHour;
 
 					SortedList test = (SortedList)guideData[entry.UID];
 
@@ -414,6 +415,7 @@ namespace IxteTix
 				respWholeMessage = GrowArray(respWholeMessage, respMessage.Length);
 				System.Array.Copy(System.Text.Encoding.Default.GetBytes(respMessage), 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
 			}
+			myResp.Close();
 
 			return respWholeMessage;
 		}

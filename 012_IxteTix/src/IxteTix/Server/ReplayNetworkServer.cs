@@ -861,6 +861,7 @@ namespace IxteTix.Server
 				headerBytes		= GrowArray(headerBytes, returnBytes.Length);
 				Array.Copy(Encoding.ASCII.GetBytes(returnBytes),0,headerBytes,(headerBytes.Length-returnBytes.Length),returnBytes.Length);
 			}
+			httpWebResponse.Close();
 			return (headerBytes);
 		}
 	}
