@@ -31,20 +31,27 @@ namespace IxteTix.Tests
 			values["wirnsip"] = "127.0.0.1";
 			values["ntpip"] = "127.0.0.61";
 			values["dnsserver"] = "127.0.0.62";
+			Dictionary<string, string> environment = new Dictionary<string, string>();
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 			{
-				values[settings[i]] = settings[i + 1];
+				// "env:NAME" settings go to the service's environment (http_proxy, no_proxy).
+				(settings[i].StartsWith("env:") ? environment : values)[settings[i].Replace("env:", "")] = settings[i + 1];
 			}
-			string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration");
-			Directory.CreateDirectory(key);
-			using (StreamWriter w = new StreamWriter(Path.Combine(key, "values.xml")))
+			// "plugins\\<DLL name>" settings go to the key Software\IxteTix\plugins ("0" turns a plugin off).
+			foreach (string sub in new string[] { "configuration", "plugins" })
 			{
-				w.WriteLine("<values>");
-				foreach (KeyValuePair<string, string> v in values)
+				string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/" + sub);
+				Directory.CreateDirectory(key);
+				using (StreamWriter w = new StreamWriter(Path.Combine(key, "values.xml")))
 				{
-					w.WriteLine("<value name=\"" + v.Key + "\" type=\"string\">" + System.Security.SecurityElement.Escape(v.Value) + "</value>");
+					w.WriteLine("<values>");
+					foreach (KeyValuePair<string, string> v in values)
+					{
+						if (v.Key.StartsWith("plugins\\") != (sub == "plugins")) continue;
+						w.WriteLine("<value name=\"" + v.Key.Substring(v.Key.IndexOf('\\') + 1) + "\" type=\"string\">" + System.Security.SecurityElement.Escape(v.Value) + "</value>");
+					}
+					w.WriteLine("</values>");
 				}
-				w.WriteLine("</values>");
 			}
 			File.Delete(Path.Combine(Out, "ixtetix.db"));
 			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Registry, "lock") + " IxteTix.exe");
@@ -52,6 +59,7 @@ namespace IxteTix.Tests
 			start.UseShellExecute = false;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			foreach (KeyValuePair<string, string> v in environment) start.EnvironmentVariables[v.Key] = v.Value;
 			process = Process.Start(start);
 			WaitForPort(8923);
 		}
