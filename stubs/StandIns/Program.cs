@@ -28,6 +28,8 @@ namespace StandIns
 		static void Register()
 		{
 			Upstream.Register();
+			NtpServer.Register();
+			DnsServer.Register();
 		}
 	}
 }
