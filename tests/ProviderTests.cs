@@ -27,6 +27,19 @@ namespace IxteTix.Tests
 
 			public Service()
 			{
+				try
+				{
+					Fill();
+				}
+				catch
+				{
+					Dispose();
+					throw;
+				}
+			}
+
+			void Fill()
+			{
 				ServiceHost.WaitForPort(80);
 				using (SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(ServiceHost.Out, "ixtetix.db")))
 				{
@@ -55,6 +68,7 @@ namespace IxteTix.Tests
 			{
 				Host.Dispose();
 				Upstream.Kill();
+				Upstream.WaitForExit();
 			}
 		}
 
@@ -227,6 +241,7 @@ namespace IxteTix.Tests
 			finally
 			{
 				upstream.Kill();
+				upstream.WaitForExit();
 			}
 		}
 	}
