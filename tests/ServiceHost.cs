@@ -55,16 +55,21 @@ namespace IxteTix.Tests
 				// "env:NAME" settings go to the service's environment (http_proxy, no_proxy).
 				(settings[i].StartsWith("env:") ? environment : values)[settings[i].Replace("env:", "")] = settings[i + 1];
 			}
-			string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/configuration");
-			Directory.CreateDirectory(key);
-			using (StreamWriter w = new StreamWriter(Path.Combine(key, "values.xml")))
+			// "plugins\\<DLL name>" settings go to the key Software\IxteTix\plugins ("0" turns a plugin off).
+			foreach (string sub in new string[] { "configuration", "plugins" })
 			{
-				w.WriteLine("<values>");
-				foreach (KeyValuePair<string, string> v in values)
+				string key = Path.Combine(Registry, "LocalMachine/software/ixtetix/" + sub);
+				Directory.CreateDirectory(key);
+				using (StreamWriter w = new StreamWriter(Path.Combine(key, "values.xml")))
 				{
-					w.WriteLine("<value name=\"" + v.Key + "\" type=\"string\">" + System.Security.SecurityElement.Escape(v.Value) + "</value>");
+					w.WriteLine("<values>");
+					foreach (KeyValuePair<string, string> v in values)
+					{
+						if (v.Key.StartsWith("plugins\\") != (sub == "plugins")) continue;
+						w.WriteLine("<value name=\"" + v.Key.Substring(v.Key.IndexOf('\\') + 1) + "\" type=\"string\">" + System.Security.SecurityElement.Escape(v.Value) + "</value>");
+					}
+					w.WriteLine("</values>");
 				}
-				w.WriteLine("</values>");
 			}
 			File.Delete(Path.Combine(Out, "ixtetix.db"));
 			if (sql != null)
@@ -81,6 +86,7 @@ namespace IxteTix.Tests
 			start.UseShellExecute = false;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
 			start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
+			foreach (KeyValuePair<string, string> v in environment) start.EnvironmentVariables[v.Key] = v.Value;
 			start.RedirectStandardOutput = true;
 			foreach (KeyValuePair<string, string> v in environment) start.EnvironmentVariables[v.Key] = v.Value;
 			process = Process.Start(start);
