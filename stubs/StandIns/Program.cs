@@ -27,6 +27,7 @@ namespace StandIns
 
 		static void Register()
 		{
+			Rddns.Register();
 		}
 	}
 }

@@ -191,8 +191,7 @@ namespace Poopli_CLI
         private static string erRespType;
         private static string erRespId;
         /// <summary>
-        /// Host used by both lookups; RDDNSLookup2 replaces it for all later calls when given a
-        /// non-empty server.
+        /// Host used by both lookups; RDDNSLookup2 uses a non-empty server for that call only.
         /// </summary>
         private static string rddnsServer = "rddns-production.replaytv.net"; 
         private static string[] RDDNSservers = new string[5] {"rddns-production.replaytv.net", 
@@ -301,9 +300,10 @@ namespace Poopli_CLI
         public static string RDDNSLookup2(string isn, Boolean final, string server)
         {
             string retVal = "";
+            string host = rddnsServer;
             if (server.Length > 0)
             {
-                rddnsServer = server;
+                host = server;
             }
 
             try
@@ -318,7 +318,7 @@ namespace Poopli_CLI
                 String q = ReplayHelper.ByteArrayToHexString(cipherbits).ToLower();
 
                 // build the target uri
-                String uri = string.Format("http://{0}/rd/servlet/gu?q={1}", rddnsServer, q);
+                String uri = string.Format("http://{0}/rd/servlet/gu?q={1}", host, q);
 
                 // get the response
                 byte[] responseContent = HTTPClient.Get(uri);
@@ -326,11 +326,11 @@ namespace Poopli_CLI
                 // parse the response contents
                 retVal = ParseRDDNSResponse2(responseContent);
 
-                // rddnsServer already holds the server in use, so the retry goes to the same host.
+                // The retry goes to the same host.
                 if (!final && erRespType.Equals("SERVER") && erRespId.Equals("-1"))
                 {
                     // the server reported an error; retry the lookup once
-                    retVal = RDDNSLookup2(isn, true, rddnsServer);
+                    retVal = RDDNSLookup2(isn, true, host);
                 }
             }
             catch (Exception ex)
