@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using IxteTix.Logger;
+using IxteTix.Replay;
+using Microsoft.Win32;
+using Poopli_DLL;
+using Xunit;
+
+namespace IxteTix.Tests
+{
+	/// <summary>
+	/// IVSProvider as the recorders' RDDNS directory, ISN lookups and Send Show, against the rddns stand-in
+	/// (the upstream, through http_proxy) and a stand-in recorder.
+	/// </summary>
+	[Collection("service")]
+	public class RddnsTests : IDisposable
+	{
+		private readonly string table = Path.GetTempFileName();
+		private readonly List<Process> standIns = new List<Process>();
+
+		public RddnsTests()
+		{
+			IxteTixService.IxteTixLogger = new FileLogger(null, false, false);
+			Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\configuration").SetValue("wirnsip", "127.0.0.1");
+			IxteTixService.config = new Configuration();
+			File.WriteAllText(Path.Combine(ServiceHost.Out, "IVSProvider.conf"), "127.0.0.2|80|0001-0002-0003\n");
+			File.Delete(Path.Combine(ServiceHost.Out, "IVSProvider.cache"));
+			File.WriteAllText(table, "127.0.0.3|80|0004-0005-0006\n");
+		}
+
+		public void Dispose()
+		{
+			foreach (Process p in standIns)
+			{
+				if (!p.HasExited)
+				{
+					p.Kill();
+				}
+			}
+			File.Delete(Path.Combine(ServiceHost.Out, "IVSProvider.conf"));
+			File.Delete(Path.Combine(ServiceHost.Out, "IVSProvider.cache"));
+		}
+
+		// Starts a stand-in role and waits until it listens.
+		private Process StandIn(string role, string address, string file)
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "StandIns.exe " + role + " " + address + " " + file);
+			start.WorkingDirectory = ServiceHost.Out;
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			Process p = Process.Start(start);
+			standIns.Add(p);
+			while (!p.StandardOutput.ReadLine().StartsWith("listening on")) { }
+			return p;
+		}
+
+		// The service, reaching the upstream RDDNS through the stand-in.
+		private ServiceHost Service()
+		{
+			StandIn("rddns", "*:3128", table);
+			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:3128");
+			try
+			{
+				return new ServiceHost();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("http_proxy", null);
+			}
+		}
+
+		private static string Gu(string isn)
+		{
+			using (WebClient client = new WebClient())
+			{
+				client.Proxy = null;
+				byte[] body = client.DownloadData("http://127.0.0.1/rd/servlet/gu?q=" + ReplayHelper.ByteArrayToHexString(ReplayCrypt.RDDNSEncrypt("isn=" + isn)).ToLower());
+				return Encoding.ASCII.GetString(ReplayCrypt.RDDNSDecrypt(body));
+			}
+		}
+
+		[Fact]
+		public void DirectoryAnswersFromConfThenUpstreamThenCache()
+		{
+			using (Service())
+			{
+				Assert.Contains("isn=\"0001-0002-0003\" ip=\"127.0.0.2\" port=\"80\"", Gu("0001-0002-0003"));
+				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.3\" port=\"80\"", Gu("0004-0005-0006"));
+				Assert.Contains("ISN not found", Gu("0009-0009-0009"));
+				standIns[0].Kill();
+				standIns[0].WaitForExit();
+				standIns.Clear();
+				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.3\" port=\"80\"", Gu("0004-0005-0006"));
+			}
+		}
+
+		[Fact]
+		public void LookupUsesAGivenServerForThatCallOnly()
+		{
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3128", true, new string[] { @"127\.0\.0\.1" });
+			try
+			{
+				using (Service())
+				{
+					Assert.Equal("ISN: 0001-0002-0003 IP: 127.0.0.2 Port: 80", Poopli_CLI.Poopli_CLI.RDDNSLookup2("0001-0002-0003", false, "127.0.0.1"));
+					Assert.Equal("RDDNS Server up; ISN not found", Poopli_CLI.Poopli_CLI.RDDNSLookup2("0001-0002-0003", false, ""));
+					Assert.Equal("ISN: 0004-0005-0006 IP: 127.0.0.3 Port: 80", Poopli_CLI.Poopli_CLI.RDDNSLookup2("0004-0005-0006", false, ""));
+				}
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = proxy;
+			}
+		}
+
+		[Fact]
+		public void SendShowReachesTheSourceRecorder()
+		{
+			string unit = Path.GetTempFileName();
+			File.WriteAllLines(unit, new string[] { "friendlyName=Den", "modelNumber=5040", "isn=0001-0002-0003",
+				"show=100|KAAA|1234|1106024400|30|News|Late|Local news|1|2|10001|KAAA" });
+			Process recorder = StandIn("recorder", "127.0.0.2", unit);
+			IxteTixService.aPath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+			File.WriteAllText(Path.Combine(IxteTixService.aPath, "config.xml"),
+				"<poopli_updater><devices><unit ip=\"127.0.0.2\" friendlyName=\"Den\" modelNumber=\"5040\" isn=\"0001-0002-0003\" port=\"80\" /></devices><rddnsip>127.0.0.1</rddnsip></poopli_updater>");
+
+			Assert.Equal(0, IxteTixService.SendShow("Den", "1234", "0004-0005-0006", true));
+			string line;
+			while (!(line = recorder.StandardOutput.ReadLine()).StartsWith("ivs_send")) { }
+			Assert.Equal("ivs_send isn=0004-0005-0006 show_id=1234 rddns=127.0.0.1 accepted", line);
+		}
+	}
+}
