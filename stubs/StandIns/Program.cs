@@ -28,6 +28,8 @@ namespace StandIns
 		static void Register()
 		{
 			Rddns.Register();
+			Recorder.Register();
+			Poopli.Register();
 		}
 	}
 }
