@@ -65,7 +65,9 @@ namespace IxteTix.Tests
 			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:3128");
 			try
 			{
-				return new ServiceHost();
+				ServiceHost host = new ServiceHost();
+				ServiceHost.WaitForPort(80);
+				return host;
 			}
 			finally
 			{
@@ -75,11 +77,15 @@ namespace IxteTix.Tests
 
 		private static string Gu(string isn)
 		{
-			using (WebClient client = new WebClient())
+			// Not kept alive: a later test's service must not get this service's connection.
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1/rd/servlet/gu?q=" + ReplayHelper.ByteArrayToHexString(ReplayCrypt.RDDNSEncrypt("isn=" + isn)).ToLower());
+			request.Proxy = null;
+			request.KeepAlive = false;
+			using (WebResponse response = request.GetResponse())
 			{
-				client.Proxy = null;
-				byte[] body = client.DownloadData("http://127.0.0.1/rd/servlet/gu?q=" + ReplayHelper.ByteArrayToHexString(ReplayCrypt.RDDNSEncrypt("isn=" + isn)).ToLower());
-				return Encoding.ASCII.GetString(ReplayCrypt.RDDNSDecrypt(body));
+				MemoryStream body = new MemoryStream();
+				response.GetResponseStream().CopyTo(body);
+				return Encoding.ASCII.GetString(ReplayCrypt.RDDNSDecrypt(body.ToArray()));
 			}
 		}
 
