@@ -30,6 +30,8 @@ namespace StandIns
 			Rddns.Register();
 			Recorder.Register();
 			Poopli.Register();
+			NtpServer.Register();
+			DnsServer.Register();
 		}
 	}
 }

@@ -149,9 +149,15 @@ namespace IxteTix
 			{
 				new UpdateTimer().Start();
 			}
+			if (config.StreamPort != "")
+			{
+				new SocketServer().StartServer();
+			}
 
 			ForceReplayUpdate();
-			GetGuideInfo(false, 3);
+			GetGuideInfo(false);
+			WriteConfigXMLFile();
+			LoadTodoData();
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			ixtetixStatus = "IDLE";
