@@ -28,6 +28,9 @@ namespace StandIns
 		static void Register()
 		{
 			Upstream.Register();
+			Rddns.Register();
+			Recorder.Register();
+			Poopli.Register();
 			NtpServer.Register();
 			DnsServer.Register();
 			DataDirect.Register();
