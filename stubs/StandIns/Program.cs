@@ -27,8 +27,15 @@ namespace StandIns
 
 		static void Register()
 		{
+			Upstream.Register();
+			Rddns.Register();
+			Recorder.Register();
+			Poopli.Register();
 			NtpServer.Register();
 			DnsServer.Register();
+			DataDirect.Register();
+			Dish.Register();
+			DirecTVFeeds.Register();
 			UpdateServer.Register();
 		}
 	}

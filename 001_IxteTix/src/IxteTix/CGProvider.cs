@@ -163,6 +163,7 @@ namespace IxteTix
 					IxteTix.Replay.ChannelGuideEntry entry = new IxteTix.Replay.ChannelGuideEntry();
 					entry.Modified = currentDate;
 					entry.UID = System.Int32.Parse((string)localRequests[idx]);
+					lastEnd = requestedHour;
 
 					SortedList test = (SortedList)guideData[entry.UID];
 
@@ -414,6 +415,7 @@ namespace IxteTix
 				respWholeMessage = GrowArray(respWholeMessage, respMessage.Length);
 				System.Array.Copy(System.Text.Encoding.Default.GetBytes(respMessage), 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
 			}
+			myResp.Close();
 
 			return respWholeMessage;
 		}
@@ -784,95 +786,7 @@ namespace IxteTix
 
 		private void LoadCast()
 		{
-			IxteTixService.IxteTixLogger.Log("Loading Production Crew data.");
-				
-			SQLiteConnection myCon2 = IxteTixService.OpenDatabase();
-			SQLiteCommand cmd2 = myCon2.CreateCommand();
-			IDbTransaction myTran2 = myCon2.BeginTransaction();
-
-			try {
-				CGactorsList = new SortedList();
-				CGguestsList = new SortedList();
-				CGdirectorsList = new SortedList();
-				CGproducersList = new SortedList();
-
-
-				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Actor' ORDER BY id");
-				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Actor' ORDER BY id";
-				IDataReader myReader2 = cmd2.ExecuteReader();
-
-				while (myReader2.Read())
-				{
-					if (CGactorsList.ContainsKey(myReader2.GetString(0)))
-					{
-						CGactorsList[myReader2.GetString(0)] = CGactorsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
-					}
-					else
-					{
-						CGactorsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
-					}
-				}
-				myReader2.Close();
-
-				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Guest Star' ORDER BY id");
-				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Guest Star' ORDER BY id";
-				myReader2 = cmd2.ExecuteReader();
-
-				while (myReader2.Read())
-				{
-					if (CGguestsList.ContainsKey(myReader2.GetString(0)))
-					{
-						CGguestsList[myReader2.GetString(0)] = CGguestsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
-					}
-					else
-					{
-						CGguestsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
-					}
-				}
-				myReader2.Close();
-
-				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Executive Producer' ORDER BY id");
-				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Executive Producer' ORDER BY id";
-				myReader2 = cmd2.ExecuteReader();
-
-				while (myReader2.Read())
-				{
-					if (CGproducersList.ContainsKey(myReader2.GetString(0)))
-					{
-						CGproducersList[myReader2.GetString(0)] = CGproducersList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
-					}
-					else
-					{
-						CGproducersList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
-					}
-				}
-				myReader2.Close();
-
-				IxteTixService.SQLLogger.Log("SELECT id, givenname, surname from productionCrew where role = 'Director' ORDER BY id");
-				cmd2.CommandText = "SELECT id, givenname, surname from productionCrew where role = 'Director' ORDER BY id";
-				myReader2 = cmd2.ExecuteReader();
-
-				while (myReader2.Read())
-				{
-					if (CGdirectorsList.ContainsKey(myReader2.GetString(0)))
-					{
-						CGdirectorsList[myReader2.GetString(0)] = CGdirectorsList[myReader2.GetString(0)] + ", " + (sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2)));
-					}
-					else
-					{
-						CGdirectorsList.Add(myReader2.GetString(0),(sqlUnEscape(myReader2.GetString(1)) + " " + sqlUnEscape(myReader2.GetString(2))));
-					}
-				}
-				myReader2.Close();
-				myTran2.Commit();
-				myCon2.Close();
-				myCon2 = null;
-			}
-			catch (Exception ex) {
-				myTran2.Commit();
-				myCon2.Close();
-				myCon2 = null;
-			}
+			IxteTixService.LoadCast(out CGactorsList, out CGguestsList, out CGproducersList, out CGdirectorsList);
 		}
 
 		private void LoadGuideData()
