@@ -184,6 +184,10 @@ namespace ServiceController
 				var _with1 = mobTimer;
 				_with1.AutoReset = true;
 				_with1.Interval = 1000d;
+				// Mono repaints the tray icon only on the thread that made it: elapse on that thread
+				Control uiThread = new Control();
+				uiThread.CreateControl();
+				_with1.SynchronizingObject = uiThread;
 				_with1.Start();
 
 			} catch (Exception ex) {
@@ -257,6 +261,9 @@ namespace ServiceController
 
 		private static void CheckIsRunning()
 		{
+			// Mono keeps a key as loaded while this process holds it open: reopen it to see the service's writes
+			regKey.Close();
+			regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
 			string running = Conversions.ToString(regKey.GetValue("running", "0"));
 			if (running != LastisRunning) {
 				LastisRunning = running;
@@ -554,6 +561,7 @@ namespace ServiceController
 
 					if (Operators.ConditionalCompareObjectEqual(regKey.GetValue("running", "0"), 0, false)) {
 						regKey.SetValue("running", "-1");
+						regKey.Flush(); // Mono writes the whole key later, which would undo the "1" the started service writes
                         IxteTixProcess.Refresh();
 						if (IxteTixProcess.Start())
 						{
@@ -773,14 +781,14 @@ namespace ServiceController
 						//And DO the root folder
 						DirectoryInfo root = new DirectoryInfo(tempPath);
 						FileInfo[] rootfiles = root.GetFiles("*.*");
-						//fixes the IxteTixMon Problem
+						//fixes the IxteTixMon Problem: the running IxteTixMon.exe can be renamed but not replaced, so it steps aside as IxteTixMon.ex~
 						foreach (FileInfo rootfile in rootfiles) {
 							string fullpath;
 							if (string.Compare(rootfile.Name, "IxteTixMon.exe", false) == 0) {
-								fullpath = aPath + "\\IxteTixMon.ex~";
-							} else {
-								fullpath = aPath + "\\" + rootfile.Name;
+								File.Delete(aPath + "\\IxteTixMon.ex~");
+								File.Move(aPath + "\\IxteTixMon.exe", aPath + "\\IxteTixMon.ex~");
 							}
+							fullpath = aPath + "\\" + rootfile.Name;
 
 							try {
 								if (File.Exists(fullpath))
@@ -958,6 +966,9 @@ namespace ServiceController
 				keyupdates.SetValue("DoBackup", "true");
 			if (Conversions.ToBoolean(Interaction.IIf(keyupdates.GetValue("SuppressStatus") == null, true, false)))
 				keyupdates.SetValue("SuppressStatus", "false");
+			// Mono keeps keys opened by these doubled-backslash names apart from the ones Main opens: close them, saving them first
+			keyupdates.Close();
+			keyconfig.Close();
 		}
 
 		private static string GetIP()

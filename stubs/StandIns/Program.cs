@@ -27,13 +27,16 @@ namespace StandIns
 
 		static void Register()
 		{
+			Upstream.Register();
+			Rddns.Register();
+			Recorder.Register();
+			Poopli.Register();
 			NtpServer.Register();
 			DnsServer.Register();
 			DataDirect.Register();
 			Dish.Register();
 			DirecTVFeeds.Register();
-			Recorder.Register();
-			Poopli.Register();
+			UpdateServer.Register();
 		}
 	}
 }
