@@ -149,6 +149,7 @@ namespace IxteTix
                     data = GrowArray(data, responseString.Length);
                     Array.Copy(Encoding.ASCII.GetBytes(responseString), 0, data, data.Length - responseString.Length, responseString.Length);
                 }
+                response.Close();
 
                 if (Encoding.Default.GetString(data).IndexOf("record_result=0x0") > -1)
                 {

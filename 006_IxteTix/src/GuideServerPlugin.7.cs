@@ -422,6 +422,7 @@ namespace IxteTix
 							data = GrowArray(data, result.Length);
 							Array.Copy(System.Text.Encoding.ASCII.GetBytes(result), 0, data, data.Length-result.Length, result.Length);
 						}
+						webResp.Close();
 					}
 					catch (Exception e)
 					{
@@ -635,6 +636,7 @@ namespace IxteTix
 							data = GrowArray(data, result.Length);
 							Array.Copy(System.Text.Encoding.ASCII.GetBytes(result), 0, data, data.Length-result.Length, result.Length);
 						}
+						webResp.Close();
 					}
 					catch (Exception e)
 					{

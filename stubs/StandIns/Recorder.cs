@@ -6,9 +6,12 @@
 // show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName|tmsID
 // SHOWDIR holds the show files <showID>.mpg, .evt and .ndx served by httpfs-*. The guide snapshot is built on each
 // request with the project's own generators (Create4_3ReplayGuide, Create4_5ReplayGuide, CreateReplayGuide).
+// A 5.x unit offers a slot for a program (get_record_slots) and records it (record_show): the recording becomes a
+// channel of its guide, on the station its shows of that tuning come from.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,6 +26,10 @@ namespace StandIns
 		static readonly Encoding Bytes = Encoding.GetEncoding(28591);
 		static Dictionary<string, string> unit = new Dictionary<string, string>();
 		static List<string[]> shows = new List<string[]>();
+		// Recordings in the show= form (their own channel ID, the program's title, start, minutes and station), and the
+		// slots offered, by the date of their record request.
+		static List<string[]> recordings = new List<string[]>();
+		static Dictionary<string, string[]> offered = new Dictionary<string, string[]>();
 		static string showDir = ".";
 		static string address;
 
@@ -98,6 +105,12 @@ namespace StandIns
 					bool accepted = Find(query["show_id"]) != null && !string.IsNullOrEmpty(query["isn"]);
 					Console.WriteLine("ivs_send isn=" + query["isn"] + " show_id=" + query["show_id"] + " rddns=" + query["rddns"] + (accepted ? " accepted" : " refused"));
 					return Bytes.GetBytes(accepted ? "00000000" : "80820005");
+				case "/http_replay_guide-get_record_slots":
+					return Bytes.GetBytes(Slots(query["program"], query["record_request"]));
+				case "/http_replay_guide-record_show":
+					return Bytes.GetBytes(Record(query["record_request"]));
+				case "/http_replay_guide-change_record_options":
+					return Bytes.GetBytes(Change(query["channel_id"], query["record_request"]));
 			}
 			context.Response.StatusCode = 404;
 			return new byte[0];
@@ -106,13 +119,80 @@ namespace StandIns
 		// The __Q_ query: 4 key bytes, then "name=<path>" through ReplayCryptBlock with that key.
 		static FileInfo ShowFile(string q)
 		{
-			byte[] data = new byte[q.Length / 2];
-			for (int i = 0; i < data.Length; i++)
-				data[i] = Convert.ToByte(q.Substring(i * 2, 2), 16);
+			byte[] data = Unhex(q);
 			ReplayCrypt.ReplayCryptBlock(ref data, BitConverter.ToUInt32(data, 0), data.Length - 4, 4);
 			string name = Bytes.GetString(data, 4, data.Length - 4);
 			Console.WriteLine("httpfs " + name);
 			return new FileInfo(Path.Combine(showDir, Path.GetFileName(name.Substring(name.IndexOf('=') + 1))));
+		}
+
+		static byte[] Unhex(string hex)
+		{
+			byte[] data = new byte[hex.Length / 2];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+			return data;
+		}
+
+		static int Hex(string request, int at, int length)
+		{
+			return Convert.ToInt32(request.Substring(at, length), 16);
+		}
+
+		// The program record gives title, start and tuning, the record request the minutes. No slot when a recording
+		// overlaps; else one: the record request, 4 bytes, then the unit's name and model, 36 bytes.
+		static string Slots(string program, string request)
+		{
+			int start = Hex(program, 40, 8), minutes = Hex(request, 40, 8);
+			string tuning = Hex(program, 24, 8).ToString();
+			string[] station = { "", "", "0" };
+			lock (shows)
+			{
+				foreach (string[] r in recordings)
+					if (start < Convert.ToInt32(r[3]) + Convert.ToInt32(r[4]) * 60 && Convert.ToInt32(r[3]) < start + minutes * 60)
+						return "n_slots=0x0\n";
+				foreach (string[] s in shows)
+					if (s[9] == tuning)
+						station = new string[] { s[10], s[11], s[12] };
+				string title = Bytes.GetString(Unhex(program.Substring(88, Hex(program, 72, 2) * 2 - 2)));
+				offered[request.Substring(8, 20)] = new string[] { "0", title, "0", start.ToString(), minutes.ToString(), title, "", "", "Standard", tuning, station[0], station[1], station[2] };
+			}
+			string name = (Get("friendlyName", "") + " (" + Get("modelNumber", "") + ")").PadRight(36, '\0').Substring(0, 36);
+			return "n_slots=0x1\nslot_len=0x70\nslot=" + request.Substring(0, 144) + "00000000" + BitConverter.ToString(Bytes.GetBytes(name)).Replace("-", "");
+		}
+
+		// Records the slot offered for the request's date as a channel with an ID after all others.
+		static string Record(string request)
+		{
+			string[] recording;
+			lock (shows)
+			{
+				if (!offered.TryGetValue(request.Substring(8, 20), out recording))
+					return "record_result=0x80820005\n";
+				int id = 0;
+				foreach (string[] s in shows.Concat(recordings))
+					id = Math.Max(id, Convert.ToInt32(s[0]));
+				recording[0] = (id + 1).ToString();
+				recordings.Add(recording);
+			}
+			Console.WriteLine("record_show channel " + recording[0] + ": " + recording[5] + " at " + recording[3] + " for " + recording[4] + " min, tuning " + recording[9] + " (" + recording[10] + ")");
+			return "record_result=0x0\n";
+		}
+
+		// Moves a recording (by its channel ID) to the request's start and minutes.
+		static string Change(string channelID, string request)
+		{
+			lock (shows)
+				foreach (string[] r in recordings)
+					if (Convert.ToInt32(r[0]).ToString("x2") == channelID)
+					{
+						DateTimeOffset start = new DateTimeOffset(Hex(request, 8, 4), Hex(request, 12, 4), Hex(request, 16, 4), Hex(request, 20, 4), Hex(request, 24, 4), 0, TimeSpan.Zero);
+						r[3] = start.ToUnixTimeSeconds().ToString();
+						r[4] = Hex(request, 40, 8).ToString();
+						Console.WriteLine("changed recording " + r[0] + ": " + r[5] + " at " + r[3] + " for " + r[4] + " min");
+						return "00000000";
+					}
+			return "80820005";
 		}
 
 		static string[] Find(string showID)
@@ -159,6 +239,9 @@ namespace StandIns
 					channels[id] = new List<string[]>();
 				channels[id].Add(show);
 			}
+			lock (shows)
+				foreach (string[] r in recordings)
+					channels[Convert.ToInt32(r[0])] = new List<string[]> { r };
 			StringBuilder guide = new StringBuilder();
 			guide.Append(Call(generator, "GetHeaders", channels.Count, list.Count));
 			foreach (KeyValuePair<int, List<string[]>> channel in channels)

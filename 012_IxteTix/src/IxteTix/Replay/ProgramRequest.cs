@@ -48,7 +48,7 @@ namespace IxteTix.Replay {
             header = convertToHex(272, DWORD);
             autorecord = convertToHex(1, DWORD);
             isvalid = convertToHex(1, DWORD);
-            this.tuning = convertToHex(0, DWORD);
+            this.tuning = convertToHex(tuning, DWORD);
             programflags = convertToHex(0, DWORD);
             this.eventtime = convertToHex(eventtime, DWORD);
             tmsid = convertToHex(0, DWORD);
