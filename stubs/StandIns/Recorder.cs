@@ -134,9 +134,9 @@ namespace StandIns
 			return data;
 		}
 
-		static int Hex(string request, int at, int length)
+		static int Hex(string hex, int at, int length)
 		{
-			return Convert.ToInt32(request.Substring(at, length), 16);
+			return Convert.ToInt32(hex.Substring(at, length), 16);
 		}
 
 		// The program record gives title, start and tuning, the record request the minutes. No slot when a recording
