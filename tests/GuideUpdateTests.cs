@@ -180,6 +180,92 @@ namespace IxteTix.Tests
 		}
 
 		[Fact]
+		public void DirecTVPpvStoresProgramsAndAiringsOfTheMappedChannel()
+		{
+			InProcess();
+			string dir = Tmp();
+			File.WriteAllText(Path.Combine(dir, "st.txt"), "702|PV702\n");
+			File.WriteAllText(Path.Combine(dir, "pr.txt"), "P2|SH2|Big Movie|Movie|2006|A B|A film.|4\n");
+			long day = (long)(DateTime.Today.AddDays(1) - new DateTime(1970, 1, 1)).TotalDays;
+			File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV702|" + day + "|72000|7200|P2\n");
+			RegistryKey ppv = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\ppv");
+			foreach (string table in new string[] { "Stations", "Programs", "Episodes" })
+				ppv.SetValue("DTVPPV" + table + "URL", "http://127.0.0.52/" + table.Substring(0, 2).ToLower() + ".txt");
+			Query("INSERT INTO ppv VALUES ('DTVPPV','','')");
+			Query("INSERT INTO stations (id, callSign) VALUES (10004, 'PV702')");
+			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('DirecTV - D', 10004, 702)");
+			Process dtv = StandIn("directv", "127.0.0.52", dir);
+			try
+			{
+				typeof(IxteTixService).GetMethod("DoPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			}
+			finally
+			{
+				dtv.Kill();
+			}
+			Assert.Equal("Big Movie;", Query("SELECT title FROM programs WHERE id = 'P2'"));
+			long at = day * 86400 + 72000 + (long)((IxteTixService.getMyTimeZoneOffset() - 0.5) * 3600);
+			Assert.Equal("10004:" + at + ":7200;", Query("SELECT station || ':' || unixtime || ':' || unixduration FROM schedules WHERE program = 'P2'"));
+		}
+
+		// A download that fails (nothing answers at the proxy) puts the backup back and schedules the retry.
+		[Fact]
+		public void BrokenDownloadRestoresTheBackupAndSchedulesTheRetry()
+		{
+			long yesterday = IxteTixService.UnixTime(DateTime.Today.AddDays(-1).ToUniversalTime());
+			folder = Out;
+			using (ServiceHost host = new ServiceHost(new string[] { "datadirectlogin", "zaplogin", "datadirectpassword", "zappass1", "backupDB", "true",
+				"env:http_proxy", "http://127.0.0.1:3127" }, "INSERT INTO schedules (program, station, unixtime) VALUES ('OLD', 10001, " + yesterday + ")"))
+			{
+				Assert.Equal("1", host.Setting("running", "1"));
+				File.WriteAllText(Path.Combine(Out, "ixtetix.log"), "");
+				ServiceHost.Get("http://127.0.0.1:8923/manage/GuideUpdate");
+				for (int i = 0; i < 600 && !File.ReadAllText(Path.Combine(Out, "ixtetix.log")).Contains("Ready to intercept"); i++) Thread.Sleep(100);
+				Assert.Equal("Failed", host.Setting("cgUpdateTime"));
+				Assert.Equal("OLD;", Query("SELECT program FROM schedules"));
+			}
+			string log = File.ReadAllText(Path.Combine(Out, "ixtetix.log"));
+			Assert.Contains("Restoring database from: ", log);
+			Assert.Contains("IxteTix will attempt another guide update in 2 hours.", log);
+		}
+
+		// One 5.x recorder with a repeat, a single and a theme (title match) entry over guide data of our own: the rebuilt
+		// ToDo holds one recording each. The single ranks highest and records (0); the repeat's entry runs 30 minutes past
+		// its show, into the single, so it clashes in guide time only (-1); the theme overlaps the single's show (1).
+		[Fact]
+		public void RebuildToDoPlansRepeatSingleAndThemeWithTheirConflicts()
+		{
+			long at = IxteTixService.UnixTime(DateTime.Today.AddDays(1).AddHours(20).ToUniversalTime());
+			string unit = Path.Combine(Tmp(), "rtv.txt");
+			File.WriteAllText(unit, "modelNumber=5504\nserialNumber=RTV5504TODO\nentry=1|1|News Hour|" + at + "|60|2|WAAA|10001|0\n"
+				+ "entry=3|3|Movie|" + (at + 1800) + "|60|5|WBBB|10002|0\nentry=2|2|Cooking|0|30|0|THEME|0|8\n");
+			string sql = "INSERT INTO replays VALUES ('Den','RTV5504TODO','Cable - X',null,null,'127.0.0.2',5504,'1111','80','Den');"
+				+ "INSERT INTO stations (id, callSign) VALUES (10001, 'WAAA');INSERT INTO stations (id, callSign) VALUES (10002, 'WBBB');"
+				+ "INSERT INTO lineupmaps (name, station, channel) VALUES ('Cable - X', 10001, 2);INSERT INTO lineupmaps (name, station, channel) VALUES ('Cable - X', 10002, 5);"
+				+ "INSERT INTO programs (id, title) VALUES ('EP1', 'News Hour');INSERT INTO programs (id, title) VALUES ('EP2', 'Movie');INSERT INTO programs (id, title) VALUES ('EP3', 'Cooking');"
+				+ "INSERT INTO schedules (program, station, unixtime, unixduration) VALUES ('EP1', 10001, " + at + ", 1800);"
+				+ "INSERT INTO schedules (program, station, unixtime, unixduration) VALUES ('EP2', 10002, " + (at + 1800) + ", 3600);"
+				+ "INSERT INTO schedules (program, station, unixtime, unixduration) VALUES ('EP3', 10001, " + (at + 2700) + ", 1800)";
+			Process rtv = StandIn("recorder", "127.0.0.2", unit);
+			folder = Out;
+			try
+			{
+				using (ServiceHost host = new ServiceHost(new string[] { "env:no_proxy", "127.0.0.1,127.0.0.2" }, sql))
+				{
+					Assert.Equal("1", host.Setting("running", "1"));
+					File.WriteAllText(Path.Combine(Out, "ixtetix.log"), "");
+					ServiceHost.Get("http://127.0.0.1/manage/RebuildToDo");
+					for (int i = 0; i < 300 && !File.ReadAllText(Path.Combine(Out, "ixtetix.log")).Contains("Completed conflict determination"); i++) Thread.Sleep(100);
+					Assert.Equal("EP1,10001,2,-1;EP2,10002,5,0;EP3,10001,2,1;", Query("SELECT program || ',' || station || ',' || tuning || ',' || conflict FROM todo ORDER BY program"));
+				}
+			}
+			finally
+			{
+				rtv.Kill();
+			}
+		}
+
+		[Fact]
 		public void RemapUsesTheMatchingRowAndKeepsOtherChannels()
 		{
 			IxteTixService.aPath = Tmp();

@@ -99,25 +99,26 @@ namespace IxteTix.Tests
 		}
 
 		[Fact]
-		public void ShowListIsPostedToPoopli()
+		public void BuildToDoPostsTheShowListsToPoopli()
 		{
 			AddRecorders();
-			IxteTixService.GetGuideInfo(false);
+			IxteTixService.config.dopoopli = true;
 			IWebProxy proxy = WebRequest.DefaultWebProxy;
-			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3130/");
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3130/", false, new string[] { "127\\.0\\.0\\.[2-9]" });
 			try
 			{
 				using (StandIn poopli = new StandIn("poopli", "*:3130", dir + "/poopli"))
 				{
 					Directory.CreateDirectory(dir + "/poopli");
-					int sent = Poopli.UploadToPoopli("RTV5504AB12345678", "Den");
-					Assert.True(sent == 1, poopli.Output);
+					IxteTixService.BuildToDo();
 					Assert.Contains("upload sn=RTV5504AB12345678: 2 channels, 3 shows\n", poopli.Output);
+					Assert.Contains("upload sn=RTV4504CD98765432: 1 channels, 1 shows\n", poopli.Output);
 				}
 			}
 			finally
 			{
 				WebRequest.DefaultWebProxy = proxy;
+				IxteTixService.config.dopoopli = false;
 			}
 			Assert.Equal(File.ReadAllText(Path.Combine(dir, "RTV5504AB12345678.xml")), File.ReadAllText(Path.Combine(dir, "poopli", "RTV5504AB12345678.xml")));
 		}

@@ -4,6 +4,9 @@
 // or 5; by default 5 for models from 5000 on, else 4.3), cap (disk bytes) and ssdpAddress (group:port, as the
 // service's setting); and one line a show:
 // show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName|tmsID
+// and, for 5.x units, one line a guide entry with no shows of its own (kind 1 repeat, 2 theme, 3 single; theme bits
+// 16 description search, 8 title match, 4 title search):
+// entry=channelID|kind|title|start (unix secs)|minutes|tuning|stationID|tmsID|theme bits
 // SHOWDIR holds the show files <showID>.mpg, .evt and .ndx served by httpfs-*. The guide snapshot is built on each
 // request with the project's own generators (Create4_3ReplayGuide, Create4_5ReplayGuide, CreateReplayGuide).
 using System;
@@ -23,6 +26,7 @@ namespace StandIns
 		static readonly Encoding Bytes = Encoding.GetEncoding(28591);
 		static Dictionary<string, string> unit = new Dictionary<string, string>();
 		static List<string[]> shows = new List<string[]>();
+		static List<string[]> entries = new List<string[]>();
 		static string showDir = ".";
 		static string address;
 
@@ -41,6 +45,8 @@ namespace StandIns
 					continue;
 				if (line.StartsWith("show="))
 					shows.Add(line.Substring(5).Split('|'));
+				else if (line.StartsWith("entry="))
+					entries.Add(line.Substring(6).Split('|'));
 				else
 					unit[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
 			}
@@ -160,12 +166,22 @@ namespace StandIns
 				channels[id].Add(show);
 			}
 			StringBuilder guide = new StringBuilder();
-			guide.Append(Call(generator, "GetHeaders", channels.Count, list.Count));
+			guide.Append(Call(generator, "GetHeaders", channels.Count + entries.Count, list.Count));
 			foreach (KeyValuePair<int, List<string[]>> channel in channels)
 			{
 				string[] s = channel.Value[0];
 				guide.Append(Call(generator, "GetReplayChannel", 0, 0, channel.Key, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
 					new string[] { s[1], channel.Value.Count.ToString(), s[3], s[9], s[10], s[11], (Convert.ToInt32(s[4]) * 60).ToString(), s[12] }));
+			}
+			// A guide entry is a channel record with its kind at 580, and a theme's search bits at 512 and words at 524.
+			foreach (string[] e in entries)
+			{
+				char[] record = Call(generator, "GetReplayChannel", 0, 0, Convert.ToInt32(e[0]), 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
+					new string[] { e[2], "0", e[3], e[5], e[6], e[6], (Convert.ToInt32(e[4]) * 60).ToString(), e[7] }).ToCharArray();
+				record[583] = (char)Convert.ToInt32(e[1]);
+				record[515] = (char)Convert.ToInt32(e[8]);
+				e[2].CopyTo(0, record, 524, e[2].Length);
+				guide.Append(record);
 			}
 			foreach (string[] s in list)
 			{

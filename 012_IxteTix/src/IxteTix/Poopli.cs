@@ -12,8 +12,8 @@ namespace IxteTix
         public Poopli(){}
 
         /// <summary>
-        /// Returns 1 on success and 0 on a failed upload. An unreadable XML file throws from
-        /// ReadFile instead of returning 0.
+        /// Returns 1 on success and 0 on a failed upload or an unreadable XML file (a recorder
+        /// with no guide yet), so BuildToDo goes on with the other recorders and the ToDo.
         /// </summary>
         public static int UploadToPoopli(string serialNumber, string replay){
             IxteTixService.IxteTixLogger.Log("Uploading ReplayGuide data to Poopli for: "+replay);
@@ -21,7 +21,14 @@ namespace IxteTix
 			// assumes that an XML file that contains information about your package exists.
             string filename = IxteTixService.aPath+"\\"+serialNumber+".xml";
 
-            byte[] req = ReadFile(filename);
+            byte[] req;
+            try {
+                req = ReadFile(filename);
+            }
+            catch (Exception e) {
+                IxteTixService.IxteTixLogger.Log(e.Message + "  Will try again later...");
+                return 0;
+            }
 			//-------------------------------------------------
 			return UploadData(
 				"http://www.poopli.com/e1525/servlet/commServer?sn="+serialNumber, 
