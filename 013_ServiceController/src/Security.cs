@@ -1,5 +1,6 @@
 // The web login settings (modMain.DoSecurity) that CheckReg seeds in configuration: DoLogin (the service's
-// IxteTixService.doSecurity, read at start) and allowRemoteSecurity.
+// IxteTixService.doSecurity, read at start) and allowRemoteSecurity; and the user and password that the
+// service's /manage/Login page checks (LoginUser, LoginPassword).
 using System;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -10,6 +11,8 @@ namespace ServiceController
 	{
 		private CheckBox doLogin = new CheckBox();
 		private CheckBox allowRemoteSecurity = new CheckBox();
+		private TextBox user = new TextBox();
+		private TextBox password = new TextBox();
 		private Button okButton = new Button();
 
 		public Security()
@@ -22,10 +25,15 @@ namespace ServiceController
 			allowRemoteSecurity.Text = "Allow security settings from remote";
 			allowRemoteSecurity.Checked = Convert.ToBoolean(key.GetValue("allowRemoteSecurity", "true"));
 			allowRemoteSecurity.SetBounds(10, 40, 260, 24);
+			user.Text = (string)key.GetValue("LoginUser", "");
+			user.SetBounds(10, 70, 260, 24);
+			password.Text = (string)key.GetValue("LoginPassword", "");
+			password.PasswordChar = '*';
+			password.SetBounds(10, 100, 260, 24);
 			okButton.Text = "OK";
-			okButton.SetBounds(10, 75, 80, 26);
+			okButton.SetBounds(10, 135, 80, 26);
 			okButton.Click += SaveSettings;
-			Controls.AddRange(new Control[] { doLogin, allowRemoteSecurity, okButton });
+			Controls.AddRange(new Control[] { doLogin, allowRemoteSecurity, user, password, okButton });
 			key.Close();
 		}
 
@@ -34,6 +42,8 @@ namespace ServiceController
 			RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
 			key.SetValue("DoLogin", doLogin.Checked.ToString().ToLower());
 			key.SetValue("allowRemoteSecurity", allowRemoteSecurity.Checked.ToString().ToLower());
+			key.SetValue("LoginUser", user.Text);
+			key.SetValue("LoginPassword", password.Text);
 			key.Close();
 			Close();
 		}
