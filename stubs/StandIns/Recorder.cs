@@ -4,10 +4,13 @@
 // or 5; by default 5 for models from 5000 on, else 4.3), cap (disk bytes) and ssdpAddress (group:port, as the
 // service's setting); and one line a show:
 // show=channelID|channel title|showID|start (unix secs)|minutes|title|episode|description|quality|tuning|stationID|stationName|tmsID
+// and, for 5.x units, one line a guide entry with no shows of its own (kind 1 repeat, 2 theme, 3 single; theme bits
+// 16 description search, 8 title match, 4 title search):
+// entry=channelID|kind|title|start (unix secs)|minutes|tuning|stationID|tmsID|theme bits
 // SHOWDIR holds the show files <showID>.mpg, .evt and .ndx served by httpfs-*. The guide snapshot is built on each
 // request with the project's own generators (Create4_3ReplayGuide, Create4_5ReplayGuide, CreateReplayGuide).
 // A 5.x unit offers a slot for a program (get_record_slots) and records it (record_show): the recording becomes a
-// channel of its guide, on the station its shows of that tuning come from.
+// single guide entry, on the station its shows of that tuning come from.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,9 +29,8 @@ namespace StandIns
 		static readonly Encoding Bytes = Encoding.GetEncoding(28591);
 		static Dictionary<string, string> unit = new Dictionary<string, string>();
 		static List<string[]> shows = new List<string[]>();
-		// Recordings in the show= form (their own channel ID, the program's title, start, minutes and station), and the
-		// slots offered, by the date of their record request.
-		static List<string[]> recordings = new List<string[]>();
+		static List<string[]> entries = new List<string[]>();
+		// The recordings offered as slots (in the entry= form), by the date of their record request.
 		static Dictionary<string, string[]> offered = new Dictionary<string, string[]>();
 		static string showDir = ".";
 		static string address;
@@ -48,6 +50,8 @@ namespace StandIns
 					continue;
 				if (line.StartsWith("show="))
 					shows.Add(line.Substring(5).Split('|'));
+				else if (line.StartsWith("entry="))
+					entries.Add(line.Substring(6).Split('|'));
 				else
 					unit[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
 			}
@@ -145,23 +149,23 @@ namespace StandIns
 		{
 			int start = Hex(program, 40, 8), minutes = Hex(request, 40, 8);
 			string tuning = Hex(program, 24, 8).ToString();
-			string[] station = { "", "", "0" };
+			string[] station = { "", "0" };
 			lock (shows)
 			{
-				foreach (string[] r in recordings)
+				foreach (string[] r in entries)
 					if (start < Convert.ToInt32(r[3]) + Convert.ToInt32(r[4]) * 60 && Convert.ToInt32(r[3]) < start + minutes * 60)
 						return "n_slots=0x0\n";
 				foreach (string[] s in shows)
 					if (s[9] == tuning)
-						station = new string[] { s[10], s[11], s[12] };
+						station = new string[] { s[10], s[12] };
 				string title = Bytes.GetString(Unhex(program.Substring(88, Hex(program, 72, 2) * 2 - 2)));
-				offered[request.Substring(8, 20)] = new string[] { "0", title, "0", start.ToString(), minutes.ToString(), title, "", "", "Standard", tuning, station[0], station[1], station[2] };
+				offered[request.Substring(8, 20)] = new string[] { "0", "3", title, start.ToString(), minutes.ToString(), tuning, station[0], station[1], "0" };
 			}
 			string name = (Get("friendlyName", "") + " (" + Get("modelNumber", "") + ")").PadRight(36, '\0').Substring(0, 36);
 			return "n_slots=0x1\nslot_len=0x70\nslot=" + request.Substring(0, 144) + "00000000" + BitConverter.ToString(Bytes.GetBytes(name)).Replace("-", "");
 		}
 
-		// Records the slot offered for the request's date as a channel with an ID after all others.
+		// Records the slot offered for the request's date as a guide entry with a channel ID after all others.
 		static string Record(string request)
 		{
 			string[] recording;
@@ -170,26 +174,26 @@ namespace StandIns
 				if (!offered.TryGetValue(request.Substring(8, 20), out recording))
 					return "record_result=0x80820005\n";
 				int id = 0;
-				foreach (string[] s in shows.Concat(recordings))
+				foreach (string[] s in shows.Concat(entries))
 					id = Math.Max(id, Convert.ToInt32(s[0]));
 				recording[0] = (id + 1).ToString();
-				recordings.Add(recording);
+				entries.Add(recording);
 			}
-			Console.WriteLine("record_show channel " + recording[0] + ": " + recording[5] + " at " + recording[3] + " for " + recording[4] + " min, tuning " + recording[9] + " (" + recording[10] + ")");
+			Console.WriteLine("record_show channel " + recording[0] + ": " + recording[2] + " at " + recording[3] + " for " + recording[4] + " min, tuning " + recording[5] + " (" + recording[6] + ")");
 			return "record_result=0x0\n";
 		}
 
-		// Moves a recording (by its channel ID) to the request's start and minutes.
+		// Moves a guide entry (by its channel ID) to the request's start and minutes.
 		static string Change(string channelID, string request)
 		{
 			lock (shows)
-				foreach (string[] r in recordings)
+				foreach (string[] r in entries)
 					if (Convert.ToInt32(r[0]).ToString("x2") == channelID)
 					{
 						DateTimeOffset start = new DateTimeOffset(Hex(request, 8, 4), Hex(request, 12, 4), Hex(request, 16, 4), Hex(request, 20, 4), Hex(request, 24, 4), 0, TimeSpan.Zero);
 						r[3] = start.ToUnixTimeSeconds().ToString();
 						r[4] = Hex(request, 40, 8).ToString();
-						Console.WriteLine("changed recording " + r[0] + ": " + r[5] + " at " + r[3] + " for " + r[4] + " min");
+						Console.WriteLine("changed recording " + r[0] + ": " + r[2] + " at " + r[3] + " for " + r[4] + " min");
 						return "00000000";
 					}
 			return "80820005";
@@ -239,16 +243,23 @@ namespace StandIns
 					channels[id] = new List<string[]>();
 				channels[id].Add(show);
 			}
-			lock (shows)
-				foreach (string[] r in recordings)
-					channels[Convert.ToInt32(r[0])] = new List<string[]> { r };
 			StringBuilder guide = new StringBuilder();
-			guide.Append(Call(generator, "GetHeaders", channels.Count, list.Count));
+			guide.Append(Call(generator, "GetHeaders", channels.Count + entries.Count, list.Count));
 			foreach (KeyValuePair<int, List<string[]>> channel in channels)
 			{
 				string[] s = channel.Value[0];
 				guide.Append(Call(generator, "GetReplayChannel", 0, 0, channel.Key, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
 					new string[] { s[1], channel.Value.Count.ToString(), s[3], s[9], s[10], s[11], (Convert.ToInt32(s[4]) * 60).ToString(), s[12] }));
+			}
+			// A guide entry is a channel record with its kind at 580, and a theme's search bits at 512 and words at 524.
+			foreach (string[] e in entries)
+			{
+				char[] record = Call(generator, "GetReplayChannel", 0, 0, Convert.ToInt32(e[0]), 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0L,
+					new string[] { e[2], "0", e[3], e[5], e[6], e[6], (Convert.ToInt32(e[4]) * 60).ToString(), e[7] }).ToCharArray();
+				record[583] = (char)Convert.ToInt32(e[1]);
+				record[515] = (char)Convert.ToInt32(e[8]);
+				e[2].CopyTo(0, record, 524, e[2].Length);
+				guide.Append(record);
 			}
 			foreach (string[] s in list)
 			{
