@@ -143,7 +143,7 @@ namespace StandIns
 			return Convert.ToInt32(hex.Substring(at, length), 16);
 		}
 
-		// The program record gives title, start and tuning, the record request the minutes. No slot when a recording
+		// The program record gives title, start and tuning, the record request the minutes. No slot when a single entry
 		// overlaps; else one: the record request, 4 bytes, then the unit's name and model, 36 bytes.
 		static string Slots(string program, string request)
 		{
@@ -153,7 +153,7 @@ namespace StandIns
 			lock (shows)
 			{
 				foreach (string[] r in entries)
-					if (start < Convert.ToInt32(r[3]) + Convert.ToInt32(r[4]) * 60 && Convert.ToInt32(r[3]) < start + minutes * 60)
+					if (r[1] == "3" && start < Convert.ToInt32(r[3]) + Convert.ToInt32(r[4]) * 60 && Convert.ToInt32(r[3]) < start + minutes * 60)
 						return "n_slots=0x0\n";
 				foreach (string[] s in shows)
 					if (s[9] == tuning)
