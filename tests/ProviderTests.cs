@@ -143,6 +143,7 @@ namespace IxteTix.Tests
 			byte[] body = Body(Get("/cgi-bin/2.0/getzipcode2.pl?zipcode=94041"));
 			Assert.Equal(5 * 124, body.Length);
 			Assert.Equal("Comcast Basic", Text(body, 124 + 8, 56));
+			Assert.Equal("IXTETIX1", Text(body, 2 * 124, 8));
 			Assert.Equal("IxteTix - Comcast Digital", Text(body, 2 * 124 + 8, 56));
 			Assert.Equal("D1", Text(body, 2 * 124 + 68, 56));
 			// Device from the last upstream match, not from the record just added for "Comcast Digital".
@@ -158,7 +159,7 @@ namespace IxteTix.Tests
 		[Fact]
 		public void HeadendOfLocalLineupComesFromDatabaseOthersFromUpstream()
 		{
-			byte[] cable = Body(Get("/cgi-bin/2.0/getheadend.pl?headend=IXTETIX01&zipcode=94041"));
+			byte[] cable = Body(Get("/cgi-bin/2.0/getheadend.pl?headend=IXTETIX1&zipcode=94041"));
 			Assert.Equal(36 + 4 * 56, cable.Length);
 			Assert.Equal(new byte[] { 1, 5 }, new byte[] { cable[0], cable[28] });
 			Assert.Equal(new byte[] { 0, 0, 0x27, 0x11, 0, 3, 0 }, new ArraySegment<byte>(cable, 36, 7));
@@ -166,7 +167,7 @@ namespace IxteTix.Tests
 			Assert.Equal("KBBB", Text(cable, 36 + 56 + 8, 16));
 			Assert.Equal(0x58, cable[36 + 2 * 56 + 6]);
 
-			byte[] antenna = Body(Get("/cgi-bin/2.0/getheadend.pl?headend=IXTETIX02&zipcode=94041"));
+			byte[] antenna = Body(Get("/cgi-bin/2.0/getheadend.pl?headend=IXTETIX2&zipcode=94041"));
 			Assert.Equal(36 + 56, antenna.Length);
 			Assert.Equal(new byte[] { 0, 0, 7 }, new byte[] { antenna[0], antenna[36 + 4], antenna[36 + 5] });
 

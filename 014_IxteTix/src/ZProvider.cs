@@ -74,7 +74,8 @@ namespace IxteTix
 						numMatches++;
 						zipcodeResponse = GrowArray(zipcodeResponse, 124); // Make space for add'l provider.
 
-						string id = String.Format("IXTETIX{0:00}", numMatches);
+						// The id field holds 8 bytes: the 7-letter prefix and one digit.
+						string id = String.Format("IXTETIX{0}", numMatches);
 						string name = "";
 						string type = "";
 						string device = CopyProviders(providers, dr.GetString(0));
