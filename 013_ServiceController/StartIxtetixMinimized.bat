@@ -9,7 +9,7 @@ export LANG=en_US.ISO-8859-1 MONO_IOMAP=all MONO_REGISTRY_PATH="${MONO_REGISTRY_
 conf="$MONO_REGISTRY_PATH/LocalMachine/software/ixtetix/configuration"
 if [ ! -f "$conf/values.xml" ]; then
 	mkdir -p "$conf"
-	echo '<values><value name="wirnsip" type="string">127.0.0.1</value><value name="ntpip" type="string">127.0.0.61</value><value name="dnsserver" type="string">127.0.0.62</value></values>' > "$conf/values.xml"
+	echo '<values><value name="wirnsip" type="string">127.0.0.1</value><value name="ntpip" type="string">127.0.0.61</value><value name="dnsserver" type="string">127.0.0.62</value><value name="ssdpAddress" type="string">127.0.0.1:1900</value></values>' > "$conf/values.xml"
 fi
 rm -f ixtetix.lock   # left behind when the service ends its own process on stop
 ln -f "$(readlink -f "$(command -v mono)")" IxteTix

@@ -150,7 +150,7 @@ namespace IxteTix.Tests
 			{
 				group.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
 				group.Bind(new IPEndPoint(IPAddress.Any, 1900));
-				group.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.255.255.250"), IPAddress.Any));
+				group.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.77.0.1"), IPAddress.Any));
 				group.ReceiveTimeout = 10000;
 				using (ServiceHost host = new ServiceHost("upnpServer", "true", "NetConnect", "true", "NetConnectTime", "127|" + at.ToString("HH:mm")))
 				{

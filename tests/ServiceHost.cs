@@ -49,6 +49,7 @@ namespace IxteTix.Tests
 			values["wirnsip"] = "127.0.0.1";
 			values["ntpip"] = "127.0.0.61";
 			values["dnsserver"] = "127.0.0.62";
+			values["ssdpAddress"] = "239.77.0.1:1900";
 			Dictionary<string, string> environment = new Dictionary<string, string>();
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 			{
