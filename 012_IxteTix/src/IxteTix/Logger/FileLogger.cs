@@ -13,7 +13,7 @@ namespace IxteTix.Logger
         public FileLogger()
         {
             string fileName = System.Windows.Forms.Application.StartupPath + "\\ixtetix.log";
-            if (!File.Exists(fileName)) logWriter = new StreamWriter(File.Create(fileName), Encoding.Default);
+            if (!File.Exists(fileName)) logWriter = new StreamWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read), Encoding.Default);
             else logWriter = File.AppendText(fileName);
         }
 
@@ -23,7 +23,7 @@ namespace IxteTix.Logger
             this.consoleLogger = consoleLogger;
             // With both outputs off no file is opened, so Close would throw on the null writer.
             if (!fileLogger && !consoleLogger) return;
-            if (!File.Exists(fileName)) logWriter = new StreamWriter(File.Create(fileName), Encoding.Default);
+            if (!File.Exists(fileName)) logWriter = new StreamWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read), Encoding.Default);
             else logWriter = File.AppendText(fileName);
         }
 
