@@ -19,8 +19,7 @@ namespace StandIns
 		{
 			Program.Roles["datadirect"] = delegate(string address, string[] files)
 			{
-				string[] at = address.Split(':');
-				Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, context => Download(context, files[0]));
+				Http.Serve(address, context => Download(context, files[0]));
 			};
 		}
 

@@ -13,7 +13,7 @@ namespace StandIns
 		{
 			Program.Roles["directv"] = delegate(string address, string[] files)
 			{
-				Http.Serve(address, 80, delegate(HttpListenerContext context)
+				Http.Serve(address, delegate(HttpListenerContext context)
 				{
 					string file = Path.Combine(files[0], Path.GetFileName(context.Request.Url.AbsolutePath));
 					if (!File.Exists(file))

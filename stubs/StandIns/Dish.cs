@@ -21,8 +21,7 @@ namespace StandIns
 		{
 			Program.Roles["dish"] = delegate(string address, string[] files)
 			{
-				string[] at = address.Split(':');
-				Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, context => Page(context, files[0]));
+				Http.Serve(address, context => Page(context, files[0]));
 			};
 		}
 

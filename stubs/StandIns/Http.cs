@@ -6,6 +6,13 @@ namespace StandIns
 {
 	public static class Http
 	{
+		// address is ADDRESS or ADDRESS:PORT (port 80 by default).
+		public static void Serve(string address, Func<HttpListenerContext, byte[]> handler)
+		{
+			string[] at = address.Split(':');
+			Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, handler);
+		}
+
 		public static void Serve(string address, int port, Func<HttpListenerContext, byte[]> handler)
 		{
 			HttpListener listener = new HttpListener();

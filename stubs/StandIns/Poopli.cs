@@ -19,8 +19,7 @@ namespace StandIns
 		static void Run(string ip, string[] files)
 		{
 			string dir = files.Length > 0 ? files[0] : ".";
-			string[] at = ip.Split(':');
-			Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, context => Upload(context, dir));
+			Http.Serve(ip, context => Upload(context, dir));
 		}
 
 		static byte[] Upload(HttpListenerContext context, string dir)

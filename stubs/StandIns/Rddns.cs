@@ -34,8 +34,7 @@ namespace StandIns
 					table[entry[2]] = entry;
 				}
 			}
-			string[] at = address.Split(':');
-			Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, delegate(HttpListenerContext context)
+			Http.Serve(address, delegate(HttpListenerContext context)
 			{
 				if (!context.Request.Url.Host.StartsWith("rddns-production") || !context.Request.Url.Host.EndsWith(".replaytv.net"))
 				{

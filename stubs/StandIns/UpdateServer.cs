@@ -16,8 +16,7 @@ namespace StandIns
 		{
 			Program.Roles["updates"] = delegate(string address, string[] files)
 			{
-				string[] at = address.Split(':');
-				Http.Serve(at[0], at.Length > 1 ? int.Parse(at[1]) : 80, context => Get(context, files[0]));
+				Http.Serve(address, context => Get(context, files[0]));
 			};
 		}
 
