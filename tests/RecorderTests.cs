@@ -141,7 +141,7 @@ namespace IxteTix.Tests
 			Assert.False(File.Exists(Path.Combine(dir, "rtv5", "1183000000.mpg")));
 		}
 
-		// The service finds the recorders at start, announces itself, and nets up the first at the set minute.
+		// The service finds the recorders (and itself, by the description it serves) at start, announces itself, and nets up the first at the set minute.
 		[Fact]
 		public void ServiceDiscoversAnnouncesAndNetConnects()
 		{
@@ -163,7 +163,7 @@ namespace IxteTix.Tests
 				}
 			}
 			IxteTixService.aPath = ServiceHost.Out;
-			Assert.Equal("Bedroom 4.5|127.0.0.4|4080|7777-8888-9999|80|Bedroom\nDen 5504|127.0.0.2|5504|1111-2222-3333|80|Den\nLiving Room|127.0.0.3|4504|4444-5555-6666|80|Living\n",
+			Assert.Equal("Bedroom 4.5|127.0.0.4|4080|7777-8888-9999|80|Bedroom\nDen 5504|127.0.0.2|5504|1111-2222-3333|80|Den\nIxteTix|127.0.0.1|4998||80|IxteTix\nLiving Room|127.0.0.3|4504|4444-5555-6666|80|Living\n",
 				Query("SELECT name,ipaddress,type,isn,port,ivsNickname FROM replays ORDER BY name"));
 			int next = 0;
 			foreach (string code in "200 164 164 182 184 183 197 187 181 164 201".Split(' '))

@@ -21,6 +21,20 @@ namespace IxteTix
         {
         }
 
+        /// <summary>
+        /// The Device_Descr.xml that the announcements' LOCATION names: this server as a ReplayDevice of
+        /// model 4998, named by the upnpHost setting, in the elements ReplayUPnP reads.
+        /// </summary>
+        public static string DeviceDescription()
+        {
+            string name = (string) Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration").GetValue("upnpHost", "IxteTix");
+            return "<?xml version=\"1.0\"?>\r\n<root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device>" +
+                "<deviceType>urn:replaytv-com:device:ReplayDevice:1</deviceType><friendlyName>" + System.Security.SecurityElement.Escape(name) +
+                "</friendlyName><modelNumber>4998</modelNumber><serialNumber>" + IxteTixService.config.serialNumber +
+                "</serialNumber><ivsPort>80</ivsPort><ivsNickname>" + System.Security.SecurityElement.Escape(name) +
+                "</ivsNickname><UDN>uuid:" + IxteTixService.config.uuid + "</UDN></device></root>\r\n";
+        }
+
         public void StartServer()
         {
             upnpThread = new Thread(new ThreadStart(this.StartListener));

@@ -526,6 +526,10 @@ namespace IxteTix.Server
 						}
 						SendMessage(output,handler);
 					} 
+					else if (test[0].IndexOf(" /Device_Descr.xml")>=0)
+					{
+						SendMessage("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nConnection: close\r\n\r\n" + UDPMulticastListener.DeviceDescription(), handler);
+					}
 					else if (message.IndexOf("/cgi-bin/2.0/")>=0 || message.IndexOf("/mirror/")>=0 || message.IndexOf("/swupdate/")>=0)
 					{
 						SendMessage(ProxyRequest(message, null, true),handler);
