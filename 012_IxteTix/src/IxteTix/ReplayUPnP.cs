@@ -16,12 +16,13 @@ namespace IxteTix
 
         /// <summary>
         /// Sends one M-SEARCH and, for 5 seconds, takes the unicast replies and the NOTIFY messages
-        /// (servers answer a search with NOTIFYs) of ReplayDevices. Each LOCATION's description
+        /// (servers answer a search with NOTIFYs) of ReplayDevices. Then each LOCATION's description
         /// becomes a ReplayDevice, keyed by IP. Returns null when nothing answers.
         /// </summary>
         public static SortedList DiscoverRTVs()
         {
             SortedList rtvs = new SortedList();
+            SortedList locations = new SortedList();
             IPEndPoint groupEP = new IPEndPoint(UDPMulticastListener.ip, UDPMulticastListener.GroupPort);
             ArrayList sockets = new ArrayList();
 
@@ -56,18 +57,7 @@ namespace IxteTix
                         {
                             continue;
                         }
-                        string ip = new Uri(location).Host;
-                        if (!rtvs.ContainsKey(ip))
-                        {
-                            // A unit whose description cannot be read is left out, not the search.
-                            try
-                            {
-                                rtvs.Add(ip, ReadDevice(location, ip));
-                            }
-                            catch (Exception)
-                            {
-                            }
-                        }
+                        locations[new Uri(location).Host] = location;
                     }
                 }
             }
@@ -76,6 +66,18 @@ namespace IxteTix
                 foreach (Socket socket in sockets)
                 {
                     socket.Close();
+                }
+            }
+            // The descriptions are read after the search, so a slow one costs no answer.
+            foreach (DictionaryEntry unit in locations)
+            {
+                // A unit whose description cannot be read is left out, not the search.
+                try
+                {
+                    rtvs.Add(unit.Key, ReadDevice((string)unit.Value, (string)unit.Key));
+                }
+                catch (Exception)
+                {
                 }
             }
             return rtvs.Count > 0 ? rtvs : null;
