@@ -75,10 +75,11 @@ namespace IxteTix.Tests
 			}
 		}
 
-		private static string Gu(string isn)
+		// A recorder's request to a servlet: gu (lookup) or ul (update).
+		private static string Rd(string servlet, string query)
 		{
 			// Not kept alive: a later test's service must not get this service's connection.
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1/rd/servlet/gu?q=" + ReplayHelper.ByteArrayToHexString(ReplayCrypt.RDDNSEncrypt("isn=" + isn)).ToLower());
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1/rd/servlet/" + servlet + "?q=" + ReplayHelper.ByteArrayToHexString(ReplayCrypt.RDDNSEncrypt(query)).ToLower());
 			request.Proxy = null;
 			request.KeepAlive = false;
 			using (WebResponse response = request.GetResponse())
@@ -89,6 +90,11 @@ namespace IxteTix.Tests
 			}
 		}
 
+		private static string Gu(string isn)
+		{
+			return Rd("gu", "isn=" + isn);
+		}
+
 		[Fact]
 		public void DirectoryAnswersFromConfThenUpstreamThenCache()
 		{
@@ -97,10 +103,13 @@ namespace IxteTix.Tests
 				Assert.Contains("isn=\"0001-0002-0003\" ip=\"127.0.0.2\" port=\"80\"", Gu("0001-0002-0003"));
 				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.3\" port=\"80\"", Gu("0004-0005-0006"));
 				Assert.Contains("ISN not found", Gu("0009-0009-0009"));
+				// Third and fourth exchanges: the update reaches the upstream, whose next answer is the new address.
+				Assert.StartsWith("1000 OK", Rd("ul", "isn=0004-0005-0006&ip=127.0.0.4&port=80"));
+				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.4\" port=\"80\"", Gu("0004-0005-0006"));
 				standIns[0].Kill();
 				standIns[0].WaitForExit();
 				standIns.Clear();
-				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.3\" port=\"80\"", Gu("0004-0005-0006"));
+				Assert.Contains("isn=\"0004-0005-0006\" ip=\"127.0.0.4\" port=\"80\"", Gu("0004-0005-0006"));
 			}
 		}
 
@@ -122,23 +131,6 @@ namespace IxteTix.Tests
 			{
 				WebRequest.DefaultWebProxy = proxy;
 			}
-		}
-
-		[Fact]
-		public void SendShowReachesTheSourceRecorder()
-		{
-			string unit = Path.GetTempFileName();
-			File.WriteAllLines(unit, new string[] { "friendlyName=Den", "modelNumber=5040", "isn=0001-0002-0003",
-				"show=100|KAAA|1234|1106024400|30|News|Late|Local news|1|2|10001|KAAA" });
-			Process recorder = StandIn("recorder", "127.0.0.2", unit);
-			IxteTixService.aPath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-			File.WriteAllText(Path.Combine(IxteTixService.aPath, "config.xml"),
-				"<poopli_updater><devices><unit ip=\"127.0.0.2\" friendlyName=\"Den\" modelNumber=\"5040\" isn=\"0001-0002-0003\" port=\"80\" /></devices><rddnsip>127.0.0.1</rddnsip></poopli_updater>");
-
-			Assert.Equal(0, IxteTixService.SendShow("Den", "1234", "0004-0005-0006", true));
-			string line;
-			while (!(line = recorder.StandardOutput.ReadLine()).StartsWith("ivs_send")) { }
-			Assert.Equal("ivs_send isn=0004-0005-0006 show_id=1234 rddns=127.0.0.1 accepted", line);
 		}
 	}
 }

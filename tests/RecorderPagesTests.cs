@@ -7,7 +7,8 @@ using Xunit;
 namespace IxteTix.Tests
 {
 	// The service with a day of "News Hour" on KQED (channel 7 of lineup TEST), the recorders Den 5504 (stand-in 127.0.0.2,
-	// tests/data/rtv5.txt) and Living Room (127.0.0.3, rtv43.txt), and the upstream RDDNS stand-in that knows Living Room.
+	// tests/data/rtv5.txt) and Living Room (127.0.0.3, rtv43.txt), the upstream RDDNS stand-in that knows Living Room, and
+	// a unit that only this server's directory (IVSProvider.conf) knows.
 	public class RecorderPagesService : IDisposable
 	{
 		public static readonly long Base = (IxteTixService.UnixTime(DateTime.UtcNow) / 1800) * 1800 + 3600;
@@ -32,6 +33,7 @@ namespace IxteTix.Tests
 			Living = new StandIn("recorder", "127.0.0.3", Path.Combine(data, "rtv43.txt"));
 			Rddns = new StandIn("rddns", "*:3128", Dir + "table");
 			File.Delete(Path.Combine(ServiceHost.Out, "download.tmp"));
+			File.WriteAllText(Path.Combine(ServiceHost.Out, "IVSProvider.conf"), "127.0.0.4|80|7777-8888-9999\n");
 			Host = new ServiceHost(new string[] { "ShowPath", Dir, "env:http_proxy", "http://127.0.0.1:3128", "env:no_proxy", "127.0.0.1,127.0.0.2,127.0.0.3" }, sql);
 			ServiceHost.WaitForPort(80);
 		}
@@ -56,6 +58,7 @@ namespace IxteTix.Tests
 			Living.Dispose();
 			Rddns.Dispose();
 			File.Delete(Path.Combine(ServiceHost.Out, "config.xml"));
+			File.Delete(Path.Combine(ServiceHost.Out, "IVSProvider.conf"));
 		}
 	}
 
@@ -106,11 +109,10 @@ namespace IxteTix.Tests
 		[Fact]
 		public void SendShowReachesTheSourceRecorderWithTheTargetIsn()
 		{
-			File.WriteAllText(Path.Combine(ServiceHost.Out, "config.xml"),
-				"<poopli_updater><devices><unit ip=\"127.0.0.2\" friendlyName=\"Den 5504\" modelNumber=\"5504\" isn=\"1111-2222-3333\" port=\"80\" /></devices><rddnsip>127.0.0.1</rddnsip></poopli_updater>");
-			string page = Get(Show + "3&recipientISN=4444-5555-6666");
-			Assert.Contains("(1183000000) sent from Den to 4444-5555-6666 successful.", page);
-			Assert.True(service.Den.Wait("ivs_send isn=4444-5555-6666 show_id=1183000000 rddns=127.0.0.1 accepted"), service.Den.Output + page);
+			// config.xml as the service wrote it at its start: this server is the recorders' RDDNS.
+			string page = Get(Show + "3&recipientISN=7777-8888-9999");
+			Assert.Contains("(1183000000) sent from Den to 7777-8888-9999 successful.", page);
+			Assert.True(service.Den.Wait("ivs_send isn=7777-8888-9999 show_id=1183000000 rddns=127.0.0.1 accepted"), service.Den.Output + page);
 		}
 	}
 }

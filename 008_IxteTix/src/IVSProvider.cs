@@ -329,7 +329,7 @@ namespace IxteTix
 
 				Array.Copy(Encoding.ASCII.GetBytes(a), 0, returnData, returnData.Length - a.Length, a.Length);
 			}
-
+			myResponse.Close();
 
 
 			return returnData;

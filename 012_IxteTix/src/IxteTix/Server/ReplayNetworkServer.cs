@@ -629,7 +629,7 @@ namespace IxteTix.Server
 						if(currentPlugin!=null)
 						{
 							pluginList.Add(currentPlugin);
-							PluginsLoaded.Add(fsi.ToString().Remove(fsi.ToString().Length-4,4));
+							PluginsLoaded.Add(fsi.Name.Remove(fsi.Name.Length-4,4));
 
 							if (listenPort == 80) 
 							{
@@ -657,7 +657,7 @@ namespace IxteTix.Server
 							if(newCurrentPlugin!=null)
 							{
 								pluginList.Add(newCurrentPlugin);
-								PluginsLoaded.Add(fsi.ToString().Remove(fsi.ToString().Length-4,4));
+								PluginsLoaded.Add(fsi.Name.Remove(fsi.Name.Length-4,4));
 								IxteTixService.IxteTixLogger.Log("Plugin: " + fsi.Name + " (" + System.Reflection.Assembly.LoadFrom(fsi.FullName).GetName().Version + ") loaded.");
 							}
 						}
