@@ -179,33 +179,45 @@ namespace IxteTix.Tests
 			Assert.Equal("55501:7200;55501:7200;", Query("SELECT station || ':' || unixduration FROM schedules ORDER BY station"));
 		}
 
+		// Both DirecTV feeds in one PPV update, in either order of the rows: neither import removes the other's airings.
 		[Fact]
-		public void DirecTVPpvStoresProgramsAndAiringsOfTheMappedChannel()
+		public void DirecTVPpvAndSportsKeepEachOthersAirings()
 		{
-			InProcess();
 			string dir = Tmp();
-			File.WriteAllText(Path.Combine(dir, "st.txt"), "702|PV702\n");
-			File.WriteAllText(Path.Combine(dir, "pr.txt"), "P2|SH2|Big Movie|Movie|2006|A B|A film.|4\n");
 			long day = (long)(DateTime.Today.AddDays(1) - new DateTime(1970, 1, 1)).TotalDays;
-			File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV702|" + day + "|72000|7200|P2\n");
-			RegistryKey ppv = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\ppv");
-			foreach (string table in new string[] { "Stations", "Programs", "Episodes" })
-				ppv.SetValue("DTVPPV" + table + "URL", "http://127.0.0.52/" + table.Substring(0, 2).ToLower() + ".txt");
-			Query("INSERT INTO ppv VALUES ('DTVPPV','','')");
-			Query("INSERT INTO stations (id, callSign) VALUES (10004, 'PV702')");
-			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('DirecTV - D', 10004, 702)");
+			File.WriteAllText(Path.Combine(dir, "DTVPPVst.txt"), "702|PV702\n");
+			File.WriteAllText(Path.Combine(dir, "DTVPPVpr.txt"), "P2|SH2|Big Movie|Movie|2006|A B|A film.|4\n");
+			File.WriteAllText(Path.Combine(dir, "DTVPPVep.txt"), "DTV702|" + day + "|72000|7200|P2\n");
+			File.WriteAllText(Path.Combine(dir, "DTVSportsst.txt"), "701|PV701\n");
+			File.WriteAllText(Path.Combine(dir, "DTVSportspr.txt"), "P1|SH1|NBA League Pass|Basketball|2005|A B|Games|3\n");
+			File.WriteAllText(Path.Combine(dir, "DTVSportsep.txt"), "DTV701|" + day + "|75600|3600|P1\n");
+			long at = day * 86400 + (long)((IxteTixService.getMyTimeZoneOffset() - 0.5) * 3600);
 			Process dtv = StandIn("directv", "127.0.0.52", dir);
 			try
 			{
-				typeof(IxteTixService).GetMethod("DoPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+				foreach (string[] rows in new string[][] { new string[] { "DTVPPV", "DTVSPORTS" }, new string[] { "DTVSPORTS", "DTVPPV" } })
+				{
+					InProcess();
+					RegistryKey ppv = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\ppv");
+					foreach (string feed in new string[] { "DTVPPV", "DTVSports" })
+						foreach (string table in new string[] { "Stations", "Programs", "Episodes" })
+							ppv.SetValue(feed + table + "URL", "http://127.0.0.52/" + feed + table.Substring(0, 2).ToLower() + ".txt");
+					foreach (string row in rows)
+						Query("INSERT INTO ppv VALUES ('" + row + "','','')");
+					Query("INSERT INTO stations (id, callSign) VALUES (10003, 'PV701')");
+					Query("INSERT INTO stations (id, callSign) VALUES (10004, 'PV702')");
+					Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('DirecTV - D', 10003, 701)");
+					Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('DirecTV - D', 10004, 702)");
+					typeof(IxteTixService).GetMethod("DoPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					Assert.Equal("Big Movie;NBA League Pass;", Query("SELECT title FROM programs WHERE id IN ('P1', 'P2') ORDER BY id DESC"));
+					Assert.Equal("P1:10003:" + (at + 75600) + ":3600;P2:10004:" + (at + 72000) + ":7200;",
+						Query("SELECT program || ':' || station || ':' || unixtime || ':' || unixduration FROM schedules ORDER BY program"));
+				}
 			}
 			finally
 			{
 				dtv.Kill();
 			}
-			Assert.Equal("Big Movie;", Query("SELECT title FROM programs WHERE id = 'P2'"));
-			long at = day * 86400 + 72000 + (long)((IxteTixService.getMyTimeZoneOffset() - 0.5) * 3600);
-			Assert.Equal("10004:" + at + ":7200;", Query("SELECT station || ':' || unixtime || ':' || unixduration FROM schedules WHERE program = 'P2'"));
 		}
 
 		// A download that fails (nothing answers at the proxy) puts the backup back and schedules the retry.

@@ -2,7 +2,7 @@ namespace IxteTix.PPV.DirecTV
 {
     /// <summary>
     /// Fetches the DirecTV pay-per-view tables from the DTVPPV... URLs in HKLM\Software\IxteTix\ppv
-    /// and stores them through DTVDatabase, as DTVSports does for the sports package.
+    /// and stores their programs and airings through DTVDatabase, without the sports package's clean steps.
     /// </summary>
     public class DTVParser
     {
@@ -13,6 +13,7 @@ namespace IxteTix.PPV.DirecTV
         public static void GetDTVPPV()
         {
             DirecTVSports.DTVSports.GetDTVListings("DTVPPV");
+            new DirecTVSports.DTVDatabase().ImportPPVAirings();
         }
     }
 }

@@ -24,6 +24,7 @@ namespace IxteTix.PPV.DirecTVSports
         public static void GetDTVSports()
         {
             GetDTVListings("DTVSports");
+            new DTVDatabase().ImportPPVData();
         }
 
         /// <summary>
@@ -35,7 +36,6 @@ namespace IxteTix.PPV.DirecTVSports
             aStations = FetchTable((string)PPVConfigKey.GetValue(prefix + "StationsURL"), typeof(PPVStations));
             aPrograms = FetchTable((string)PPVConfigKey.GetValue(prefix + "ProgramsURL"), typeof(PPVPrograms));
             aEpisodes = FetchTable((string)PPVConfigKey.GetValue(prefix + "EpisodesURL"), typeof(PPVEpisode));
-            new DTVDatabase().ImportPPVData();
         }
 
         private static ArrayList FetchTable(string url, Type rowType)

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Collections;
 using System.Data;
 using IxteTix.PPV.DirecTVSports;
 using System.Web;
@@ -72,6 +73,15 @@ namespace IxteTix.PPV.DirecTVSports
             ProcessProgramTable();
             ProcessEpisodeTable();
             CleanStations();
+        }
+
+        /// <summary>
+        /// The pay-per-view feed's programs and airings alone.
+        /// </summary>
+        public void ImportPPVAirings()
+        {
+            ProcessProgramTable();
+            ProcessEpisodeTable();
         }
 
         /// <summary>
@@ -183,20 +193,30 @@ namespace IxteTix.PPV.DirecTVSports
         }
 
         /// <summary>
-        /// Pay-per-view channels are numbered 700 to 799. Any of them whose station has no schedule
-        /// row loses both its station row and its lineup mapping.
+        /// Pay-per-view channels are numbered 700 to 799. Any of them that the sports package lists
+        /// and whose station has no schedule row loses both its station row and its lineup mapping;
+        /// the pay-per-view feed's channels stay.
         /// </summary>
         private void CleanStations()
         {
             string station = "";
 
             Int32 colorCode;
+            ArrayList sportsChannels = new ArrayList();
+            foreach (PPVStations iStation in DTVSports.aStations)
+            {
+                sportsChannels.Add(iStation.sStationNum);
+            }
 
             SQLiteConnection connection = IxteTixService.OpenDatabase();
             SQLiteCommand selectCommand = connection.CreateCommand();
 
             for (colorCode = 700; colorCode < 800; colorCode++)
             {
+                if (!sportsChannels.Contains(colorCode.ToString()))
+                {
+                    continue;
+                }
                 // The channel number is an Int32, so it needs no quote escaping.
                 selectCommand.CommandText = "SELECT station from lineupmaps where channel = '" + colorCode + "'";
                 IDataReader myreader = selectCommand.ExecuteReader();
