@@ -89,6 +89,20 @@ namespace IxteTix.Tests
 			Assert.Contains("&actors=" + Hex("Jane Doe"), page);
 		}
 
+		// The program popup from the grid and from a search shows the episode line's markup as formatting.
+		[Fact]
+		public void ProgramPopupFormatsTheEpisodeLineFromGridAndSearch()
+		{
+			foreach (string path in new string[] { "/manage/GuideServer?replay=Den", "/manage/ShowSearch?field=title&option=contains&showtitle=Curly" })
+			{
+				string page = Get(path);
+				int at = page.IndexOf("popUp('/") + 7;
+				string popup = Get(page.Substring(at, page.IndexOf("'", at) - at));
+				Assert.Matches("<B>Episode: </B>(Tonight|Braces)<BR>", popup);
+				Assert.DoesNotContain("&lt;", popup);
+			}
+		}
+
 		[Fact]
 		public void ToDoListShowsRecordingsAndItsCompactFormHidesConflicts()
 		{

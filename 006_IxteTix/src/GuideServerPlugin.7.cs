@@ -668,11 +668,11 @@ namespace IxteTix
 				html.Append("\t<B>"+HttpUtility.HtmlEncode(title)+"</B><BR>\n");
 				if (moreInfo.Length < 1)
 				{
-					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(subtitle) +" "+HttpUtility.HtmlEncode(description)+"</FONT>");
+					html.Append("\t<FONT SIZE=\"2\">"+subtitle +" "+description+"</FONT>");
 				}
 				else
 				{
-					html.Append("\t<FONT SIZE=\"2\">"+HttpUtility.HtmlEncode(moreInfo)+"</FONT>");
+					html.Append("\t<FONT SIZE=\"2\">"+moreInfo+"</FONT>");
 				}
 
 				if (actors.Length > 1)
