@@ -293,8 +293,7 @@ namespace ServiceController
 		private static void ConfigureIxteTix(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigureIxtetix" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigureIxtetix");
 			} catch (Exception ex) {
 			}
 		}
@@ -302,8 +301,7 @@ namespace ServiceController
 		private static void ConfigureReplays(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigureReplays" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigureReplays");
 			} catch (Exception ex) {
 			}
 		}
@@ -311,8 +309,7 @@ namespace ServiceController
 		private static void ConfigureDD(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigureDataDirect" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigureDataDirect");
 			} catch (Exception ex) {
 			}
 		}
@@ -320,8 +317,7 @@ namespace ServiceController
 		private static void ConfigurePPV(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigurePPV" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigurePPV");
 			} catch (Exception ex) {
 			}
 		}
@@ -329,8 +325,7 @@ namespace ServiceController
 		private static void ConfigureRemap(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigureRemap" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigureRemap");
 			} catch (Exception ex) {
 			}
 		}
@@ -338,8 +333,7 @@ namespace ServiceController
 		private static void ConfigureUpdater(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ConfigureUpdater" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ConfigureUpdater");
 			} catch (Exception ex) {
 			}
 		}
@@ -347,8 +341,7 @@ namespace ServiceController
 		private static void RestartIxteTix(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/RestartIxtetixServer" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/RestartIxtetixServer");
 			} catch (Exception ex) {
 			}
 		}
@@ -356,26 +349,36 @@ namespace ServiceController
 		private static void RestartConfig(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/RestartConfigServer" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/RestartConfigServer");
 			} catch (Exception ex) {
 			}
 		}
 
 
+		// A page in the browser or a file in the editor: through the shell (a file in notepad) on Windows, with
+		// xdg-open (the desktop's browser and editor) elsewhere.
+		private static void Open(string target)
+		{
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				Process.Start("xdg-open", "\"" + target + "\"");
+			else if (target.StartsWith("http://"))
+				Process.Start(target);
+			else
+				Process.Start("notepad.exe", target);
+		}
+
 		private static void ShowLog(object sender, EventArgs e)
 		{
 			try {
 				if (File.Exists(aPath + "\\ixtetix.log"))
-					Process.Start("notepad.exe", aPath + "\\ixtetix.log");
+					Open(Path.Combine(aPath, "ixtetix.log"));
 			} catch (Exception ex) {
 			}
 		}
 		private static void ViewLog(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ViewLogFile" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ViewLogFile");
 			} catch (Exception ex) {
 			}
 		}
@@ -383,16 +386,14 @@ namespace ServiceController
 		private static void UpdateGuide(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/GuideUpdate" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/GuideUpdate");
 			} catch (Exception ex) {
 			}
 		}
 		private static void RebuildToDo(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/RebuildToDo" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/RebuildToDo");
 			} catch (Exception ex) {
 			}
 		}
@@ -400,8 +401,7 @@ namespace ServiceController
 		private static void ChannelGuide(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/GuideServer" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/GuideServer");
 			} catch (Exception ex) {
 			}
 		}
@@ -409,8 +409,7 @@ namespace ServiceController
 		private static void ReplayGuide(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ReplayGuide" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ReplayGuide");
 			} catch (Exception ex) {
 			}
 		}
@@ -418,8 +417,7 @@ namespace ServiceController
 		private static void ToDo(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/ToDoList" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/ToDoList");
 			} catch (Exception ex) {
 			}
 		}
@@ -427,8 +425,7 @@ namespace ServiceController
 		private static void ShowSearch(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/DoShowSearch" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/DoShowSearch");
 			} catch (Exception ex) {
 			}
 		}
@@ -436,8 +433,7 @@ namespace ServiceController
 		private static void ISNLookup(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/manage/RddnsLookup" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/manage/RddnsLookup");
 			} catch (Exception ex) {
 			}
 		}
@@ -446,8 +442,7 @@ namespace ServiceController
 		private static void Remote(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/remote/ShowRemote" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/remote/ShowRemote");
 			} catch (Exception ex) {
 			}
 		}
@@ -455,10 +450,10 @@ namespace ServiceController
 		{
 			try {
 				if (File.Exists(aPath + "\\shellcmds"))
-					Process.Start("notepad.exe", aPath + "\\shellcmds");
+					Open(Path.Combine(aPath, "shellcmds"));
 				else {
 					File.Create(aPath + "\\shellcmds").Close();
-					Process.Start("notepad.exe", aPath + "\\shellcmds");
+					Open(Path.Combine(aPath, "shellcmds"));
 				}
 
 			} catch (Exception ex) {
@@ -469,10 +464,10 @@ namespace ServiceController
 		{
 			try {
 				if (File.Exists(aPath + "\\IVSProvider.conf"))
-					Process.Start("notepad.exe", aPath + "\\IVSProvider.conf");
+					Open(Path.Combine(aPath, "IVSProvider.conf"));
 				else {
 					File.Create(aPath + "\\IVSProvider.conf").Close();
-					Process.Start("notepad.exe", aPath + "\\IVSProvider.conf");
+					Open(Path.Combine(aPath, "IVSProvider.conf"));
 				}
 
 			} catch (Exception ex) {
@@ -483,8 +478,7 @@ namespace ServiceController
 		private static void DoRemote(object sender, EventArgs e)
 		{
 			try {
-				NewLateBinding.LateCall(null, typeof(Process), "Start", new object[] { "http://" + getwiRNSip() + "/remote/ShowRemote" }, null,
-				null, null, true);
+				Open("http://" + getwiRNSip() + "/remote/ShowRemote");
 			} catch (Exception ex) {
 			}
 		}

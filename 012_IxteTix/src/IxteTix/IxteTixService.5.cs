@@ -326,7 +326,11 @@ namespace IxteTix
             }
             try
             {
-                Process.Start("http://" + config.wirnsip + "/manage/ConfigureReplays");
+                // The shell opens the page on Windows, xdg-open (the desktop's browser) elsewhere.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    Process.Start("http://" + config.wirnsip + "/manage/ConfigureReplays");
+                else
+                    Process.Start("xdg-open", "http://" + config.wirnsip + "/manage/ConfigureReplays");
             }
             catch (Exception e)
             {
