@@ -80,6 +80,23 @@ namespace IxteTix.Tests
 			}
 		}
 
+		// The tray writes the login while the service runs: the service takes it at once, and its stop keeps it.
+		[Fact]
+		public void LoginTakesTheTraysNewUserAndStopKeepsIt()
+		{
+			using (ServiceHost host = Started())
+			{
+				string values = Path.Combine(host.Registry, "LocalMachine/software/ixtetix/configuration/values.xml");
+				File.WriteAllText(values, File.ReadAllText(values).Replace("</values>", "<value name=\"LoginUser\" type=\"string\">tray</value><value name=\"LoginPassword\" type=\"string\">p4ss</value></values>"));
+				Assert.Contains("Logged in.", ServiceHost.Get(Main + "Login?user=tray&password=p4ss"));
+				Assert.Contains("Login failed.", ServiceHost.Get(Main + "Login?user=tray&password=wrong"));
+				host.Stop();
+				Assert.Equal("0", host.Setting("running"));
+				Assert.Equal("tray", host.Setting("LoginUser"));
+				Assert.Equal("p4ss", host.Setting("LoginPassword"));
+			}
+		}
+
 		[Fact]
 		public void RemapFormPostRewritesTheCsv()
 		{

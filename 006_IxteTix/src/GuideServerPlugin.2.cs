@@ -44,6 +44,7 @@ namespace IxteTix
 
 				// Passed to delShow in each row; defaults to "true" when the value is not set.
 				string confirmDel = (string)myKey.GetValue("ConfirmDelete", "true");
+				myKey.Close();
 
 				//initialise the html stringbuilder for the output
 				StringBuilder htmlString = new StringBuilder();

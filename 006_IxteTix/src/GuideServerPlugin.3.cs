@@ -61,6 +61,7 @@ namespace IxteTix {
             string downloadPath = (string)regkey.GetValue("ShowPath", IxteTixService.aPath + "\\Shows\\");
             string ixtetixIP = (string)regkey.GetValue("wirnsip", "");
             bool preferIVSProvider = Convert.ToBoolean((string)regkey.GetValue("PreferIVSProvider", "false"));
+            regkey.Close();
 
             StringBuilder result = new StringBuilder();
             string[] pairs;

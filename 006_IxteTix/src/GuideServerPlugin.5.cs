@@ -14,6 +14,7 @@ namespace IxteTix {
 		{
 			RegistryKey LMkey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
 			bool blSuppressTimes = Convert.ToBoolean(LMkey.GetValue("SuppressTimes", "true"));
+			LMkey.Close();
 
 			string strQuery = "";
 			string strValue = "";

@@ -125,6 +125,7 @@ HttpUtility.UrlDecode(tmp[1]);
                     RegistryKey reg = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration", true);
 
                     string cgUpdateTime = (string)reg.GetValue("cgUpdateTime", "");
+                    reg.Close();
                     sb.Append("<TD BGCOLOR=\"#29414A\" align=\"right\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"2\" WIDTH=\"30%\">Last Guide Update: " + cgUpdateTime + "</FONT></TD></TR></TABLE>");
 
                     sb.Append("<TABLE BORDER=1 WIDTH=\"100%\"><TR VALIGN=\"MIDDLE\">");

@@ -134,7 +134,7 @@ namespace IxteTix
 				else if(path.StartsWith("/manage/ToDoList"))
 				{
 					if(path.StartsWith("/manage/ToDoListFull") || path.StartsWith("/manage/ToDoListCompact"))
-						Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration", true).SetValue("CompactToDo", path.StartsWith("/manage/ToDoListCompact") ? "true" : "false");
+						using(RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration", true)) key.SetValue("CompactToDo", path.StartsWith("/manage/ToDoListCompact") ? "true" : "false");
 					page = DoToDo(0, 0);
 				}
 				else if(path.StartsWith("/manage/RebuildToDo"))
@@ -186,11 +186,10 @@ namespace IxteTix
 		/// </summary>
 		private string DoLogin(string requestValues, out string html)
 		{
-			RegistryKey rkApp = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			System.Collections.Specialized.NameValueCollection values = HttpUtility.ParseQueryString(requestValues == null ? "" : requestValues);
 			string user = values["user"];
 			string password = values["password"];
-			if(user != null && user == (string)rkApp.GetValue("LoginUser") && password == (string)rkApp.GetValue("LoginPassword"))
+			if(user != null && user == IxteTixService.Setting("LoginUser", null) && password == IxteTixService.Setting("LoginPassword", null))
 			{
 				html = "<HTML><META HTTP-EQUIV=Refresh CONTENT=\"0; URL=/remote/ShowRemote\"><FONT FACE=\"Verdana\" SIZE=\"2\">Logged in.</FONT></HTML>";
 				return HttpUtility.UrlEncode(user);
@@ -334,6 +333,7 @@ namespace IxteTix
 				// default is used, so times are suppressed and the full list is shown.
 				bool suppressTimes =  Convert.ToBoolean((string)rkApp.GetValue("SuppressTimes", "true"));
 				bool displayCompact =  Convert.ToBoolean((string)rkApp.GetValue("CompactToDo", "false"));
+				rkApp.Close();
 
 				String buttonColor = "No Conflicts";
 				String otherColor = "Full List";

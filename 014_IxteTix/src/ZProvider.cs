@@ -50,8 +50,6 @@ namespace IxteTix
 		{
 			try 
 			{
-				RegistryKey rkIxteTix =  Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
-
 				// Make the proxied request for processing locally.
 				int numMatches = 0;
 
@@ -82,7 +80,7 @@ namespace IxteTix
 
 						if (!dr.IsDBNull(0))
 						{
-							if ((string)rkIxteTix.GetValue("SerialControl", "false") == "true")
+							if (IxteTixService.Setting("SerialControl", "false") == "true")
 							{
 								name = "IxteTix - " + dr.GetString(0) + " (DirecTV)";
 							}
@@ -166,8 +164,6 @@ namespace IxteTix
 			string device = "";
 			try
 			{
-				Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\lineups", true);
-
 				if (name.IndexOf(',') > 0)
 				{
 					name = name.Remove(name.IndexOf(","), 1);

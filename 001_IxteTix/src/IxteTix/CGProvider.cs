@@ -798,6 +798,7 @@ namespace IxteTix
 			fT = DateTime.Now.Ticks;
 			RegistryKey settings = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			bool HDTVEnabled = Convert.ToBoolean(settings.GetValue("HDTV", "false"));
+			settings.Close();
 			
 			DateTime zero = new DateTime(DateTime.Today.Year,DateTime.Today.Month,DateTime.Today.Day,0,0,0,0);
 			DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);

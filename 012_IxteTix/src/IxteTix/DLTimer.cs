@@ -23,6 +23,7 @@ namespace IxteTix
         {
             RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
             string val = (string)rk.GetValue("DownloadTimer");
+            rk.Close();
 
             DateTime tt = Convert.ToDateTime(val);
             string tt1 = string.Format("{0:HH:mm}", tt);
@@ -41,7 +42,7 @@ namespace IxteTix
             }
             // When set, every known show is queued before downloading, and the timer is re-armed
             // afterwards.
-            bool DownloadAll= Convert.ToBoolean((string)rk.GetValue("DownloadAll", "false"));
+            bool DownloadAll= Convert.ToBoolean(IxteTixService.Setting("DownloadAll", "false"));
             if (DownloadAll)
             {
                 ScheduleDownloads();
@@ -108,6 +109,7 @@ namespace IxteTix
             RegistryKey IxteTixKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
             string showPath = (string)IxteTixKey.GetValue("ShowPath", IxteTixService.aPath + @"\Shows");
             bool DownloadPowerOff = Convert.ToBoolean(IxteTixKey.GetValue("DownloadPowerOff", "true"));
+            IxteTixKey.Close();
             if (!File.Exists(downloadlog))
             {
                 IxteTixService.IxteTixLogger.Log(downloadlog + " not found.  Skipping scheduled download.");

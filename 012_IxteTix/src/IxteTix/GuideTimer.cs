@@ -17,6 +17,7 @@ namespace IxteTix
 		{
 			RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			DateTime tt = Convert.ToDateTime((string)rk.GetValue("GuideTimer", "10:15"));
+			rk.Close();
 			string tt1 = string.Format("{0:HH:mm}", tt);
 			IxteTixService.IxteTixLogger.Log("Configured to update the guide at: " + string.Format("{0:t}", tt));
 			// Waits until the minute of a previous run has passed, then for the configured minute.

@@ -27,7 +27,6 @@ namespace IxteTix
             waitForQueue();
             ixtetixStatus = "UPDATING GUIDE";
             RotateLog();
-            RegistryKey myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxteTix\configuration", true);
             String updateTime = string.Format("{0:yyyy-MM-dd} {1:HH:mm:ss}", System.DateTime.Now, System.DateTime.Now);
             IxteTix.DataDirect.xtvdWebService myService = null;
             Object xtvd = null;
@@ -82,7 +81,7 @@ namespace IxteTix
                 myConnection.Close();
             }
             IxteTixLogger.Log("Update Time: " + updateTime);
-            myKey.SetValue("cgUpdateTime", updateTime);
+            using (RegistryKey myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxteTix\configuration", true)) myKey.SetValue("cgUpdateTime", updateTime);
             SQLiteConnection myConnection2 = null;
             try
             {
@@ -392,7 +391,7 @@ namespace IxteTix
                 {
                     myConnection2.Close();
                 }
-                myKey.SetValue("cgUpdateTime", "Failed");
+                using (RegistryKey myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IxteTix\configuration", true)) myKey.SetValue("cgUpdateTime", "Failed");
                 if (config.backupDB)
                 {
                     if (File.Exists(aPath + "\\ixtetix.db.bak"))
@@ -414,7 +413,7 @@ namespace IxteTix
                 }
             }
             deQueue();
-            String path = Convert.ToString(myKey.GetValue("xmlTVpath", ""));
+            String path = Convert.ToString(Setting("xmlTVpath", ""));
             if (path != "")
             {
                 ixtetixStatus = "Processing XMLTV";
@@ -423,7 +422,7 @@ namespace IxteTix
             }
             HeadEndRemap.AddChannels();
             // Only do the post-update processing if we are actually running
-            if ((string)myKey.GetValue("running", "0") == "1")
+            if (Setting("running", "0") == "1")
             {
                 try
                 {

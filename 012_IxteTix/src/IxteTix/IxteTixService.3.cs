@@ -167,6 +167,7 @@ namespace IxteTix
             // PreferIVSProvider value reads as "false".
             RegistryKey myKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
             bool isIVS = Convert.ToBoolean((string) myKey.GetValue("PreferIVSProvider","false"));
+            myKey.Close();
        
             string fileLocation = aPath + "\\config.xml";
 

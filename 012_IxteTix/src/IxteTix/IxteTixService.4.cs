@@ -36,9 +36,6 @@ namespace IxteTix
 			}
 
 			IxteTixLogger.Log("Processing ToDo Information.");
-            RegistryKey localmachine = Microsoft.Win32.Registry.LocalMachine;
-
-            RegistryKey uplimit = localmachine.OpenSubKey("Software\\IxteTix\\configuration");
 			long meat = 0;
 
 			SQLiteConnection sqlite_conn = OpenDatabase();
@@ -70,7 +67,7 @@ namespace IxteTix
 				{
 					Poopli.UploadToPoopli(replay.serial, replay.name);
 				}
-				else if (replay.rtvtype == 4998 && replay.ip == config.wirnsip && doIVS && Convert.ToBoolean((string)uplimit.GetValue("up", "false".ToLower())) && config.dopoopli)
+				else if (replay.rtvtype == 4998 && replay.ip == config.wirnsip && doIVS && Convert.ToBoolean(Setting("up", "false".ToLower())) && config.dopoopli)
 				{
 					Poopli.UploadToPoopli(replay.serial, replay.name);
 				}

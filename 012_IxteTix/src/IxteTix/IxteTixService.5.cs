@@ -317,12 +317,11 @@ namespace IxteTix
         }
         private static void StartReplayPage()
         {
-            RegistryKey wirnskey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
-            string isUIRunning = (string)wirnskey.GetValue("running", "0");
+            string isUIRunning = Setting("running", "0");
             while (isUIRunning != "1")
             {
                 Thread.Sleep(100);
-                isUIRunning = (string)wirnskey.GetValue("running", "0");
+                isUIRunning = Setting("running", "0");
             }
             try
             {

@@ -154,6 +154,7 @@ function delShow(id, name, confirmDelete) {
 			RegistryKey configKey = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\configuration");
 			doNetConnect = Convert.ToBoolean((string)configKey.GetValue("NetConnect", "false"));
 			doSecurity = Convert.ToBoolean((string)configKey.GetValue("DoLogin", "false"));
+			configKey.Close();
 
 			IxteTixLogger.Log("Starting configuration server.");
 			configurationServer = new ReplayNetworkServer("127.0.0.1", 8923, false, delimeter);
@@ -188,8 +189,10 @@ function delShow(id, name, confirmDelete) {
 			}
 			myGuideTimer = new GuideTimer();
 			myGuideTimer.Start();
-			if (Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\updates") != null)
+			RegistryKey updatesKey = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\updates");
+			if (updatesKey != null)
 			{
+				updatesKey.Close();
 				new UpdateTimer().Start();
 			}
 			if (config.StreamPort != "")
@@ -207,10 +210,19 @@ function delShow(id, name, confirmDelete) {
 				AutoAddThread();
 				StartReplayPageThread();
 			}
+			configKey = Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\configuration");
 			configKey.SetValue("running", "1");
 			configKey.Close();
 			ixtetixStatus = "IDLE";
 			IxteTixLogger.Log("Ready to intercept/proxy ReplayTV requests");
+		}
+
+		// A value of Software\IxteTix\configuration. Mono keeps a key's values as first loaded while any handle to it is
+		// open in the process, so the handle is closed at once.
+		public static string Setting(string name, string defaultValue)
+		{
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration"))
+				return (string)key.GetValue(name, defaultValue);
 		}
 
 		// An opened connection to aPath\ixtetix.db, created from ixtetix.sql when it is missing.

@@ -23,6 +23,7 @@ namespace IxteTix
             // Convert.ToDateTime accepts. It is parsed outside the try, so a missing or malformed
             // value is not logged here.
             string val = (string)rk.GetValue("NetConnectTime");
+            rk.Close();
             string[] vals = val.Split('|');
             string NetConnectTime = vals[1];
             int NetConnectDayz = Convert.ToInt32(vals[0]);
@@ -31,7 +32,7 @@ namespace IxteTix
             string TimeFormatted = string.Format("{0:t}",tt);
             try
             {
-                if (Convert.ToBoolean((string)rk.GetValue("NetConnect", "false")))
+                if (Convert.ToBoolean(IxteTixService.Setting("NetConnect", "false")))
                 {
                     IxteTixService.IxteTixLogger.Log("Configured to force net connects at: " + TimeFormatted + " on " + GetDayz(NetConnectDayz));
 

@@ -20,6 +20,7 @@ namespace IxteTix {
 				// A missing key or an empty ntpip ends the thread silently before binding.
 				RegistryKey r = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
 				ntpip = (string)r.GetValue("ntpip", "");
+				r.Close();
 				
 				uptime = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				ntpserver = new UdpClient(ntpip, 123);

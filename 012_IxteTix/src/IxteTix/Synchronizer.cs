@@ -37,6 +37,7 @@ namespace IxteTix
 			{
 				RegistryKey r = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
 				string ntpip = (string)r.GetValue("ntpip", "ntp-production.replaytv.net");
+				r.Close();
 				NTPClient client = new NTPClient(ntpip);
 				client.Connect(true);
 				IxteTixService.IxteTixLogger.Log("Clock set from " + ntpip + ": " + client.TransmitTimestamp.ToLocalTime());

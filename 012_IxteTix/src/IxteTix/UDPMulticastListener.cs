@@ -11,7 +11,7 @@ namespace IxteTix
     public class UDPMulticastListener
     {
         // The SSDP group, "address:port" from the ssdpAddress setting; ReplayUPnP searches there too.
-        private static readonly string[] ssdpAddress = ((string) Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration").GetValue("ssdpAddress", "239.255.255.250:1900")).Split(':');
+        private static readonly string[] ssdpAddress = IxteTixService.Setting("ssdpAddress", "239.255.255.250:1900").Split(':');
         internal static readonly IPAddress ip = IPAddress.Parse(ssdpAddress[0]);
         internal static readonly int GroupPort = Convert.ToInt32(ssdpAddress[1]);
         public Thread upnpThread;
@@ -27,7 +27,7 @@ namespace IxteTix
         /// </summary>
         public static string DeviceDescription()
         {
-            string name = (string) Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration").GetValue("upnpHost", "IxteTix");
+            string name = IxteTixService.Setting("upnpHost", "IxteTix");
             return "<?xml version=\"1.0\"?>\r\n<root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device>" +
                 "<deviceType>urn:replaytv-com:device:ReplayDevice:1</deviceType><friendlyName>" + System.Security.SecurityElement.Escape(name) +
                 "</friendlyName><modelNumber>4998</modelNumber><serialNumber>" + IxteTixService.config.serialNumber +

@@ -22,6 +22,7 @@ namespace IxteTix
             double hString = Convert.ToDouble((tmpst).Substring(0, 2));
             double mString = Convert.ToDouble((tmpst).Substring(3, 2));
             double cInterval = Convert.ToDouble(rk.GetValue("CheckInterval"));
+            rk.Close();
 
             // The target is today plus CheckInterval days at the configured time, e.g. interval 1
             // and "03:30" gives tomorrow at 03:30.

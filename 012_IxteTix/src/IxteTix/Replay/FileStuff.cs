@@ -46,6 +46,7 @@ namespace IxteTix.Replay
 			
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			desiredRate = Convert.ToInt64((string)regKey.GetValue("ThrottleRate","921600"));
+			regKey.Close();
 		}
 		
 
@@ -55,6 +56,7 @@ namespace IxteTix.Replay
 
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			desiredRate = Convert.ToInt64((string)regKey.GetValue("ThrottleRate","921600"));
+			regKey.Close();
 		}
 
 		public FileStuff(string file1, string replayIP1, string name1){
@@ -64,6 +66,7 @@ namespace IxteTix.Replay
 
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			desiredRate = Convert.ToInt64((string)regKey.GetValue("ThrottleRate","921600"));
+			regKey.Close();
 		}
 
 		public FileStuff(string file1, string replayIP1, string name1, long fileSize1){
@@ -74,6 +77,7 @@ namespace IxteTix.Replay
 
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
 			desiredRate = Convert.ToInt64((string)regKey.GetValue("ThrottleRate","921600"));
+			regKey.Close();
 		}
 
 		/// <summary>
@@ -225,6 +229,7 @@ namespace IxteTix.Replay
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
                 string path = (string)regKey.GetValue("ShowPath", IxteTixService.aPath + "\\Shows");
+                regKey.Close();
 
                 // Rejects ".." segments so the name cannot point outside the show folder.
                 if (HasParentSegment(name))

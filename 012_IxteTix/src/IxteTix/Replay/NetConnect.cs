@@ -105,6 +105,7 @@ namespace IxteTix.Replay
 				// A missing netPowerDown value defaults to "true". Any text other than true or
 				// false throws, and the catch below skips the whole sequence.
 				bool netpowerdown = Convert.ToBoolean((string)rk.GetValue("netPowerDown", "true"));
+				rk.Close();
 
 				IxteTixService.IxteTixLogger.Log("Starting netconnect for Replay at " + ipaddress);
 				// The order of presses and the pauses between them drive the unit's menus. Each

@@ -677,7 +677,8 @@ namespace IxteTix.Server
 			string sa = Convert.ToString(a);
 			string[] sp = sa.Split(',');
 			if (key.GetValue(sp[0])==null) { key.SetValue(sp[0],"1"); }
-			if ((string)key.GetValue(sp[0],"")=="0") { return null; }
+			if ((string)key.GetValue(sp[0],"")=="0") { key.Close(); return null; }
+			key.Close();
 			foreach( Type type in a.GetTypes() ) 
 			{
 				try

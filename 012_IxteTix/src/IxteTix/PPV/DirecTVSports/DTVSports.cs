@@ -36,6 +36,7 @@ namespace IxteTix.PPV.DirecTVSports
             aStations = FetchTable((string)PPVConfigKey.GetValue(prefix + "StationsURL"), typeof(PPVStations));
             aPrograms = FetchTable((string)PPVConfigKey.GetValue(prefix + "ProgramsURL"), typeof(PPVPrograms));
             aEpisodes = FetchTable((string)PPVConfigKey.GetValue(prefix + "EpisodesURL"), typeof(PPVEpisode));
+            PPVConfigKey.Close();
         }
 
         private static ArrayList FetchTable(string url, Type rowType)

@@ -167,6 +167,7 @@ namespace IxteTix.PPV.DishNetwork
 			string ppvtmsRegex					= (string)PPVConfigKey.GetValue("ppvtmsRegex", "<option value=\"(?<tmsid>\\d+?)\">PPV (?<channelname>[0-9]*?)</option>");
 			string dishptmsRegex				= (string)PPVConfigKey.GetValue("dishptmsRegex", "<option value=\"(?<tmsid>\\d+?)\">DISHP(?<channelname>([0-9]|P)[0-9]?)</option>");
 			string DateRegex				= (string)PPVConfigKey.GetValue("dateRegex", "<option(\\s*)(selected)*(\\s*)value=\"(?<date>\\d+/\\d+/\\d+?)\">(?<datestring>.*)");
+			GeneralConfigKey.Close();
 
 			#region HTTP Request for Login URL
 			// Connect to the initial page to get a session cookie.
@@ -210,6 +211,7 @@ namespace IxteTix.PPV.DishNetwork
 					// And should not effect the schedule, should be safe to ignore.
 				}
 			}
+			PPVConfigKey.Close();
 
 			Regex FindProgramDates	= new Regex(DateRegex);
 			int days = 0;
