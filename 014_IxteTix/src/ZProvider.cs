@@ -50,6 +50,8 @@ namespace IxteTix
 		{
 			try 
 			{
+				string serialControl = IxteTixService.Setting("SerialControl", "false");
+
 				// Make the proxied request for processing locally.
 				int numMatches = 0;
 
@@ -80,7 +82,7 @@ namespace IxteTix
 
 						if (!dr.IsDBNull(0))
 						{
-							if (IxteTixService.Setting("SerialControl", "false") == "true")
+							if (serialControl == "true")
 							{
 								name = "IxteTix - " + dr.GetString(0) + " (DirecTV)";
 							}
