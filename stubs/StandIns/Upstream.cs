@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using IxteTix.Replay;
 
@@ -26,6 +27,29 @@ namespace StandIns
 				Console.WriteLine("http_proxy=http://" + address + ":3128/");
 				Http.Serve("+", 3128, delegate (HttpListenerContext c) { return Answer(c, files); });
 			};
+			Program.Roles["upstream-raw"] = Raw;
+		}
+
+		// upstream-raw ADDRESS:PORT files...: answers each request with the given file named as the last part
+		// of its path, read then and sent as it is (status line, headers, body), and closes: replies without
+		// a Content-Length, or shorter than theirs.
+		static void Raw(string address, string[] files)
+		{
+			string[] at = address.Split(':');
+			TcpListener listener = new TcpListener(IPAddress.Parse(at[0]), int.Parse(at[1]));
+			listener.Start();
+			Console.WriteLine("listening on " + address);
+			while (true)
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				{
+					StreamReader request = new StreamReader(client.GetStream(), Encoding.ASCII);
+					string name = Path.GetFileName(request.ReadLine().Split(' ')[1].Split('?')[0]);
+					while (request.ReadLine().Length > 0) { }
+					byte[] reply = File.ReadAllBytes(Array.Find(files, delegate (string f) { return Path.GetFileName(f) == name; }));
+					client.GetStream().Write(reply, 0, reply.Length);
+				}
+			}
 		}
 
 		static byte[] Answer(HttpListenerContext c, string[] files)
