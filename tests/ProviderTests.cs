@@ -111,6 +111,7 @@ namespace IxteTix.Tests
 		{
 			using (TcpClient c = new TcpClient("127.0.0.1", 80))
 			{
+				c.ReceiveTimeout = 20000;
 				byte[] b = Latin1.GetBytes(request);
 				c.GetStream().Write(b, 0, b.Length);
 				MemoryStream reply = new MemoryStream();
@@ -220,6 +221,74 @@ namespace IxteTix.Tests
 			string elsewhere = Latin1.GetString(Send("GET /cgi-bin/2.0/getnews.pl HTTP/1.1\r\nHost: elsewhere.example\r\n\r\n"));
 			Assert.StartsWith("HTTP/1.1 404", elsewhere);
 			Assert.EndsWith("no such host elsewhere.example", elsewhere);
+		}
+	}
+
+	// Upstream replies as the raw upstream stand-in sends them: with no Content-Length (closed after the body),
+	// or closed before the length they announce.
+	[Collection("service")]
+	public class UpstreamReplyTests
+	{
+		static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+		// The raw upstream stand-in on ADDRESS:PORT, answering with the files named.
+		public static Process StartRaw(string address, params string[] files)
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "StandIns.exe upstream-raw " + address + " " + string.Join(" ", files));
+			start.WorkingDirectory = ServiceHost.Out;
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			Process p = Process.Start(start);
+			p.StandardOutput.ReadLine();
+			return p;
+		}
+
+		// The file the raw stand-in sends: a 200 status line, the header lines given, the body.
+		public static void Reply(string file, string headers, byte[] body)
+		{
+			MemoryStream reply = new MemoryStream();
+			byte[] head = Latin1.GetBytes("HTTP/1.1 200 OK\r\n" + headers + "\r\n\r\n");
+			reply.Write(head, 0, head.Length);
+			reply.Write(body, 0, body.Length);
+			File.WriteAllBytes(file, reply.ToArray());
+		}
+
+		[Fact]
+		public void RepliesWithoutLengthOrCutShortReachTheRecorderUnchanged()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "raw" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			byte[] provider = new byte[124];
+			Latin1.GetBytes("CA00009").CopyTo(provider, 0);
+			Latin1.GetBytes("T\u00e9l\u00e9 C\u00e2ble").CopyTo(provider, 8);
+			byte[] headend = new byte[36 + 56];
+			Latin1.GetBytes("Cha\u00eene \u00c9t\u00e9").CopyTo(headend, 36 + 24);
+			MemoryStream guide = new MemoryStream();
+			using (GZipStream gz = new GZipStream(guide, CompressionMode.Compress)) gz.Write(headend, 0, headend.Length);
+			Process raw = StartRaw("127.0.0.51:3131", Path.Combine(dir, "getzipcode2.pl"), Path.Combine(dir, "getheadend.pl"), Path.Combine(dir, "getcg2.pl"));
+			try
+			{
+				using (new ServiceHost("env:http_proxy", "http://127.0.0.51:3131/"))
+				{
+					ServiceHost.WaitForPort(80);
+					foreach (string headers in new string[] { "Connection: close", "Content-Length: 4000\r\nConnection: close" })
+					{
+						Reply(Path.Combine(dir, "getzipcode2.pl"), headers, provider);
+						Reply(Path.Combine(dir, "getheadend.pl"), headers, headend);
+						Reply(Path.Combine(dir, "getcg2.pl"), headers, guide.ToArray());
+						Assert.Equal(provider, ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getzipcode2.pl?zipcode=94041")));
+						Assert.Equal(headend, ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getheadend.pl?headend=CA00009&zipcode=94041")));
+						MemoryStream channels = new MemoryStream();
+						new GZipStream(new MemoryStream(ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getcg2.pl?A" + DateTime.Today.ToString("yyyyMMdd") + "C20001Z0"))), CompressionMode.Decompress).CopyTo(channels);
+						Assert.Equal(headend, channels.ToArray());
+					}
+				}
+			}
+			finally
+			{
+				raw.Kill();
+				raw.WaitForExit();
+			}
 		}
 	}
 

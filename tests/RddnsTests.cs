@@ -113,6 +113,25 @@ namespace IxteTix.Tests
 			}
 		}
 
+		// The upstream's answer with no Content-Length, then cut short of the one it announces.
+		[Fact]
+		public void UpstreamAnswerWithoutLengthOrCutShortIsPassedOn()
+		{
+			string gu = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "gu");
+			Directory.CreateDirectory(Path.GetDirectoryName(gu));
+			standIns.Add(UpstreamReplyTests.StartRaw("127.0.0.51:3131", gu));
+			using (new ServiceHost("env:http_proxy", "http://127.0.0.51:3131/"))
+			{
+				ServiceHost.WaitForPort(80);
+				foreach (string headers in new string[] { "Connection: close", "Content-Length: 4000\r\nConnection: close" })
+				{
+					string ip = headers.Length > 20 ? "127.0.0.4" : "127.0.0.3";
+					UpstreamReplyTests.Reply(gu, headers, ReplayCrypt.RDDNSEncrypt("<UnitTicket isn=\"0004-0005-0006\" ip=\"" + ip + "\" port=\"80\" lastupdateddate=\"2026-01-02 03:04:05\" />\n"));
+					Assert.Contains("ip=\"" + ip + "\"", Gu("0004-0005-0006"));
+				}
+			}
+		}
+
 		[Fact]
 		public void LookupUsesAGivenServerForThatCallOnly()
 		{

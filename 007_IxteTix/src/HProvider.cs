@@ -261,17 +261,20 @@ namespace IxteTix
 				int count = 0;
 				while(length != response.ContentLength) {
 					count = respstream.Read(buffer,0,(int) response.ContentLength);
+					if(count == 0)
+						break;
 					length += count;
 					result = GrowArray(result,count);
 					Array.Copy(buffer, 0, result, result.Length-count, count);
 				}
 			}
 			else {		// Ok... no content length... just read all we can and send a response.
-				StreamReader reader = new StreamReader(response.GetResponseStream());
-				string input = reader.ReadToEnd();
+				MemoryStream body = new MemoryStream();
+				response.GetResponseStream().CopyTo(body);
+				byte[] input = body.ToArray();
 
 				result = GrowArray(result,input.Length);
-				Array.Copy(System.Text.Encoding.ASCII.GetBytes(input), 0, result, result.Length - input.Length, input.Length);
+				Array.Copy(input, 0, result, result.Length - input.Length, input.Length);
 			}
 			response.Close();
 			return result;

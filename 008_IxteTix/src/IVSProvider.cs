@@ -310,24 +310,27 @@ namespace IxteTix
 				int len = 0;
 				int pos = 0;
 
-				// Reads until the announced length has arrived; each read overwrites the buffer
-				// start and only the bytes just read are appended.
+				// Reads until the announced length has arrived or the upstream closes; each read
+				// overwrites the buffer start and only the bytes just read are appended.
 				while(len != myResponse.ContentLength)
 				{
 					pos = stream.Read(buffer, 0, (int) myResponse.ContentLength);
+					if(pos == 0)
+					{
+						break;
+					}
 					len += pos;
 					returnData = GrowArray(returnData, pos);
 
 					Array.Copy(buffer, 0, returnData, returnData.Length - pos, pos);
 				}
 			} else {
-				// Without a known length the body is read as text and re-encoded as ASCII, so
-				// non-ASCII bytes are not passed through unchanged.
-				StreamReader br = new StreamReader(myResponse.GetResponseStream());
-				string a = br.ReadToEnd();
+				MemoryStream br = new MemoryStream();
+				myResponse.GetResponseStream().CopyTo(br);
+				byte[] a = br.ToArray();
 				returnData = GrowArray(returnData, a.Length);
 
-				Array.Copy(Encoding.ASCII.GetBytes(a), 0, returnData, returnData.Length - a.Length, a.Length);
+				Array.Copy(a, 0, returnData, returnData.Length - a.Length, a.Length);
 			}
 			myResponse.Close();
 

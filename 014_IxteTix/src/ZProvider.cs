@@ -327,10 +327,11 @@ namespace IxteTix
 			}
 			else
 			{
-				StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-				string body = reader.ReadToEnd();
+				MemoryStream bodyStream = new MemoryStream();
+				webResponse.GetResponseStream().CopyTo(bodyStream);
+				byte[] body = bodyStream.ToArray();
 				result = GrowArray(result, body.Length);
-				Array.Copy(Encoding.ASCII.GetBytes(body), 0, result, result.Length - body.Length, body.Length);
+				Array.Copy(body, 0, result, result.Length - body.Length, body.Length);
 			}
 			webResponse.Close();
 

@@ -400,6 +400,10 @@ namespace IxteTix
 				while (gotBytes != myResp.ContentLength)
 				{	
 					checkBytes = respStream.Read(readData, 0, (int)myResp.ContentLength);
+					if (checkBytes == 0)
+					{
+						break;
+					}
 					gotBytes += checkBytes;
 					respWholeMessage = GrowArray(respWholeMessage, checkBytes);
 					System.Array.Copy(readData, 0, respWholeMessage, (respWholeMessage.Length - checkBytes), checkBytes);
@@ -408,12 +412,13 @@ namespace IxteTix
 			}
 			else
 			{
-				StreamReader respReader = new StreamReader(myResp.GetResponseStream());
+				MemoryStream respBody = new MemoryStream();
+				myResp.GetResponseStream().CopyTo(respBody);
 
-				string respMessage = respReader.ReadToEnd();
+				byte[] respMessage = respBody.ToArray();
 
 				respWholeMessage = GrowArray(respWholeMessage, respMessage.Length);
-				System.Array.Copy(System.Text.Encoding.Default.GetBytes(respMessage), 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
+				System.Array.Copy(respMessage, 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
 			}
 			myResp.Close();
 
