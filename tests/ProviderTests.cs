@@ -19,6 +19,7 @@ namespace IxteTix.Tests
 	{
 		static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 		static readonly int Today = (int)(DateTime.Today - new DateTime(1970, 1, 1)).TotalSeconds;
+		const string LongTitle = "A Programme Title Much Longer Than Forty Letters";
 
 		public class Service : IDisposable
 		{
@@ -59,6 +60,10 @@ namespace IxteTix.Tests
 					Insert(cmd, "schedules (program, station, unixtime, unixduration, repeat, hdtv)", "EP1", 10001, Today, 10800, "false", "false");
 					Insert(cmd, "schedules (program, station, unixtime, unixduration, repeat, hdtv)", "EP2", 10001, Today + 72000, 7200, "false", "false");
 					Insert(cmd, "schedules (program, station, unixtime, unixduration, repeat, hdtv)", "EP3", 10002, Today + 3600, 3600, "true", "false");
+					// Title, episode title and genres that leave no room for the description.
+					Insert(cmd, "programs (id, title, subtitle, description)", "EP4", LongTitle, new string('e', 120), "Long");
+					Insert(cmd, "schedules (program, station, unixtime, unixduration, repeat, hdtv)", "EP4", 10002, Today + 7200, 1800, "false", "false");
+					for (int i = 0; i < 12; i++) Insert(cmd, "programGenre (id, class)", "EP4", "Action");
 				}
 				// As DoGuideUpdate does after an update: the guide plugin reloads the database.
 				Assert.StartsWith("HTTP/1.1 200", Latin1.GetString(Send("GET /ChannelGuideRefresh HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n")));
@@ -200,6 +205,7 @@ namespace IxteTix.Tests
 			Assert.Matches("(?s)Morning News.*Evening Film", channels[10001]);
 			// The second channel's gap before its first show is filled from midnight on.
 			Assert.Matches("(?s)No Info.*Cooking Hour", channels[10002]);
+			Assert.Contains(LongTitle.Substring(0, 37) + "...", channels[10002]);
 			Assert.Contains("Upstream Show", channels[20001]);
 			Assert.DoesNotContain("Tomorrow Show", channels[20001]);
 		}

@@ -980,7 +980,7 @@ namespace IxteTix
 					}
 					
 					if (ge.Description.Length > runLength)
-						ge.Description = ge.Description.Substring(0,Math.Min(ge.Description.Length,runLength-3)) + "...";
+						ge.Description = ge.Description.Substring(0,Math.Min(ge.Description.Length,Math.Max(runLength-3,0))) + "...";
 
 					length = length + ge.Description.Length +1;
 					runLength = maxLength-length;
