@@ -117,6 +117,19 @@ namespace IxteTix.Tests
 		}
 
 		[Fact]
+		public void RemapPageShowsTheCsvsMappingPastBlankAndShortLines()
+		{
+			string csv = Path.Combine(ServiceHost.Out, "remapchan.csv");
+			File.WriteAllText(csv, "#FORMAT old_channel,old_callsign,new_channel,new_callsign\n7,KAAA,9,KZZZ\n\n8,KBBB\n");
+			using (ServiceHost host = new ServiceHost(new string[0], "INSERT INTO stations (id, callSign, name) VALUES (10001, 'KAAA', 'Station A'); INSERT INTO lineupmaps (name, station, channel) VALUES ('Comcast', 10001, 7);"))
+			{
+				host.Setting("running", "1");
+				Assert.Contains("NAME=newchan TYPE=\"TEXT\" VALUE=\"9\"", ServiceHost.Get(Main + "ConfigureRemap"));
+			}
+			File.Delete(csv);
+		}
+
+		[Fact]
 		public void GuideUpdateLoadsTheNewReplayAndTheRemoteSendsItsCodes()
 		{
 			List<string> codes = new List<string>();

@@ -208,6 +208,8 @@ namespace IxteTix
 							if (!linedef.StartsWith("#"))
 							{
 								string[] mylinedef = linedef.Split(',');
+								if (mylinedef.Length < 4)
+									continue;
 								if (mylinedef[2] == chandef && mylinedef[3] == nextvals)
 								{
 									chandef = mylinedef[0];
