@@ -400,6 +400,10 @@ namespace IxteTix
 				while (gotBytes != myResp.ContentLength)
 				{	
 					checkBytes = respStream.Read(readData, 0, (int)myResp.ContentLength);
+					if (checkBytes == 0)
+					{
+						break;
+					}
 					gotBytes += checkBytes;
 					respWholeMessage = GrowArray(respWholeMessage, checkBytes);
 					System.Array.Copy(readData, 0, respWholeMessage, (respWholeMessage.Length - checkBytes), checkBytes);
@@ -408,12 +412,13 @@ namespace IxteTix
 			}
 			else
 			{
-				StreamReader respReader = new StreamReader(myResp.GetResponseStream());
+				MemoryStream respBody = new MemoryStream();
+				myResp.GetResponseStream().CopyTo(respBody);
 
-				string respMessage = respReader.ReadToEnd();
+				byte[] respMessage = respBody.ToArray();
 
 				respWholeMessage = GrowArray(respWholeMessage, respMessage.Length);
-				System.Array.Copy(System.Text.Encoding.Default.GetBytes(respMessage), 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
+				System.Array.Copy(respMessage, 0, respWholeMessage, (respWholeMessage.Length - respMessage.Length), respMessage.Length);
 			}
 			myResp.Close();
 
@@ -975,7 +980,7 @@ namespace IxteTix
 					}
 					
 					if (ge.Description.Length > runLength)
-						ge.Description = ge.Description.Substring(0,Math.Min(ge.Description.Length,runLength-3)) + "...";
+						ge.Description = ge.Description.Substring(0,Math.Min(ge.Description.Length,Math.Max(runLength-3,0))) + "...";
 
 					length = length + ge.Description.Length +1;
 					runLength = maxLength-length;
