@@ -159,7 +159,7 @@ namespace IxteTix.Replay {
                 //Trim HTTP crap from start
                 int j = 0;
                 while (j < 4) {
-                    stream.Read(buffer, 0, 1);
+                    if (stream.Read(buffer, 0, 1) == 0) break;
                     if (buffer[0] == 10 || buffer[0] == 13)
                         j++;
                     else
@@ -197,6 +197,7 @@ namespace IxteTix.Replay {
                     stream.Read(buffer, 0, 2); // Cut the ending '\r\n'
                 }
             }
+            m_socTcpConn.Close();
             Byte[] output = received.ToArray();
 
             int start = FindInByteArray(output, Encoding.Default
