@@ -147,6 +147,7 @@ namespace IxteTix.Replay
 			
 			//Show we screwed it up
 			IxteTixService.ixtetixStatus="IDLE";
+			IxteTixService.isDownloading = false;
 			DownloadThread=null;
 		}
 
@@ -297,7 +298,7 @@ namespace IxteTix.Replay
                 byte[] buffer = new byte[32467];
                 bool first = true;
                 dlFileName = path + name;
-                fstr = new FileStream(dlFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                fstr = new FileStream(dlFileName, FileMode.Create, FileAccess.ReadWrite);
                 int bytesReceived;
                 while ((bytesReceived = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
@@ -324,10 +325,20 @@ namespace IxteTix.Replay
                     first = false;
                     enforceRate();
                 }
+                // A unit that drops the connection ends the body early without an error here.
+                if (respone.ContentLength > 0 && bytesRead < respone.ContentLength - 9)
+                    throw new IOException("Connection closed after " + bytesRead + " bytes.");
                 input.Close();
             } //End of try for download
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                // A broken download is logged and its partial file removed, so a rerun fetches it again.
+                IxteTixService.IxteTixLogger.Log("Download of " + name + " failed: " + e.Message);
+                if (fstr != null)
+                {
+                    fstr.Close();
+                    File.Delete(dlFileName);
+                }
             }
             if (fstr != null)
                 fstr.Close();
@@ -375,7 +386,8 @@ namespace IxteTix.Replay
 				currentRate = (double)(byteCount * 1000) / (double)currentTime;
 				long sleepTime = (long)(currentRate/desiredRate * currentTime) - currentTime;
 				try{
-					Thread.Sleep((int)sleepTime);
+					if(sleepTime > 0)
+						Thread.Sleep((int)sleepTime);
 				}
 				catch(Exception){}
 				byteWindowTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
