@@ -356,9 +356,10 @@ namespace IxteTix.Replay
 							strProgProducers, strProgDirectors, goppass.ToString(), tmsid.ToString(), orgAirDate.ToString(), callSign, statName, tvRating);
 						dbcmd.ExecuteNonQuery(); 
 
-						// This remembers the channel so the next record knows whether to open a
-						// new channel element.
-						showsReadSoFar = channel;
+						// This remembers the channel of the last record written to the XML, so the
+						// next one knows whether to open a new channel element.
+						if (proglen < 15)
+							showsReadSoFar = channel;
 					}
 				}
 
@@ -640,7 +641,8 @@ namespace IxteTix.Replay
 
 						dbcmd.ExecuteNonQuery(); 
 
-						showsReadSoFar = channel;
+						if (proglen < 15)
+							showsReadSoFar = channel;
 					}
 				}
 
