@@ -850,7 +850,7 @@ namespace IxteTix.Replay
             // The encoded text must not be longer than len bytes, or the copy throws.
             Array.Copy(Encoding.Default.GetBytes(toConvert), 0, b, 0, Encoding.Default.GetBytes(toConvert).Length);
             
-            return string.Format("{0:x" + b.Length + "}", b);
+            return BitConverter.ToString(b).Replace("-", "").ToLower();
         }
 
     }

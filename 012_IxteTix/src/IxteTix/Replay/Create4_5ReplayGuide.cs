@@ -853,8 +853,7 @@ namespace IxteTix.Replay
 			Array.Copy(System.Text.Encoding.Default.GetBytes(toConvert), 0, 
 				tmpConvert, 0, System.Text.Encoding.Default.GetBytes(toConvert).Length);
 
-			// An array argument is not formatted as hex; the result is the array's type name.
-			return String.Format("{0:x" + tmpConvert.Length + "}", tmpConvert);
+			return BitConverter.ToString(tmpConvert).Replace("-", "").ToLower();
 		}
 #endregion
 	}

@@ -844,7 +844,7 @@ namespace IxteTix.Replay
 			byte[] toConvertByte = new Byte[len];
 			Array.Copy(Encoding.Default.GetBytes(toConvert), 0, toConvertByte, 0, Encoding.Default.GetBytes(toConvert).Length);
 
-			return string.Format("{0:x"+toConvertByte.Length+"}", toConvertByte);
+			return BitConverter.ToString(toConvertByte).Replace("-", "").ToLower();
 		}
 		
 

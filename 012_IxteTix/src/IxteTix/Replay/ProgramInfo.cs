@@ -74,7 +74,7 @@ namespace IxteTix.Replay
 			//***********************************
 			this.autorecord = this.convertToHex(1,DWORD);
 			this.isvalid = this.convertToHex(1,DWORD);
-			this.tuning = this.convertToHex(0,DWORD);
+			this.tuning = this.convertToHex(tuning,DWORD);
 			this.programflags = this.convertToHex(0,DWORD);
 			this.eventtime = this.convertToHex(eventtime,DWORD);
 			this.tmsid = this.convertToHex(0,DWORD);

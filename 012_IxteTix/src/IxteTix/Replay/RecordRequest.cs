@@ -41,7 +41,7 @@ namespace IxteTix.Replay {
             byte[] bytes = new byte[len];
             Array.Copy(System.Text.Encoding.Default.GetBytes(toConvert), 0, bytes, 0,
                 System.Text.Encoding.Default.GetBytes(toConvert).Length);
-            return String.Format("{0:x" + bytes.Length + "}", bytes);
+            return BitConverter.ToString(bytes).Replace("-", "").ToLower();
         }
         
         public RecordRequest(DateTime recordTime, int duration, int quality, int tuning, int recordtype, int keep, int guranteed, int prepad, int postpad, int daysofweek, int input, int startDelay, int endPre) {
@@ -76,7 +76,7 @@ namespace IxteTix.Replay {
             minutes = convertToHex(duration, DWORD);
             this.quality = convertToHex(quality, DWORD);
             this.input = convertToHex(input, DWORD);
-            channel = convertToHex(0, DWORD);
+            channel = convertToHex(tuning, DWORD);
             manual = convertToHex(0, DWORD);
             this.guaranteed = convertToHex(guranteed, DWORD);
             this.recurring = convertToHex(recurring, DWORD);

@@ -34,8 +34,7 @@ namespace IxteTix.Replay {
         
             this.ReplayChannelID = ReplayChannelID;
             this.ReplayChannelName = ReplayChannelName;
-            // EventTime is taken from the ShowID argument; the EventTime parameter is not read.
-            this.EventTime = ShowID;
+            this.EventTime = EventTime;
             this.Seconds = Seconds;
             this.Duration = Duration;
             this.ShowID = ShowID;
