@@ -186,5 +186,82 @@ namespace IxteTix.Tests
 			string show43 = Create4_3ReplayGuide.GetReplayShows(0, 30, 1, 1, "T", "", "", "", "", "", "", "", "High", 1800, 0, 1234, 5000000000L, 0, "C", 7, 0, "S", "S", 0);
 			Assert.Equal("00000000000004D2000000012A05F200", BitConverter.ToString(Encoding.Default.GetBytes(show43), 428, 16).Replace("-", ""));
 		}
+
+		// A unit at 127.0.0.8 that reads each request, answers it with reply and closes the connection.
+		private static TcpListener FakeUnit(string reply)
+		{
+			TcpListener unit = new TcpListener(IPAddress.Parse("127.0.0.8"), 80);
+			unit.Start();
+			new Thread(() =>
+			{
+				try
+				{
+					while (true)
+						using (TcpClient client = unit.AcceptTcpClient())
+						{
+							client.GetStream().Read(new byte[4096], 0, 4096);
+							client.GetStream().Write(Encoding.Default.GetBytes(reply), 0, reply.Length);
+						}
+				}
+				catch (Exception) { }
+			}) { IsBackground = true }.Start();
+			return unit;
+		}
+
+		// A unit that closes the guide request unanswered: the refresh ends and closes its connection.
+		[Fact]
+		public void GuideRefreshOfAUnitThatClosesAtOnceEnds()
+		{
+			TcpListener unit = FakeUnit("");
+			Thread refresh = new Thread(() => new ReplayType("Mute", "127.0.0.8", 4080, null, null, null, null, "RTV4080MUTE", "", "80", "Mute")) { IsBackground = true };
+			refresh.Start();
+			Assert.True(refresh.Join(20000));
+			unit.Stop();
+			foreach (string socket in File.ReadAllLines("/proc/net/tcp"))
+				Assert.DoesNotContain("0800007F:0050 08", socket);
+		}
+
+		// Downloads replace an older, longer file; a broken one leaves no file; a cancel clears the busy flag.
+		[Fact]
+		public void ShowDownloadsReplaceDropAndCancel()
+		{
+			File.WriteAllText(Path.Combine(dir, "Wolves.evt"), new string('x', 1000));
+			new FileStuff("/Video/1183000000.evt", "127.0.0.2", "\\Wolves.evt").DownLoadFile();
+			Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "rtv5", "1183000000.evt")), File.ReadAllBytes(Path.Combine(dir, "Wolves.evt")));
+
+			TcpListener unit = FakeUnit("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n00000000\n" + new string('x', 1000));
+			new FileStuff("/Video/1.evt", "127.0.0.8", "\\Cut.evt").DownLoadFile();
+			unit.Stop();
+			Assert.False(File.Exists(Path.Combine(dir, "Cut.evt")));
+
+			new FileStuff("/Video/1183000000.ndx", "127.0.0.2", "\\Wolves.ndx").DownLoadFile();
+			Assert.True(IxteTixService.isDownloading);
+			FileStuff.CancelThread();
+			FileStuff.CancelDownloadThread.Join();
+			Assert.False(IxteTixService.isDownloading);
+		}
+
+		// A show record left out of the XML (proglen 15 or more) does not stand for its channel's element.
+		[Fact]
+		public void GuideXmlOpensTheChannelOfAShowAfterOneLeftOut()
+		{
+			string[] a = { "A", "1", "1183000000", "7", "KQED", "KQED TV", "1800", "0" }, b = { "B", "1", "1183000000", "4", "KRON", "KRON TV", "1800", "0" };
+			StringBuilder guide = new StringBuilder(CreateReplayGuide.GetHeaders(2, 3) + CreateReplayGuide.GetReplayChannel(0, 0, 1, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0, a)
+				+ CreateReplayGuide.GetReplayChannel(0, 0, 2, 0, "", "", "", "", "", "", "", "", "", 0, 0, 0, 0, b));
+			foreach (int channel in new int[] { 1, 2, 2 })
+				guide.Append(CreateReplayGuide.GetReplayShows(1183000000 + guide.Length, 30, channel, 1183000000 + guide.Length, "Show", "Ep", "Desc", "", "", "", "", "", "High", 1800, 10, 1234, 5000, 0, "C", 7, 0, "KQED TV", "KQED", 0));
+			guide[840 + 2 * 712 + 512 + 391] = (char)15;
+			File.WriteAllBytes(Path.Combine(dir, "PSEUDO.guide"), Encoding.Default.GetBytes(guide.ToString()));
+			new ReplayGuide("IxteTix", "PSEUDO").SaveGuideAsXML();
+			Assert.Contains("<channel title=\"B\" channelID=\"2\">", File.ReadAllText(Path.Combine(dir, "PSEUDO.xml")));
+		}
+
+		// A record request names the channel it is to record (its tuning), as the program request does.
+		[Fact]
+		public void RecordRequestNamesItsChannel()
+		{
+			string request = new RecordRequest(new DateTime(2007, 6, 28, 3, 0, 0), 60, 2, 7, 3, 0, 0, 0, 0, 127, 3, 0, 0).ToString();
+			Assert.Equal("0000003C0000000200000003" + "00000007", request.Substring(40, 32));
+		}
 	}
 }
