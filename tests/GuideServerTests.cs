@@ -144,6 +144,8 @@ namespace IxteTix.Tests
 			string schedule = Get("/manage/SlotRequest?year=2026&month=1&day=2&hour=3&minute=0&duration=60&tuning=5&recordtype=3&replayid=Den&title=" + Hex("News Hour") + "&submit=Schedule");
 			Assert.Contains("ERROR: Error while contacting the ReplayTV Unit.", schedule);
 			Assert.Contains("ERROR: Error while contacting the ReplayTV Unit: http://127.0.0.9/http_replay_guide-record_show", Get("/manage/DoSlotRecord?replayid=Den&quality=1&slotdata=" + new string('0', 144)));
+			// The slot form submitted with no slot picked.
+			Assert.Contains("ERROR: No slotdata passed to DoSlotRecord()", Get("/manage/DoSlotRecord?replayid=Den&quality=1"));
 			Assert.StartsWith("HTTP/1.1 500", Get("/manage/SlotRequest?replayid=Nobody&submit=Schedule&year=2026&month=1&day=2"));
 		}
 

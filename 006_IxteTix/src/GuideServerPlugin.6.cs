@@ -94,6 +94,10 @@ namespace IxteTix
             }
 
             // truncate slotdata to 144 chars
+            if (programId.Length < 144)
+            {
+                return "ERROR: No slotdata passed to DoSlotRecord()";
+            }
             programId = programId.Substring(0, 144);
 
             programId = programId.Substring(0, 48) + String.Format("{0:x" + 8 + "}", quality) + programId.Substring(56);
@@ -163,7 +167,7 @@ namespace IxteTix
             catch (Exception)
             {
                 return "<HTML><FONT FACE=\"Verdana\">ERROR: Error while contacting the ReplayTV Unit: " +
-                    query.ToString() + ".</HTML>";
+                    HttpUtility.HtmlEncode(query.ToString()) + ".</HTML>";
             }
         }
     }
