@@ -164,6 +164,19 @@ namespace IxteTix.Tests
 			Assert.Contains("d/l later", Get("/manage/ReplayGuide"));
 		}
 
+		// A show that is not in the replay guide: the page shows the request's names as text.
+		[Fact]
+		public void ManageReplayShowWritesTheRequestsNamesAsText()
+		{
+			string show = "/manage/ManageReplayShow?showID=99&replayIP=127.0.0.9&program=" + Hex("Tom & Jerry") + "&subtitle=" + Hex("Cats & Mice");
+			string form = Get(show + "&replay=Mom+%26+Dad&description=" + Hex("Salt & pepper"));
+			Assert.Contains("<B>Show:        </B>Tom &amp; Jerry</FONT>", form);
+			Assert.Contains("<B>Episode:     </B>Cats &amp; Mice</FONT>", form);
+			Assert.Contains("<B>Description: </B>Salt &amp; pepper</FONT>", form);
+			Assert.Contains("NAME=\"replay\" VALUE=\"Mom &amp; Dad\"", form);
+			Assert.Contains("Show: Tom &amp; Jerry - Cats &amp; Mice (99) sent from den to 11111-22222-33333 failed.", Get(show + "&replay=Den&submit=Submit&action=3&recipientISN=11111-22222-33333"));
+		}
+
 		[Fact]
 		public void GuideImagesAreGifs()
 		{

@@ -450,7 +450,7 @@ namespace IxteTix {
                         }
                     }
                     IxteTixService.deQueue();
-                    return "<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">" + program + " : " + subtitle + atext + "</FONT><BR>";
+                    return "<HTML><FONT FACE=\"Verdana\" SIZE=\"2\">" + HttpUtility.HtmlEncode(program + " : " + subtitle) + atext + "</FONT><BR>";
                 }
                 if (action == "3") {
                     int returnResult = 1;
@@ -522,7 +522,7 @@ namespace IxteTix {
                         if(localIP != true){
                             rddnsLookupStatus = "ISN: "+recipientISN;
                         }
-                        replayIP = "<BR><FONT FACE=\"Verdana\" SIZE=\"2\">Remote Replay info: <BR>" + rddnsLookupStatus + "</FONT><BR>" + rddnsResult;
+                        replayIP = "<BR><FONT FACE=\"Verdana\" SIZE=\"2\">Remote Replay info: <BR>" + HttpUtility.HtmlEncode(rddnsLookupStatus) + "</FONT><BR>" + rddnsResult;
                         if (localIP != true) {
                             replayIP += "<BR><FONT FACE=\"Verdana\" SIZE=\"2\">** Not revealing IP and Port.  Lookup not performed locally on IxteTix server.</FONT><BR>";
                         }
@@ -538,8 +538,8 @@ namespace IxteTix {
                         "If IVS/RDDNS is down, try again later.</FONT></p>Current RDDNS Status: "+rddnsResponse+"<BR>";
                     }
                     result1 += "<body bgcolor=\"" + backcolor + "\">" +
-                                "<FONT FACE=\"Verdana\" SIZE=\"2\">Show: " + program + " - " + subtitle + " (" + showID +
-                                ") sent from " + ((IxteTix.Replay.ReplayType)IxteTixService.replays[replayName]).ivsNickname + " to " + recipientISN + atext + ".</FONT>" +
+                                "<FONT FACE=\"Verdana\" SIZE=\"2\">Show: " + HttpUtility.HtmlEncode(program + " - " + subtitle + " (" + showID) +
+                                ") sent from " + ((IxteTix.Replay.ReplayType)IxteTixService.replays[replayName]).ivsNickname + " to " + HttpUtility.HtmlEncode(recipientISN) + atext + ".</FONT>" +
                     replayIP + atext1;
                     result1 += "<BR><FONT FACE=\"Verdana\" SIZE=\"2\">Remote show sending via IxteTix " +
                         IxteTixService.ixtetixVersion + ",<BR>using Poopli Updater DLL " +
@@ -560,28 +560,28 @@ namespace IxteTix {
                 }
                 result.Append("<html>\n");
                 result.Append("<head>\n");
-                result.Append("<title>" + program + " - " + subtitle + "</title>\n");
+                result.Append("<title>" + HttpUtility.HtmlEncode(program + " - " + subtitle) + "</title>\n");
                 result.Append("</head>\n");
                 result.Append("<body bgcolor=" + backcolor + ">\n");
                 result.Append("\t<FORM>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"4\"><B>Show:        </B>" + program + "</FONT><BR>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Episode:     </B>" + subtitle + "</FONT><BR>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Description: </B>" + description + "</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"4\"><B>Show:        </B>" + HttpUtility.HtmlEncode(program) + "</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Episode:     </B>" + HttpUtility.HtmlEncode(subtitle) + "</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Description: </B>" + HttpUtility.HtmlEncode(description) + "</FONT><BR>\n");
                 result.Append(actorsHtml);
                 result.Append(guestsHtml);
                 result.Append(producersHtml);
                 result.Append(directorHtml);
                 result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Duration:    </B>" + duration + "</FONT><BR>\n");
                 result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\"><B>Quality:     </B>" + quality.ToLower() + "</FONT><BR>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + showID + ".mpg:   " + mpgSize / 1024 / 1024 + "MB</FONT><BR>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + showID + ".ndx:   " + ndxSize / 1024 + "KB</FONT><BR>\n");
-                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + showID + ".evt:   " + evtSize / 1024 + "KB</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + HttpUtility.HtmlEncode(showID) + ".mpg:   " + mpgSize / 1024 / 1024 + "MB</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + HttpUtility.HtmlEncode(showID) + ".ndx:   " + ndxSize / 1024 + "KB</FONT><BR>\n");
+                result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">" + HttpUtility.HtmlEncode(showID) + ".evt:   " + evtSize / 1024 + "KB</FONT><BR>\n");
                 result.Append("\t<FORM METHOD=\"GET\">\n");
                 result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"program\" VALUE=\"" + EncodeHex(program.Length > 127 ? program.Substring(0,124)+"...":program) + "\">\n");
-                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"showID\" VALUE=\"" + showID + "\">\n");
-                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"replayIP\" VALUE=\"" + replayIP + "\">\n");
-                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"channelID\" VALUE=\"" + channelID + "\"><BR>\n");
-                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + replayName + "\"><BR>\n");
+                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"showID\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(showID) + "\">\n");
+                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"replayIP\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(replayIP) + "\">\n");
+                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"channelID\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(channelID) + "\"><BR>\n");
+                result.Append("\t\t<INPUT TYPE=\"HIDDEN\" NAME=\"replay\" VALUE=\"" + HttpUtility.HtmlAttributeEncode(replayName) + "\"><BR>\n");
                 result.Append("\t\t<FONT FACE=\"Verdana\" SIZE=\"1\"></FONT><SELECT NAME=\"action\">\n");
                 if (!IxteTixService.isDownloading) {
                     result.Append("\t\t\t<OPTION VALUE=\"0\">Download");
@@ -596,7 +596,7 @@ namespace IxteTix {
                     result.Append("\t\t<FONT FACE=\"Verdana\" SIZE=\"1\"></TD><TD><INPUT TYPE=\"TEXT\" NAME=\"recipientISN\" VALUE=\"xxxxx-xxxxx-xxxxx\"> Recipient ISN<BR><BR>RDDNS Status: " + rddnsResponse +
                     " (" + IxteTixService.MakeTime(IxteTixService.lastRDDNSstatus) + ")"+
                     "</FONT></P>");
-                    result.Append("\t\t<FONT FACE=\"Verdana\" SIZE=\"1\"></TD><TD>RDDNS returned the following for: <B>" + replayName + "</B><BR>" + rddnsLookupStatus + "</FONT></P>");
+                    result.Append("\t\t<FONT FACE=\"Verdana\" SIZE=\"1\"></TD><TD>RDDNS returned the following for: <B>" + HttpUtility.HtmlEncode(replayName) + "</B><BR>" + rddnsLookupStatus + "</FONT></P>");
                 }
                 result.Append("\t<FONT FACE=\"Verdana\" SIZE=\"1\">Press Submit only ONCE.</FONT></P>\n");
                 result.Append("\t\t<INPUT TYPE=\"submit\" NAME=\"submit\" VALUE=\"Submit\">\n");
