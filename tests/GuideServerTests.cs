@@ -132,6 +132,11 @@ namespace IxteTix.Tests
 				Assert.Contains(">The {Curly} Show</FONT>", page);
 				Assert.DoesNotContain("News Hour", page);
 			}
+			// A search with no condition for its option and field, or with no values, finds nothing.
+			foreach (string search in new string[] { "?field=channel&option=soundex&showtitle=7", "" })
+			{
+				Assert.Contains("(5000 Results Max)", Get("/manage/ShowSearch" + search));
+			}
 		}
 
 		[Fact]

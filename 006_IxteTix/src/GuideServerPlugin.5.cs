@@ -210,6 +210,8 @@ namespace IxteTix {
 			}
 
 
+			// No condition for the option and field given (or none given): the search finds nothing.
+			if (strQuery.EndsWith("AND ")) strQuery += "0";
 			strQuery += " ORDER BY b.unixtime,c.name,c.channel LIMIT 5000";
 
 			strClient.Append("<TABLE BORDER=0 CELLPADDING=0 CELLSPACING=0 WIDTH=\"100%\"><TR><TD BGCOLOR=\"#29414A\"><TD BGCOLOR=\"#29414A\"><IMG SRC=\"/img/guideimage/?color=banner1&type=IxteTix\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"3\" WIDTH=\"99%\">Program Search</FONT></TD><TD BGCOLOR=\"#29414A\" align=\"right\"><FONT COLOR=\"white\" FACE=\"Verdana\" SIZE=\"2\">Search String: " + HttpUtility.HtmlEncode(sqlUnEscape(strSearchFieldValue)) + "</FONT></TD></TR></TABLE>");
