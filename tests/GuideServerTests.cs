@@ -154,6 +154,26 @@ namespace IxteTix.Tests
 			Assert.StartsWith("HTTP/1.1 500", Get("/manage/SlotRequest?replayid=Nobody&submit=Schedule&year=2026&month=1&day=2"));
 		}
 
+		// A row the pages cannot read fails the page; its connection is closed, so the database stays writable.
+		[Fact]
+		public void ReplayGuideAndToDoListThatFailLeaveTheDatabaseWritable()
+		{
+			Sql("INSERT INTO replayguide (serialnumber, program, showid) VALUES ('RTV5000A','Bad Row',3000000000);" +
+				"INSERT INTO todo VALUES ('RTV5000A','TEST','EP001',1001," + (GuideServerService.Base + 18000) + ",5,0,1.0,0,0,3,1,3600,3600,0,0,0,0,0,1,3000000000,0,1);");
+			Assert.Contains("Unable to display the ReplayGuide.", Get("/manage/ReplayGuide"));
+			Assert.Contains("Unable to display the ToDoList.", Get("/manage/ToDoList"));
+			Sql("DELETE FROM replayguide WHERE program='Bad Row';DELETE FROM todo WHERE daysofweek=3000000000;");
+		}
+
+		private static void Sql(string sql)
+		{
+			Finisar.SQLite.SQLiteConnection db = IxteTixService.OpenDatabase();
+			Finisar.SQLite.SQLiteCommand command = db.CreateCommand();
+			command.CommandText = sql;
+			command.ExecuteNonQuery();
+			db.Close();
+		}
+
 		[Fact]
 		public void ReplayGuideListsShowsThatAreQueuedAndUnqueuedForDownload()
 		{

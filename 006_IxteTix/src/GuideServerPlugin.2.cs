@@ -16,6 +16,7 @@ namespace IxteTix
 		// return Replay Guide as html
 		public string DoReplayGuide()
 		{
+			SQLiteConnection conn = null;
 			try
 			{
 				string downloadTmp = IxteTixService.aPath + @"\download.tmp";
@@ -73,7 +74,7 @@ namespace IxteTix
 				htmlString.Append("<TABLE CELLPADDING=0 CELLSPACING=0 BORDER=1><TR VALIGN=\"TOP\">");
 
 				// Variables for doing the sql querys
-				SQLiteConnection conn = IxteTixService.OpenDatabase();
+				conn = IxteTixService.OpenDatabase();
 				// SQL query variables
 				SQLiteCommand cmd = conn.CreateCommand();
 				// All recorder queries run in one transaction, committed only after every recorder
@@ -302,6 +303,8 @@ namespace IxteTix
 			catch(Exception ex)
 			{
 				IxteTixService.DebugLogger.Log("DoReplayGuide: " + ex);
+				if(conn != null)
+					conn.Close();
 			}
 
 			// Returned after any exception, so a partly built page is never sent.

@@ -325,6 +325,7 @@ namespace IxteTix
 		
 		public string DoToDo(int offset, int days)
 		{
+			SQLiteConnection conn = null;
 			try
 			{
 				#region ToDoList
@@ -357,7 +358,7 @@ namespace IxteTix
 				body.Append("<TABLE CELLPADDING=0 CELLSPACING=0 BORDER=1><TR VALIGN=\"TOP\">");
 
 
-				SQLiteConnection conn = IxteTixService.OpenDatabase();
+				conn = IxteTixService.OpenDatabase();
 				
 
 				SQLiteCommand cmd = conn.CreateCommand();
@@ -600,7 +601,7 @@ namespace IxteTix
 					#endregion
 				}
 				// Only reads happen here, so the commit just ends the transaction. An exception
-				// skips both the commit and the close.
+				// skips the commit; the catch closes the connection.
 				dbTrans.Commit();
 				conn.Close();
 				conn=null;
@@ -613,6 +614,8 @@ namespace IxteTix
 			catch(Exception e)
 			{
 				IxteTixService.DebugLogger.Log("ToDo: "+e);
+				if(conn != null)
+					conn.Close();
 				return "\n<SCRIPT language=JavaScript>contentTop();</SCRIPT><BR>Unable to display the ToDoList.  Please try again";
 			}
 		}
