@@ -132,6 +132,11 @@ namespace IxteTix.Tests
 				Assert.Contains(">The {Curly} Show</FONT>", page);
 				Assert.DoesNotContain("News Hour", page);
 			}
+			// A search with no condition for its option and field, or with no values, finds nothing.
+			foreach (string search in new string[] { "?field=channel&option=soundex&showtitle=7", "" })
+			{
+				Assert.Contains("(5000 Results Max)", Get("/manage/ShowSearch" + search));
+			}
 		}
 
 		[Fact]
@@ -144,7 +149,29 @@ namespace IxteTix.Tests
 			string schedule = Get("/manage/SlotRequest?year=2026&month=1&day=2&hour=3&minute=0&duration=60&tuning=5&recordtype=3&replayid=Den&title=" + Hex("News Hour") + "&submit=Schedule");
 			Assert.Contains("ERROR: Error while contacting the ReplayTV Unit.", schedule);
 			Assert.Contains("ERROR: Error while contacting the ReplayTV Unit: http://127.0.0.9/http_replay_guide-record_show", Get("/manage/DoSlotRecord?replayid=Den&quality=1&slotdata=" + new string('0', 144)));
+			// The slot form submitted with no slot picked.
+			Assert.Contains("ERROR: No slotdata passed to DoSlotRecord()", Get("/manage/DoSlotRecord?replayid=Den&quality=1"));
 			Assert.StartsWith("HTTP/1.1 500", Get("/manage/SlotRequest?replayid=Nobody&submit=Schedule&year=2026&month=1&day=2"));
+		}
+
+		// A row the pages cannot read fails the page; its connection is closed, so the database stays writable.
+		[Fact]
+		public void ReplayGuideAndToDoListThatFailLeaveTheDatabaseWritable()
+		{
+			Sql("INSERT INTO replayguide (serialnumber, program, showid) VALUES ('RTV5000A','Bad Row',3000000000);" +
+				"INSERT INTO todo VALUES ('RTV5000A','TEST','EP001',1001," + (GuideServerService.Base + 18000) + ",5,0,1.0,0,0,3,1,3600,3600,0,0,0,0,0,1,3000000000,0,1);");
+			Assert.Contains("Unable to display the ReplayGuide.", Get("/manage/ReplayGuide"));
+			Assert.Contains("Unable to display the ToDoList.", Get("/manage/ToDoList"));
+			Sql("DELETE FROM replayguide WHERE program='Bad Row';DELETE FROM todo WHERE daysofweek=3000000000;");
+		}
+
+		private static void Sql(string sql)
+		{
+			Finisar.SQLite.SQLiteConnection db = IxteTixService.OpenDatabase();
+			Finisar.SQLite.SQLiteCommand command = db.CreateCommand();
+			command.CommandText = sql;
+			command.ExecuteNonQuery();
+			db.Close();
 		}
 
 		[Fact]
@@ -160,6 +187,19 @@ namespace IxteTix.Tests
 			Assert.Equal("", File.ReadAllText(Path.Combine(ServiceHost.Out, "download.tmp")));
 			Assert.False(File.Exists(service.Shows + "Old Movie.xml"));
 			Assert.Contains("d/l later", Get("/manage/ReplayGuide"));
+		}
+
+		// A show that is not in the replay guide: the page shows the request's names as text.
+		[Fact]
+		public void ManageReplayShowWritesTheRequestsNamesAsText()
+		{
+			string show = "/manage/ManageReplayShow?showID=99&replayIP=127.0.0.9&program=" + Hex("Tom & Jerry") + "&subtitle=" + Hex("Cats & Mice");
+			string form = Get(show + "&replay=Mom+%26+Dad&description=" + Hex("Salt & pepper"));
+			Assert.Contains("<B>Show:        </B>Tom &amp; Jerry</FONT>", form);
+			Assert.Contains("<B>Episode:     </B>Cats &amp; Mice</FONT>", form);
+			Assert.Contains("<B>Description: </B>Salt &amp; pepper</FONT>", form);
+			Assert.Contains("NAME=\"replay\" VALUE=\"Mom &amp; Dad\"", form);
+			Assert.Contains("Show: Tom &amp; Jerry - Cats &amp; Mice (99) sent from den to 11111-22222-33333 failed.", Get(show + "&replay=Den&submit=Submit&action=3&recipientISN=11111-22222-33333"));
 		}
 
 		[Fact]
