@@ -123,6 +123,36 @@ namespace IxteTix.Tests
 			Assert.Equal(File.ReadAllText(Path.Combine(dir, "RTV5504AB12345678.xml")), File.ReadAllText(Path.Combine(dir, "poopli", "RTV5504AB12345678.xml")));
 		}
 
+		// A BuildToDo that cannot open its database gives the queue back, so the next one runs.
+		[Fact]
+		public void FailedBuildToDoGivesTheQueueBack()
+		{
+			IxteTixService.aPath = Path.Combine(dir, "rtv5");
+			Assert.ThrowsAny<Exception>(() => IxteTixService.BuildToDo());
+			IxteTixService.aPath = dir;
+			Thread next = new Thread(IxteTixService.BuildToDo);
+			next.IsBackground = true;
+			next.Start();
+			Assert.True(next.Join(30000));
+		}
+
+		// config.xml, as the updater library reads it, keeps a recorder name and nickname with & and quotes.
+		[Fact]
+		public void ConfigXmlKeepsNamesWithAmpersandsAndQuotes()
+		{
+			SQLiteConnection conn = IxteTixService.OpenDatabase();
+			SQLiteCommand command = conn.CreateCommand();
+			command.CommandText = "INSERT INTO replays VALUES ('Tom & Jerry','RTV5504AB12345678',null,null,null,'127.0.0.2',5504,'1111','80','Den \"2\"')";
+			command.ExecuteNonQuery();
+			conn.Close();
+			IxteTixService.ForceReplayUpdate();
+			IxteTixService.WriteConfigXMLFile();
+			Poopli_DLL.PoopliHelper.WorkingDir(dir);
+			var unit = new Poopli_CLI.Poopli_CLI().options.Options.rtvList.ReplayDevices[0];
+			Assert.Equal("Tom & Jerry", unit.friendlyName);
+			Assert.Equal("Den \"2\"", unit.ivsNickname);
+		}
+
 		[Fact]
 		public void QueuedShowDownloadsAtTheSetTimeThenSizesAndDelete()
 		{
@@ -168,6 +198,19 @@ namespace IxteTix.Tests
 			int next = 0;
 			foreach (string code in "200 164 164 182 184 183 197 187 181 164 201".Split(' '))
 				Assert.True((next = rtv45.Output.IndexOf("cioc=" + code + "\n", next) + 1) > 0, code);
+		}
+
+		// A net connect time without its days is logged by the timer; the service goes on running.
+		[Fact]
+		public void NetConnectTimeWithoutDaysLeavesTheServiceRunning()
+		{
+			using (ServiceHost host = new ServiceHost("NetConnect", "true", "NetConnectTime", "01:15"))
+			{
+				string log = "";
+				for (int i = 0; i < 100 && !log.Contains("Ready to intercept/proxy ReplayTV requests"); i++, Thread.Sleep(200))
+					log = ServiceHost.Get("http://127.0.0.1:8923/manage/ViewLogFile");
+				Assert.Contains("Ready to intercept/proxy ReplayTV requests", log);
+			}
 		}
 
 		[Fact]

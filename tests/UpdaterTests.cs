@@ -58,6 +58,24 @@ namespace IxteTix.Tests
 			}
 		}
 
+		// A check 30 days ahead, past the int milliseconds one Thread.Sleep takes, waits on the timer's thread.
+		[Fact]
+		public void UpdateTimerWaitsThirtyDays()
+		{
+			using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\IxteTix\\updates"))
+			{
+				key.SetValue("TimeToCheck", "02:00");
+				key.SetValue("CheckInterval", "30");
+			}
+			IxteTixService.IxteTixLogger = IxteTixService.IxteTixLogger ?? new IxteTix.Logger.FileLogger(null, false, false);
+			UpdateTimer timer = new UpdateTimer();
+			timer.Start();
+			System.Threading.Thread.Sleep(1000);
+			Assert.True(timer.UTUThread.IsAlive);
+			timer.UTUThread.Abort();
+			timer.Stop();
+		}
+
 		static void UpdateQuiet(string dir)
 		{
 			ProcessStartInfo start = new ProcessStartInfo("xvfb-run", "-a mono IxteTixMon.exe updatequiet");

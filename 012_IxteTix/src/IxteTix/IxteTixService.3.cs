@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data;
 using System.IO;
+using System.Security;
 using System.ServiceProcess;
 using System.Text;
 using System.Timers;
@@ -196,26 +197,26 @@ namespace IxteTix
                     if ((int) ((ReplayType) replays.GetByIndex(i)).rtvtype != 4999 &&
                         (int) ((ReplayType) replays.GetByIndex(i)).rtvtype != 4998)
                     {
-                        // Field values are concatenated without XML escaping, so a quote or
-                        // ampersand in a name or nickname makes the file malformed.
+                        // Names and nicknames are XML-escaped, so a quote or ampersand in them keeps the
+                        // file well formed.
                         sw.WriteLine("    <unit ip=\"" + ((ReplayType) replays.GetByIndex(i)).ip +
-                                     "\" friendlyName=\"" + ((ReplayType) replays.GetByIndex(i)).name +
+                                     "\" friendlyName=\"" + SecurityElement.Escape(((ReplayType) replays.GetByIndex(i)).name) +
                                      "\" serialNumber=\"" + ((ReplayType) replays.GetByIndex(i)).serial +
                                      "\" modelNumber=\"" + ((ReplayType) replays.GetByIndex(i)).rtvtype + "\" isn=\"" +
                                      ((ReplayType) replays.GetByIndex(i)).isn + "\" port=\"" +
                                      ((ReplayType) replays.GetByIndex(i)).port + "\" ivsNickname=\"" +
-                                     ((ReplayType) replays.GetByIndex(i)).ivsNickname + "\" />");
+                                     SecurityElement.Escape(((ReplayType) replays.GetByIndex(i)).ivsNickname) + "\" />");
                     }
                     else if ((int) ((ReplayType) replays.GetByIndex(i)).rtvtype == 4998 &&
                              ((ReplayType) replays.GetByIndex(i)).ip == config.wirnsip && doIVS)
                     {
                         sw.WriteLine("    <unit ip=\"" + ((ReplayType) replays.GetByIndex(i)).ip +
-                                     "\" friendlyName=\"" + ((ReplayType) replays.GetByIndex(i)).name +
+                                     "\" friendlyName=\"" + SecurityElement.Escape(((ReplayType) replays.GetByIndex(i)).name) +
                                      "\" serialNumber=\"" + ((ReplayType) replays.GetByIndex(i)).serial +
                                      "\" modelNumber=\"" + ((ReplayType) replays.GetByIndex(i)).rtvtype + "\" isn=\"" +
                                      ((ReplayType) replays.GetByIndex(i)).isn + "\" port=\"" +
                                      ((ReplayType) replays.GetByIndex(i)).port + "\" ivsNickname=\"" +
-                                     ((ReplayType) replays.GetByIndex(i)).ivsNickname + "\" />");
+                                     SecurityElement.Escape(((ReplayType) replays.GetByIndex(i)).ivsNickname) + "\" />");
                     }
                 }
                 sw.WriteLine("  </devices>");

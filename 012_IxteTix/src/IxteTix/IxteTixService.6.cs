@@ -18,9 +18,8 @@ namespace IxteTix
             {
                 ReplayShowEntry X=(ReplayShowEntry)x;
                 ReplayShowEntry Y=(ReplayShowEntry)y;
-                // Compares the joined digit strings, so channel 10 sorts before channel 9, and
-                // channel 1 with show 23 ties with channel 12 with show 3.
-                return ((X.ReplayChannelID.ToString()+X.ShowID.ToString()).CompareTo(Y.ReplayChannelID.ToString()+Y.ShowID.ToString()));
+                // By channel number, then by show id within a channel.
+                return X.ReplayChannelID != Y.ReplayChannelID ? X.ReplayChannelID.CompareTo(Y.ReplayChannelID) : X.ShowID.CompareTo(Y.ShowID);
             }
         }
     }

@@ -43,6 +43,12 @@ namespace IxteTix
             {
                 timerStarted = true;
                 IxteTixService.IxteTixLogger.Log("Configured to check for updates at: " + schesTime + " on " + schesDate);
+                // A wait past the int milliseconds Thread.Sleep takes (about 24 days) is slept in parts.
+                while (difference.TotalMilliseconds > int.MaxValue - 1)
+                {
+                    Thread.Sleep(int.MaxValue - 1);
+                    difference = timerTime.Subtract(DateTime.Now);
+                }
                 Thread.Sleep(((int)difference.TotalMilliseconds) + 1);
                 TriggerUpdateCheck();
             }

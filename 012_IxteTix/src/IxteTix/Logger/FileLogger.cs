@@ -21,7 +21,7 @@ namespace IxteTix.Logger
         {
             this.fileLogger = fileLogger;
             this.consoleLogger = consoleLogger;
-            // With both outputs off no file is opened, so Close would throw on the null writer.
+            // With both outputs off no file is opened.
             if (!fileLogger && !consoleLogger) return;
             if (!File.Exists(fileName)) logWriter = new StreamWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read), Encoding.Default);
             else logWriter = File.AppendText(fileName);
@@ -51,7 +51,7 @@ namespace IxteTix.Logger
 
         public void Close()
         {
-            logWriter.Close();
+            if (logWriter != null) logWriter.Close();
             // Turns file output off so later Log calls still reach the console instead of writing
             // to a closed stream.
             fileLogger = false;
