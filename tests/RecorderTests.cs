@@ -140,11 +140,7 @@ namespace IxteTix.Tests
 		[Fact]
 		public void ConfigXmlKeepsNamesWithAmpersandsAndQuotes()
 		{
-			SQLiteConnection conn = IxteTixService.OpenDatabase();
-			SQLiteCommand command = conn.CreateCommand();
-			command.CommandText = "INSERT INTO replays VALUES ('Tom & Jerry','RTV5504AB12345678',null,null,null,'127.0.0.2',5504,'1111','80','Den \"2\"')";
-			command.ExecuteNonQuery();
-			conn.Close();
+			Query("INSERT INTO replays VALUES ('Tom & Jerry','RTV5504AB12345678',null,null,null,'127.0.0.2',5504,'1111','80','Den \"2\"')");
 			IxteTixService.ForceReplayUpdate();
 			IxteTixService.WriteConfigXMLFile();
 			Poopli_DLL.PoopliHelper.WorkingDir(dir);
