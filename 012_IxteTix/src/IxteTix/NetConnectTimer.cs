@@ -19,18 +19,18 @@ namespace IxteTix
         public void NetConnectTimerUpdate()
         {
             try
-            {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
-                // The value has the form "days|time": a weekday bitmask, then a time that
-                // Convert.ToDateTime accepts. A missing or malformed value is logged by the catch below.
-                string val = (string)rk.GetValue("NetConnectTime");
-                rk.Close();
-                string[] vals = val.Split('|');
-                string NetConnectTime = vals[1];
-                int NetConnectDayz = Convert.ToInt32(vals[0]);
-                DateTime tt = Convert.ToDateTime(NetConnectTime);
-                string tt1 = string.Format("{0:HH:mm}",tt);
-                string TimeFormatted = string.Format("{0:t}",tt);
+        {
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"Software\IxteTix\configuration");
+            // The value has the form "days|time": a weekday bitmask, then a time that
+            // Convert.ToDateTime accepts. A missing or malformed value is logged by the catch below.
+            string val = (string)rk.GetValue("NetConnectTime");
+            rk.Close();
+            string[] vals = val.Split('|');
+            string NetConnectTime = vals[1];
+            int NetConnectDayz = Convert.ToInt32(vals[0]);
+            DateTime tt = Convert.ToDateTime(NetConnectTime);
+            string tt1 = string.Format("{0:HH:mm}",tt);
+            string TimeFormatted = string.Format("{0:t}",tt);
                 if (Convert.ToBoolean(IxteTixService.Setting("NetConnect", "false")))
                 {
                     IxteTixService.IxteTixLogger.Log("Configured to force net connects at: " + TimeFormatted + " on " + GetDayz(NetConnectDayz));
