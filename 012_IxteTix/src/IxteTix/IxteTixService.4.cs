@@ -24,6 +24,8 @@ namespace IxteTix
         public static void BuildToDo()
 		{
 			waitForQueue(); 
+			try
+			{
 			ForceReplayUpdate();
 			GetGuideInfo(false);
 			if (config.dopoopli)
@@ -611,7 +613,11 @@ namespace IxteTix
 
 			IxteTixLogger.Log("Done.");
 
+			}
+			finally
+			{
 			deQueue();
+			}
 			LoadTodoData();
 
 			if (isWin32NT == false)
