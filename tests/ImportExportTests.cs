@@ -31,6 +31,20 @@ namespace IxteTix.Tests
 			File.WriteAllText(Path.Combine(dir, "ixtetix.replays"), "Old,RTV2,Cable,,,127.0.0.3,4000,ISN2,80\n");
 			ImportExport.ImportRL();
 			Assert.Equal(new[] { "Old|RTV2|Cable|||127.0.0.3|4000|||" }, Rows("SELECT * FROM replays"));
+
+			// A short line rolls the import back, and the error (like one of the export) is logged.
+			File.WriteAllText(Path.Combine(dir, "ixtetix.lineups"), "Sat,Digital\n");
+			ImportExport.ImportRL();
+			Assert.Equal(new[] { "Cable|Digital|CableA|12345" }, Rows("SELECT * FROM lineups"));
+			File.Delete(Path.Combine(dir, "ixtetix.replays"));
+			Directory.CreateDirectory(Path.Combine(dir, "ixtetix.replays"));
+			ImportExport.ExportRL();
+			using (StreamReader log = new StreamReader(new FileStream(Path.Combine(dir, "ixtetix.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+			{
+				string text = log.ReadToEnd();
+				Assert.Contains("ImportRL(): System.IndexOutOfRangeException", text);
+				Assert.Contains("ExportRL(): ", text);
+			}
 		}
 
 		static List<string> Rows(string sql)

@@ -121,10 +121,11 @@ namespace IxteTix
                 dbcon = null;
                 IxteTixService.IxteTixLogger.Log("Lineup(s) exported to file: " + lineupfile);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 dbcon.Close();
                 dbcon = null;
+                IxteTixService.IxteTixLogger.Log("ExportRL(): " + ex);
             }
         }
 
@@ -140,6 +141,7 @@ namespace IxteTix
 
             dbcon = IxteTixService.OpenDatabase();
             sqlCommand = dbcon.CreateCommand();
+            IDbTransaction trans = dbcon.BeginTransaction();
             try
             {
                 string replayfile = IxteTixService.aPath + "\\ixtetix.replays";
@@ -153,8 +155,8 @@ namespace IxteTix
                 }
                 else
                 {
-                    // Rows are deleted before the file is read, so an exception on a later line
-                    // leaves the table holding only the rows inserted so far.
+                    // Rows are deleted before the file is read; an exception on a later line
+                    // rolls the whole import back.
                     sqlQuery = "DELETE FROM lineups";
                     sqlCommand.CommandText = sqlQuery;
                     sqlCommand.ExecuteNonQuery();
@@ -203,13 +205,16 @@ namespace IxteTix
                     file.Close();
                     IxteTixService.IxteTixLogger.Log("Replay(s) imported from file: " + replayfile);
                 }
+                trans.Commit();
                 dbcon.Close();
                 dbcon = null;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Closing rolls back, so both tables keep their rows.
                 dbcon.Close();
                 dbcon = null;
+                IxteTixService.IxteTixLogger.Log("ImportRL(): " + ex);
             }
         }
 
