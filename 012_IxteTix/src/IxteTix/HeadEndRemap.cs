@@ -124,13 +124,10 @@ namespace IxteTix {
 					while ((fileRead = sr.ReadLine()) != null) {
 						if ((!fileRead.StartsWith("#"))&&(fileRead.Length > 0)){
 						// The station id is the channel text followed by the call sign's
-						// StringToInt digits. iStation is set only when this exceeds eight
-						// characters, from its first eight; otherwise it keeps its earlier value.
+						// StringToInt digits, cut to its first eight characters when longer.
 						// A non-numeric channel makes Convert throw.
 						sChan = fileRead.Split(',')[0] + StringToInt(fileRead.Split(',')[1]);
-						if (sChan.Length > (8)) {
-							iStation = Convert.ToInt32(sChan.Substring(0,8));
-							}
+						iStation = Convert.ToInt32(sChan.Length > 8 ? sChan.Substring(0,8) : sChan);
 						// check to see if this station/channel mapping exists, if not add it
 							IxteTixService.SQLLogger.Log ("AddChannels: SELECT station from lineupmaps where name='" + fileRead.Split(',')[2] + "' AND station=" + iStation + " AND channel='" + fileRead.Split (',')[0] + "'");
 							cmd.CommandText = "SELECT station from lineupmaps where name='" + SqlEscape(fileRead.Split(',')[2]) + "' AND station=" + iStation + " AND channel='" + SqlEscape(fileRead.Split (',')[0]) + "'";
