@@ -29,7 +29,7 @@ namespace IxteTix.Xmltv
                         p.StartInfo.RedirectStandardError = false;
                         p.StartInfo.CreateNoWindow = true;
                         p.StartInfo.FileName = xmlTVpath + "\\xmltv.exe";
-                        p.StartInfo.Arguments = name + " --days " + days + " --quiet --config-file " + fi.FullName + " --output " + name + ".xml";
+                        p.StartInfo.Arguments = name + " --days " + days + " --quiet --config-file \"" + fi.FullName + "\" --output " + name + ".xml";
                         p.StartInfo.WorkingDirectory = xmlTVpath;
                         IxteTixService.DebugLogger.Log(p.StartInfo.Arguments);
                         p.Start();
@@ -74,13 +74,15 @@ namespace IxteTix.Xmltv
                     System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Listings));
                     try
                     {
-                        // If deserialization fails, lists stays the empty Listings created above
-                        // and the steps below still run for this file.
+                        // If deserialization fails, this file is skipped and the source keeps its
+                        // rows.
                         lists = (Listings)serializer.Deserialize(reader);
                     }
                     catch (System.Exception exception)
                     {
                         IxteTixService.DebugLogger.Log("ImportXMLTV Deserialize: " + exception );
+                        reader.Close();
+                        continue;
                     }
                     reader.Close();
 
