@@ -252,10 +252,14 @@ namespace IxteTix
                     my_connection.Close();
                     IxteTixLogger.Log("Finished processing DishNetwork PPV");
                 }
+                else
+                {
+                    my_connection.Close();
+                }
             }
             catch (Exception err)
             {
-                myTrans.Commit();
+                myTrans.Rollback();
                 my_connection.Close();
                 IxteTixLogger.Log("IxteTixService.DoDishPPV(): " + err);
             }

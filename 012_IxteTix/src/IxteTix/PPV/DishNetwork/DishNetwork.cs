@@ -459,10 +459,9 @@ namespace IxteTix.PPV.DishNetwork
 
 								DateTime date1 = date.AddHours(hourMinute[0]).AddMinutes(hourMinute[1]);
 								DateTime date2 = date.AddHours(hourMinute2[0]).AddMinutes(hourMinute2[1]);
+								// A later time earlier in the day is past midnight, on the next day.
+								if(date2 < date1) date2 = date2.AddDays(1);
 								TimeSpan span = date2 - date1;
-								// Days are not counted, so a gap of 25 hours gives 60 minutes; a
-								// later time earlier in the day gives a negative gap that becomes
-								// the duration.
 								int tempDuration = span.Hours*60 + span.Minutes;
 
 								if(tempDuration < duration) duration=tempDuration;
@@ -505,7 +504,7 @@ namespace IxteTix.PPV.DishNetwork
 					titleString				= (string)OperationGroundZero.Value;
 					// "SIGN OFF" entries are skipped and no detail page is fetched for them.
 					if(titleString.Equals("SIGN OFF")){}
-					else
+					else try
 					{
 						string Response			= SendGetRequest(new Uri(ppvbaseurl+tmsidString));
 						int i					= 0;
@@ -573,7 +572,7 @@ namespace IxteTix.PPV.DishNetwork
 							if(match.Success)
 							{
 								// The description is the line after "<p>"; i moves past it, and a
-								// "<p>" on the last line throws and ends the whole parse.
+								// "<p>" on the last line throws and skips this program.
 								descriptionString	= lines[i+=1].Replace("\r","");
 							}
 						}
@@ -601,6 +600,8 @@ namespace IxteTix.PPV.DishNetwork
 								{
 									dateString			= match.Groups["monthday"].Value.ToString()+" "+DateTime.Now.Year;
 									timeDateDate		= Convert.ToDateTime(dateString);
+									// A month half a year back is next year's, e.g. January listed in December.
+									if(timeDateDate < DateTime.Today.AddMonths(-6)) timeDateDate = timeDateDate.AddYears(1);
 									i++;
 									if(i<lines.Length-1)
 									{
@@ -616,10 +617,10 @@ namespace IxteTix.PPV.DishNetwork
 											if(date2 >= DateTime.Now)
 											{
 												Programme tempOgram	= new Programme();
-												// The offset is always written as -0500, whatever
-												// Timezone is set to.
-												tempOgram.startTime	= string.Format("{0:yyyyMMddHHmmss} -0500",date1);
-												tempOgram.stopTime	= string.Format("{0:yyyyMMddHHmmss} -0500",date2);
+												// The listed times are local; the offset is this
+												// machine's on that date.
+												tempOgram.startTime	= date1.ToString("yyyyMMddHHmmss zzz").Replace(":","");
+												tempOgram.stopTime	= date2.ToString("yyyyMMddHHmmss zzz").Replace(":","");
 												// Must match the channel id built in
 												// ValidateChannels, e.g. tuning 101 gives
 												// "C101PPV101.zap2it.com".
@@ -640,6 +641,11 @@ namespace IxteTix.PPV.DishNetwork
 							}
 
 						}
+					}
+					catch(Exception e)
+					{
+						// A page that does not parse costs only its own program.
+						IxteTixService.IxteTixLogger.Log("DishPPV: "+e);
 					}
 
 				}
