@@ -164,14 +164,15 @@ public class xtvdWebService : System.Web.Services.Protocols.SoapHttpClientProtoc
         return ((object)(results[0]));
     }
     
-    public System.IAsyncResult Begindownload(System.DateTime startTime, System.DateTime endTime, System.AsyncCallback callback, object asyncState) {
+    public System.IAsyncResult Begindownload(string startTime, string endTime, System.AsyncCallback callback, object asyncState) {
         return this.BeginInvoke("download", new object[] {
                     startTime,
                     endTime}, callback, asyncState);
     }
     
-    public void Enddownload(System.IAsyncResult asyncResult) {
-        this.EndInvoke(asyncResult);
+    public object Enddownload(System.IAsyncResult asyncResult) {
+        object[] results = this.EndInvoke(asyncResult);
+        return ((object)(results[0]));
     }
 }
 }
