@@ -81,6 +81,30 @@ namespace IxteTix.Tests
             Assert.False(r.Read());
             r.Close();
             cnn.Close();
+
+            // A program without a series id rolls the program table back (P1 stays) and frees the database for the
+            // airings; a malformed airing is skipped and the channel keeps its station.
+            File.WriteAllText(Path.Combine(dir, "pr.txt"), "P2||Other|Basketball|2005|A B|More|3\n");
+            File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV701||3600|7200|P1\nDTV701|12801|3600|7200|P1\n");
+            DTVSports.GetDTVSports();
+            Assert.Equal("NBA League Pass:20001:701", Scalar("SELECT p.title || ':' || s.station || ':' || m.channel FROM programs p, schedules s, lineupmaps m WHERE s.program = p.id AND m.station = s.station"));
+            Assert.Equal("1", Scalar("SELECT count(*) FROM programs"));
+            Assert.Equal("2", Scalar("SELECT count(*) FROM schedules"));
+
+            // A failing insert of airings closes their connection, so the next step finds the database free.
+            Scalar("CREATE TRIGGER fail BEFORE INSERT ON schedules BEGIN SELECT RAISE(ABORT, 'insert failed'); END");
+            DTVSports.GetDTVSports();
+            Assert.Equal("2", Scalar("SELECT count(*) FROM schedules"));
+        }
+
+        private static string Scalar(string sql)
+        {
+            SQLiteConnection cnn = IxteTixService.OpenDatabase();
+            SQLiteCommand cmd = cnn.CreateCommand();
+            cmd.CommandText = sql;
+            object value = cmd.ExecuteScalar();
+            cnn.Close();
+            return Convert.ToString(value);
         }
     }
 }

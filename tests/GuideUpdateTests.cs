@@ -106,7 +106,7 @@ namespace IxteTix.Tests
 			long day = (long)(DateTime.Today.AddDays(1) - new DateTime(1970, 1, 1)).TotalDays;
 			File.WriteAllText(Path.Combine(dir, "ep.txt"), "DTV701|" + day + "|72000|7200|P1\n");
 			File.WriteAllText(Path.Combine(Out, "remapchan.csv"), "# old,call,new,call\n5,WBBB,105,WBBX\n");
-			File.WriteAllText(Path.Combine(Out, "addchannels.csv"), "300,EXTRA,Cable - X\n");
+			File.WriteAllText(Path.Combine(Out, "addchannels.csv"), "300,EXTRA,Cable - X\n5,AB,Cable - X\n");
 			Process dd = StandIn("datadirect", "*:3128", xtvd);
 			Process dtv = StandIn("directv", "127.0.0.52", dir);
 			folder = Out;
@@ -129,7 +129,7 @@ namespace IxteTix.Tests
 					for (int i = 0; i < 600 && !File.ReadAllText(Path.Combine(Out, "ixtetix.log")).Contains("Zap2It Messages"); i++) Thread.Sleep(100);
 
 					Assert.Equal("Cable - X;", Query("SELECT name FROM lineups WHERE type='CableDigital'"));
-					Assert.Equal("2:10001;105:10002;701:10003;9:10009;", Query("SELECT channel || ':' || station FROM lineupmaps WHERE name='Cable - X' AND channel < 300 OR channel = 701 ORDER BY station"));
+					Assert.Equal("2:10001;105:10002;701:10003;9:10009;5:56566;", Query("SELECT channel || ':' || station FROM lineupmaps WHERE name='Cable - X' AND channel < 300 OR channel = 701 ORDER BY station"));
 					Assert.Equal("10001WAAA;10002WBBX;10003PV701;", Query("SELECT id || callSign FROM stations WHERE id < 20000 ORDER BY id"));
 					Assert.Equal("EP1,10001,true,1;EP2,10002,,;P1,10003,,;", Query("SELECT program || ',' || station || ',' || ifnull(repeat,'') || ',' || ifnull(partNumber,'') FROM schedules WHERE station < 20000 ORDER BY program"));
 					Assert.Equal("EP1Show One;EP2Show Two;P1NBA League Pass;", Query("SELECT id || title FROM programs WHERE id NOT LIKE 'INFO%' AND advisories IS NULL ORDER BY id"));
@@ -137,9 +137,24 @@ namespace IxteTix.Tests
 					Assert.Equal("", Query("SELECT id FROM programs WHERE id = 'OLD'"));
 					Assert.Equal("Air Show;", Query("SELECT title FROM programs WHERE advisories = 'air'"));
 					Assert.Equal("13;", Query("SELECT count(*) FROM schedules s, lineupmaps m WHERE s.station = m.station AND m.channel = 300 AND s.program = 'INFO20050118'"));
+					Assert.Equal("EXTRA;AB;", Query("SELECT s.callSign FROM stations s, lineupmaps m WHERE s.id = m.station AND m.channel IN (300, 5) ORDER BY m.channel DESC"));
 					Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), host.Setting("cgUpdateTime").Substring(0, 10));
 				}
 				Assert.Contains("Zap2It Messages: 1 programs from " + Day(1, 0, 0), File.ReadAllText(Path.Combine(Out, "ixtetix.log")));
+
+				// The asynchronous download sends the window as download does.
+				IWebProxy proxy = WebRequest.DefaultWebProxy;
+				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3128");
+				try
+				{
+					DataDirect.xtvdWebService service = new DataDirect.xtvdWebService("zaplogin", "zappass1");
+					System.Xml.XmlNode[] reply = (System.Xml.XmlNode[])service.Enddownload(service.Begindownload(Day(1, 0, 0), Day(2, 0, 0), null, null));
+					Assert.Contains("EP1", string.Concat(Array.ConvertAll(reply, node => node.OuterXml)));
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = proxy;
+				}
 			}
 			finally
 			{
@@ -148,6 +163,28 @@ namespace IxteTix.Tests
 				File.Delete(Path.Combine(Out, "remapchan.csv"));
 				File.Delete(Path.Combine(Out, "addchannels.csv"));
 			}
+		}
+
+		// A grabber in a folder whose path has a space, and a source whose file breaks later on.
+		[Fact]
+		public void XmltvRunsTheGrabberInAFolderWithASpaceAndKeepsASourceWhoseFileBreaks()
+		{
+			InProcess();
+			string dir = Path.Combine(folder, "xml tv"), when = DateTime.Today.AddDays(1).ToString("yyyyMMdd");
+			Directory.CreateDirectory(Path.Combine(dir, ".xmltv"));
+			File.WriteAllText(Path.Combine(dir, "xmltv.exe"), "#!/bin/sh\ncp \"$6\" \"$8\"\n"); // "NAME --days N --quiet --config-file CONF --output NAME.xml"
+			Process.Start("chmod", "+x '" + Path.Combine(dir, "xmltv.exe") + "'").WaitForExit();
+			File.WriteAllText(Path.Combine(dir, ".xmltv", "grab.conf"), "<tv><channel id='8.grab'><tmsid>20008</tmsid><channel-number>8</channel-number></channel>"
+				+ "<programme start='" + when + "120000 +0000' stop='" + when + "130000 +0000' channel='8.grab'><title>Grabbed Show</title></programme></tv>");
+			File.WriteAllText(Path.Combine(dir, "air.xml"), "<tv><channel id='7.air'><tmsid>20007</tmsid><channel-number>7</channel-number></channel>"
+				+ "<programme start='" + when + "100000 +0000' stop='" + when + "110000 +0000' channel='7.air'><title>Air Show</title></programme></tv>");
+			new Xmltv.xmlTV().importXMLTV(dir, 2, 0);
+			string rows = Query("SELECT p.title || ':' || s.station FROM programs p, schedules s WHERE s.program = p.id ORDER BY p.title");
+			Assert.Equal("Air Show:20007;Grabbed Show:20008;", rows);
+			File.WriteAllText(Path.Combine(dir, "air.xml"), "<tv><channel id='7.air'><tmsid>20007</tmsid>");
+			new Xmltv.xmlTV().importXMLTV(dir, 2, 0);
+			Assert.Equal(rows, Query("SELECT p.title || ':' || s.station FROM programs p, schedules s WHERE s.program = p.id ORDER BY p.title"));
+			Assert.Equal("7:20007;8:20008;", Query("SELECT channel || ':' || station FROM lineupmaps ORDER BY channel"));
 		}
 
 		[Fact]
@@ -159,14 +196,22 @@ namespace IxteTix.Tests
 			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('Dish - D', 5, 101)");
 			Query("INSERT INTO lineupmaps (name, station, channel) VALUES ('Dish - D', 7, 10)");
 			Query("INSERT INTO stations (id, callSign) VALUES (7, 'PPV10')");
-			DateTime day = DateTime.Today.AddDays(1);
+			DateTime day = DateTime.Today.AddDays(1), later = DateTime.Today.AddDays(20);
 			string file = Path.Combine(IxteTixService.aPath, "dish.txt");
-			File.WriteAllText(file, "55501|101|123|Big Fight|Sports|PG-13|***|2004|120|The fight.|" + day.Month + "/" + day.Day + "/" + day.Year + "|8:00PM, 11:00PM\n");
+			// A second showing 20 days on (January when run in late December), and a program whose page lists an odd time.
+			File.WriteAllText(file, "55501|101|123|Big Fight|Sports|PG-13|***|2004|120|The fight.|" + day.Month + "/" + day.Day + "/" + day.Year + "|8:00PM, 11:00PM\n"
+				+ "55501|101|123|Big Fight|Sports|PG-13|***|2004|120|The fight.|" + later.Month + "/" + later.Day + "/" + later.Year + "|8:00PM\n"
+				+ "55501|101|124|Odd Show|Sports|PG|*|2004|60|Odd.|" + day.Month + "/" + day.Day + "/" + day.Year + "|9:00PM, TBA\n");
 			Process dish = StandIn("dish", "*:3129", file);
 			IWebProxy proxy = WebRequest.DefaultWebProxy;
 			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:3129");
+			string stored = "";
 			try
 			{
+				typeof(IxteTixService).GetMethod("DoDishPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "Dish - D", "EST" });
+				stored = Query("SELECT station || ':' || unixtime || ':' || unixduration FROM schedules ORDER BY unixtime");
+				// A failing insert leaves the schedules as they were.
+				Query("CREATE TRIGGER fail BEFORE INSERT ON schedules BEGIN SELECT RAISE(ABORT, 'insert failed'); END");
 				typeof(IxteTixService).GetMethod("DoDishPPV", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "Dish - D", "EST" });
 			}
 			finally
@@ -176,7 +221,10 @@ namespace IxteTix.Tests
 			}
 			Assert.Equal("PPV101:101;", Query("SELECT s.callSign || ':' || m.channel FROM stations s, lineupmaps m WHERE s.id = m.station AND s.id = 55501"));
 			Assert.Equal("Big Fight;", Query("SELECT title FROM programs WHERE id = 'PV0000123000'"));
-			Assert.Equal("55501:7200;55501:7200;", Query("SELECT station || ':' || unixduration FROM schedules ORDER BY station"));
+			// The listed times are this machine's local times.
+			Assert.Equal("55501:" + IxteTixService.UnixTime(day.AddHours(20).ToUniversalTime()) + ":7200;55501:" + IxteTixService.UnixTime(day.AddHours(23).ToUniversalTime())
+				+ ":7200;55501:" + IxteTixService.UnixTime(later.AddHours(20).ToUniversalTime()) + ":7200;", stored);
+			Assert.Equal(stored, Query("SELECT station || ':' || unixtime || ':' || unixduration FROM schedules ORDER BY unixtime"));
 		}
 
 		// Both DirecTV feeds in one PPV update, in either order of the rows: neither import removes the other's airings.
