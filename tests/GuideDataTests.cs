@@ -94,6 +94,7 @@ namespace IxteTix.Tests
             // A failing insert of airings closes their connection, so the next step finds the database free.
             Scalar("CREATE TRIGGER fail BEFORE INSERT ON schedules BEGIN SELECT RAISE(ABORT, 'insert failed'); END");
             DTVSports.GetDTVSports();
+            Scalar("DROP TRIGGER fail");
             Assert.Equal("2", Scalar("SELECT count(*) FROM schedules"));
         }
 
