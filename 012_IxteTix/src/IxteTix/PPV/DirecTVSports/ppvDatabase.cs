@@ -403,56 +403,56 @@ namespace IxteTix.PPV.DirecTVSports
                 foreach (PPVEpisode iEpisode in DTVSports.aEpisodes)
                 {
                     try
-                    {
-                        // sDate counts days and sStartTime counts seconds within the day. For example,
-                        // day 2 at 3600 gives 2*86400+3600 = 176400.
-                        Int32 allSeconds = Convert.ToInt32(iEpisode.sDate) * 86400 + Convert.ToInt32(iEpisode.sStartTime);
+                {
+                    // sDate counts days and sStartTime counts seconds within the day. For example,
+                    // day 2 at 3600 gives 2*86400+3600 = 176400.
+                    Int32 allSeconds = Convert.ToInt32(iEpisode.sDate) * 86400 + Convert.ToInt32(iEpisode.sStartTime);
 
-                        // Shifts by the local offset minus half an hour. An offset of -5 gives -5.5 h,
-                        // which is -19800 seconds.
-                        allSeconds += Convert.ToInt32((IxteTixService.getMyTimeZoneOffset() - 0.5) * 60 * 60);
+                    // Shifts by the local offset minus half an hour. An offset of -5 gives -5.5 h,
+                    // which is -19800 seconds.
+                    allSeconds += Convert.ToInt32((IxteTixService.getMyTimeZoneOffset() - 0.5) * 60 * 60);
 
-                        DateTime dt = IxteTixService.MakeTime(allSeconds);
+                    DateTime dt = IxteTixService.MakeTime(allSeconds);
 
-                        string sqlDate = string.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", dt);
+                    string sqlDate = string.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", dt);
 
     
 
-                        Station = "";
-                        // The first three characters of the channel are dropped before the lineup
-                        // lookup.
-                        insertCommand.CommandText = "SELECT * FROM lineupmaps where channel = '" + SqlText(iEpisode.sChannel.Substring(3)) + "'";
-                        IDataReader r = insertCommand.ExecuteReader();
+                    Station = "";
+                    // The first three characters of the channel are dropped before the lineup
+                    // lookup.
+                    insertCommand.CommandText = "SELECT * FROM lineupmaps where channel = '" + SqlText(iEpisode.sChannel.Substring(3)) + "'";
+                    IDataReader r = insertCommand.ExecuteReader();
 
-                        while (r.Read())
-                        {
-                            // Column 1 of lineupmaps holds the station. When several rows match, the
-                            // last one wins.
-                            Station = r.GetString(1);
-                        }
-                        r.Close();
+                    while (r.Read())
+                    {
+                        // Column 1 of lineupmaps holds the station. When several rows match, the
+                        // last one wins.
+                        Station = r.GetString(1);
+                    }
+                    r.Close();
 
-                        // Airings on channels with no lineup mapping are skipped.
-                        if (Station.Length > 1)
-                        {
-                            Int32 thisduration = Convert.ToInt32(iEpisode.sDuration);
+                    // Airings on channels with no lineup mapping are skipped.
+                    if (Station.Length > 1)
+                    {
+                        Int32 thisduration = Convert.ToInt32(iEpisode.sDuration);
 
-                            DateTime duration = IxteTixService.MakeTime(thisduration);
+                        DateTime duration = IxteTixService.MakeTime(thisduration);
 
-                            // Built from the hour and minute of the DateTime that MakeTime returns for
-                            // the duration.
-                            string sqlDuration = string.Format("PT{0:HH}H{0:mm}M", duration);
+                        // Built from the hour and minute of the DateTime that MakeTime returns for
+                        // the duration.
+                        string sqlDuration = string.Format("PT{0:HH}H{0:mm}M", duration);
 
 
-                            // unixtime holds the shifted seconds, and unixduration holds the raw
-                            // duration text.
-                            sSQL = String.Format("VALUES ('{0}','{1}','{2}','{3}','{4}','{5}')", SqlText(iEpisode.sProgramID), SqlText(Station), allSeconds, sqlDate, SqlText(iEpisode.sDuration), sqlDuration);
+                        // unixtime holds the shifted seconds, and unixduration holds the raw
+                        // duration text.
+                        sSQL = String.Format("VALUES ('{0}','{1}','{2}','{3}','{4}','{5}')", SqlText(iEpisode.sProgramID), SqlText(Station), allSeconds, sqlDate, SqlText(iEpisode.sDuration), sqlDuration);
 
-                            insertCommand.CommandText = "INSERT into schedules (program, station, unixtime, time, unixduration, duration)" + sSQL;
+                        insertCommand.CommandText = "INSERT into schedules (program, station, unixtime, time, unixduration, duration)" + sSQL;
 
-                            insertCommand.ExecuteNonQuery();
+                        insertCommand.ExecuteNonQuery();
 
-                        }
+                    }
                     }
                     catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentOutOfRangeException)
                     {
