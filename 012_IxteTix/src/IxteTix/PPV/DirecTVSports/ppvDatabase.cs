@@ -327,10 +327,11 @@ namespace IxteTix.PPV.DirecTVSports
             string lastprogramid = "";
 
             IxteTixService.IxteTixLogger.Log("Processing Program Table...");
+            SQLiteConnection connection = null;
 
             try
             {
-                SQLiteConnection connection = IxteTixService.OpenDatabase();
+                connection = IxteTixService.OpenDatabase();
                 SQLiteCommand insertCommand = connection.CreateCommand();
 
                 IDbTransaction transaction = connection.BeginTransaction();
@@ -369,6 +370,8 @@ namespace IxteTix.PPV.DirecTVSports
             }
             catch (Exception e)
             {
+                // Closing rolls the open transaction back.
+                if (connection != null) connection.Close();
                 IxteTixService.IxteTixLogger.Log(String.Format("Error processing PROGRAM_TABLE: {0}", e.Message));
             }
  
@@ -380,23 +383,26 @@ namespace IxteTix.PPV.DirecTVSports
 
 
         /// <summary>
-        /// Inserts one schedule row per airing whose channel maps to a station. All rows are
-        /// committed together, or none are if an exception is thrown.
+        /// Inserts one schedule row per airing whose channel maps to a station; a malformed airing
+        /// is skipped. All rows are committed together, or none are if the database fails.
         /// </summary>
         private void ProcessEpisodeTable()
         {
             string Station = "";
             IxteTixService.IxteTixLogger.Log("Processing Episode Table...");
+            SQLiteConnection connection = null;
 
             try
             {
-                SQLiteConnection connection = IxteTixService.OpenDatabase();
+                connection = IxteTixService.OpenDatabase();
                 SQLiteCommand insertCommand = connection.CreateCommand();
 
                 IDbTransaction transaction = connection.BeginTransaction();
 
                 String sSQL;
                 foreach (PPVEpisode iEpisode in DTVSports.aEpisodes)
+                {
+                    try
                 {
                     // sDate counts days and sStartTime counts seconds within the day. For example,
                     // day 2 at 3600 gives 2*86400+3600 = 176400.
@@ -447,6 +453,12 @@ namespace IxteTix.PPV.DirecTVSports
                         insertCommand.ExecuteNonQuery();
 
                     }
+                    }
+                    catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentOutOfRangeException)
+                    {
+                        // A malformed airing is skipped; the others are still stored.
+                        IxteTixService.IxteTixLogger.Log(String.Format("Skipped episode {0}|{1}: {2}", iEpisode.sChannel, iEpisode.sDate, e.Message));
+                    }
                 }
                  transaction.Commit();
 
@@ -455,6 +467,7 @@ namespace IxteTix.PPV.DirecTVSports
             }
             catch (Exception e)
             {
+                if (connection != null) connection.Close();
                 IxteTixService.IxteTixLogger.Log(String.Format("Error processing episodes: {0}", e.Message));
             }
             IxteTixService.IxteTixLogger.Log("Done.");
