@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -42,6 +43,74 @@ namespace IxteTix.Tests
 				}
 				Assert.NotEqual(ntpSocket, Assert.Single(Sockets("007B")));
 				Assert.NotEqual(dnsSocket, Assert.Single(Sockets("0035")));
+			}
+		}
+
+		// Recorder requests that no plugin answers go through http_proxy to the upstream, here a listener of
+		// the test: with their method and body, and back byte for byte, also when the upstream sends no
+		// Content-Length or closes before its Content-Length. A proxy-style POST keeps its method, so its
+		// plugin (SProvider for putsyslog.pl) answers it.
+		[Fact]
+		public void ProxiedRequestsKeepTheirMethodBodyAndBytes()
+		{
+			TcpListener upstream = new TcpListener(IPAddress.Parse("127.0.0.51"), 3131);
+			upstream.Start();
+			try
+			{
+				using (ServiceHost host = new ServiceHost("env:http_proxy", "http://127.0.0.51:3131/"))
+				{
+					ServiceHost.WaitForPort(80);
+					string forwarded;
+					string reply = Exchange(upstream, "POST /cgi-bin/2.0/putnews.pl HTTP/1.1\r\nHost: production.replaytv.net\r\nContent-Length: 5\r\n\r\nhello",
+						"HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok", out forwarded);
+					Assert.StartsWith("POST http://production.replaytv.net/cgi-bin/2.0/putnews.pl ", forwarded);
+					Assert.EndsWith("\r\n\r\nhello", forwarded);
+					Assert.EndsWith("\r\n\r\nok", reply);
+					reply = Exchange(upstream, "GET /swupdate/v5.bin HTTP/1.1\r\nHost: production.replaytv.net\r\n\r\n",
+						"HTTP/1.0 200 OK\r\nContent-Type: application/octet-stream\r\n\r\n\u001f\u008b\u0080\u00e9\u00ff", out forwarded);
+					Assert.EndsWith("\r\n\r\n\u001f\u008b\u0080\u00e9\u00ff", reply);
+					reply = Exchange(upstream, "GET /mirror/list HTTP/1.1\r\nHost: production.replaytv.net\r\n\r\n",
+						"HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nabc", out forwarded);
+					Assert.EndsWith("\r\n\r\nabc", reply);
+					string syslog = Exchange(upstream, "POST http://production.replaytv.net/cgi-bin/2.0/putsyslog.pl HTTP/1.1\r\nHost: production.replaytv.net\r\nContent-Length: 5\r\n\r\nhello", null, out forwarded);
+					Assert.StartsWith("HTTP/1.1 200 OK", syslog);
+					Assert.EndsWith("\r\n\r\n", syslog);
+				}
+			}
+			finally
+			{
+				upstream.Stop();
+			}
+		}
+
+		// Sends a recorder's request to the service on port 80; with a reply, answers the request the service
+		// forwards to upstream with it. Returns what the recorder got until the service closed (ten seconds at most).
+		static string Exchange(TcpListener upstream, string request, string reply, out string forwarded)
+		{
+			Encoding latin1 = Encoding.GetEncoding(28591);
+			forwarded = null;
+			using (TcpClient recorder = new TcpClient("127.0.0.1", 80))
+			{
+				recorder.ReceiveTimeout = 10000;
+				recorder.GetStream().Write(latin1.GetBytes(request), 0, request.Length);
+				for (int i = 0; reply != null && i < 100 && !upstream.Pending(); i++) Thread.Sleep(100);
+				if (reply != null)
+				{
+					using (TcpClient up = upstream.AcceptTcpClient())
+					{
+						up.ReceiveTimeout = 10000;
+						NetworkStream s = up.GetStream();
+						string seen = "";
+						for (int c; !seen.EndsWith("\r\n\r\n") && (c = s.ReadByte()) >= 0; ) seen += (char)c;
+						Match length = Regex.Match(seen, "Content-Length: (\\d+)");
+						for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0; i--) seen += (char)s.ReadByte();
+						forwarded = seen;
+						s.Write(latin1.GetBytes(reply), 0, reply.Length);
+					}
+				}
+				MemoryStream got = new MemoryStream();
+				recorder.GetStream().CopyTo(got);
+				return latin1.GetString(got.ToArray());
 			}
 		}
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -19,6 +21,33 @@ namespace IxteTix.Tests
 				Assert.Equal("0", host.Setting("running"));
 			}
 			Assert.Contains("Ready to intercept/proxy ReplayTV requests", File.ReadAllText(Path.Combine(ServiceHost.Out, "ixtetix.log")));
+		}
+
+		// Connections past a server's 100 are closed at once, and one open across a restart of its server
+		// closes later: the service lives on through both. A StreamPort client that closes is closed too (no
+		// socket left in CLOSE_WAIT).
+		[Fact]
+		public void ServersLetGoOfConnectionsPastTheLimitAcrossARestartAndClosed()
+		{
+			using (ServiceHost host = new ServiceHost("StreamPort", "5150"))
+			{
+				List<TcpClient> idle = new List<TcpClient>();
+				for (int i = 0; i < 120; i++) idle.Add(new TcpClient("127.0.0.1", 8923));
+				Thread.Sleep(1000);
+				foreach (TcpClient c in idle) c.Close();
+				Thread.Sleep(1000);
+				Assert.NotEmpty(ServiceHost.Get("http://127.0.0.1:8923/manage/index"));
+				using (TcpClient open = new TcpClient("127.0.0.1", 80))
+				{
+					ServiceHost.Get("http://127.0.0.1:8923/manage/RestartIxtetixServer");
+					Thread.Sleep(7000);
+				}
+				Thread.Sleep(1000);
+				Assert.NotEmpty(ServiceHost.Get("http://127.0.0.1:8923/manage/index"));
+				ServiceHost.WaitForPort(5150);
+				Thread.Sleep(1000);
+				Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp"), l => l.Contains(":141E ") && l.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[3] == "08");
+			}
 		}
 	}
 

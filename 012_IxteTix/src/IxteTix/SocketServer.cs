@@ -150,10 +150,14 @@ namespace IxteTix
 				int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
 				System.String szData = new System.String(chars);
 				// Re-arms the receive. Without it each client would be read only once. A client that
-				// has closed (0 bytes) is not read again.
+				// has closed (0 bytes) is not read again, and its socket is closed.
 				if (iRx > 0)
 				{
 					WaitForData(theSockId.m_currentSocket);
+				}
+				else
+				{
+					theSockId.m_currentSocket.Close();
 				}
 			}
 			catch (ObjectDisposedException )

@@ -158,14 +158,19 @@ namespace IxteTix.Server
 		{
 			Socket l_CurrentSocket = l_State.workSocket;
 
-			Monitor.Enter(connectedSockets);
-			if(connectedSockets.Contains(l_State))
+			// Stop drops the list: a connection still open then is only closed.
+			if(connectedSockets!=null)
 			{
-				connectedSockets.Remove(l_State);
-				Interlocked.Decrement(ref socketCount);
+				Monitor.Enter(connectedSockets);
+				if(connectedSockets.Contains(l_State))
+				{
+					connectedSockets.Remove(l_State);
+					Interlocked.Decrement(ref socketCount);
+				}
+				Monitor.Exit(connectedSockets);
 			}
-			Monitor.Exit(connectedSockets);
-			l_CurrentSocket.Close();
+			if(l_CurrentSocket!=null)
+				l_CurrentSocket.Close();
 			l_CurrentSocket=null;
 			l_State.workSocket=null;
 			l_State=null;
@@ -495,8 +500,8 @@ namespace IxteTix.Server
 				}
 				if(test[0].IndexOf("http://")>-1) 
 				{
-					message=message.Replace(test[0],"GET "+test[0].Substring(test[0].IndexOf("/",test[0].IndexOf("http://")+8)));
-					test[0]="GET "+test[0].Substring(test[0].IndexOf("/",test[0].IndexOf("http://")+8));
+					message=message.Replace(test[0],test[0].Substring(0,test[0].IndexOf(" ")+1)+test[0].Substring(test[0].IndexOf("/",test[0].IndexOf("http://")+8)));
+					test[0]=test[0].Substring(0,test[0].IndexOf(" ")+1)+test[0].Substring(test[0].IndexOf("/",test[0].IndexOf("http://")+8));
 				}
 				
 				if(CheckPlugins(test[0])) 
@@ -532,7 +537,7 @@ namespace IxteTix.Server
 					}
 					else if (message.IndexOf("/cgi-bin/2.0/")>=0 || message.IndexOf("/mirror/")>=0 || message.IndexOf("/swupdate/")>=0)
 					{
-						SendMessage(ProxyRequest(message, null, true),handler);
+						SendMessage(ProxyRequest(message, requestContent, true),handler);
 					} 
 					else 
 					{
@@ -852,6 +857,7 @@ namespace IxteTix.Server
 				while(cc!=httpWebResponse.ContentLength) 
 				{
 					rd				= ss.Read(a, 0, (int) httpWebResponse.ContentLength);
+					if (rd == 0) break;
 					cc				+= rd;
 					headerBytes		= GrowArray(headerBytes, rd);
 					Array.Copy(a,0,headerBytes,(headerBytes.Length-rd),rd);
@@ -861,10 +867,11 @@ namespace IxteTix.Server
 			} 
 			else 
 			{
-				StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream());
-				string returnBytes = reader.ReadToEnd();
+				MemoryStream body = new MemoryStream();
+				httpWebResponse.GetResponseStream().CopyTo(body);
+				byte[] returnBytes = body.ToArray();
 				headerBytes		= GrowArray(headerBytes, returnBytes.Length);
-				Array.Copy(Encoding.ASCII.GetBytes(returnBytes),0,headerBytes,(headerBytes.Length-returnBytes.Length),returnBytes.Length);
+				Array.Copy(returnBytes,0,headerBytes,(headerBytes.Length-returnBytes.Length),returnBytes.Length);
 			}
 			httpWebResponse.Close();
 			return (headerBytes);
