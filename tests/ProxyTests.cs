@@ -46,6 +46,37 @@ namespace IxteTix.Tests
 			}
 		}
 
+		// A lost or refused upstream answer costs the NTP proxy only that request: nothing listens on ntpip
+		// for the first request, the upstream (here a socket of the test) drops the second and answers the third.
+		[Fact]
+		public void NtpProxyAnswersAgainAfterARefusedAndALostUpstreamAnswer()
+		{
+			using (ServiceHost host = new ServiceHost())
+			using (UdpClient client = new UdpClient())
+			{
+				host.Setting("running", "1");
+				client.Client.ReceiveTimeout = 2000;
+				client.Connect("127.0.0.1", 123);
+				IPEndPoint from = null;
+				client.Send(new byte[48], 48);
+				Assert.Throws<SocketException>(() => client.Receive(ref from));
+				using (UdpClient upstream = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.61"), 123)))
+				{
+					upstream.Client.ReceiveTimeout = 15000;
+					client.Client.ReceiveTimeout = 15000;
+					byte[] lost = new byte[48], answered = new byte[48];
+					lost[0] = 1;
+					answered[0] = 2;
+					client.Send(lost, 48);
+					Assert.Equal(lost, upstream.Receive(ref from));
+					client.Send(answered, 48);
+					Assert.Equal(answered, upstream.Receive(ref from));
+					upstream.Send(new byte[] { 9, 9 }, 2, from);
+					Assert.Equal(new byte[] { 9, 9 }, client.Receive(ref from));
+				}
+			}
+		}
+
 		// Recorder requests that no plugin answers go through http_proxy to the upstream, here a listener of
 		// the test: with their method and body, and back byte for byte, also when the upstream sends no
 		// Content-Length or closes before its Content-Length. A proxy-style POST keeps its method, so its
@@ -121,24 +152,27 @@ namespace IxteTix.Tests
 			return Array.ConvertAll(lines, l => l.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[9]);
 		}
 
-		// An A query to the DNS proxy on 127.0.0.1:53; the answer's address is the last four bytes.
+		// An A query to the DNS proxy on 127.0.0.1:53 with an additional (EDNS) record, as resolvers send it; the
+		// answer follows the question, its address in the answer's last four bytes.
 		static string Resolve(string name)
 		{
 			MemoryStream query = new MemoryStream();
-			query.Write(new byte[] { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 }, 0, 12);
+			query.Write(new byte[] { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 1 }, 0, 12);
 			foreach (string label in name.Split('.'))
 			{
 				query.WriteByte((byte)label.Length);
 				query.Write(Encoding.ASCII.GetBytes(label), 0, label.Length);
 			}
 			query.Write(new byte[] { 0, 0, 1, 0, 1 }, 0, 5);
+			int at = (int)query.Length + 12;
+			query.Write(new byte[] { 0, 0, 41, 16, 0, 0, 0, 0, 0, 0, 0 }, 0, 11);
 			using (UdpClient udp = new UdpClient())
 			{
 				udp.Client.ReceiveTimeout = 8000;
 				udp.Send(query.ToArray(), (int)query.Length, "127.0.0.1", 53);
 				IPEndPoint from = null;
 				byte[] reply = udp.Receive(ref from);
-				return new IPAddress(new byte[] { reply[reply.Length - 4], reply[reply.Length - 3], reply[reply.Length - 2], reply[reply.Length - 1] }).ToString();
+				return new IPAddress(new byte[] { reply[at], reply[at + 1], reply[at + 2], reply[at + 3] }).ToString();
 			}
 		}
 	}

@@ -172,16 +172,16 @@ namespace IxteTix
             // One answer is needed
             SetAnswers(1);
 
-            // The answer is appended after the whole request, so the header and question are
-            // echoed back unchanged.
-            byte[] combinedPacket = new byte[this.theRequest.Length + this.theResponse.Length];
+            // The answer follows the question (name, QTYPE, QCLASS), so the header and question are
+            // echoed back; the request's authority and additional records are left out.
+            byte[] combinedPacket = new byte[this.resourcePointer + 4 + this.theResponse.Length];
 
-            // Copy the original request to the new packet
-            this.theRequest.CopyTo(combinedPacket, 0);
+            // Copy the original header and question to the new packet, with no authority or additional records
+            Array.Copy(this.theRequest, combinedPacket, this.resourcePointer + 4);
+            combinedPacket[8] = combinedPacket[9] = combinedPacket[10] = combinedPacket[11] = 0;
 
-
-            //Append the response data to the request
-            this.theResponse.CopyTo(combinedPacket, this.theRequest.Length);
+            //Append the response data to the question
+            this.theResponse.CopyTo(combinedPacket, this.resourcePointer + 4);
 
             return combinedPacket;
         }

@@ -17,13 +17,14 @@ namespace IxteTix {
 		
 		public void t_StartServer() {
 			try {
-				// A missing key or an empty ntpip ends the thread silently before binding.
+				// A missing key or an empty ntpip ends the thread before binding (logged below).
 				RegistryKey r = Registry.LocalMachine.OpenSubKey("Software\\IxteTix\\configuration");
 				ntpip = (string)r.GetValue("ntpip", "");
 				r.Close();
 				
 				uptime = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				ntpserver = new UdpClient(ntpip, 123);
+				ntpserver.Client.ReceiveTimeout = 5000;
 				IPEndPoint ePnt = new IPEndPoint(Dns.Resolve(ntpip).AddressList[0], 123);
 				IPEndPoint ePnt2 = new IPEndPoint(IPAddress.Parse(wirnsip), 123);			
 				uptime.Bind(ePnt2);
@@ -40,20 +41,27 @@ namespace IxteTix {
 				
 					IxteTixService.IxteTixLogger.Log("[NTP] Proxying request to " + ntpip);
 
-					// Could use send/write here, autoresolved by AddressFamily of the socket
-					// However, use this for clarity, to make it easier to see.
-					ntpserver.Send(dgram, rec);
+					try {
+						// Could use send/write here, autoresolved by AddressFamily of the socket
+						// However, use this for clarity, to make it easier to see.
+						ntpserver.Send(dgram, rec);
 				
-					// Blocks until the upstream server answers. One lost reply stalls every later
-					// request.
-					Byte[] dgram2 = ntpserver.Receive(ref ePnt);
+						// Waits up to the receive timeout for the upstream server's answer; a lost or
+						// refused answer costs only this request.
+						Byte[] dgram2 = ntpserver.Receive(ref ePnt);
 
-					// After receiving, use SendTo, since we've already established the EndPoint from the first socket.
-					uptime.SendTo(dgram2, epnt);
+						// After receiving, use SendTo, since we've already established the EndPoint from the first socket.
+						uptime.SendTo(dgram2, epnt);
+					}
+					catch (SocketException e) {
+						IxteTixService.IxteTixLogger.Log("[NTP] No answer from " + ntpip + ": " + e.Message);
+					}
 				}
 			}
-			catch (Exception) {
-				// We're probably shutting down
+			catch (Exception e) {
+				// StopServer closing the sockets ends the proxy here, and so does any other error, which
+				// the log shows.
+				IxteTixService.IxteTixLogger.Log("[NTP] Proxy stopped: " + e.Message);
 			}
 		}
 		
@@ -85,7 +93,7 @@ namespace IxteTix {
 			try {
 				ServiceController[] services = ServiceController.GetServices();
 				foreach (ServiceController service in services) {
-					if (service.DisplayName.Equals("Windows Time") && (service.Status).ToString().Equals("Running")) {
+					if (service.ServiceName.Equals("W32Time") && (service.Status).ToString().Equals("Running")) {
 						timeService = service;
 						IxteTixService.IxteTixLogger.Log("[NTP] Detected Windows Time Service.  Temporarily stopping it to run proxy.");
 						service.Stop();
