@@ -78,9 +78,9 @@ namespace IxteTix.Tests
 		}
 
 		// Recorder requests that no plugin answers go through http_proxy to the upstream, here a listener of
-		// the test: with their method and body, and back byte for byte, also when the upstream sends no
-		// Content-Length or closes before its Content-Length. A proxy-style POST keeps its method, so its
-		// plugin (SProvider for putsyslog.pl) answers it.
+		// the test: with their method and body, and back byte for byte, also when the upstream sends its body
+		// chunked (forwarded whole, no longer marked chunked) or closes before its Content-Length. A
+		// proxy-style POST keeps its method, so its plugin (SProvider for putsyslog.pl) answers it.
 		[Fact]
 		public void ProxiedRequestsKeepTheirMethodBodyAndBytes()
 		{
@@ -98,7 +98,8 @@ namespace IxteTix.Tests
 					Assert.EndsWith("\r\n\r\nhello", forwarded);
 					Assert.EndsWith("\r\n\r\nok", reply);
 					reply = Exchange(upstream, "GET /swupdate/v5.bin HTTP/1.1\r\nHost: production.replaytv.net\r\n\r\n",
-						"HTTP/1.0 200 OK\r\nContent-Type: application/octet-stream\r\n\r\n\u001f\u008b\u0080\u00e9\u00ff", out forwarded);
+						"HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\n\u001f\u008b\u0080\u00e9\u00ff\r\n0\r\n\r\n", out forwarded);
+					Assert.DoesNotContain("chunked", reply);
 					Assert.EndsWith("\r\n\r\n\u001f\u008b\u0080\u00e9\u00ff", reply);
 					reply = Exchange(upstream, "GET /mirror/list HTTP/1.1\r\nHost: production.replaytv.net\r\n\r\n",
 						"HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nabc", out forwarded);

@@ -835,6 +835,8 @@ namespace IxteTix.Server
 				for(int i=0; i<httpWebResponseHeaders.Count; i++) 
 				{
 					string nextHeaderLine = String.Format("{0}: {1}\r\n", httpWebResponseHeaders.GetKey(i), httpWebResponseHeaders.Get(i));
+					// The body goes out whole, as read below, so a chunked one is no longer chunked.
+					if (httpWebResponseHeaders.GetKey(i).ToLower() == "transfer-encoding") nextHeaderLine = "";
 					if (i == 0) 
 					{
 						nextHeaderLine = nextHeaderLine + "Connection: close\r\n";
