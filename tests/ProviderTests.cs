@@ -249,13 +249,15 @@ namespace IxteTix.Tests
 			return p;
 		}
 
-		// The file the raw stand-in sends: a 200 status line, the header lines given, the body.
+		// The file the raw stand-in sends: a 200 status line, the header lines given, the body (as one chunk
+		// where the headers say chunked).
 		public static void Reply(string file, string headers, byte[] body)
 		{
 			MemoryStream reply = new MemoryStream();
-			byte[] head = Latin1.GetBytes("HTTP/1.1 200 OK\r\n" + headers + "\r\n\r\n");
+			byte[] head = Latin1.GetBytes("HTTP/1.1 200 OK\r\n" + headers + "\r\n\r\n" + (headers.Contains("chunked") ? body.Length.ToString("x") + "\r\n" : ""));
 			reply.Write(head, 0, head.Length);
 			reply.Write(body, 0, body.Length);
+			if (headers.Contains("chunked")) reply.Write(Latin1.GetBytes("\r\n0\r\n\r\n"), 0, 7);
 			File.WriteAllBytes(file, reply.ToArray());
 		}
 
@@ -277,15 +279,20 @@ namespace IxteTix.Tests
 				using (new ServiceHost("env:http_proxy", "http://127.0.0.51:3131/"))
 				{
 					ServiceHost.WaitForPort(80);
-					foreach (string headers in new string[] { "Connection: close", "Content-Length: 4000\r\nConnection: close" })
+					foreach (string headers in new string[] { "Connection: close", "Content-Length: 4000\r\nConnection: close", "Transfer-Encoding: chunked" })
 					{
 						Reply(Path.Combine(dir, "getzipcode2.pl"), headers, provider);
 						Reply(Path.Combine(dir, "getheadend.pl"), headers, headend);
 						Reply(Path.Combine(dir, "getcg2.pl"), headers, guide.ToArray());
-						Assert.Equal(provider, ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getzipcode2.pl?zipcode=94041")));
-						Assert.Equal(headend, ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getheadend.pl?headend=CA00009&zipcode=94041")));
+						byte[] zipcodes = ProviderTests.Get("/cgi-bin/2.0/getzipcode2.pl?zipcode=94041");
+						byte[] headends = ProviderTests.Get("/cgi-bin/2.0/getheadend.pl?headend=CA00009&zipcode=94041");
+						byte[] guides = ProviderTests.Get("/cgi-bin/2.0/getcg2.pl?A" + DateTime.Today.ToString("yyyyMMdd") + "C20001Z0");
+						// A chunked body is passed on whole, so its header is not.
+						Assert.DoesNotContain("chunked", Latin1.GetString(zipcodes) + Latin1.GetString(headends) + Latin1.GetString(guides));
+						Assert.Equal(provider, ProviderTests.Body(zipcodes));
+						Assert.Equal(headend, ProviderTests.Body(headends));
 						MemoryStream channels = new MemoryStream();
-						new GZipStream(new MemoryStream(ProviderTests.Body(ProviderTests.Get("/cgi-bin/2.0/getcg2.pl?A" + DateTime.Today.ToString("yyyyMMdd") + "C20001Z0"))), CompressionMode.Decompress).CopyTo(channels);
+						new GZipStream(new MemoryStream(ProviderTests.Body(guides)), CompressionMode.Decompress).CopyTo(channels);
 						Assert.Equal(headend, channels.ToArray());
 					}
 				}

@@ -245,6 +245,8 @@ namespace IxteTix
 					response.StatusDescription));
 				for(int i=0; i< headers.Count; i++) {
 					string headerline = string.Format("{0}: {1}\r\n",headers.GetKey(i), headers.Get(i));
+					// The body goes out whole, as read below, so a chunked one is no longer chunked.
+					if(headers.GetKey(i).ToLower() == "transfer-encoding") headerline = "";
 					result = GrowArray(result,headerline.Length);
 					Array.Copy(System.Text.Encoding.ASCII.GetBytes(headerline), 0, result, result.Length - headerline.Length, headerline.Length);
 				

@@ -291,6 +291,8 @@ namespace IxteTix
 				for (int i=0; i < himeada.Count; ++i)
 				{
 					string head = string.Format("{0}: {1}\r\n", himeada.GetKey(i),himeada.Get(i));
+					// The body goes out whole, as read below, so a chunked one is no longer chunked.
+					if(himeada.GetKey(i).ToLower() == "transfer-encoding") head = "";
 					returnData = GrowArray(returnData, head.Length);
 					
 					Array.Copy(Encoding.ASCII.GetBytes(head), 0, returnData, returnData.Length - head.Length, head.Length);

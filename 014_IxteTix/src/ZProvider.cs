@@ -300,6 +300,8 @@ namespace IxteTix
 				for (int n = 0; n < responseHeaders.Count; n++)
 				{
 					string headerLine = String.Format("{0}: {1}\r\n", responseHeaders.GetKey(n), responseHeaders.Get(n));
+					// The body goes out whole, as read below, so a chunked one is no longer chunked.
+					if (responseHeaders.GetKey(n).ToLower() == "transfer-encoding") headerLine = "";
 					result = GrowArray(result, headerLine.Length);
 					Array.Copy(Encoding.ASCII.GetBytes(headerLine), 0, result, result.Length - headerLine.Length, headerLine.Length);
 				}

@@ -380,6 +380,8 @@ namespace IxteTix
 				for (int j = 0; j < respHeaders.Count; j++)
 				{
 					string respHeader = String.Format("{0}: {1}\r\n",respHeaders.GetKey(j), respHeaders.Get(j));
+					// The body goes out whole, as read below, so a chunked one is no longer chunked.
+					if (respHeaders.GetKey(j).ToLower() == "transfer-encoding") respHeader = "";
 
 					respWholeMessage = GrowArray(respWholeMessage, respHeader.Length);
 					System.Array.Copy(System.Text.Encoding.Default.GetBytes(respHeader), 0, respWholeMessage, (respWholeMessage.Length - respHeader.Length), respHeader.Length);
