@@ -202,10 +202,8 @@ namespace IxteTix.Tests
 		{
 			using (ServiceHost host = new ServiceHost("NetConnect", "true", "NetConnectTime", "01:15"))
 			{
-				string log = "";
-				for (int i = 0; i < 100 && !log.Contains("Ready to intercept/proxy ReplayTV requests"); i++, Thread.Sleep(200))
-					log = ServiceHost.Get("http://127.0.0.1:8923/manage/ViewLogFile");
-				Assert.Contains("Ready to intercept/proxy ReplayTV requests", log);
+				host.Output("Ready to intercept/proxy ReplayTV requests");
+				Assert.Contains("Ready to intercept/proxy ReplayTV requests", ServiceHost.Get("http://127.0.0.1:8923/manage/ViewLogFile"));
 			}
 		}
 
