@@ -181,14 +181,13 @@ namespace ServiceController
 		{
 			try {
 				mobTimer = new System.Timers.Timer();
-				var _with1 = mobTimer;
-				_with1.AutoReset = true;
-				_with1.Interval = 1000d;
+				mobTimer.AutoReset = true;
+				mobTimer.Interval = 1000d;
 				// Mono repaints the tray icon only on the thread that made it: elapse on that thread
 				Control uiThread = new Control();
 				uiThread.CreateControl();
-				_with1.SynchronizingObject = uiThread;
-				_with1.Start();
+				mobTimer.SynchronizingObject = uiThread;
+				mobTimer.Start();
 
 			} catch (Exception ex) {
 				throw ex;
@@ -581,23 +580,22 @@ namespace ServiceController
 
 				StringBuilder sb = new StringBuilder();
 
-				StringBuilder _with2 = sb;
-				_with2.Append("IxteTix Service Controller/Monitor");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("© 2005 example-author");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("http://ixtetix.example");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("IxteTix Version: ");
-				_with2.Append(WiRNSversion);
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("IxteTixMon Version: ");
-				_with2.Append(Assembly.GetEntryAssembly().GetName().Version);
-				Interaction.MsgBox(_with2.ToString(), MsgBoxStyle.Information, null);
+				sb.Append("IxteTix Service Controller/Monitor");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("© 2005 example-author");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("http://ixtetix.example");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("IxteTix Version: ");
+				sb.Append(WiRNSversion);
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("IxteTixMon Version: ");
+				sb.Append(Assembly.GetEntryAssembly().GetName().Version);
+				Interaction.MsgBox(sb.ToString(), MsgBoxStyle.Information, null);
 			} catch (Exception ex) {
 			}
 		}
@@ -818,9 +816,8 @@ namespace ServiceController
 				NewLateBinding.LateCall(frm1, null, "UpdateStatus", new object[] {"UPDATE CHECK COMPLETE"}, null, null, null, true);
 				NewLateBinding.LateCall(frm1, null, "EnableClose", new object[] {true}, null, null, null, true);
 
-				object klf = frm1;
 				if (!ForeGround)
-					NewLateBinding.LateCall(klf, null, "Close", new object[] { }, null, null, null, true);
+					NewLateBinding.LateCall(frm1, null, "Close", new object[] { }, null, null, null, true);
 			}
 		}
 
