@@ -561,7 +561,7 @@ namespace ServiceController
 							// worked
 						} else {
 							Interaction.MsgBox("No start");
-							StartService(RuntimeHelpers.GetObjectValue(sender), e);
+							StartService(sender, e);
                         }
 					}
 
@@ -683,9 +683,9 @@ namespace ServiceController
 												destination = TempPath + fName;
 												if (File.Exists(filetobackup)) {
 													if ((CheckFileName.IndexOf("/") > 0)) {
-														object path = TempPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
-														if (!Directory.Exists(Conversions.ToString(path)))
-															Directory.CreateDirectory(Conversions.ToString(path));
+														string path = TempPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
+														if (!Directory.Exists(path))
+															Directory.CreateDirectory(path);
 													}
 													File.Copy(filetobackup, destination);
 												}
@@ -1127,8 +1127,8 @@ namespace ServiceController
 					string path;
 					if ((FileName.IndexOf("/") > 0)) {
 						path = tempPath + Strings.Left(FileName, FileName.IndexOf("/"));
-						if (!Directory.Exists(Conversions.ToString(path)))
-							Directory.CreateDirectory(Conversions.ToString(path));
+						if (!Directory.Exists(path))
+							Directory.CreateDirectory(path);
 					}
 					string downloadFile;
 					downloadFile = tempPath + Strings.Replace(FileName, "/", "\\", 1, -1, CompareMethod.Binary);
