@@ -823,8 +823,7 @@ namespace ServiceController
 
 		private static object getwiRNSip()
 		{
-			string WiRNSip = Conversions.ToString(regKey.GetValue("wirnsip", " "));
-			return WiRNSip;
+			return Conversions.ToString(regKey.GetValue("wirnsip", " "));
 		}
 
 		private static void SetMenuState(bool Running)
@@ -1148,12 +1147,10 @@ namespace ServiceController
 		private static string[] GetCommandLineArgs()
 		{
 			//  Convert the Command() string into an array
-			string[] Arguments;
 			const string strDivider = " ";
 			string cmdLine;
 			cmdLine = Interaction.Command();
-			Arguments = cmdLine.Split(strDivider.ToCharArray());
-			return Arguments;
+			return cmdLine.Split(strDivider.ToCharArray());
 		}
 
 		private static string getDefaultBrowser()
