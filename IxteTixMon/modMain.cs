@@ -991,7 +991,6 @@ namespace ServiceController
 			bool doUpdateThisFile = false;
 			DateTime lastCheck;
 			string fName;
-			bool doExit = false;
 
 			if (!Directory.Exists(tempPath))
 				Directory.CreateDirectory(tempPath);
@@ -1026,14 +1025,12 @@ namespace ServiceController
 			}
 			//Doing The File Manifest
 
-			int i;
 			string strFileText;
 
 			if (File.Exists(path)) {
 				//hopefully this solves the intermittent problem of IxteTix crashing/stopping on StreamReader.Open vs. StreamReader.Close...
 				try {
 					filestream = new StreamReader(path);
-					i = 0;
 
 					strFileText = filestream.ReadLine();
 					do {
@@ -1044,7 +1041,6 @@ namespace ServiceController
 									if (File.Exists(getThisFile)) {
 										DeleteList.Add(getThisFile);
 										frm1.UpdateStatus(getThisFile + " marked for DELETE");
-										i++;
 										doUpdate = true;
 									}
 								} else {
@@ -1084,7 +1080,6 @@ namespace ServiceController
 				} catch (Exception ex) {
 					frm1.UpdateStatus("ERROR during Update.  ABORTING : " + "\r\n" + ex.Message.ToString());
 					doUpdate = false;
-					doExit = true;
 				}
 			}
 
