@@ -657,8 +657,8 @@ namespace ServiceController
 						}
 
 						if (DoBackup) {
-							string TempPath = aPath + "\\Backup " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss") + "\\";
-							Directory.CreateDirectory(TempPath);
+							string backupPath = aPath + "\\Backup " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss") + "\\";
+							Directory.CreateDirectory(backupPath);
 							string FileListLocation = aPath + "\\files.txt";
 							if (File.Exists(FileListLocation)) {
 								StreamReader filestream = new StreamReader(FileListLocation);
@@ -680,10 +680,10 @@ namespace ServiceController
 												}
 												fName = Strings.Replace(CheckFileName, "/", "\\", 1, -1, CompareMethod.Binary);
 												filetobackup = aPath + "\\" + fName;
-												destination = TempPath + fName;
+												destination = backupPath + fName;
 												if (File.Exists(filetobackup)) {
 													if ((CheckFileName.IndexOf("/") > 0)) {
-														string path = TempPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
+														string path = backupPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
 														if (!Directory.Exists(path))
 															Directory.CreateDirectory(path);
 													}
