@@ -181,14 +181,13 @@ namespace ServiceController
 		{
 			try {
 				mobTimer = new System.Timers.Timer();
-				var _with1 = mobTimer;
-				_with1.AutoReset = true;
-				_with1.Interval = 1000d;
+				mobTimer.AutoReset = true;
+				mobTimer.Interval = 1000d;
 				// Mono repaints the tray icon only on the thread that made it: elapse on that thread
 				Control uiThread = new Control();
 				uiThread.CreateControl();
-				_with1.SynchronizingObject = uiThread;
-				_with1.Start();
+				mobTimer.SynchronizingObject = uiThread;
+				mobTimer.Start();
 
 			} catch (Exception ex) {
 				throw ex;
@@ -562,7 +561,7 @@ namespace ServiceController
 							// worked
 						} else {
 							Interaction.MsgBox("No start");
-							StartService(RuntimeHelpers.GetObjectValue(sender), e);
+							StartService(sender, e);
                         }
 					}
 
@@ -581,23 +580,22 @@ namespace ServiceController
 
 				StringBuilder sb = new StringBuilder();
 
-				StringBuilder _with2 = sb;
-				_with2.Append("IxteTix Service Controller/Monitor");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("© 2005 example-author");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("http://ixtetix.example");
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("IxteTix Version: ");
-				_with2.Append(WiRNSversion);
-				_with2.Append("\r\n");
-				_with2.Append("\r\n");
-				_with2.Append("IxteTixMon Version: ");
-				_with2.Append(Assembly.GetEntryAssembly().GetName().Version);
-				Interaction.MsgBox(_with2.ToString(), MsgBoxStyle.Information, null);
+				sb.Append("IxteTix Service Controller/Monitor");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("© 2005 example-author");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("http://ixtetix.example");
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("IxteTix Version: ");
+				sb.Append(WiRNSversion);
+				sb.Append("\r\n");
+				sb.Append("\r\n");
+				sb.Append("IxteTixMon Version: ");
+				sb.Append(Assembly.GetEntryAssembly().GetName().Version);
+				Interaction.MsgBox(sb.ToString(), MsgBoxStyle.Information, null);
 			} catch (Exception ex) {
 			}
 		}
@@ -659,8 +657,8 @@ namespace ServiceController
 						}
 
 						if (DoBackup) {
-							string TempPath = aPath + "\\Backup " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss") + "\\";
-							Directory.CreateDirectory(TempPath);
+							string backupPath = aPath + "\\Backup " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss") + "\\";
+							Directory.CreateDirectory(backupPath);
 							string FileListLocation = aPath + "\\files.txt";
 							if (File.Exists(FileListLocation)) {
 								StreamReader filestream = new StreamReader(FileListLocation);
@@ -682,12 +680,12 @@ namespace ServiceController
 												}
 												fName = Strings.Replace(CheckFileName, "/", "\\", 1, -1, CompareMethod.Binary);
 												filetobackup = aPath + "\\" + fName;
-												destination = TempPath + fName;
+												destination = backupPath + fName;
 												if (File.Exists(filetobackup)) {
 													if ((CheckFileName.IndexOf("/") > 0)) {
-														object path = TempPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
-														if (!Directory.Exists(Conversions.ToString(path)))
-															Directory.CreateDirectory(Conversions.ToString(path));
+														string path = backupPath + Strings.Left(CheckFileName, CheckFileName.IndexOf("/"));
+														if (!Directory.Exists(path))
+															Directory.CreateDirectory(path);
 													}
 													File.Copy(filetobackup, destination);
 												}
@@ -818,16 +816,14 @@ namespace ServiceController
 				NewLateBinding.LateCall(frm1, null, "UpdateStatus", new object[] {"UPDATE CHECK COMPLETE"}, null, null, null, true);
 				NewLateBinding.LateCall(frm1, null, "EnableClose", new object[] {true}, null, null, null, true);
 
-				object klf = frm1;
 				if (!ForeGround)
-					NewLateBinding.LateCall(klf, null, "Close", new object[] { }, null, null, null, true);
+					NewLateBinding.LateCall(frm1, null, "Close", new object[] { }, null, null, null, true);
 			}
 		}
 
 		private static object getwiRNSip()
 		{
-			string WiRNSip = Conversions.ToString(regKey.GetValue("wirnsip", " "));
-			return WiRNSip;
+			return Conversions.ToString(regKey.GetValue("wirnsip", " "));
 		}
 
 		private static void SetMenuState(bool Running)
@@ -995,7 +991,6 @@ namespace ServiceController
 			bool doUpdateThisFile = false;
 			DateTime lastCheck;
 			string fName;
-			bool doExit = false;
 
 			if (!Directory.Exists(tempPath))
 				Directory.CreateDirectory(tempPath);
@@ -1030,14 +1025,12 @@ namespace ServiceController
 			}
 			//Doing The File Manifest
 
-			int i;
 			string strFileText;
 
 			if (File.Exists(path)) {
 				//hopefully this solves the intermittent problem of IxteTix crashing/stopping on StreamReader.Open vs. StreamReader.Close...
 				try {
 					filestream = new StreamReader(path);
-					i = 0;
 
 					strFileText = filestream.ReadLine();
 					do {
@@ -1048,7 +1041,6 @@ namespace ServiceController
 									if (File.Exists(getThisFile)) {
 										DeleteList.Add(getThisFile);
 										frm1.UpdateStatus(getThisFile + " marked for DELETE");
-										i++;
 										doUpdate = true;
 									}
 								} else {
@@ -1088,7 +1080,6 @@ namespace ServiceController
 				} catch (Exception ex) {
 					frm1.UpdateStatus("ERROR during Update.  ABORTING : " + "\r\n" + ex.Message.ToString());
 					doUpdate = false;
-					doExit = true;
 				}
 			}
 
@@ -1130,8 +1121,8 @@ namespace ServiceController
 					string path;
 					if ((FileName.IndexOf("/") > 0)) {
 						path = tempPath + Strings.Left(FileName, FileName.IndexOf("/"));
-						if (!Directory.Exists(Conversions.ToString(path)))
-							Directory.CreateDirectory(Conversions.ToString(path));
+						if (!Directory.Exists(path))
+							Directory.CreateDirectory(path);
 					}
 					string downloadFile;
 					downloadFile = tempPath + Strings.Replace(FileName, "/", "\\", 1, -1, CompareMethod.Binary);
@@ -1151,12 +1142,10 @@ namespace ServiceController
 		private static string[] GetCommandLineArgs()
 		{
 			//  Convert the Command() string into an array
-			string[] Arguments;
 			const string strDivider = " ";
 			string cmdLine;
 			cmdLine = Interaction.Command();
-			Arguments = cmdLine.Split(strDivider.ToCharArray());
-			return Arguments;
+			return cmdLine.Split(strDivider.ToCharArray());
 		}
 
 		private static string getDefaultBrowser()
