@@ -1,4 +1,4 @@
-// Stand-ins for the native SQLite 2 handles that 009's Module declares and the rows-updated event data its
+// Stand-ins for the native SQLite 2 handles that the library's Module declares and the rows-updated event data its
 // delegates name; nothing calls them.
 using System.Data;
 using System.Data.Common;
