@@ -177,7 +177,7 @@ namespace IxteTix
 								if (ge.Time >= requestedHour)
 								{	
 									if (ge.Time > lastEnd)
-										entry.AddShow((int)0, (short)0, (short)0, (short)0, lastEnd, System.Int32.Parse((string)localRequests[idx]), (ge.Time-lastEnd)/60, "No Info", "", "", "", "", "", "", "");
+										entry.AddShow(0, 0, 0, 0, lastEnd, System.Int32.Parse((string)localRequests[idx]), (ge.Time-lastEnd)/60, "No Info", "", "", "", "", "", "", "");
 									lastEnd = ge.Time + ge.Duration;
 									int showRatings = 0;
 									if (ge.Repeat == 1)
@@ -192,7 +192,7 @@ namespace IxteTix
                   {
                     showRatings |= 32;
                   }
-									entry.AddShow((int)showRatings, (short)ge.MovieRating, (short)ge.StarRating, (short)ge.Year, ge.Time, System.Int32.Parse((string)localRequests[idx]), ge.Duration/60, ge.Title, ge.EpTitle, ge.Description, ge.Actors, ge.Guests, ge.Categories, ge.Producer, ge.Director);
+									entry.AddShow(showRatings, ge.MovieRating, ge.StarRating, ge.Year, ge.Time, System.Int32.Parse((string)localRequests[idx]), ge.Duration/60, ge.Title, ge.EpTitle, ge.Description, ge.Actors, ge.Guests, ge.Categories, ge.Producer, ge.Director);
 								}
 								else
 								{
@@ -463,8 +463,7 @@ namespace IxteTix
 				}
 				else
 				{					
-					int returnValue = System.Int32.Parse(currentLine.Substring(15, currentLine.Length-15).Trim());
-					return returnValue;
+					return System.Int32.Parse(currentLine.Substring(15, currentLine.Length-15).Trim());
 				}
 			}
 			else
