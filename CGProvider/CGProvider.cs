@@ -165,13 +165,13 @@ namespace IxteTix
 					entry.UID = System.Int32.Parse((string)localRequests[idx]);
 					lastEnd = requestedHour;
 
-					SortedList test = (SortedList)guideData[entry.UID];
+					SortedList showTimes = (SortedList)guideData[entry.UID];
 
-					if (test != null)
+					if (showTimes != null)
 					{
-						for (int i = 0; i < test.Count; i ++)
+						for (int i = 0; i < showTimes.Count; i ++)
 						{
-							GuideEntry ge = (GuideEntry)test.GetByIndex(i);
+							GuideEntry ge = (GuideEntry)showTimes.GetByIndex(i);
 							if (ge.Time < requestedHourEnd && ge.Time + ge.Duration >= requestedHour)
 							{
 								if (ge.Time >= requestedHour)
