@@ -1073,9 +1073,9 @@ namespace IxteTix
 
 				IxteTixService.IxteTixLogger.Log("Loaded Channel Guide data in "+(float)((lT-fT)/10000000.0)+" seconds.");
 			}
-			catch (Exception L0gging)
+			catch (Exception ex)
 			{
-				IxteTixService.DebugLogger.Log("LoadGuide: "+L0gging+""+L0gging.Message);
+				IxteTixService.DebugLogger.Log("LoadGuide: "+ex+""+ex.Message);
 				tr.Commit();
 				cnn.Close();
 				cnn = null;
