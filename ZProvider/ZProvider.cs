@@ -78,7 +78,7 @@ namespace IxteTix
 						string id = String.Format("IXTETIX{0}", numMatches);
 						string name = "";
 						string type = "";
-						string device = CopyProviders(providers, dr.GetString(0));
+						string device = FindProviderDevice(providers, dr.GetString(0));
 
 						if (!dr.IsDBNull(0))
 						{
@@ -161,7 +161,7 @@ namespace IxteTix
 		/// <param name="zipcodeResponse">Provider records of 124 bytes each.</param>
 		/// <param name="name">Lineup name.</param>
 		/// <returns>Device code of the last matching provider, or empty.</returns>
-		private string CopyProviders(byte[] zipcodeResponse, string name)
+		private string FindProviderDevice(byte[] zipcodeResponse, string name)
 		{
 			string device = "";
 			try
