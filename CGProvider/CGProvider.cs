@@ -165,19 +165,19 @@ namespace IxteTix
 					entry.UID = System.Int32.Parse((string)localRequests[idx]);
 					lastEnd = requestedHour;
 
-					SortedList test = (SortedList)guideData[entry.UID];
+					SortedList showTimes = (SortedList)guideData[entry.UID];
 
-					if (test != null)
+					if (showTimes != null)
 					{
-						for (int i = 0; i < test.Count; i ++)
+						for (int i = 0; i < showTimes.Count; i ++)
 						{
-							GuideEntry ge = (GuideEntry)test.GetByIndex(i);
+							GuideEntry ge = (GuideEntry)showTimes.GetByIndex(i);
 							if (ge.Time < requestedHourEnd && ge.Time + ge.Duration >= requestedHour)
 							{
 								if (ge.Time >= requestedHour)
 								{	
 									if (ge.Time > lastEnd)
-										entry.AddShow((int)0, (short)0, (short)0, (short)0, lastEnd, System.Int32.Parse((string)localRequests[idx]), (ge.Time-lastEnd)/60, "No Info", "", "", "", "", "", "", "");
+										entry.AddShow(0, 0, 0, 0, lastEnd, System.Int32.Parse((string)localRequests[idx]), (ge.Time-lastEnd)/60, "No Info", "", "", "", "", "", "", "");
 									lastEnd = ge.Time + ge.Duration;
 									int showRatings = 0;
 									if (ge.Repeat == 1)
@@ -192,7 +192,7 @@ namespace IxteTix
                   {
                     showRatings |= 32;
                   }
-									entry.AddShow((int)showRatings, (short)ge.MovieRating, (short)ge.StarRating, (short)ge.Year, ge.Time, System.Int32.Parse((string)localRequests[idx]), ge.Duration/60, ge.Title, ge.EpTitle, ge.Description, ge.Actors, ge.Guests, ge.Categories, ge.Producer, ge.Director);
+									entry.AddShow(showRatings, ge.MovieRating, ge.StarRating, ge.Year, ge.Time, System.Int32.Parse((string)localRequests[idx]), ge.Duration/60, ge.Title, ge.EpTitle, ge.Description, ge.Actors, ge.Guests, ge.Categories, ge.Producer, ge.Director);
 								}
 								else
 								{
@@ -463,8 +463,7 @@ namespace IxteTix
 				}
 				else
 				{					
-					int returnValue = System.Int32.Parse(currentLine.Substring(15, currentLine.Length-15).Trim());
-					return returnValue;
+					return System.Int32.Parse(currentLine.Substring(15, currentLine.Length-15).Trim());
 				}
 			}
 			else
@@ -1074,9 +1073,9 @@ namespace IxteTix
 
 				IxteTixService.IxteTixLogger.Log("Loaded Channel Guide data in "+(float)((lT-fT)/10000000.0)+" seconds.");
 			}
-			catch (Exception L0gging)
+			catch (Exception ex)
 			{
-				IxteTixService.DebugLogger.Log("LoadGuide: "+L0gging+""+L0gging.Message);
+				IxteTixService.DebugLogger.Log("LoadGuide: "+ex+""+ex.Message);
 				tr.Commit();
 				cnn.Close();
 				cnn = null;
