@@ -202,8 +202,8 @@ namespace IxteTix
 						{
 							lastprovider = provider;
 						}
-						StreamReader jnp2 = new StreamReader(oldname,Encoding.Default);
-						while ((linedef = jnp2.ReadLine()) != null)
+						StreamReader remapReader = new StreamReader(oldname,Encoding.Default);
+						while ((linedef = remapReader.ReadLine()) != null)
 						{
 							if (!linedef.StartsWith("#"))
 							{
@@ -226,7 +226,7 @@ namespace IxteTix
 								}
 							}
 						}
-						jnp2.Close();
+						remapReader.Close();
 						html += "<TR>";
 						html += "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + HtmlEncode(provider) + "</FONT></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldchan READONLY VALUE=\"" + HtmlEncode(chandef) + "\" STYLE=\"width: 50px; text-align: right; background-color: #CCCCCC\"></TD>";
