@@ -71,14 +71,14 @@ namespace IxteTix
 				// The remap file does not exist, so create an empty one.
 				try
 				{
-					StreamWriter met = new StreamWriter(File.Create(oldname),Encoding.Default);
-					met.WriteLine("#Created by IxteTix Configuration");
-					met.WriteLine("#IMPORTANT - the ReplayTV will automatically remap channels in the 8000-9000 range and may with others as well.");
-					met.WriteLine("#FORMAT old_channel,old_callsign,new_channel,new_callsign");
-					met.WriteLine("#");
-					met.WriteLine(",,,,");
-					met.Flush();
-					met.Close();
+					StreamWriter writer = new StreamWriter(File.Create(oldname),Encoding.Default);
+					writer.WriteLine("#Created by IxteTix Configuration");
+					writer.WriteLine("#IMPORTANT - the ReplayTV will automatically remap channels in the 8000-9000 range and may with others as well.");
+					writer.WriteLine("#FORMAT old_channel,old_callsign,new_channel,new_callsign");
+					writer.WriteLine("#");
+					writer.WriteLine(",,,,");
+					writer.Flush();
+					writer.Close();
 					IxteTixService.IxteTixLogger.Log(oldname + " does not exist.  Created a new one.");
 				}
 				catch (Exception)
