@@ -157,7 +157,7 @@ namespace IxteTix
 					string provider = "";
 					string chandef = "";
 					int count = 0;
-					string nextvals = "";
+					string callsign = "";
 					string lastprovider = "";
 					string newchan = "";
 					string newcs = "";
@@ -180,8 +180,8 @@ namespace IxteTix
 						count++;
 						provider = read.GetString(0);
 						chandef = read.GetString(1);
-						nextvals = read.GetString(2);
-						returnstring = HeadEndRemap.ReMapChan(chandef,nextvals);
+						callsign = read.GetString(2);
+						returnstring = HeadEndRemap.ReMapChan(chandef,callsign);
 						string[] returnarr = returnstring.Split(',');
 						if (returnarr[0] == chandef)
 						{
@@ -210,17 +210,17 @@ namespace IxteTix
 								string[] mylinedef = linedef.Split(',');
 								if (mylinedef.Length < 4)
 									continue;
-								if (mylinedef[2] == chandef && mylinedef[3] == nextvals)
+								if (mylinedef[2] == chandef && mylinedef[3] == callsign)
 								{
 									chandef = mylinedef[0];
-									nextvals = mylinedef[1];
+									callsign = mylinedef[1];
 									newchan = mylinedef[2];
 									newcs = mylinedef[3];
 								}
 								if (mylinedef[2] == newchan && mylinedef[3] == newcs)
 								{
 									chandef = mylinedef[0];
-									nextvals = mylinedef[1];
+									callsign = mylinedef[1];
 									newchan = mylinedef[2];
 									newcs = mylinedef[3];
 								}
@@ -231,7 +231,7 @@ namespace IxteTix
 						html += "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + HtmlEncode(provider) + "</FONT></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldchan READONLY VALUE=\"" + HtmlEncode(chandef) + "\" STYLE=\"width: 50px; text-align: right; background-color: #CCCCCC\"></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=newchan TYPE=\"TEXT\" VALUE=\"" + HtmlEncode(newchan) + "\" STYLE=\"width: 50px; text-align: right\"></TD>";
-						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldcs READONLY VALUE=\"" + HtmlEncode(nextvals) + "\" STYLE=\"width: 100px; text-align: right; background-color: #CCCCCC\"></TD>";
+						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldcs READONLY VALUE=\"" + HtmlEncode(callsign) + "\" STYLE=\"width: 100px; text-align: right; background-color: #CCCCCC\"></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=newcs TYPE=\"TEXT\" VALUE=\"" + HtmlEncode(newcs) + "\" STYLE=\"width: 100px; text-align: right\"></TD>";
 						html += "</TR>";
 					}
