@@ -303,8 +303,7 @@ namespace IxteTix
 					Console.WriteLine("Missing Content Length!");
 					return 0;
 				}
-				int val = Int32.Parse(line.Substring(15,line.Length-15).Trim());
-				return val;
+				return Int32.Parse(line.Substring(15,line.Length-15).Trim());
 			}
 			return 0;
 		}
