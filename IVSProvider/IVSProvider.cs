@@ -281,18 +281,18 @@ namespace IxteTix
 				myResponse = (HttpWebResponse) e.Response;
 			}
 
-			WebHeaderCollection himeada = myResponse.Headers;
+			WebHeaderCollection responseHeaders = myResponse.Headers;
 
 			byte[] returnData = new byte[0];
 
 			if(returnHeaders == true){
 				returnData = Encoding.ASCII.GetBytes(string.Format("HTTP/{0}.{1} {2}\r\n", myResponse.ProtocolVersion.Major, myResponse.ProtocolVersion.Minor, (int)myResponse.StatusCode));
 				
-				for (int i=0; i < himeada.Count; ++i)
+				for (int i=0; i < responseHeaders.Count; ++i)
 				{
-					string head = string.Format("{0}: {1}\r\n", himeada.GetKey(i),himeada.Get(i));
+					string head = string.Format("{0}: {1}\r\n", responseHeaders.GetKey(i),responseHeaders.Get(i));
 					// The body goes out whole, as read below, so a chunked one is no longer chunked.
-					if(himeada.GetKey(i).ToLower() == "transfer-encoding") head = "";
+					if(responseHeaders.GetKey(i).ToLower() == "transfer-encoding") head = "";
 					returnData = GrowArray(returnData, head.Length);
 					
 					Array.Copy(Encoding.ASCII.GetBytes(head), 0, returnData, returnData.Length - head.Length, head.Length);
