@@ -490,9 +490,9 @@ namespace IxteTix
 		private Hashtable parseQuery(string query)
 		{
 			Hashtable queryHash = new Hashtable();
-			String[] permList = query.Split('&');
+			String[] paramList = query.Split('&');
 
-			foreach(String param in permList)
+			foreach(String param in paramList)
 			{
 				String[] paramKV = param.Split('=');
 				queryHash.Add(paramKV[0], paramKV[1]);
