@@ -224,19 +224,19 @@ namespace IxteTix
 			}
 
 			// Takes the request target between the first and second space of the request line.
-			string slash = message.Substring(message.IndexOf(" ")+1,message.IndexOf(" ",message.IndexOf(" ")+1)-1-message.IndexOf(" "));
+			string url = message.Substring(message.IndexOf(" ")+1,message.IndexOf(" ",message.IndexOf(" ")+1)-1-message.IndexOf(" "));
 
 			string backHost = "rddns-production.replaytv.net";
 			Uri requested;
 			// An absolute proxy-style target is reduced to its path and query so it is always sent
 			// to the fixed upstream host.
-			if (slash.IndexOf("http://") >= 0 && Uri.TryCreate(slash, UriKind.Absolute, out requested))
+			if (url.IndexOf("http://") >= 0 && Uri.TryCreate(url, UriKind.Absolute, out requested))
 			{
-				slash = requested.PathAndQuery;
+				url = requested.PathAndQuery;
 			}
-			slash = "http://" + backHost + slash;
+			url = "http://" + backHost + url;
 
-			HttpWebRequest myRequest = (HttpWebRequest) WebRequest.Create(slash);
+			HttpWebRequest myRequest = (HttpWebRequest) WebRequest.Create(url);
 			myRequest.Method = message.Substring(0,message.IndexOf(" "));
 			myRequest.Accept = (headers.Get("Accept"));
 			myRequest.Referer = (headers.Get("Referer"));
