@@ -164,8 +164,7 @@ namespace IxteTix
 			catch (Exception e)
 			{
 				IxteTixService.DebugLogger.Log( "[PLUGIN] IVSProvider Exception: " + e.Message + " " + e.StackTrace);
-				byte[] data_error = BuildRDDNSResponse(RDDNS_ERROR);
-				return data_error;
+				return BuildRDDNSResponse(RDDNS_ERROR);
 			}
 
 			return returnData;
@@ -376,8 +375,7 @@ namespace IxteTix
 				}
 				// Value after the 15-character "Content-Length:" prefix; a non-numeric value
 				// throws.
-				int cLen = int.Parse(sr.Substring(15,sr.Length - 15).Trim());
-				return cLen;
+				return int.Parse(sr.Substring(15,sr.Length - 15).Trim());
 			}
 
 			return 0;
@@ -440,7 +438,6 @@ namespace IxteTix
 
 		private byte[] LocalISNLookup(string lookupISN, SortedList replayList)
 		{
-			byte[] contents = new byte[0];
 			int index = replayList.IndexOfKey(lookupISN);
 			if(index >= 0)
 			{
@@ -450,9 +447,7 @@ namespace IxteTix
 				string nowStr = String.Format("{0:u}", DateTime.Now.ToUniversalTime());
 				nowStr = nowStr.TrimEnd('Z');
 				string content = string.Format("<UnitTicket isn=\"{0}\" ip=\"{1}\" port=\"{2}\" lastupdateddate=\"{3}\" />\n", re.isn, re.ip, re.port, nowStr);
-				contents = BuildRDDNSResponse(content);
-
-				return contents;
+				return BuildRDDNSResponse(content);
 			}
 			return null;
 		}
