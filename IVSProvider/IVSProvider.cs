@@ -91,7 +91,6 @@ namespace IxteTix
 				{
 					string updateISN = queryHash["isn"].ToString();
 					IxteTixService.IxteTixLogger.Log("[PLUGIN] IVSProvider received an update request from ISN " + updateISN);
-					byte[] resp = new byte[0];
 
 					try{
 						ProxyRequest(message, true);
