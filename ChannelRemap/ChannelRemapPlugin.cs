@@ -71,14 +71,14 @@ namespace IxteTix
 				// The remap file does not exist, so create an empty one.
 				try
 				{
-					StreamWriter met = new StreamWriter(File.Create(oldname),Encoding.Default);
-					met.WriteLine("#Created by IxteTix Configuration");
-					met.WriteLine("#IMPORTANT - the ReplayTV will automatically remap channels in the 8000-9000 range and may with others as well.");
-					met.WriteLine("#FORMAT old_channel,old_callsign,new_channel,new_callsign");
-					met.WriteLine("#");
-					met.WriteLine(",,,,");
-					met.Flush();
-					met.Close();
+					StreamWriter writer = new StreamWriter(File.Create(oldname),Encoding.Default);
+					writer.WriteLine("#Created by IxteTix Configuration");
+					writer.WriteLine("#IMPORTANT - the ReplayTV will automatically remap channels in the 8000-9000 range and may with others as well.");
+					writer.WriteLine("#FORMAT old_channel,old_callsign,new_channel,new_callsign");
+					writer.WriteLine("#");
+					writer.WriteLine(",,,,");
+					writer.Flush();
+					writer.Close();
 					IxteTixService.IxteTixLogger.Log(oldname + " does not exist.  Created a new one.");
 				}
 				catch (Exception)
@@ -157,7 +157,7 @@ namespace IxteTix
 					string provider = "";
 					string chandef = "";
 					int count = 0;
-					string nextvals = "";
+					string callsign = "";
 					string lastprovider = "";
 					string newchan = "";
 					string newcs = "";
@@ -180,8 +180,8 @@ namespace IxteTix
 						count++;
 						provider = read.GetString(0);
 						chandef = read.GetString(1);
-						nextvals = read.GetString(2);
-						returnstring = HeadEndRemap.ReMapChan(chandef,nextvals);
+						callsign = read.GetString(2);
+						returnstring = HeadEndRemap.ReMapChan(chandef,callsign);
 						string[] returnarr = returnstring.Split(',');
 						if (returnarr[0] == chandef)
 						{
@@ -202,36 +202,36 @@ namespace IxteTix
 						{
 							lastprovider = provider;
 						}
-						StreamReader jnp2 = new StreamReader(oldname,Encoding.Default);
-						while ((linedef = jnp2.ReadLine()) != null)
+						StreamReader remapReader = new StreamReader(oldname,Encoding.Default);
+						while ((linedef = remapReader.ReadLine()) != null)
 						{
 							if (!linedef.StartsWith("#"))
 							{
 								string[] mylinedef = linedef.Split(',');
 								if (mylinedef.Length < 4)
 									continue;
-								if (mylinedef[2] == chandef && mylinedef[3] == nextvals)
+								if (mylinedef[2] == chandef && mylinedef[3] == callsign)
 								{
 									chandef = mylinedef[0];
-									nextvals = mylinedef[1];
+									callsign = mylinedef[1];
 									newchan = mylinedef[2];
 									newcs = mylinedef[3];
 								}
 								if (mylinedef[2] == newchan && mylinedef[3] == newcs)
 								{
 									chandef = mylinedef[0];
-									nextvals = mylinedef[1];
+									callsign = mylinedef[1];
 									newchan = mylinedef[2];
 									newcs = mylinedef[3];
 								}
 							}
 						}
-						jnp2.Close();
+						remapReader.Close();
 						html += "<TR>";
 						html += "<TD><FONT FACE=\"Verdana\" SIZE=\"2\">" + HtmlEncode(provider) + "</FONT></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldchan READONLY VALUE=\"" + HtmlEncode(chandef) + "\" STYLE=\"width: 50px; text-align: right; background-color: #CCCCCC\"></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=newchan TYPE=\"TEXT\" VALUE=\"" + HtmlEncode(newchan) + "\" STYLE=\"width: 50px; text-align: right\"></TD>";
-						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldcs READONLY VALUE=\"" + HtmlEncode(nextvals) + "\" STYLE=\"width: 100px; text-align: right; background-color: #CCCCCC\"></TD>";
+						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=oldcs READONLY VALUE=\"" + HtmlEncode(callsign) + "\" STYLE=\"width: 100px; text-align: right; background-color: #CCCCCC\"></TD>";
 						html += "<TD ALIGN=\"RIGHT\"><INPUT NAME=newcs TYPE=\"TEXT\" VALUE=\"" + HtmlEncode(newcs) + "\" STYLE=\"width: 100px; text-align: right\"></TD>";
 						html += "</TR>";
 					}

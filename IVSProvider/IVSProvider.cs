@@ -91,7 +91,6 @@ namespace IxteTix
 				{
 					string updateISN = queryHash["isn"].ToString();
 					IxteTixService.IxteTixLogger.Log("[PLUGIN] IVSProvider received an update request from ISN " + updateISN);
-					byte[] resp = new byte[0];
 
 					try{
 						ProxyRequest(message, true);
@@ -164,8 +163,7 @@ namespace IxteTix
 			catch (Exception e)
 			{
 				IxteTixService.DebugLogger.Log( "[PLUGIN] IVSProvider Exception: " + e.Message + " " + e.StackTrace);
-				byte[] data_error = BuildRDDNSResponse(RDDNS_ERROR);
-				return data_error;
+				return BuildRDDNSResponse(RDDNS_ERROR);
 			}
 
 			return returnData;
@@ -224,19 +222,19 @@ namespace IxteTix
 			}
 
 			// Takes the request target between the first and second space of the request line.
-			string slash = message.Substring(message.IndexOf(" ")+1,message.IndexOf(" ",message.IndexOf(" ")+1)-1-message.IndexOf(" "));
+			string url = message.Substring(message.IndexOf(" ")+1,message.IndexOf(" ",message.IndexOf(" ")+1)-1-message.IndexOf(" "));
 
 			string backHost = "rddns-production.replaytv.net";
 			Uri requested;
 			// An absolute proxy-style target is reduced to its path and query so it is always sent
 			// to the fixed upstream host.
-			if (slash.IndexOf("http://") >= 0 && Uri.TryCreate(slash, UriKind.Absolute, out requested))
+			if (url.IndexOf("http://") >= 0 && Uri.TryCreate(url, UriKind.Absolute, out requested))
 			{
-				slash = requested.PathAndQuery;
+				url = requested.PathAndQuery;
 			}
-			slash = "http://" + backHost + slash;
+			url = "http://" + backHost + url;
 
-			HttpWebRequest myRequest = (HttpWebRequest) WebRequest.Create(slash);
+			HttpWebRequest myRequest = (HttpWebRequest) WebRequest.Create(url);
 			myRequest.Method = message.Substring(0,message.IndexOf(" "));
 			myRequest.Accept = (headers.Get("Accept"));
 			myRequest.Referer = (headers.Get("Referer"));
@@ -281,18 +279,18 @@ namespace IxteTix
 				myResponse = (HttpWebResponse) e.Response;
 			}
 
-			WebHeaderCollection himeada = myResponse.Headers;
+			WebHeaderCollection responseHeaders = myResponse.Headers;
 
 			byte[] returnData = new byte[0];
 
 			if(returnHeaders == true){
 				returnData = Encoding.ASCII.GetBytes(string.Format("HTTP/{0}.{1} {2}\r\n", myResponse.ProtocolVersion.Major, myResponse.ProtocolVersion.Minor, (int)myResponse.StatusCode));
 				
-				for (int i=0; i < himeada.Count; ++i)
+				for (int i=0; i < responseHeaders.Count; ++i)
 				{
-					string head = string.Format("{0}: {1}\r\n", himeada.GetKey(i),himeada.Get(i));
+					string head = string.Format("{0}: {1}\r\n", responseHeaders.GetKey(i),responseHeaders.Get(i));
 					// The body goes out whole, as read below, so a chunked one is no longer chunked.
-					if(himeada.GetKey(i).ToLower() == "transfer-encoding") head = "";
+					if(responseHeaders.GetKey(i).ToLower() == "transfer-encoding") head = "";
 					returnData = GrowArray(returnData, head.Length);
 					
 					Array.Copy(Encoding.ASCII.GetBytes(head), 0, returnData, returnData.Length - head.Length, head.Length);
@@ -376,8 +374,7 @@ namespace IxteTix
 				}
 				// Value after the 15-character "Content-Length:" prefix; a non-numeric value
 				// throws.
-				int cLen = int.Parse(sr.Substring(15,sr.Length - 15).Trim());
-				return cLen;
+				return int.Parse(sr.Substring(15,sr.Length - 15).Trim());
 			}
 
 			return 0;
@@ -440,7 +437,6 @@ namespace IxteTix
 
 		private byte[] LocalISNLookup(string lookupISN, SortedList replayList)
 		{
-			byte[] contents = new byte[0];
 			int index = replayList.IndexOfKey(lookupISN);
 			if(index >= 0)
 			{
@@ -450,9 +446,7 @@ namespace IxteTix
 				string nowStr = String.Format("{0:u}", DateTime.Now.ToUniversalTime());
 				nowStr = nowStr.TrimEnd('Z');
 				string content = string.Format("<UnitTicket isn=\"{0}\" ip=\"{1}\" port=\"{2}\" lastupdateddate=\"{3}\" />\n", re.isn, re.ip, re.port, nowStr);
-				contents = BuildRDDNSResponse(content);
-
-				return contents;
+				return BuildRDDNSResponse(content);
 			}
 			return null;
 		}
@@ -490,9 +484,9 @@ namespace IxteTix
 		private Hashtable parseQuery(string query)
 		{
 			Hashtable queryHash = new Hashtable();
-			String[] permList = query.Split('&');
+			String[] paramList = query.Split('&');
 
-			foreach(String param in permList)
+			foreach(String param in paramList)
 			{
 				String[] paramKV = param.Split('=');
 				queryHash.Add(paramKV[0], paramKV[1]);
