@@ -180,9 +180,9 @@ HttpUtility.UrlDecode(tmp[1]);
                     //dates
                     for (int n = 0; n < 13; n++)
                     {
-                        sb.Append("<OPTION VALUE=\"" + String.Format("{0:yyyy-MM-dd}", DateTime.Today.AddDays((double)n)) +
-                                  "\"" + ((startTime.DayOfYear == DateTime.Today.AddDays((double)n).DayOfYear) ? " SELECTED" :
-                                  "") + ">" + String.Format("{0:ddd MMM dd}", DateTime.Today.AddDays((double)n)));
+                        sb.Append("<OPTION VALUE=\"" + String.Format("{0:yyyy-MM-dd}", DateTime.Today.AddDays(n)) +
+                                  "\"" + ((startTime.DayOfYear == DateTime.Today.AddDays(n).DayOfYear) ? " SELECTED" :
+                                  "") + ">" + String.Format("{0:ddd MMM dd}", DateTime.Today.AddDays(n)));
                     }
                     sb.Append("</SELECT></TD>");
 
@@ -377,7 +377,7 @@ HttpUtility.UrlDecode(tmp[1]);
                                 sb.Append("<TD bgcolor=\"" + color + "\" VALIGN=\"TOP\" colspan=\"" + duration + "\"><A onmouseover=\"setOnMouseOver('" + clean_title + "')\" HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" +
                                 progEntry.Time + "&tmsid=" + (int)recordChannelData[1] + "&year=" + dTime.Year + "&month=" + dTime.Month + "&day=" + dTime.Day +
                                 "&hour=" + dTime.Hour + "&minute=" + dTime.Minute + "&duration=" + progEntry.Duration / 60 +
-                                "&tuning=" + currentChannel + "&title=" + HttpUtility.UrlEncode(EncodeHex((progEntry.Title.ToString()))) +
+                                "&tuning=" + currentChannel + "&title=" + HttpUtility.UrlEncode(EncodeHex(progEntry.Title)) +
 
                                 "&moreInfo=" + HttpUtility.UrlEncode(EncodeHex(fullDescription)) +
                                 "&actors=" + HttpUtility.UrlEncode(EncodeHex(progEntry.Actors)) + "&guests=" + HttpUtility.UrlEncode(EncodeHex(progEntry.Guests)) + "&producers=" + HttpUtility.UrlEncode(EncodeHex(progEntry.Producer)) + "&directors=" +

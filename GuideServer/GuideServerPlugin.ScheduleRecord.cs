@@ -398,7 +398,7 @@ namespace IxteTix
 						if(webResp.ContentLength > 0)
 						{
 							// length says what it is, just read
-							Stream receiveStream = (Stream)webResp.GetResponseStream();
+							Stream receiveStream = webResp.GetResponseStream();
 							Byte [] tempbytes = new Byte[webResp.ContentLength];
 							int current = 0, read = 0;
 							while (current != webResp.ContentLength)

@@ -259,7 +259,7 @@ namespace IxteTix
 			int y=0;
 			while(x>=0)
 			{
-				buf[x] = (byte) ( (int) ((val >> (y*8)) & 0xFF));
+				buf[x] = (byte) ((val >> (y*8)) & 0xFF);
 				x--;
 				y++;
 			}
@@ -286,13 +286,13 @@ namespace IxteTix
 				{
 					// Place i carries weight 2^(i*8). A zero byte adds nothing, so only non-zero
 					// bytes past the lowest need the power.
-					if(i > 0 && tmpBuf[length - i - 1] > (int)0x00)
+					if(i > 0 && tmpBuf[length - i - 1] > 0x00)
 					{
 						total+=(int)( Math.Pow(2,i*8) * (tmpBuf[length - i - 1])); // I don't even want to do bitwise ANDs
 					}
 					else
 					{
-						total+=(int)(tmpBuf[length - i - 1]);
+						total+=tmpBuf[length - i - 1];
 					}
 				}
 				return total;
