@@ -255,7 +255,7 @@ namespace IxteTix {
 			rst = cmd.ExecuteReader();
 			while (rst.Read()) {
 				string strFGColor;
-				string thisImage = "";
+				string popupText = "";
 				string episodeTitle = "";
 				string episodeDescription = "";
 
@@ -267,13 +267,13 @@ namespace IxteTix {
 				int intDuration = 0;
 
 				string tmpTitle = sqlUnEscape(rst.GetString(0));
-				DateTime utcShowTime = IxteTixService.MakeTime(rst.GetInt32(2)).ToLocalTime();
+				DateTime showLocalTime = IxteTixService.MakeTime(rst.GetInt32(2)).ToLocalTime();
 				DateTime showTime = IxteTixService.MakeTime(rst.GetInt32(2));
 				int lngDuration = rst.GetInt32(1);
 				int intShowDur = lngDuration / 60;
-				if(utcShowTime.AddSeconds(lngDuration) > DateTime.Now) { 
+				if(showLocalTime.AddSeconds(lngDuration) > DateTime.Now) { 
 					int tmsid = rst.GetInt32(5);
-					int wait = 0;
+					int inputOffset = 0;
 					string strChannel = rst.GetString(4);
 					int channumber = rst.GetInt32(3);
 
@@ -287,7 +287,7 @@ namespace IxteTix {
 						episodeDescription = "<B>Description: </B>" + sqlUnEscape(rst.GetString(7)) + "<BR>\n";
 					}
 
-					thisImage = thisImage + " " + sqlUnEscape(rst.GetString(6)) + " <i>" + sqlUnEscape(rst.GetString(7)) + "</i>";
+					popupText = popupText + " " + sqlUnEscape(rst.GetString(6)) + " <i>" + sqlUnEscape(rst.GetString(7)) + "</i>";
 
 					string thisimage = "";
 
@@ -298,14 +298,14 @@ namespace IxteTix {
 
 						if (tmpRT.rtvtype != 4998 && tmpRT.rtvtype != 4999) {
 							if ((tmpRT.input1 == strChannel)) {
-								wait = 0;
+								inputOffset = 0;
 							} else if ((tmpRT.input2 == strChannel)) {
-								wait = 1000;
+								inputOffset = 1000;
 							} else if ((tmpRT.input3 == strChannel)) {
-								wait = 2000;
+								inputOffset = 2000;
 							}
 
-							tuning = channumber + wait;
+							tuning = channumber + inputOffset;
 							string tmpstr = getRecordImageFor(tmpRT, rst, tmsid, tuning);
 
 							string[] imagarry = tmpstr.Split('|');
@@ -336,19 +336,19 @@ namespace IxteTix {
 						}
 					}
 
-					if(utcShowTime.Day != lastDate.Day || blFirstRecordProcessed)
+					if(showLocalTime.Day != lastDate.Day || blFirstRecordProcessed)
 					{
-						strClient.AppendFormat("<TR><TD COLSPAN=\"7\" BGCOLOR=\"#214563\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"3\" COLOR=\"WHITE\"><b>{0:dddd, MMM d, yyyy}</b></FONT></TD></TR>",  utcShowTime);
-						lastDate = utcShowTime;
+						strClient.AppendFormat("<TR><TD COLSPAN=\"7\" BGCOLOR=\"#214563\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"3\" COLOR=\"WHITE\"><b>{0:dddd, MMM d, yyyy}</b></FONT></TD></TR>",  showLocalTime);
+						lastDate = showLocalTime;
 						blFirstRecordProcessed = false;
 						inCounter = 0;
 					}
 
-					if(utcShowTime == lastShowDate && blSuppressTimes)
+					if(showLocalTime == lastShowDate && blSuppressTimes)
 					{
-						strClient.AppendFormat("<TR><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{5}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{6}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">" + channumber + "</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{1}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><DIV ID=\"D" + rowCounter + "" + inCounter + "\"><A onmouseover=\"popup('{7}','lavender')\" onmouseout=\"kill()\" HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" + IxteTixService.UnixTime(utcShowTime.ToUniversalTime()) + "&tmsid=" + tmsid + "&year=" + showTime.Year + "&month=" + showTime.Month + "&day=" + showTime.Day + "&hour=" + showTime.Hour + "&minute=" + showTime.Minute + "&duration=" + intShowDur + "&tuning=" + channumber + "&title=" + HttpUtility.UrlEncode(EncodeHex(sqlUnEscape(strSearchFieldValue))) + "&subtitle=" + HttpUtility.UrlEncode(EncodeHex(episodeTitle)) + "&description=" + HttpUtility.UrlEncode(EncodeHex(episodeDescription)) + "')\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{2}</FONT></A></DIV></TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\">{4}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\"></FONT></TD></TR>", sqlUnEscape(rst.GetString(0)), strSearchFieldValue, tmpTitle, "", thisimage, rst.GetString(4), rst.GetString(8), thisImage.Replace("'","").Replace("\"",""));
+						strClient.AppendFormat("<TR><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{5}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{6}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">" + channumber + "</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{1}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><DIV ID=\"D" + rowCounter + "" + inCounter + "\"><A onmouseover=\"popup('{7}','lavender')\" onmouseout=\"kill()\" HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" + IxteTixService.UnixTime(showLocalTime.ToUniversalTime()) + "&tmsid=" + tmsid + "&year=" + showTime.Year + "&month=" + showTime.Month + "&day=" + showTime.Day + "&hour=" + showTime.Hour + "&minute=" + showTime.Minute + "&duration=" + intShowDur + "&tuning=" + channumber + "&title=" + HttpUtility.UrlEncode(EncodeHex(sqlUnEscape(strSearchFieldValue))) + "&subtitle=" + HttpUtility.UrlEncode(EncodeHex(episodeTitle)) + "&description=" + HttpUtility.UrlEncode(EncodeHex(episodeDescription)) + "')\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{2}</FONT></A></DIV></TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\">{4}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\"></FONT></TD></TR>", sqlUnEscape(rst.GetString(0)), strSearchFieldValue, tmpTitle, "", thisimage, rst.GetString(4), rst.GetString(8), popupText.Replace("'","").Replace("\"",""));
 					} else {
-						strClient.AppendFormat("<TR><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{5}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{6}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">" + channumber + "</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{1}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><DIV ID=\"D" + rowCounter + "" + inCounter + "\"><A onmouseover=\"popup('{7}','lavender')\" onmouseout=\"kill()\" HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" + IxteTixService.UnixTime(utcShowTime.ToUniversalTime()) + "&tmsid=" + tmsid + "&year=" + showTime.Year + "&month=" + showTime.Month + "&day=" + showTime.Day + "&hour=" + showTime.Hour + "&minute=" + showTime.Minute + "&duration=" + intShowDur + "&tuning=" + channumber + "&title=" + HttpUtility.UrlEncode(EncodeHex(sqlUnEscape(strSearchFieldValue))) + "&subtitle=" + HttpUtility.UrlEncode(EncodeHex(episodeTitle)) + "&description=" + HttpUtility.UrlEncode(EncodeHex(episodeDescription)) + "')\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{2}</FONT></A></DIV></TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\">{4}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{3:h:mm tt}</FONT></TD></TR>", sqlUnEscape(rst.GetString(0)), strSearchFieldValue, tmpTitle, utcShowTime, thisimage, rst.GetString(4), rst.GetString(8), thisImage.Replace("'","").Replace("\"",""));
+						strClient.AppendFormat("<TR><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{5}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{6}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">" + channumber + "</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{1}</FONT></TD><TD BGCOLOR=\"" + strColor + "\"><DIV ID=\"D" + rowCounter + "" + inCounter + "\"><A onmouseover=\"popup('{7}','lavender')\" onmouseout=\"kill()\" HREF=\"javascript:popUp('/manage/SlotRequest?ShowTime=" + IxteTixService.UnixTime(showLocalTime.ToUniversalTime()) + "&tmsid=" + tmsid + "&year=" + showTime.Year + "&month=" + showTime.Month + "&day=" + showTime.Day + "&hour=" + showTime.Hour + "&minute=" + showTime.Minute + "&duration=" + intShowDur + "&tuning=" + channumber + "&title=" + HttpUtility.UrlEncode(EncodeHex(sqlUnEscape(strSearchFieldValue))) + "&subtitle=" + HttpUtility.UrlEncode(EncodeHex(episodeTitle)) + "&description=" + HttpUtility.UrlEncode(EncodeHex(episodeDescription)) + "')\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{2}</FONT></A></DIV></TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\">{4}</TD><TD BGCOLOR=\"" + strColor + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + strFGColor + "\">{3:h:mm tt}</FONT></TD></TR>", sqlUnEscape(rst.GetString(0)), strSearchFieldValue, tmpTitle, showLocalTime, thisimage, rst.GetString(4), rst.GetString(8), popupText.Replace("'","").Replace("\"",""));
 					}
 					if (strColor.Equals("#9999FF")) {
 						strColor = "#CCCCFF";
@@ -358,7 +358,7 @@ namespace IxteTix {
 					rowCounter++;
 					inCounter++;
 
-					lastShowDate = utcShowTime;
+					lastShowDate = showLocalTime;
 				}
 			}
 
