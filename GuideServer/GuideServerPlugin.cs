@@ -336,21 +336,21 @@ namespace IxteTix
 				bool displayCompact =  Convert.ToBoolean((string)rkApp.GetValue("CompactToDo", "false"));
 				rkApp.Close();
 
-				String buttonColor = "No Conflicts";
-				String otherColor = "Full List";
+				String buttonLabel = "No Conflicts";
+				String viewLabel = "Full List";
 				String otherPath = "/manage/ToDoListCompact";
 				
 				
 				// In compact mode the labels swap, so the button always offers the view not being
 				// shown.
-				if(displayCompact) { buttonColor = otherColor; otherColor="No Conflicts"; otherPath = "/manage/ToDoListFull";}
+				if(displayCompact) { buttonLabel = viewLabel; viewLabel="No Conflicts"; otherPath = "/manage/ToDoListFull";}
 
 				StringBuilder body = new StringBuilder();
-				body.Append("<title>IxteTix - ToDo List: " + otherColor + "</title>");
-				body.Append("<TABLE BORDER=0 CELLPADDING=0 CELLSPACING=0 WIDTH=\"100%\"><TR><TD BGCOLOR=\"#29414A\"><IMG SRC=\"/img/guideimage/?color=banner1&type=IxteTix\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"3\" WIDTH=\"99%\">ToDo List: " + otherColor + "</FONT></TD><TD BGCOLOR=\"#29414A\" align=\"right\"><FONT COLOR=\"white\" FACE=\"Verdana\" SIZE=\"2\">Date: " + DateTime.Now + "</FONT></TD></TR></TABLE>");
+				body.Append("<title>IxteTix - ToDo List: " + viewLabel + "</title>");
+				body.Append("<TABLE BORDER=0 CELLPADDING=0 CELLSPACING=0 WIDTH=\"100%\"><TR><TD BGCOLOR=\"#29414A\"><IMG SRC=\"/img/guideimage/?color=banner1&type=IxteTix\"><FONT FACE=\"Verdana\" COLOR=\"white\" SIZE=\"3\" WIDTH=\"99%\">ToDo List: " + viewLabel + "</FONT></TD><TD BGCOLOR=\"#29414A\" align=\"right\"><FONT COLOR=\"white\" FACE=\"Verdana\" SIZE=\"2\">Date: " + DateTime.Now + "</FONT></TD></TR></TABLE>");
 				// Reusable pop-up function
 				body.Append("<SCRIPT LANGUAGE=\"JavaScript\">function popUp(URL) {\nday = new Date();\nid = day.getTime();\neval(\"page\" + id + \" = window.open(URL, '\" + id + \"', 'toolbar=0,scrollbars=1,location=0,statusbar=0,menubar=0,resizable=1,width=530,height=390,left = 262,top = 134');\");}\n</script>");
-				body.Append("<TABLE BORDER=0 CELLPADDING=2 CELLSPACING=2 WIDTH=\"100%\"><TR><TD BGCOLOR=\"#29414A\" ALIGN=\"LEFT\"><FORM METHOD=\"LINK\" ACTION=\"" + otherPath + "\"><INPUT TYPE=\"submit\" VALUE=\"" + buttonColor + "\" STYLE=\"font-size: 7pt;font-family: verdana;width: 72px;background-color: #CCCCFF\"></FORM></TD></TR></TABLE>");
+				body.Append("<TABLE BORDER=0 CELLPADDING=2 CELLSPACING=2 WIDTH=\"100%\"><TR><TD BGCOLOR=\"#29414A\" ALIGN=\"LEFT\"><FORM METHOD=\"LINK\" ACTION=\"" + otherPath + "\"><INPUT TYPE=\"submit\" VALUE=\"" + buttonLabel + "\" STYLE=\"font-size: 7pt;font-family: verdana;width: 72px;background-color: #CCCCFF\"></FORM></TD></TR></TABLE>");
 
 				body.Append("</DIV>");
 				body.Append(pupWindow);
@@ -409,7 +409,7 @@ namespace IxteTix
 
 					cmd.CommandText = sqlBldr;
 					IDataReader irdr = cmd.ExecuteReader();	
-					int ytuning=0;
+					int rowIndex=0;
 					// Starts one day back, so the first row of each recorder always shows its
 					// time.
 					DateTime lastDate = DateTime.Now.AddDays(-1);
@@ -580,8 +580,8 @@ namespace IxteTix
 						}
 						// Conflicted rows use openDetail and all others use openDetail2. The
 						// quotes are stripped from the hover text so it cannot break the quoted
-						// popup() argument. The DIV id joins ytuning and zz with no separator.
-						body.AppendFormat("<TR><TD BGCOLOR=\"" +  bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{0}</FONT></TD><TD BGCOLOR=\"" + bgname2 + "" + "\"><DIV ID=\"D" + ytuning + "" + zz + "\"><A onmouseover=\"popup('{6}','lavender')\" onmouseout=\"kill()\" HREF=\"{7}\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{1}</FONT></A></DIV></TD>" + auxBegin + "<TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\">{3}</TD><TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{2:h:mm tt}</FONT></TD><TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{4}</FONT></TD></TR>",  irdr.GetInt32(0),
+						// popup() argument. The DIV id joins rowIndex and zz with no separator.
+						body.AppendFormat("<TR><TD BGCOLOR=\"" +  bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{0}</FONT></TD><TD BGCOLOR=\"" + bgname2 + "" + "\"><DIV ID=\"D" + rowIndex + "" + zz + "\"><A onmouseover=\"popup('{6}','lavender')\" onmouseout=\"kill()\" HREF=\"{7}\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{1}</FONT></A></DIV></TD>" + auxBegin + "<TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\">{3}</TD><TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{2:h:mm tt}</FONT></TD><TD BGCOLOR=\"" + bgname2 + "\" ALIGN=\"RIGHT\"><FONT FACE=\"Verdana\" SIZE=\"2\" COLOR=\"" + eachConflictColor + "\">{4}</FONT></TD></TR>",  irdr.GetInt32(0),
 						HttpUtility.HtmlEncode(sqlUnEscape(irdr.GetString(3))), showDetail, recordImage, durString, irdr.GetString(8),
 						HttpUtility.HtmlEncode(optionText.Replace("'","").Replace("\"","")), (irdr.GetInt32(2) == 1 ? openDetail : openDetail2));
 
@@ -592,7 +592,7 @@ namespace IxteTix
 						else 
 							bgname2 = "#9999FF";
 
-						ytuning++;
+						rowIndex++;
 						
 						lastDate = showTime;
 					}
