@@ -50,9 +50,9 @@ namespace IxteTix
                 replay = (string)IxteTixService.replays.GetKey(0);
 
                 //Arrays we'll use to store some values
-                ArrayList todayChannels = new ArrayList();
+                ArrayList recordedSlots = new ArrayList();
                 SortedList channelTV = new SortedList();
-                string[] fonts = new string[] { "", "", "", "", "", "", "", "", "", "", "", "" };
+                string[] recordingChannels = new string[] { "", "", "", "", "", "", "", "", "", "", "", "" };
 
                 if (requestValues != null)
                 {
@@ -432,11 +432,11 @@ HttpUtility.UrlDecode(tmp[1]);
 
                                         for (int offset = 0; offset < duration2; offset++)
                                         {
-                                            todayChannels.Add(currentSlot + offset);
+                                            recordedSlots.Add(currentSlot + offset);
 
                                             if (recordColor == "yes")
                                             {
-                                                fonts[(currentSlot + offset)] += currentChannel + ", ";
+                                                recordingChannels[(currentSlot + offset)] += currentChannel + ", ";
                                             }
 
                                         }
@@ -490,31 +490,31 @@ HttpUtility.UrlDecode(tmp[1]);
                         channelone = "";
                         channeloneS = "";
 
-                        if (fonts[j].EndsWith(", "))
+                        if (recordingChannels[j].EndsWith(", "))
                         {
-                            fonts[j] = fonts[j].Remove(fonts[j].LastIndexOf(", "), 2);
+                            recordingChannels[j] = recordingChannels[j].Remove(recordingChannels[j].LastIndexOf(", "), 2);
 
                         }
 
-                        if (fonts[j].IndexOf(", ") >= 1)
+                        if (recordingChannels[j].IndexOf(", ") >= 1)
                         {
-                            channelone = fonts[j].Remove(fonts[j].IndexOf(", "), fonts[j].Length - fonts[j].IndexOf(", "));
+                            channelone = recordingChannels[j].Remove(recordingChannels[j].IndexOf(", "), recordingChannels[j].Length - recordingChannels[j].IndexOf(", "));
                             channeloneS = "s";
                         }
                         else
                         {
-                            channelone = fonts[j];
+                            channelone = recordingChannels[j];
                         }
 
                         if (!IsOdd(j))
                         {
-                            if (todayChannels.Contains(j))
+                            if (recordedSlots.Contains(j))
                             {
                                 nav = nav + "<TD body bgcolor=\"#D69A18\"><FONT FACE=\"Verdana\" SIZE=\"2\">" + ((half != (0)) ?
 "" : ("<A HREF=\"/manage/GuideServer?replay=" + HttpUtility.UrlEncode(replay) + "&" +
 String.Format("date={0:yyyy-MM-dd}&hour={0:HH}", (startTime.AddHours(-3))) + "&SUBMIT=SUBMIT\" STYLE=\"color: black\"><</A> ")) +
 "<A href=\"javascript:mozScroll('" + channelone + "')\" title=\"Recording on channel" +
-channeloneS + " " + fonts[j] + "\" STYLE=\"color: black\"><b>" + start +
+channeloneS + " " + recordingChannels[j] + "\" STYLE=\"color: black\"><b>" + start +
 "</b></A></FONT></TD>";
                             }
                             else
@@ -527,10 +527,10 @@ start + "</FONT></TD>";
                         }
                         else
                         {
-                            if (todayChannels.Contains(j))
+                            if (recordedSlots.Contains(j))
                             {
                                 nav = nav + "<TD body bgcolor=\"#D69A18\"><FONT FACE=\"Verdana\" SIZE=\"2\"><A href=\"javascript:mozScroll('" + channelone + "')\" title=\"Recording on channel" +
-channeloneS + " " + fonts[j] + "\" STYLE=\"color: black\"><b>" + end +
+channeloneS + " " + recordingChannels[j] + "\" STYLE=\"color: black\"><b>" + end +
 "</b></A>" + ((half != (5)) ? "" : (" <A HREF=\"/manage/GuideServer?replay=" + HttpUtility.UrlEncode(replay) + "&" +
 String.Format("date={0:yyyy-MM-dd}&hour={0:HH}", (startTime.AddHours(3))) + "&SUBMIT=SUBMIT\" STYLE=\"color: black\">></A>")) + "</FONT></TD>";
                             }
