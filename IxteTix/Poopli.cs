@@ -40,18 +40,18 @@ namespace IxteTix
 			string mimeType = "application/octet-stream";
 			// The multipart boundary is taken from the current ticks so it is unlikely to appear
 			// inside the XML.
-			string crlf = "------------" + DateTime.Now.Ticks.ToString("x");
+			string boundary = "------------" + DateTime.Now.Ticks.ToString("x");
 			
-			HttpWebRequest webrequest4 = (HttpWebRequest)WebRequest.Create(uri);
+			HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(uri);
 			// important -- type should be multipart/form-data
-			webrequest4.ContentType = string.Format("multipart/form-data; boundary={0}", crlf);
+			webrequest.ContentType = string.Format("multipart/form-data; boundary={0}", boundary);
 
-			webrequest4.Method="POST";
+			webrequest.Method="POST";
 			Stream postStream = null;
 			try{				
-				postStream = webrequest4.GetRequestStream();
+				postStream = webrequest.GetRequestStream();
 				//queue up boundary text...
-				byte[] bytesToWrite = Encoding.ASCII.GetBytes("--" + crlf + "\r\n");
+				byte[] bytesToWrite = Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
 				postStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 				//queue up file mime type and fieldname...
 				string dataString = string.Format("Content-Disposition: form-data; name=\"file\"; filename=\"{0}\"\r\nContent-Type: {1}\r\n\r\n", "PoopliUpload.XML", mimeType);
@@ -62,13 +62,13 @@ namespace IxteTix
 				//queue up closing boundary lines
 				postStream.WriteByte(13);
 				postStream.WriteByte(10);
-				bytesToWrite = Encoding.ASCII.GetBytes("--" + crlf + "--\r\n");
+				bytesToWrite = Encoding.ASCII.GetBytes("--" + boundary + "--\r\n");
 				postStream.Write(bytesToWrite, 0, bytesToWrite.Length);
 				postStream.Close();
 				postStream = null;
 				// The response is fetched so the request is actually sent, and then closed to free
 				// the connection.
-				webrequest4.GetResponse().Close();
+				webrequest.GetResponse().Close();
 			}
             catch (WebException)
             {
