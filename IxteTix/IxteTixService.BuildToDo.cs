@@ -38,7 +38,7 @@ namespace IxteTix
 			}
 
 			IxteTixLogger.Log("Processing ToDo Information.");
-			long meat = 0;
+			long conflictStart = 0;
 
 			SQLiteConnection sqlite_conn = OpenDatabase();
 			SQLiteCommand sqlite_cmd;
@@ -468,10 +468,10 @@ namespace IxteTix
 
 										if (((guideentry.daysOfWeek >> ((int)(showstart2.ToLocalTime().DayOfWeek))) & 1) == 1)
 										{
-											long tunetyme = UnixTime(showstart2)-((guideentry.showDuration+guideentry.beforePadding+guideentry.afterPadding)*60);
-											long tunediddl = UnixTime(showstart2) + ((guideentry.showDuration + guideentry.beforePadding + guideentry.afterPadding) * 60);
+											long searchFrom = UnixTime(showstart2)-((guideentry.showDuration+guideentry.beforePadding+guideentry.afterPadding)*60);
+											long searchTo = UnixTime(showstart2) + ((guideentry.showDuration + guideentry.beforePadding + guideentry.afterPadding) * 60);
 
-											subqueryadd = "WHERE substr(b.title,0,37) LIKE '" + sqlEscapeToDo(guideentry.showTitle) + "' AND a.program=b.id AND c.station='"+guideentry.tmsid+"' AND a.station=c.station AND c.station=d.id AND c.channel=" + guideentry.realTuning + " AND a.unixtime >= " + tunetyme + " AND a.unixtime < " + tunediddl;
+											subqueryadd = "WHERE substr(b.title,0,37) LIKE '" + sqlEscapeToDo(guideentry.showTitle) + "' AND a.program=b.id AND c.station='"+guideentry.tmsid+"' AND a.station=c.station AND c.station=d.id AND c.channel=" + guideentry.realTuning + " AND a.unixtime >= " + searchFrom + " AND a.unixtime < " + searchTo;
 
 											SQLLogger.Log("Repeat : " + querystart + subqueryadd);
 
@@ -574,7 +574,7 @@ namespace IxteTix
 					}
 				}
 
-				meat = DateTime.Now.Ticks;
+				conflictStart = DateTime.Now.Ticks;
 
 				//inserting conflicts - really basic.  just looks for conflicts wthin the same replay
 				IxteTixLogger.Log("Determining conflicts...");
@@ -608,7 +608,7 @@ namespace IxteTix
 
 			long end = DateTime.Now.Ticks;
 			IxteTixLogger.Log("Completed conflict determination in "
-							+ ((float)((end - meat) / 10000000.0))
+							+ ((float)((end - conflictStart) / 10000000.0))
 							+ " seconds.");
 
 			IxteTixLogger.Log("Done.");
