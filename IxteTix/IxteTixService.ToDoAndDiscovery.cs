@@ -97,8 +97,8 @@ namespace IxteTix
 
                                             // generate a programid for this day of the week iteration
                                             string t1 = String.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss}Z", utcshow);
-                                            Random rrr = new Random();
-                                            string tempid = Convert.ToString((UnixTime(utcshow) + loopEntry.daysOfWeek + loopEntry.realTuning + rrr.Next(0, 9999))).Substring(4, 4);
+                                            Random random = new Random();
+                                            string tempid = Convert.ToString((UnixTime(utcshow) + loopEntry.daysOfWeek + loopEntry.realTuning + random.Next(0, 9999))).Substring(4, 4);
                                             string pid = "MR" + loopEntry.daysOfWeek + loopEntry.realTuning + tempid;
 
                                             SQLLogger.Log("AddManualShows programs: SELECT id from programs where id = '" + pid + "'");
