@@ -82,7 +82,7 @@ namespace IxteTix
             int nameBytesLength = 0;
             int jump = 0;
             int jumps = 0;
-            length = pos < theRequest.Length ? (int)theRequest[pos++] : 0;
+            length = pos < theRequest.Length ? theRequest[pos++] : 0;
             while (length != 0)
             {
                 if ((length & 0xc0) == 0)
@@ -92,7 +92,7 @@ namespace IxteTix
                         nameBytes[nameBytesLength++] = (byte)'.';
                     while (length-- > 0 && nameBytesLength < nameSize && pos < theRequest.Length)
                     {
-                        nameBytes[nameBytesLength++] = (byte)theRequest[pos++];
+                        nameBytes[nameBytesLength++] = theRequest[pos++];
                     }
                 }
                 else
@@ -103,14 +103,14 @@ namespace IxteTix
                         break;
                     if (jump == 0)
                         jump = pos + 1;
-                    pos = (int)theRequest[pos] + (length & 0x3f) * 256;
+                    pos = theRequest[pos] + (length & 0x3f) * 256;
                     if (pos >= theRequest.Length)
                         break;
                 }
 
                 if (pos >= theRequest.Length)
                     break;
-                length = (int)theRequest[pos++];
+                length = theRequest[pos++];
             }
             // The name is capped at 1024 bytes.
             if (nameBytesLength >= nameSize)

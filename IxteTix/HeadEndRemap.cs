@@ -71,7 +71,7 @@ namespace IxteTix {
 			byte[] StringBytes = Encoding.Default.GetBytes(toconvert);
 			string HexValue = "";
 			for (int i = 0; i < StringBytes.Length; i++ ) {
-				HexValue = HexValue + (int)StringBytes[i];
+				HexValue = HexValue + StringBytes[i];
 				}
 			if (HexValue.Length > 9) {
 				HexValue = HexValue.Substring(0,8);

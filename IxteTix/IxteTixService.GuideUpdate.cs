@@ -413,7 +413,7 @@ namespace IxteTix
                 }
             }
             deQueue();
-            String path = Convert.ToString(Setting("xmlTVpath", ""));
+            String path = Setting("xmlTVpath", "");
             if (path != "")
             {
                 ixtetixStatus = "Processing XMLTV";

@@ -194,8 +194,8 @@ namespace IxteTix
                     // Devices of type 4999 are never written. Type 4998 is written only when its
                     // ip matches config.wirnsip and doIVS is set. Every other type is written
                     // unconditionally.
-                    if ((int) ((ReplayType) replays.GetByIndex(i)).rtvtype != 4999 &&
-                        (int) ((ReplayType) replays.GetByIndex(i)).rtvtype != 4998)
+                    if (((ReplayType) replays.GetByIndex(i)).rtvtype != 4999 &&
+                        ((ReplayType) replays.GetByIndex(i)).rtvtype != 4998)
                     {
                         // Names and nicknames are XML-escaped, so a quote or ampersand in them keeps the
                         // file well formed.
@@ -207,7 +207,7 @@ namespace IxteTix
                                      ((ReplayType) replays.GetByIndex(i)).port + "\" ivsNickname=\"" +
                                      SecurityElement.Escape(((ReplayType) replays.GetByIndex(i)).ivsNickname) + "\" />");
                     }
-                    else if ((int) ((ReplayType) replays.GetByIndex(i)).rtvtype == 4998 &&
+                    else if (((ReplayType) replays.GetByIndex(i)).rtvtype == 4998 &&
                              ((ReplayType) replays.GetByIndex(i)).ip == config.wirnsip && doIVS)
                     {
                         sw.WriteLine("    <unit ip=\"" + ((ReplayType) replays.GetByIndex(i)).ip +

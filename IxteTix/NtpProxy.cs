@@ -33,7 +33,7 @@ namespace IxteTix {
 					// Datagrams above 1024 bytes are cut by ReceiveFrom.
 					Byte[] dgram = new Byte[0x400];
 					IPEndPoint epnt2 = new IPEndPoint(IPAddress.Parse(wirnsip), 123);
-					EndPoint epnt = (EndPoint)epnt2;
+					EndPoint epnt = epnt2;
 				
 					// ReceiveFrom replaces epnt with the client's address, so the reply goes back
 					// to whoever asked.
