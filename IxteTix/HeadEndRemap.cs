@@ -12,17 +12,14 @@ namespace IxteTix {
 		public static string ReMapChan(string lineupchan, string oldCS) {
 			// this method reads through the remapchan.csv file and returns the new channel mapping.
 			string remap = IxteTixService.aPath + @"\remapchan.csv";
-			string retval = null;
 			
 			try {
 				// Without the remap file, the inputs are returned unchanged in the same
 				// "channel,callsign" form.
 				if (File.Exists(remap)) {
-					retval = RemapChannels(lineupchan, oldCS);
-					return retval;
+					return RemapChannels(lineupchan, oldCS);
 					}
-					retval = lineupchan + "," + oldCS;
-				return retval;
+				return lineupchan + "," + oldCS;
 			}
 			catch (Exception e){
 				throw e;
@@ -34,7 +31,6 @@ namespace IxteTix {
 		/// the inputs, otherwise the inputs. Any error while reading also returns the inputs.
 		/// </summary>
 		private static string RemapChannels(string oldchan, string oldCS) {
-			string exception = null;
 			string remap = IxteTixService.aPath + @"\remapchan.csv";
 			string fileRead = null;
 			string retval = oldchan + "," + oldCS;
@@ -57,8 +53,7 @@ namespace IxteTix {
 				sr.Close();
 				}
 			catch(Exception ex) {
-				exception = oldchan + "," + oldCS;
-				return exception;
+				return oldchan + "," + oldCS;
 				}
 			return retval;
 			}

@@ -33,7 +33,6 @@ namespace IxteTix
             // A target already past (the time of day has gone by) moves on a day, so the timeout is never negative.
             if (timerTime < DateTime.Now) timerTime = timerTime.AddDays(1);
 
-            string sches = string.Format("{0:HH:mm}", timerTime);
             string schesTime = string.Format("{0:t}", timerTime);
             string schesDate = string.Format("{0:d}", timerTime);
 

@@ -590,8 +590,7 @@ namespace IxteTix.Server
 			String strLen = rdr.ReadLine();
 			while (strLen != null && !strLen.StartsWith("Content-Length:")) strLen = rdr.ReadLine();
 			if (strLen == null) { System.Console.WriteLine("Missing Content Length!"); return 0; }
-			int result = int.Parse(strLen.Substring(15,strLen.Length-15).Trim());
-			return result;
+			return int.Parse(strLen.Substring(15,strLen.Length-15).Trim());
 		}
 		// Return plugin info
 		public class Plugin
