@@ -16,18 +16,15 @@ namespace ICSharpCode.SharpZipLib.BZip2 {
         /// <param name="instream">The readable stream containing data to decompress.</param>
         /// <param name="outstream">The output stream to receive the decompressed data.</param>
         public static void Decompress(Stream instream, Stream outstream) {
-            // Despite its name, bzipIn is the output; decompressed bytes go to outstream.
-            Stream bzipIn=outstream;
-            Stream origStreamIn=instream;
-            BZip2InputStream localInputStream = new BZip2InputStream(origStreamIn);
-            int firstChar = localInputStream.ReadByte();
+            BZip2InputStream localInputStream = new BZip2InputStream(instream);
+            int nextByte = localInputStream.ReadByte();
             // Copies a byte at a time until ReadByte returns -1.
-            while (firstChar != -1) {
-                bzipIn.WriteByte((byte)firstChar);
-                firstChar = localInputStream.ReadByte();
+            while (nextByte != -1) {
+                outstream.WriteByte((byte)nextByte);
+                nextByte = localInputStream.ReadByte();
             }
             // Both streams are left open, so the caller owns and closes them.
-            bzipIn.Flush();
+            outstream.Flush();
         }
         
          /// <summary>
@@ -40,18 +37,16 @@ namespace ICSharpCode.SharpZipLib.BZip2 {
          /// <remarks>Valid block sizes are in the range 1..9, with 1 giving 
          /// the lowest compression and 9 the highest.</remarks>
          public static void Compress(Stream instream, Stream outstream, int blockSize) {
-                Stream bzipOut=outstream;
-                Stream origStreamIn=instream;
                 // Empty input still creates and closes the compressor.
-                int firstChar = origStreamIn.ReadByte();
-                BZip2OutputStream localOutputStream = new BZip2OutputStream(bzipOut, blockSize);
-                while (firstChar != -1) {
-                    localOutputStream.WriteByte((byte)firstChar);
-                    firstChar = origStreamIn.ReadByte();
+                int nextByte = instream.ReadByte();
+                BZip2OutputStream localOutputStream = new BZip2OutputStream(outstream, blockSize);
+                while (nextByte != -1) {
+                    localOutputStream.WriteByte((byte)nextByte);
+                    nextByte = instream.ReadByte();
                 }
                 // Unlike Decompress, this closes instream. Closing the compressor is what writes
                 // out the final block, so it must come last.
-                origStreamIn.Close();
+                instream.Close();
                 localOutputStream.Close();
             }
 
