@@ -201,7 +201,7 @@ namespace IxteTix.PPV.DirecTVSports
         {
             string station = "";
 
-            Int32 colorCode;
+            Int32 channelNumber;
             ArrayList sportsChannels = new ArrayList();
             foreach (PPVStations iStation in DTVSports.aStations)
             {
@@ -211,14 +211,14 @@ namespace IxteTix.PPV.DirecTVSports
             SQLiteConnection connection = IxteTixService.OpenDatabase();
             SQLiteCommand selectCommand = connection.CreateCommand();
 
-            for (colorCode = 700; colorCode < 800; colorCode++)
+            for (channelNumber = 700; channelNumber < 800; channelNumber++)
             {
-                if (!sportsChannels.Contains(colorCode.ToString()))
+                if (!sportsChannels.Contains(channelNumber.ToString()))
                 {
                     continue;
                 }
                 // The channel number is an Int32, so it needs no quote escaping.
-                selectCommand.CommandText = "SELECT station from lineupmaps where channel = '" + colorCode + "'";
+                selectCommand.CommandText = "SELECT station from lineupmaps where channel = '" + channelNumber + "'";
                 IDataReader myreader = selectCommand.ExecuteReader();
                 while (myreader.Read())
                 {
