@@ -195,10 +195,10 @@ namespace IxteTix.PPV.DishNetwork
 			{
 				tmsid = match1.Groups["tmsid"].Value;
 				string channelRegex	= (string)PPVConfigKey.GetValue("channelRegex", "station_num="+tmsid+"\"><font face=\"arial,helvetica\" size=\"-1\" color=\"#ffffff\"><b>(?<tuning>\\d+)<br><nobr>PPV");
-				Regex apple = new Regex(channelRegex);
+				Regex FindChannel = new Regex(channelRegex);
 				// The last match wins; if nothing matches, channel is "-1".
 				channel = "-1";
-				foreach(Match banana in apple.Matches(GridAll)) channel = banana.Groups["tuning"].Value.ToString();
+				foreach(Match channelMatch in FindChannel.Matches(GridAll)) channel = channelMatch.Groups["tuning"].Value.ToString();
 				try
 				{
 					// Hashtable.Add throws on a duplicate key, so the first tuning seen for a
@@ -267,9 +267,9 @@ namespace IxteTix.PPV.DishNetwork
 					temptmsID				= string.Format("{0}",channelEnumerator.Key);
 
 					string channelRegex		= "station_num="+temptmsID+"\"><font face=\"arial,helvetica\" size=\"-1\" color=\"#ffffff\"><b>(?<tuning>\\d+)<br><nobr>PPV";
-					Regex cherry = new Regex(channelRegex);
+					Regex FindChannel = new Regex(channelRegex);
 					tempTuning = "-1";
-					foreach(Match W in cherry.Matches(GridAll)) tempTuning = W.Groups["tuning"].Value.ToString();
+					foreach(Match channelMatch in FindChannel.Matches(GridAll)) tempTuning = channelMatch.Groups["tuning"].Value.ToString();
 					networkModified			= "PPV"+tempTuning;
 		
 					// A station is handled only if the tuning found now matches the one stored at
@@ -366,10 +366,10 @@ namespace IxteTix.PPV.DishNetwork
 			string progname			= null;
 			string ProglistingRegexStr	= @"progdetails.asp.prog_id=(?<progid>\d+?)""><b>(?<progname>.+)</b></a>";
 
-			IDictionaryEnumerator KND		= DishPPVTMSIDs.GetEnumerator();
-			while(KND.MoveNext())
+			IDictionaryEnumerator tmsidEnumerator	= DishPPVTMSIDs.GetEnumerator();
+			while(tmsidEnumerator.MoveNext())
 			{
-				tempTMSID					= (string)KND.Key;
+				tempTMSID					= (string)tmsidEnumerator.Key;
 				// Only stations written to the lineup in ValidateChannels are fetched. DDtmsIDs is
 				// null until ValidateChannels runs.
 				if (DDtmsIDs.ContainsKey(Convert.ToInt32(tempTMSID)))
@@ -379,9 +379,9 @@ namespace IxteTix.PPV.DishNetwork
 					while( DishDate.MoveNext() )
 					{
 						// Reuses tempTMSID for the URL-escaped date, e.g. "2/11/2004" becomes
-						// "2%2F11%2F2004"; the station id comes from KND.Key.
+						// "2%2F11%2F2004"; the station id comes from tmsidEnumerator.Key.
 						tempTMSID			= string.Format("{0}",DishDate.Current).Replace("/","%2F");
-						query				= @"displayType1=Grid&duration1=3&startDay1="+tempTMSID+@"&startTime1=15&category1=0&station1="+KND.Key+@"&sort1=3&goButton1=GO&displayType2=Grid&duration2=3&startDay2=2%2F11%2F2004&startTime2=15&category2=0&station2=0&sort2=3";
+						query				= @"displayType1=Grid&duration1=3&startDay1="+tempTMSID+@"&startTime1=15&category1=0&station1="+tmsidEnumerator.Key+@"&sort1=3&goButton1=GO&displayType2=Grid&duration2=3&startDay2=2%2F11%2F2004&startTime2=15&category2=0&station2=0&sort2=3";
 						Response			= SendPostRequest(new Uri(tdate),Encoding.Default.GetBytes(query));
 						
 						Regex programid		= new Regex(ProglistingRegexStr,RegexOptions.Multiline);
@@ -496,12 +496,12 @@ namespace IxteTix.PPV.DishNetwork
 				Regex titleRegex		= null;
 				Match match				= null;
 
-				IDictionaryEnumerator OperationGroundZero = DishPPVTitles.GetEnumerator();
-				while(OperationGroundZero.MoveNext())
+				IDictionaryEnumerator titleEnumerator = DishPPVTitles.GetEnumerator();
+				while(titleEnumerator.MoveNext())
 				{
 
-					tmsidString				= (string)OperationGroundZero.Key;
-					titleString				= (string)OperationGroundZero.Value;
+					tmsidString				= (string)titleEnumerator.Key;
+					titleString				= (string)titleEnumerator.Value;
 					// "SIGN OFF" entries are skipped and no detail page is fetched for them.
 					if(titleString.Equals("SIGN OFF")){}
 					else try
