@@ -120,7 +120,7 @@ namespace IxteTix.Replay
 
 			try
 			{
-				int showsReadSoFar = 0;
+				int lastChannel = 0;
 				int recordSize = 512;
 				ReplayByteToInt(replayGuideBytes, 16, 4);
 				ReplayByteToInt(replayGuideBytes, 32, 4);
@@ -302,7 +302,7 @@ namespace IxteTix.Replay
 							// Records are grouped by consecutive channel number. A change of
 							// channel closes the previous channel element, except on the first
 							// one, and opens a new one.
-							if (channel != showsReadSoFar)
+							if (channel != lastChannel)
 							{
 								if (firstShow)
 								{
@@ -359,7 +359,7 @@ namespace IxteTix.Replay
 						// This remembers the channel of the last record written to the XML, so the
 						// next one knows whether to open a new channel element.
 						if (proglen < 15)
-							showsReadSoFar = channel;
+							lastChannel = channel;
 					}
 				}
 
@@ -437,7 +437,7 @@ namespace IxteTix.Replay
 
 			try
 			{
-				int showsReadSoFar = 0;
+				int lastChannel = 0;
 				int recordSize = 444;
 
 				ReplayByteToInt(replayGuideBytes, 8, 4);
@@ -597,7 +597,7 @@ namespace IxteTix.Replay
 						// record goes to the database.
 						if (proglen < 15)
 						{
-							if (channel != showsReadSoFar)
+							if (channel != lastChannel)
 							{
 								if (firstShow)
 								{
@@ -642,7 +642,7 @@ namespace IxteTix.Replay
 						dbcmd.ExecuteNonQuery(); 
 
 						if (proglen < 15)
-							showsReadSoFar = channel;
+							lastChannel = channel;
 					}
 				}
 
@@ -954,9 +954,9 @@ namespace IxteTix.Replay
 			return strQ;
 		}
 
-		public static string ReplaceUTF8InString(string SamIAm)
+		public static string ReplaceUTF8InString(string text)
 		{
-			if (SamIAm != null)
+			if (text != null)
 			{
 				// The two arrays are paired by index, so each entry in utf8 is replaced by the
 				// ascii entry at the same position. Both arrays must keep the same length and
@@ -969,14 +969,14 @@ namespace IxteTix.Replay
 				int count;
 				for (count = 0; count < utf8.Length; count++)
 				{
-					if (SamIAm.IndexOf(utf8[count]) >= 0)
+					if (text.IndexOf(utf8[count]) >= 0)
 					{
-						SamIAm = SamIAm.Replace(utf8[count], ascii[count]);
+						text = text.Replace(utf8[count], ascii[count]);
 					}
 				}
 			}
 
-			return SamIAm;
+			return text;
 		}
 	}
 }
