@@ -88,18 +88,18 @@ namespace IxteTix.Replay {
             // (i.e. - we didn't download an updated one, but the cache is unavailable)
             if (System.IO.File.Exists(guideFile)) {
                 // Load guide from byte stream
-                int success = CheckVersion(guideFile);
-                int[] bleh;
-                switch (success) {
+                int version = CheckVersion(guideFile);
+                int[] counts;
+                switch (version) {
                     case 1:             // h.264
-                        bleh = Load4000FileGuide(guideFile);
-                        IxteTixService.IxteTixLogger.Log("Parsed " + bleh[1] + "/" + bleh[0]
+                        counts = Load4000FileGuide(guideFile);
+                        IxteTixService.IxteTixLogger.Log("Parsed " + counts[1] + "/" + counts[0]
                             + " entries.");
                         break;
                     case 2:             // 4.5: the 4000 header with 5000 records
                     case 3:             // 5000 series
-                        bleh = Load5000FileGuide(guideFile);
-                        IxteTixService.IxteTixLogger.Log("Parsed " + bleh[1] + "/" + bleh[0]
+                        counts = Load5000FileGuide(guideFile);
+                        IxteTixService.IxteTixLogger.Log("Parsed " + counts[1] + "/" + counts[0]
                             + " entries.");
                         break;
                     default:
