@@ -741,16 +741,14 @@ namespace IxteTix.Replay
                 _qualityvalue = ReplayIntToByte(GetQuality(Quality), 4);
                 
                     _firstgopoffset=ReplayIntToByte(0, 8);
-                // Offset 16 gets Keep and offset 32 gets ChannelID. The variable names do not
-                // match these positions.
-                _id = ReplayIntToByte(Keep, 4);
+                _keep = ReplayIntToByte(Keep, 4);
                 _stored = ReplayIntToByte(Stored, 4);
                 _notUsed_1 = ReplayIntToByte(0, 1);
                  _notUsed_2 = ReplayIntToByte(0, 1);
                  _notUsed_3 = ReplayIntToByte(0, 1);
                 _chanflag = ReplayIntToByte(ChannelFlag, 1);
                 _drmsenabled = ReplayIntToByte(0, 4);
-                _keep = ReplayIntToByte(ChannelID, 4);
+                _id = ReplayIntToByte(ChannelID, 4);
                 _reservd = ReplayIntToByte(0, 28);
                 stuff=ReplayIntToByte(0, 8);
                 _channel = ReplayShow();
@@ -761,14 +759,14 @@ namespace IxteTix.Replay
                 Array.Copy(_currentver, 0, returnArray, 0, 4);
                 Array.Copy(_qualityvalue, 0, returnArray, 4, 4);
                 Array.Copy(_firstgopoffset, 0, returnArray, 8, 8);
-                Array.Copy(_id, 0, returnArray, 16, 4);
+                Array.Copy(_keep, 0, returnArray, 16, 4);
                 Array.Copy(_stored, 0, returnArray, 20, 4);                
                 Array.Copy(_notUsed_1, 0, returnArray, 24, 1);
                 Array.Copy(_notUsed_2, 0, returnArray, 25, 1);
                 Array.Copy(_notUsed_3, 0, returnArray, 26, 1);
                 Array.Copy(_chanflag, 0, returnArray, 27, 1);
                 Array.Copy(_drmsenabled, 0, returnArray, 28, 4);
-                Array.Copy(_keep, 0, returnArray, 32, 4);
+                Array.Copy(_id, 0, returnArray, 32, 4);
                 Array.Copy(_reservd, 0, returnArray, 36, 28);
                 Array.Copy(stuff, 0, returnArray, 64, 4);
                 // The channel title runs from 68 and must stay within 48 bytes to end before the
