@@ -129,9 +129,7 @@ namespace IxteTix.Replay
                 ChannelFlag = 13;
             }
 
-            string Show = ReplayChannel();
-
-            return Show;
+            return ReplayChannel();
         }
 
         
@@ -185,9 +183,7 @@ namespace IxteTix.Replay
 
             // The bytes are turned back into a string one byte per character, so the caller must
             // write it with the same code page to get the bytes back unchanged.
-            string Show = Encoding.Default.GetString(ReplayShow());
-
-            return Show;
+            return Encoding.Default.GetString(ReplayShow());
         }
 
 

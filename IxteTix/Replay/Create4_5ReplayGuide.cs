@@ -140,9 +140,7 @@ namespace IxteTix.Replay
 
             // ReplayChannel reads every static field set above, so all assignments must come
             // before this call.
-            string tmp = ReplayChannel();
-
-            return tmp;
+            return ReplayChannel();
         }
 
         public static string GetReplayShows(
@@ -211,9 +209,7 @@ namespace IxteTix.Replay
 
             // A byte record is returned as a string through the default code page; callers must
             // convert back with the same encoding to keep the bytes.
-            string tmp = System.Text.Encoding.Default.GetString(ReplayShow());
-
-            return tmp;
+            return System.Text.Encoding.Default.GetString(ReplayShow());
         }
 
         private static string GuideSnapshotHeader()

@@ -85,8 +85,7 @@ namespace IxteTix.Replay
                 UseTuner = 0;
                 ChannelFlag = 13;               
             }
-            string replayChannel = ReplayChannel();
-            return replayChannel;
+            return ReplayChannel();
         }
 
 		/// <summary>
@@ -134,8 +133,7 @@ namespace IxteTix.Replay
                 InputSource = Convert.ToInt32(StationID.Substring(StationID.Length - 1, 1));
                 UseTuner = 0;
             }
-			string replayShows = System.Text.Encoding.Default.GetString(ReplayShow());
-			return replayShows;
+			return System.Text.Encoding.Default.GetString(ReplayShow());
 		}
 					
 		/// <summary>

@@ -215,8 +215,7 @@ namespace IxteTix.Replay
 			string ch_id = name;
 			string showCreateDateTime = file;
 			string url = string.Format ("http://{0}/http_replay_guide-delete_show?show_id=0x{1:x}&channel_id=0x{2:x}&serial_no={3}",replayIP, Convert.ToInt32(showCreateDateTime),  Convert.ToInt32(ch_id), IxteTixService.config.serialNumber);  
-			string t = HTTPClient.GetAsString (url, httpfsHeaders);	
-			return t;
+			return HTTPClient.GetAsString (url, httpfsHeaders);
 		}
 
 		public void DownLoadFile(){
@@ -396,8 +395,7 @@ namespace IxteTix.Replay
 		}
 
 		internal static string convertToHex(int toConvert, int len){
-			string s = String.Format("{0:x}",toConvert);
-			return s;
+			return String.Format("{0:x}",toConvert);
 		}
 
 		/// <summary>
