@@ -405,7 +405,7 @@ namespace IxteTix.Replay
 		internal static string convertToHex(string toConvert, int len){
 			 
 			byte[] sa = new byte[len];
-			Array.Copy((Array)Encoding.Default.GetBytes(toConvert),(Array)sa,System.Text.Encoding.Default.GetBytes(toConvert).Length);
+			Array.Copy(Encoding.Default.GetBytes(toConvert),sa,System.Text.Encoding.Default.GetBytes(toConvert).Length);
 			StringBuilder sb = new StringBuilder();
 			for(int i=0; i<sa.Length; i++){
 				sb.AppendFormat("{0:x2}",sa[i]);

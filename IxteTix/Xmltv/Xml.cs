@@ -27,7 +27,7 @@ namespace IxteTix.Xmltv {
 			}
 			set {
 				if (value == null) return;
-				Channel[] ChannelList = (Channel[])value;
+				Channel[] ChannelList = value;
 				channelList.Clear();
 				foreach (Channel w in ChannelList) {
 					channelList.Add( w );
@@ -45,7 +45,7 @@ namespace IxteTix.Xmltv {
 			}
 			set {
 				if (value == null) return;
-				Programme[] ProgList = (Programme[])value;
+				Programme[] ProgList = value;
 				programmeList.Clear();
 				foreach (Programme w in ProgList) {
 					programmeList.Add( w );
@@ -77,7 +77,7 @@ namespace IxteTix.Xmltv {
 				// Throws if a channel was deserialized without an id attribute.
 				if (w.channelId.Equals(channelId)) {
 					string[] x = w.displayName.Split(' ');
-					return (string)x[0];
+					return x[0];
 				}
 			}
 			return null;

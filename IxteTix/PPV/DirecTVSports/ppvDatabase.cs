@@ -344,7 +344,7 @@ namespace IxteTix.PPV.DirecTVSports
                     // inserted moments before.
                     if (thisprogramid != lastprogramid)
                     {
-                        String program = String.Format("DELETE FROM programs WHERE id = '{0}'", (object)SqlText(iProgram.sProgramID));
+                        String program = String.Format("DELETE FROM programs WHERE id = '{0}'", SqlText(iProgram.sProgramID));
                         insertCommand.CommandText = program;
                         insertCommand.ExecuteNonQuery();
                         lastprogramid = thisprogramid;
