@@ -91,8 +91,6 @@ namespace IxteTix.Xmltv
                     int currentTime = MakeTime(System.DateTime.Today.AddDays(offset));
                     CurrentTime();
 
-                    System.Collections.SortedList knownChannels = new System.Collections.SortedList();
-
                     cmd.CommandText = "SELECT channel FROM lineupmaps WHERE name='" + sqlEscape(name) + "'";
                     // Adds the lineup only when no lineup of that name exists, so repeated imports
                     // keep one row per source.
