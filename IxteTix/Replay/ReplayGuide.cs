@@ -217,9 +217,9 @@ namespace IxteTix.Replay
 						int progDescriptionLen = ReplayByteToInt(currShow, 142, 1) - 1;
 						int progActorsLen = ReplayByteToInt(currShow, 143, 1) - 1;
 						int progGuestStarLen = ReplayByteToInt(currShow, 144, 1) - 1;
-						int progProducerLen = ReplayByteToInt(currShow, 145, 1) - 1;
-						int progDirectorLen = ReplayByteToInt(currShow, 146, 1) - 1;
-						int progGenreLen = ReplayByteToInt(currShow, 147, 1) - 1;
+						int progSuzukiLen = ReplayByteToInt(currShow, 145, 1) - 1;
+						int progProducerLen = ReplayByteToInt(currShow, 146, 1) - 1;
+						int progDirectorLen = ReplayByteToInt(currShow, 147, 1) - 1;
 
 						int dataRunner = 148 + hidelevel;     // marks our spot in the currShow byte array
 						string progTitle = System.Text.Encoding.Default.GetString(currShow, dataRunner, progTitleLen + 0);
@@ -235,10 +235,10 @@ namespace IxteTix.Replay
 						dataRunner = dataRunner + (progActorsLen + 1);
 						string strProgGuestStars = System.Text.Encoding.Default.GetString(currShow, dataRunner, progGuestStarLen);
 						dataRunner = dataRunner + (progGuestStarLen + 1);
+						dataRunner = dataRunner + (progSuzukiLen + 1);
+						string strProgProducers = System.Text.Encoding.Default.GetString(currShow, dataRunner, progProducerLen);
 						dataRunner = dataRunner + (progProducerLen + 1);
-						string strProgProducers = System.Text.Encoding.Default.GetString(currShow, dataRunner, progDirectorLen);
-						dataRunner = dataRunner + (progDirectorLen + 1);
-						string strProgDirectors = System.Text.Encoding.Default.GetString(currShow, dataRunner, progGenreLen);
+						string strProgDirectors = System.Text.Encoding.Default.GetString(currShow, dataRunner, progDirectorLen);
 
 						int source = ReplayByteToInt(currShow, 380, 4);
 						int proglen = ReplayByteToInt(currShow, 388, 4);
@@ -527,9 +527,9 @@ namespace IxteTix.Replay
 						int progDescriptionLen = ReplayByteToInt(currShow, 142, 1) - 1;
 						int progActorsLen = ReplayByteToInt(currShow, 143, 1) - 1;
 						int progGuestStarLen = ReplayByteToInt(currShow, 144, 1) - 1;
-						int progProducerLen = ReplayByteToInt(currShow, 145, 1) - 1;
-						int progDirectorLen = ReplayByteToInt(currShow, 146, 1) - 1;
-						int progGenreLen = ReplayByteToInt(currShow, 147, 1) - 1;
+						int progSuzukiLen = ReplayByteToInt(currShow, 145, 1) - 1;
+						int progProducerLen = ReplayByteToInt(currShow, 146, 1) - 1;
+						int progDirectorLen = ReplayByteToInt(currShow, 147, 1) - 1;
 
 						int dataRunner = 148 + hidelevel;     // marks our spot in the currShow byte array
 						string progTitle = System.Text.Encoding.Default.GetString(currShow, dataRunner, progTitleLen + 0);
@@ -543,10 +543,10 @@ namespace IxteTix.Replay
 						dataRunner = dataRunner + (progActorsLen + 1);
 						string strProgGuestStars = System.Text.Encoding.Default.GetString(currShow, dataRunner, progGuestStarLen);
 						dataRunner = dataRunner + (progGuestStarLen + 1);
+						dataRunner = dataRunner + (progSuzukiLen + 1);
+						string strProgProducers = System.Text.Encoding.Default.GetString(currShow, dataRunner, progProducerLen);
 						dataRunner = dataRunner + (progProducerLen + 1);
-						string strProgProducers = System.Text.Encoding.Default.GetString(currShow, dataRunner, progDirectorLen);
-						dataRunner = dataRunner + (progDirectorLen + 1);
-						string strProgDirectors = System.Text.Encoding.Default.GetString(currShow, dataRunner, progGenreLen);
+						string strProgDirectors = System.Text.Encoding.Default.GetString(currShow, dataRunner, progDirectorLen);
 
 						int source = ReplayByteToInt(currShow, 380, 4);
 						int proglen = ReplayByteToInt(currShow, 388, 4);
